@@ -1,0 +1,17 @@
+namespace Jaltelio.DST.Application.Resources
+{
+    using System.Collections.Generic;
+
+    using Jaltelio.DST.Ioc;
+    using Jaltelio.DST.Resources;
+
+    [Export(typeof(IResourceDictionaryProvider), LifeStyle = ComponentLifeStyle.Singleton)]
+    public class ResourceDictionaryProvider : ResourceDictionaryProviderBase
+    {
+        protected override IEnumerable<string> GetLocalResourcePaths()
+        {
+            yield return "Resources/DataTemplates.xaml";
+            yield return "Resources/ConfigurationActivityStyling.xaml";
+        }
+    }
+}

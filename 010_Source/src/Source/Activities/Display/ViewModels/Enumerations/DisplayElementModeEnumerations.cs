@@ -1,0 +1,8 @@
+namespace Jaltelio.DST.Activities.Display.ViewModels;
+
+
+public enum DisplayElementMode
+{
+    Default,
+    Raw
+}

@@ -1,0 +1,18 @@
+using Jaltelio.DST.Ioc;
+using System.Collections.Generic;
+using Jaltelio.DST.Resources;
+
+namespace Jaltelio.DST.Application.Resources
+{
+    [Export(typeof(IResourceDictionaryProvider), LifeStyle = ComponentLifeStyle.Singleton)]
+    public class ResourceDictionaryProvider : ResourceDictionaryProviderBase
+    {
+        protected override IEnumerable<string> GetLocalResourcePaths()
+        {
+            return new []{
+                    "Resources/DataTemplates.xaml",
+                    "Resources/MessagesActivityStyling.xaml"
+                };
+        }
+    }
+}

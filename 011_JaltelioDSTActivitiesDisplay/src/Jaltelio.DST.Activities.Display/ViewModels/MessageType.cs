@@ -1,0 +1,10 @@
+namespace Jaltelio.DST.Activities.Display.ViewModels
+{
+    public enum MessageType
+    {
+        Info,
+        Success,
+        Warning,
+        Alert
+    }
+}

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using Jaltelio.DST.Ioc;
+using Jaltelio.DST.Resources;
+
+namespace Jaltelio.DST.Application.Resources;
+
+[Export(typeof(IResourceDictionaryProvider), LifeStyle = ComponentLifeStyle.Singleton)]
+public class ResourceDictionaryProvider : ResourceDictionaryProviderBase
+{
+    protected override IEnumerable<string> GetLocalResourcePaths()
+    {
+        yield return @"Resources/DataTemplates.xaml";
+        yield return @"Resources/ViewLogsActivityStyling.xaml";
+    }
+}

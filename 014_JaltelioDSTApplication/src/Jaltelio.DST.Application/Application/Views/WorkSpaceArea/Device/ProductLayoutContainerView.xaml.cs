@@ -1,0 +1,158 @@
+using System.Windows;
+using System.Linq;
+using System.Windows.Controls;
+using Jaltelio.DST.Application.ViewModels;
+using Jaltelio.DST.Framework;
+
+namespace Jaltelio.DST.Application.Views
+{
+    /// <summary>
+    /// Interaction logic for ProductLayoutContainerView.xaml
+    /// </summary>
+    public partial class ProductLayoutContainerView : UserControl
+    {
+        public ProductLayoutContainerView()
+        {
+            this.DataContextChanged += (b, c) =>
+            {
+                if (ViewModel != null)
+                {
+                    PerformLayout();
+                    return;
+                }
+            };
+
+            InitializeComponent();
+        }
+
+        public ProductLayoutContainerViewModel ViewModel => (ProductLayoutContainerViewModel)this.DataContext;
+
+        public IProductLayoutContainer LayoutContainer => ViewModel?.Model;
+
+        private async void PerformLayout()
+        {
+            Panel container = null;
+
+            switch (LayoutContainer.Flow)
+            {
+                case ProductLayoutFlow.Grid:
+                    container = grid;
+                    break;
+                case ProductLayoutFlow.StackPanel:
+                    {
+                        container = stackPanel;
+
+                        stackPanel.FlowDirection = LayoutContainer.IsFlowReversed ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+                        stackPanel.Orientation = LayoutContainer.Orientation == ProductLayoutOrientation.HORIZONTAL
+                            ? System.Windows.Controls.Orientation.Horizontal
+                            : System.Windows.Controls.Orientation.Vertical;
+
+                        // Fill all available space.
+                        if (LayoutContainer.IsFlowReversed)
+                        {
+                            stackPanel.SetValue(DockPanel.DockProperty, stackPanel.Orientation == System.Windows.Controls.Orientation.Horizontal
+                                ? System.Windows.Controls.Dock.Right
+                                : System.Windows.Controls.Dock.Bottom);
+                        }
+                        else
+                        {
+                            stackPanel.SetValue(DockPanel.DockProperty, stackPanel.Orientation == System.Windows.Controls.Orientation.Horizontal
+                                ? System.Windows.Controls.Dock.Left
+                                : System.Windows.Controls.Dock.Top);
+                        }
+
+                        break;
+                    }
+                case ProductLayoutFlow.WrapPanel:
+                    container = wrapPanel;
+                    wrapPanel.FlowDirection = LayoutContainer.IsFlowReversed ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+                    wrapPanel.Orientation = LayoutContainer.Orientation == ProductLayoutOrientation.HORIZONTAL
+                        ? System.Windows.Controls.Orientation.Horizontal : System.Windows.Controls.Orientation.Vertical;
+                    break;
+                default:
+                    return;
+            }
+
+            if (ViewModel.ActivityViewModel != null)
+            {
+                container.Children.Add(new InPlaceActivityHostView
+                {
+                    DataContext = ViewModel.ActivityViewModel
+                });
+            }
+            else if (ViewModel.ActivityUsageViewModel != null)
+            {
+                container.Children.Add(new ActivityButtonView
+                {
+                    DataContext = ViewModel.ActivityUsageViewModel
+                });
+            }
+            else
+            {
+                int col = 0;
+                int spacingCount = 0;
+                int max = ViewModel.ChildContainersViewModels.Count();
+
+                foreach (var child in ViewModel.ChildContainersViewModels)
+                {
+                    var content = new ContentControl
+                    {
+                        Content = child
+                    };
+
+                    if (LayoutContainer.Flow == ProductLayoutFlow.Grid)
+                    {
+                        var childFieldColumn = LayoutContainer.IsFlowReversed ? max - col - spacingCount - 1 : col + spacingCount;
+
+                        if (LayoutContainer.Orientation == ProductLayoutOrientation.HORIZONTAL)
+                        {
+                            grid.ColumnDefinitions.Add(new ColumnDefinition
+                            {
+                                Width = (GridLength)new GridLengthConverter().ConvertFrom(child.Model.Size)
+                            });
+
+                            content.SetValue(Grid.ColumnProperty, childFieldColumn);
+
+                            if (col != ViewModel.ChildContainersViewModels.Count() - 1)
+                            {
+                                if (ViewModel.Model.Spacing != null)
+                                {
+                                    grid.ColumnDefinitions.Add(new ColumnDefinition
+                                    {
+                                        Width = (GridLength)new GridLengthConverter().ConvertFrom(ViewModel.Model.Spacing.Value)
+                                    });
+                                    spacingCount++;
+                                }
+                            }
+                        }
+                        else
+                        {
+                            grid.RowDefinitions.Add(new RowDefinition
+                            {
+                                Height = (GridLength)new GridLengthConverter().ConvertFrom(child.Model.Size)
+                            });
+
+                            content.SetValue(Grid.RowProperty, childFieldColumn);
+
+                            if (col != ViewModel.ChildContainersViewModels.Count() - 1)
+                            {
+                                if (ViewModel.Model.Spacing != null)
+                                {
+                                    grid.RowDefinitions.Add(new RowDefinition
+                                    {
+                                        Height = (GridLength)new GridLengthConverter().ConvertFrom(ViewModel.Model.Spacing.Value)
+                                    });
+                                    spacingCount++;
+                                }
+                            }
+                        }
+
+                        col++;
+                    }
+
+                    container.Children.Add(content);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Jaltelio.DST.Automation
+{
+	public interface IAutomationComparisonValueAccessor
+	{
+		#region properties
+
+		object Value { get; }
+
+		#endregion properties
+	}
+}

@@ -1,0 +1,8 @@
+namespace Jaltelio.DST.Forms
+{
+	public enum FormPropertyValidationStatus
+	{
+		Warning,
+		Error
+	}
+}

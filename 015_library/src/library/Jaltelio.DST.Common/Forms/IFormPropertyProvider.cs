@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Jaltelio.DST.Forms
+{
+	public interface IFormPropertyProvider
+	{
+		#region methods
+
+		IEnumerable<IFormProperty> GetFormProperties();
+
+		#endregion methods
+	}
+}

@@ -1,0 +1,9 @@
+namespace Jaltelio.DST.IO.Observation
+{
+	public enum FileAction
+	{
+		Added,
+		Removed,
+		Modified,
+	}
+}

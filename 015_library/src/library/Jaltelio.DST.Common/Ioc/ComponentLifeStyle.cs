@@ -1,0 +1,10 @@
+namespace Jaltelio.DST.Ioc
+{
+	public enum ComponentLifeStyle
+	{
+		Transient,
+		Singleton,
+		Scope,
+		Instance
+	}
+}

@@ -1,0 +1,11 @@
+namespace Jaltelio.DST.Logging
+{
+	public enum LogLevel
+	{
+		Error,
+		Warning,
+		Info,
+		Debug,
+		Verbose
+	}
+}

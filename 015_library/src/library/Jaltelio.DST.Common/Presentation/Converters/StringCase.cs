@@ -1,0 +1,8 @@
+namespace Jaltelio.DST.Presentation.Converters
+{
+	public enum StringCase
+	{
+		Lower,
+		Upper
+	}
+}

@@ -1,0 +1,9 @@
+namespace Jaltelio.DST.Presentation.DragDrop
+{
+	public enum DragDropMode
+	{
+		None,
+		Local,
+		Global
+	}
+}

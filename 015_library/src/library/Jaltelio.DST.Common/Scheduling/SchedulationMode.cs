@@ -1,0 +1,8 @@
+namespace Jaltelio.DST.Scheduling
+{
+	public enum SchedulationMode
+	{
+		Once,
+		Repeated
+	}
+}

@@ -1,0 +1,11 @@
+namespace Jaltelio.DST.Settings
+{
+	public interface ISettingsProvider
+	{
+		#region methods
+
+		SettingsRoot GetSettings();
+
+		#endregion methods
+	}
+}

@@ -1,0 +1,9 @@
+namespace Jaltelio.DST.Settings.Validation
+{
+	public enum SettingsValidationLevel
+	{
+		Info,
+		Warning,
+		Error
+	}
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Jaltelio.DST.Framework {
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum Alert {
+        FirmwareUpgradeAvailable,
+        Notification
+    }
+}

@@ -1,0 +1,6 @@
+namespace Jaltelio.DST.Framework {
+    public enum EventLogExportFormat {
+        CSV,
+        Log
+    }
+}

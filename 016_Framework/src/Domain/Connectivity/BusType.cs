@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Jaltelio.DST.Framework.Domain.Connectivity
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum BusType
+    {
+        Serial,
+        TCP,
+        CAN
+    }
+}

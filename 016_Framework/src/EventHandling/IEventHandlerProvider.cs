@@ -1,0 +1,8 @@
+namespace Jaltelio.DST.Framework
+{
+    public interface IEventHandlerProvider
+    {
+        DeviceEventHandlerDefinition[] EventHandlers { get; }
+        DeviceSequenceDefinition[] Sequences { get; }
+    }
+}

@@ -1,0 +1,15 @@
+using Jaltelio.DST.Framework.FileFormats;
+using Jaltelio.DST.Framework.Firmware;
+
+namespace Jaltelio.DST.Framework.Firmware
+{
+    public enum FirmwareImportFailure
+    {
+        Duplicate,
+        UnableToUnpack,
+        Invalid,
+        Incompatible,
+        IncompatibleVersion,
+        InvalidPublisherCertificate
+    }
+}

@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Jaltelio.DST.Framework {
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum ConnectionMethodType {
+        Serial,
+        TCP,
+        Adapter
+    }
+}

@@ -1,0 +1,19 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Jaltelio.DST.Framework {
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum DeviceConnectionFailure {
+        NotResponding,
+        NoSerialNumber,
+        InvalidSerialNumber,
+        PortAlreadyInUse,
+        UnableToReadIdentificationValues,
+        UnableToLoadFullProductSupport,
+        ProductMismatch,
+        AdapterNotAvailable,
+        NoLongerCompatible,
+        ReconnectToDisconnectedDevice,
+        Unknown
+    }
+}

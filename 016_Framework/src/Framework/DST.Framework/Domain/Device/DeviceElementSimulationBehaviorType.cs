@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Jaltelio.DST.Framework {
+    public enum DeviceElementSimulationBehaviorType {
+        Wave
+    }
+
+    public enum DeviceElementSimulationWaveBehaviorMode {
+        Sine,
+        Triangle,
+        Square
+    }
+}

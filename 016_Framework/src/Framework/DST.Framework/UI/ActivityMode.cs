@@ -1,0 +1,8 @@
+namespace Jaltelio.DST.Framework {
+    public enum ActivityMode {
+        InPlace,
+        Page,
+        Dialog,
+        Disabled
+    }
+}

@@ -1,0 +1,29 @@
+using Newtonsoft.Json.Linq;
+using Jaltelio.DST.Framework.Contracts;
+
+namespace Jaltelio.DST.Framework
+{
+    public class DeviceElementSimulationBehavior
+    {
+        private readonly object settings;
+
+        public DeviceElementSimulationBehavior(DeviceElementSimulationBehaviorContract contract)
+        {
+            Type = contract.Type;
+
+            if (contract.Settings != null && Type == DeviceElementSimulationBehaviorType.Wave)
+            {
+                var s = ((JToken)contract.Settings).ToObject<DeviceElementSimulationWaveBehaviorSettingsContract>();
+                this.settings = new DeviceElementSimulationWaveBehaviorSettings(s);
+            }
+        }
+
+        public DeviceElementSimulationBehaviorType Type { get; }
+
+        public TSettings GetSettings<TSettings>()
+            where TSettings : class 
+        {
+            return settings as TSettings;
+        }
+    }
+}

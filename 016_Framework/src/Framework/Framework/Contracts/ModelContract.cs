@@ -1,0 +1,5 @@
+namespace Jaltelio.DST.Framework.Contracts {
+    public abstract class ModelContract {
+        public string Id { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Jaltelio.DST.Framework.Firmware
+{
+    public class FirmwareInstallationException : Exception
+    {
+        public FirmwareInstallationException(string message) : base(message)
+        {
+        }
+    }
+}

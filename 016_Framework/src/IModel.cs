@@ -1,0 +1,9 @@
+using System;
+
+namespace Jaltelio.DST.Framework
+{
+    public interface IModel : IDisposable
+    {
+        string Id { get; }
+    }
+}

@@ -1,0 +1,211 @@
+namespace Jaltelio.DST.Services.Connectivity
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.IO.Ports;
+    using System.Linq;
+    using Jaltelio.DST.IO.Ports;
+    using Jaltelio.DST.Ioc;
+    using FwParity = Jaltelio.DST.Framework.SerialParity;
+    using FwStopBits = Jaltelio.DST.Framework.SerialStopBits;
+    using FwSerialParms = Jaltelio.DST.Framework.SerialBaudRate;
+
+    [Export(LifeStyle = ComponentLifeStyle.Singleton)]
+    public class SerialPortManager
+    {
+        private Dictionary<string, PortInfo> availablePorts;
+
+        public SerialPortManager()
+        {
+            this.availablePorts = new Dictionary<string, PortInfo>();
+        }
+
+        [Initialize]
+        public void Initialize()
+        {
+            // Initialize our collection with all known comm ports, adding them to our dictionary
+            var portNames = SerialPortHelper.GetPortNames();
+            foreach (var name in portNames)
+            {
+                this.availablePorts.TryAdd(name, null);
+            }
+        }
+
+        /// <summary>
+        /// Uses our port helper code to query the registry for our available serial port/COM
+        /// port. Should be called before interacting with ports.
+        /// </summary>
+        public void ScanForPorts()
+        {
+            var portNames = SerialPortHelper.GetPortNames();
+            List<string> toRemove; // used to remove expired ports
+
+            // Add new ports detected
+            foreach (var name in portNames)
+            {
+                this.availablePorts.TryAdd(name, null);
+            }
+
+            toRemove = new List<string>();
+            foreach (var key in this.availablePorts.Keys)
+            {
+                // If we didn't detect the port, mark it  to be removed
+                if (!portNames.Contains(key))
+                {
+                    toRemove.Add(key);
+                }
+            }
+
+            // Remove expired ports
+            foreach (string port in toRemove)
+            {
+                this.availablePorts.Remove(port);
+            }
+        }
+
+        /// <summary>
+        /// Gets a SerialPort object based on the SerialParms params.
+        /// </summary>
+        /// <param name="method">Parameters to use for the serial port being requested.</param>
+        /// <returns>.Net SerialPort object with the parameters described.</returns>
+        public SerialPort GetPort(SerialConnectionMethod method)
+        {
+            PortInfo found = null;
+            this.ScanForPorts();
+            if (!this.availablePorts.ContainsKey(method.Path))
+            {
+                throw new ConnectivityException("There is no serial port named \"" + method.Path + "\"");
+            }
+
+            found = this.availablePorts[method.Path];
+
+            // if there is no port info for the port, add a new PortInfo and put it into place
+            if (found == null)
+            {
+                found = new PortInfo(method);
+                this.availablePorts[method.Path] = found;
+            }
+
+            found.Port.Disposed += this.PortDisposedHandler;
+            return found.Port;
+        }
+
+        public IEnumerable<string> GetPortNames()
+        {
+            return SerialPortHelper.GetPortNames();
+        }
+
+        /// <summary>
+        /// Called when a serial port is disposed - attempts to set the appropriate port to "null"
+        /// so that it can be reused. Added so connections can be reset to call Send several times per connect/disconnect.
+        /// If we don't do this, monitoring gets really flaky.
+        /// </summary>
+        /// <param name="sender">Port that's being disposed. (serial port).</param>
+        /// <param name="args">Not used.</param>
+        public void PortDisposedHandler(object sender, EventArgs args)
+        {
+            var port = (SerialPort)sender;
+
+            // Refresh, so we know if it has been deleted or not
+            this.ScanForPorts();
+
+            if (this.availablePorts.ContainsKey(port.PortName))
+            {
+                // The current disposed port still exists, mark it as available (null = available)
+                this.availablePorts[port.PortName] = null;
+            }
+        }
+
+        private class PortInfo
+        {
+            public PortInfo(SerialConnectionMethod parms)
+            {
+                this.ConnectionParameters = parms;
+
+                // Create actual port to be able to use it
+                var parity = this.ToParity(parms.Parity);
+                var baud = this.ToBaudRate(parms.BaudRate);
+                var stopBits = this.ToStopBits(parms.StopBits);
+                this.Port = new SerialPort(parms.Path, baud, parity, 8, stopBits);
+            }
+
+            public SerialPort Port { get; }
+
+            public SerialConnectionMethod ConnectionParameters { get; }
+
+            private Parity ToParity(FwParity parity)
+            {
+                var serialParity = Parity.None;
+
+                switch (parity)
+                {
+                    case FwParity.Even:
+                        serialParity = Parity.Even;
+                        break;
+                    case FwParity.Odd:
+                        serialParity = Parity.Odd;
+                        break;
+                    case FwParity.None:
+                    default:
+                        serialParity = Parity.None;
+                        break;
+                }
+
+                return serialParity;
+            }
+
+            private int ToBaudRate(FwSerialParms baud)
+            {
+                var serialBaudRate = 9600;
+
+                switch (baud)
+                {
+                    case FwSerialParms.Parm9600:
+                        serialBaudRate = 9600;
+                        break;
+                    case FwSerialParms.Parm19600:
+                        serialBaudRate = 19200;
+                        break;
+                    case FwSerialParms.Parm28800:
+                        serialBaudRate = 28800;
+                        break;
+                    case FwSerialParms.Parm38400:
+                        serialBaudRate = 38400;
+                        break;
+                    case FwSerialParms.Parm57600:
+                        serialBaudRate = 57600;
+                        break;
+                    case FwSerialParms.Parm115200:
+                        serialBaudRate = 115200;
+                        break;
+                    default:
+                        serialBaudRate = 9600;
+                        break;
+                }
+
+                return serialBaudRate;
+            }
+
+            private StopBits ToStopBits(FwStopBits stopBits)
+            {
+                var stop = StopBits.One;
+
+                switch (stopBits)
+                {
+                    case FwStopBits.StopBits1:
+                        stop = StopBits.One;
+                        break;
+                    case FwStopBits.StopBits2:
+                        stop = StopBits.Two;
+                        break;
+                    default:
+                        stop = StopBits.One;
+                        break;
+                }
+
+                return stop;
+            }
+        }
+    }
+}

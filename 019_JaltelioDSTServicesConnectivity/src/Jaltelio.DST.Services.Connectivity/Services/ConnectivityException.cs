@@ -1,0 +1,12 @@
+namespace Jaltelio.DST.Services.Connectivity
+{
+    using System;
+
+    public class ConnectivityException : Exception
+    {
+        public ConnectivityException(string message)
+            : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Jaltelio.DST.Services.Connectivity
+{
+    internal class Port
+    {
+        public Port(string name)
+        {
+            this.Name = name;
+        }
+
+        private string Name { get; }
+    }
+}

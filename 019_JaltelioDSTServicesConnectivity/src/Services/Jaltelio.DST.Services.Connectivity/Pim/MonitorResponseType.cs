@@ -1,0 +1,9 @@
+namespace Jaltelio.DST.Services.Connectivity.Pim
+{
+    public enum MonitorResponseType
+    {
+        Success,
+        Pending,
+        Error
+    }
+}

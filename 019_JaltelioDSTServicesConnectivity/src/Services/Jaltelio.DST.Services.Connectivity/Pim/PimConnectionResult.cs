@@ -1,0 +1,9 @@
+namespace Jaltelio.DST.Services.Connectivity.Pim
+{
+    internal enum PimConnectionResult
+    {
+        NoConnection,
+        CleanPimConnected,
+        ConfiguredPimConnected
+    }
+}

@@ -1,0 +1,9 @@
+namespace Jaltelio.DST.Services.Connectivity
+{
+    public enum PimMonitorPropertType
+    {
+        PumpInfo,
+        Parameter,
+        Misc
+    }
+}

@@ -1,0 +1,8 @@
+namespace Jaltelio.DST.Services.Connectivity.Simulation
+{
+    public enum BehaviorType
+    {
+        Linear,
+        SimpleRandom
+    }
+}

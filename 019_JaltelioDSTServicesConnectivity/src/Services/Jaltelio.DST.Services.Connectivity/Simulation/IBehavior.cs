@@ -1,0 +1,10 @@
+namespace Jaltelio.DST.Services.Connectivity.Simulation
+{
+    public interface IBehavior
+    {
+        BehaviorType Behavior { get; }
+        SimulationType SimulationType { get; }
+
+        object Simulate(object value);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Jaltelio.DST.Services.Connectivity.Simulation
+{
+    public enum SimulationType
+    {
+        KickOnAccess,
+        KickOnRead,
+        Continuous,
+    }
+}

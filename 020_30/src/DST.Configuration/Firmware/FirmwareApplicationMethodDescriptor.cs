@@ -1,0 +1,34 @@
+using Jaltelio.DST.Services.Domain.Firmware;
+using Jaltelio.DST.Automation;
+using Newtonsoft.Json.Linq;
+
+namespace Jaltelio.DST.Framework.Firmware
+{
+	public class FirmwareApplicationMethodDescriptor : IFirmwareApplicationMethodDescriptor, IAutomationComparisonValueAccessor
+	{
+		public FirmwareApplicationMethodDescriptor(FirmwareApplicationMethodDescriptorContract contract)
+		{
+			Method = contract.Method;
+
+			if (contract.Parameters != null)
+			{
+				switch (Method)
+				{
+					case FirmwareApplicationMethod.UartS20:
+					case FirmwareApplicationMethod.IlcS15:
+						{
+							FirmwareApplicationMethodModbusParametersContract modbusContract = ((JToken)contract.Parameters).ToObject<FirmwareApplicationMethodModbusParametersContract>();
+
+							Parameters = new FirmwareApplicationMethodCCIParameters(modbusContract);
+
+							break;
+						}
+				}
+			}
+		}
+
+		public FirmwareApplicationMethod Method { get; }
+		public object Parameters { get; }
+		object IAutomationComparisonValueAccessor.Value => Method;
+	}
+}

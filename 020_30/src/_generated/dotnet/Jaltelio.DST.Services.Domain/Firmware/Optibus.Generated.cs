@@ -1,0 +1,9 @@
+namespace Jaltelio.DST.Services.Domain.Firmware.Optibus
+{
+    public enum OptibusFirmwareApplicationMethod
+    {
+        IO,
+        PS,
+        PLC
+    }
+}
