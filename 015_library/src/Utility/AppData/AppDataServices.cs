@@ -10,15 +10,31 @@ namespace Jaltelio.DST.AppData
     {
         public AppDataServices()
         {
+            CreateCollections();
+        }
+
+        // The folders are named after the application, so they follow AppName.
+        public string AppName
+        {
+            get => appName;
+            set
+            {
+                appName = value;
+                CreateCollections();
+            }
+        }
+
+        public IAppDataCollection Global { get; private set; }
+
+        public IAppDataCollection User { get; private set; }
+
+        private string appName;
+
+        private void CreateCollections()
+        {
             this.Global = new FileBasedAppDataCollection(CreateSettingsFolderPath(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData)));
             this.User = new FileBasedAppDataCollection(CreateSettingsFolderPath(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData)));
         }
-
-        public string AppName { get; set; }
-
-        public IAppDataCollection Global { get; }
-
-        public IAppDataCollection User { get; }
 
         private string CreateSettingsFolderPath(string rootPath)
         {

@@ -5,7 +5,6 @@ using System.Linq;
 
 using Newtonsoft.Json.Linq;
 
-using Jaltelio.DST.Build;
 using Jaltelio.DST.IO;
 using Jaltelio.DST.IO.Observation;
 using Jaltelio.DST.Json;
@@ -15,8 +14,8 @@ using Jaltelio.DST.Utilities;
 namespace Jaltelio.DST.Settings {
     public class SettingsManager: DisposableBase {
         // パスの配列
-        private readonly string[] directoryPaths;
-        private readonly FileSystemObserver[] observers;
+        private string[] directoryPaths;
+        private FileSystemObserver[] observers;
         private readonly object settingsLock = new object();
         private readonly Dictionary<string, DateTime> fileTimestamps = new Dictionary<string, DateTime>();
         private readonly Dictionary<string, JObjectPropertySettingsSource> settingsSources = new Dictionary<string, JObjectPropertySettingsSource>();
@@ -39,6 +38,20 @@ namespace Jaltelio.DST.Settings {
             this.InitializeSettingsRoots();
         }
         
+        // 後から設定フォルダを追加する(既存のプロバイダーにも反映される)
+        public void AddDirectories(params string[] paths)
+        {
+            var added = paths.WhereNotNull().Except(this.directoryPaths).ToArray();
+            var addedObservers = added.Select(p => {
+                var observer = new FileSystemObserver(p, true);
+                observer.FileAction += this.OnFileAction;
+                return observer;
+            }).ToArray();
+            this.directoryPaths = this.directoryPaths.Concat(added).ToArray();
+            this.observers = this.observers.Concat(addedObservers).ToArray();
+            this.LoadRoots();
+        }
+
         public SettingsRoot GetSettingsRoot(string name)
         {
             return this.settingsProvidersByName.GetValueOrDefault(name)?.GetSettings();

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms.VisualStyles;
 
 using Newtonsoft.Json.Linq;
 
-using Jaltelio.DST.Build;
 using Jaltelio.DST.Settings.Validation;
 using Jaltelio.DST.Utilities;
 
@@ -20,7 +18,7 @@ namespace Jaltelio.DST.Settings
         // ここを通じて読み取らせる。
         // 安全にスレッド間の共有にも対応させる。
         // それぞれのプロパティ（型にも）スレッド間の共有に対応させる。
-        private static readonly SettingsProvider<TSettings> provider = Config.GetProvider<TSettings>();
+        private static SettingsProvider<TSettings> provider => Config.GetProvider<TSettings>();
         
         public static TSettings _ => provider.Settings;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Autofac;
-using Jaltelio.DST.Common;
 using Jaltelio.DST.Logging;
 using Jaltelio.DST.Resources;
 

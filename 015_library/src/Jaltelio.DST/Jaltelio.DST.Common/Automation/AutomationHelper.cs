@@ -3,8 +3,6 @@ using Newtonsoft.Json.Linq;
 using Jaltelio.DST.Json;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Settings;
-using Microsoft.Owin.Hosting;
-using Jaltelio.DST.Automation.Web;
 
 namespace Jaltelio.DST.Automation
 { 

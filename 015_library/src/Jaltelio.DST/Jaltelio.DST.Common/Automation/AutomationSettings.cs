@@ -1,5 +1,3 @@
-using System.Web.Http;
-using Jaltelio.DST.Automation.Web;
 using Jaltelio.DST.Settings;
 
 namespace Jaltelio.DST.Automation

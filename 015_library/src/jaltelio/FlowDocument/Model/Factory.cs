@@ -16,6 +16,8 @@ namespace Jaltelio.DST.FactoryModel
 		protected Factory(string? typeId = null) : base(GetTypeId(typeId))
 		{ }
 
+		public TObject Create() => (TObject)CreateObject();
+
 		private static string GetTypeId(string? typeId)
 		{
 			if (typeId != null) { return typeId; }

@@ -28,6 +28,10 @@ namespace Jaltelio.DST.Globalization
 
 		string GetString(string stringId);
 
+		string Format(string stringId, params object[] args);
+
+		StringProxy CreateProxy(string stringId, params object[] args);
+
 		void SelectLanguage(string languageId);
 
 		string[] GetLooseStrings();

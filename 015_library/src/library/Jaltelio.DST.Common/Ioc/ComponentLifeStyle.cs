@@ -5,6 +5,10 @@ namespace Jaltelio.DST.Ioc
 		Transient,
 		Singleton,
 		Scope,
-		Instance
+		Instance,
+		Dependent,
+		PerInstance,
+		Standard,
+		Multiple
 	}
 }

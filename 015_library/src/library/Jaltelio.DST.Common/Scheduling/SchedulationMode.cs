@@ -3,6 +3,13 @@ namespace Jaltelio.DST.Scheduling
 	public enum SchedulationMode
 	{
 		Once,
-		Repeated
+		Repeated,
+		ExecuteOnceAsync,
+		HighPriority,
+		Manual,
+		Periodic,
+		RunWhenIdle,
+		Sequential,
+		WaitForCompletion
 	}
 }
