@@ -84,6 +84,11 @@ public static class IEnumerableExtensions
         return Task.WhenAll(items.Select(selector));
     }
 
+    public static Task<TResult[]> InParallel<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector)
+    {
+        return Task.WhenAll(items.Select(i => Task.Run(() => selector(i))));
+    }
+
     public static Task InParallel<T>(this IEnumerable<T> items, Func<T, Task> action)
     {
         return Task.WhenAll(items.Select(action));

@@ -121,7 +121,7 @@ namespace Jaltelio.DST.Services.Connectivity
             }
             catch
             {
-                await DisconnectAsync(DeviceDisconnectionReason.ConnectionFailed);
+                await DisconnectAsync(DeviceDisconnectionReason.InvalidConnection);
                 throw;
             }
         }
@@ -228,14 +228,14 @@ namespace Jaltelio.DST.Services.Connectivity
         {
             this.LogError("Failed to read elements from connection. Reason: " + exception.Message);
 
-            await DisconnectAsync(DeviceDisconnectionReason.TransmissionFailure);
+            await DisconnectAsync(DeviceDisconnectionReason.DeviceConnectionLost);
         }
 
         protected virtual async Task OnWriteErrorAsync(Exception exception)
         {
             this.LogError("Failed to write elements to connection. Connection will be disconnected. Reason: " + exception.Message);
 
-            await DisconnectAsync(DeviceDisconnectionReason.TransmissionFailure);
+            await DisconnectAsync(DeviceDisconnectionReason.DeviceConnectionLost);
         }
 
         protected abstract Task<DeviceElementValue[]> OnReadAsync(IEnumerable<string> deviceElementNames, CancellationToken ct = default);
@@ -286,7 +286,7 @@ namespace Jaltelio.DST.Services.Connectivity
                     this.LogError("Unable to read device element: \"" + elementName + "\" which is required for the identification of product:  \"" +
                         Product.Meta.Title + "\" (" + Product.Id + ").");
 
-                    throw new DeviceConnectionFailedException(DeviceConnectionFailure.ProfileFailed) { IsAdapter = IsAdapterConnection };
+                    throw new DeviceConnectionFailedException(DeviceConnectionFailure.UnableToReadIdentificationValues) { IsAdapter = IsAdapterConnection };
                 }
             }
 
@@ -298,7 +298,7 @@ namespace Jaltelio.DST.Services.Connectivity
                 this.LogError("The identification read from the device: \"" + identification + "\" does not match the expected identification: \"" +
                     Product.Identification + "\" for the product: \"" + Product.Meta.Title + "\" (" + Product.Id + ").");
 
-                throw new DeviceConnectionFailedException(DeviceConnectionFailure.WrongIdentification) { Identification = identification, IsAdapter = IsAdapterConnection };
+                throw new DeviceConnectionFailedException(DeviceConnectionFailure.ProductMismatch) { Identification = identification, IsAdapter = IsAdapterConnection };
             }
         }
 
@@ -374,7 +374,7 @@ namespace Jaltelio.DST.Services.Connectivity
                     return null;
                 }
 
-                object[] values = versions.Select(p => ConversionHelper.Convert<int>(p.Value)).ToArray();
+                object[] values = versions.Select(p => (object)ConversionHelper.Convert<int>(p.Value)).ToArray();
                 softwareVersion = string.Format(Product.SoftwareVersionFormatting, values);
             }
             catch (Exception ex)

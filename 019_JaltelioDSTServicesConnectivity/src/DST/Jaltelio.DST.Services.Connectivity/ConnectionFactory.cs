@@ -92,7 +92,7 @@ namespace Jaltelio.DST.Services.Connectivity
 
         private Connection CreateModbusConnection(ConnectionMethod method, Profile profile)
         {
-            if (method.Type == ConnectionMethodType.PortInPort)
+            if (method.Type == ConnectionMethodType.Adapter)
             {
                 var modbusAdapterConnection = modbusAdapterConnectionFactory.Create();
                 modbusAdapterConnection.modbusDevice = ((ModbusConnection)((AdapterConnectionMethod)method).PrimaryConnection).modbusDevice;
@@ -102,7 +102,7 @@ namespace Jaltelio.DST.Services.Connectivity
             {
                 switch (profile.Bus)
                 {
-                    case BusType.RTU:
+                    case BusType.Serial:
                         return modbusRtuConnectionFactory.Create();
 
                     default:

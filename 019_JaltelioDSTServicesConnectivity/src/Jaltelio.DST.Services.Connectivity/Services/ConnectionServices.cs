@@ -57,6 +57,8 @@ namespace Jaltelio.DST.Services.Connectivity
             method.IsSimulated = contract.IsSimulated;
             method.SerialNumber = contract.SerialNumber;
             method.SimulatorName = contract.SimulatorName;
+            method.Protocol = contract.Protocol;
+            method.BusType = contract.BusType;
 
             return method;
         }

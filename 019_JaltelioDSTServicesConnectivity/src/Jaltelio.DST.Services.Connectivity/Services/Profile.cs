@@ -53,7 +53,7 @@ namespace Jaltelio.DST.Services.Connectivity
         internal Profile(Profile otherProfile, string name, string displayName)
             : this(name, displayName, otherProfile.Bus, otherProfile.Protocol, otherProfile.ProductId, otherProfile.Content)
         {
-            this.deviceElements = otherProfile.deviceElements.ToDictionary(p => p.Key, p => p.Value.Clone());
+            this.deviceElements = otherProfile.deviceElements.ToDictionary(p => p.Key, p => (ProfileDeviceElement)((ICloneable)p.Value).Clone());
         }
 
         public string Name { get; }

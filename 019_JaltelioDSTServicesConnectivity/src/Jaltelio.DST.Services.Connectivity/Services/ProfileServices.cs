@@ -46,6 +46,7 @@ namespace Jaltelio.DST.Services.Connectivity
                         // if the profilesByProductId dictionary is empty
                         // which it always will be the first time
                         this.profilesByProductId.Add(productId, miniList);
+                        this.AddToLookups(version, profile);
                         this.LogInfo($"Registering profile: \"{profile.Name}\" using protocol: \"{profile.Protocol}\" and bus: \"{profile.Bus}\" for product: \"{productId}\".");
                         return profile;
                     }
@@ -58,27 +59,25 @@ namespace Jaltelio.DST.Services.Connectivity
                             if (this.profilesByProductId.ContainsKey(productId) == false)
                             {
                                 this.profilesByProductId.Add(productId, miniList);
+                                this.AddToLookups(version, profile);
                                 this.LogInfo($"Registering profile: \"{profile.Name}\" using protocol: \"{profile.Protocol}\" and bus: \"{profile.Bus}\" for product: \"{productId}\".");
                                 return profile;
                             }
 
                             // check the list level to see if the list contains the dictionary with versions
-                            foreach (Dictionary<string, Profile> version_list in this.profilesByProductId[productId])
+                            if (!this.profilesByProductId[productId].Any(version_list => version_list.ContainsKey(version)))
                             {
-                                if (version_list.ContainsKey(version) == false)
-                                {
-                                    this.profilesByProductId[productId].Add(miniMap);
-                                    this.LogInfo($"Registering profile: \"{profile.Name}\" using protocol: \"{profile.Protocol}\" and bus: \"{profile.Bus}\" for product: \"{productId}\".");
-                                    return profile;
-                                }
+                                this.profilesByProductId[productId].Add(miniMap);
+                                this.AddToLookups(version, profile);
+                                this.LogInfo($"Registering profile: \"{profile.Name}\" using protocol: \"{profile.Protocol}\" and bus: \"{profile.Bus}\" for product: \"{productId}\".");
+                                return profile;
                             }
                         }
 
                         // once we exit out of the if/foreach loop, we're guaranteed to have
                         // check the big profilesByProductId dictionary AND the map of versions
                         // so at this point, we just return the appropriate profile
-                        this.LogInfo($"Registering profile: \"{profile.Name}\" using protocol: \"{profile.Protocol}\" and bus: \"{profile.Bus}\" for product: \"{productId}\".");
-                        return profile;
+                        return await this.GetProfileByVersionAsync(productId, version);
                     }
                 }
             }
@@ -142,7 +141,13 @@ namespace Jaltelio.DST.Services.Connectivity
 
             var to = new Profile(from, toName, toDisplayName);
             this.profilesByName.TryAdd(toName, to);
-            return from;
+            return to;
+        }
+
+        private void AddToLookups(string version, Profile profile)
+        {
+            this.profilesByName[profile.Name] = profile;
+            this.profilesByVersion[version] = profile;
         }
 
         public ProfileDeviceElement GetDeviceElement(string productId, string version, string elementName)

@@ -9,7 +9,6 @@ namespace Jaltelio.DST.Services.Connectivity
     using System.Threading.Tasks;
 
     using Framework.Domain.Logs;
-    using Services.Content;
 
     public interface IConnection
     {

@@ -80,14 +80,14 @@ namespace Jaltelio.DST.Services.Connectivity
 
             found = this.availablePorts[method.Path];
 
-            // if there is no port info for the port, add a new PortInfo and put it into place
-            if (found == null)
+            // if there is no port info for the port, or a closed one made with other parameters, add a new PortInfo and put it into place
+            if (found == null || (!found.Port.IsOpen && !found.HasParameters(method)))
             {
                 found = new PortInfo(method);
                 this.availablePorts[method.Path] = found;
+                found.Port.Disposed += this.PortDisposedHandler;
             }
 
-            found.Port.Disposed += this.PortDisposedHandler;
             return found.Port;
         }
 
@@ -134,19 +134,25 @@ namespace Jaltelio.DST.Services.Connectivity
 
             public SerialConnectionMethod ConnectionParameters { get; }
 
+            public bool HasParameters(SerialConnectionMethod parms)
+            {
+                return parms.BaudRate == this.ConnectionParameters.BaudRate && parms.Parity == this.ConnectionParameters.Parity
+                    && parms.StopBits == this.ConnectionParameters.StopBits;
+            }
+
             private Parity ToParity(FwParity parity)
             {
                 var serialParity = Parity.None;
 
                 switch (parity)
                 {
-                    case FwParity.Even:
+                    case FwParity.ParityEven:
                         serialParity = Parity.Even;
                         break;
-                    case FwParity.Odd:
+                    case FwParity.ParityOdd:
                         serialParity = Parity.Odd;
                         break;
-                    case FwParity.None:
+                    case FwParity.ParityNone:
                     default:
                         serialParity = Parity.None;
                         break;
@@ -161,22 +167,22 @@ namespace Jaltelio.DST.Services.Connectivity
 
                 switch (baud)
                 {
-                    case FwSerialParms.Parm9600:
+                    case FwSerialParms.Baud9600:
                         serialBaudRate = 9600;
                         break;
-                    case FwSerialParms.Parm19600:
+                    case FwSerialParms.Baud19200:
                         serialBaudRate = 19200;
                         break;
-                    case FwSerialParms.Parm28800:
+                    case FwSerialParms.Baud28800:
                         serialBaudRate = 28800;
                         break;
-                    case FwSerialParms.Parm38400:
+                    case FwSerialParms.Baud38400:
                         serialBaudRate = 38400;
                         break;
-                    case FwSerialParms.Parm57600:
+                    case FwSerialParms.Baud57600:
                         serialBaudRate = 57600;
                         break;
-                    case FwSerialParms.Parm115200:
+                    case FwSerialParms.Baud115200:
                         serialBaudRate = 115200;
                         break;
                     default:

@@ -72,6 +72,7 @@ namespace Jaltelio.DST.Services.Connectivity
             this.RangeMax = other.RangeMax;
             this.BitsMax = other.BitsMax;
             this.BitsMin = other.BitsMin;
+            this.ModbusId = other.ModbusId;
         }
 
         protected override ProfileDeviceElement Clone()

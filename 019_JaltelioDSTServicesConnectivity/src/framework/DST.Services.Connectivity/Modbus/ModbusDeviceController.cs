@@ -8,7 +8,6 @@ using Jaltelio.DST.Json;
 using Jaltelio.DST.Framework.Contracts;
 using System;
 using System.Threading;
-using Jaltelio.DST.Common;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Logging;
 using Jaltelio.DST.Settings;
@@ -53,8 +52,8 @@ namespace Jaltelio.DST.Services.Connectivity.Modbus
             }
 
             return new DeviceDump(
-                DeviceDumpKeyType.UShort,
-                DeviceDumpValueType.UShort,
+                DeviceDumpKeyType.Address16,
+                DeviceDumpValueType.Bits16,
                 rawValuesByAddress);
         }
 
@@ -112,7 +111,7 @@ namespace Jaltelio.DST.Services.Connectivity.Modbus
             await base.OnVerifyConnectionAsync();
 
             string elementName = Product.DeviceElements.FirstOrDefault(
-                    e => e.Access != DeviceElementAccess.Write)?.Name;
+                    e => e.Access != DeviceElementAccess.WriteOnly)?.Name;
 
             if (elementName == null)
             {
@@ -127,14 +126,14 @@ namespace Jaltelio.DST.Services.Connectivity.Modbus
                 if (!values.Any())
                 {
                     this.LogError(Product.Meta.Title + " do not respond.");
-                    throw new DeviceConnectionFailedException(DeviceConnectionFailure.CommunicationFailure);
+                    throw new DeviceConnectionFailedException(DeviceConnectionFailure.NotResponding);
                 }
                 this.LogDebug("Connection has been verified for: " + Product.Meta.Title + ".");
             }
             catch (Exception e)
             {
                 this.LogError(Product.Meta.Title + " do not respond. " + e.Message);
-                throw new DeviceConnectionFailedException(DeviceConnectionFailure.CommunicationFailure);
+                throw new DeviceConnectionFailedException(DeviceConnectionFailure.NotResponding);
             }
         }
 
@@ -303,7 +302,7 @@ namespace Jaltelio.DST.Services.Connectivity.Modbus
                 }
                 catch (TimeoutException)
                 {
-                    throw new DeviceConnectionFailedException(DeviceConnectionFailure.CommunicationFailure) { Reasons = GetCommunicationFailureReasons(DeviceConnectionFailure.CommunicationFailure) };
+                    throw new DeviceConnectionFailedException(DeviceConnectionFailure.NotResponding) { Reasons = GetCommunicationFailureReasons(DeviceConnectionFailure.NotResponding) };
                 }
             }
             catch (global::Modbus.SlaveException e)

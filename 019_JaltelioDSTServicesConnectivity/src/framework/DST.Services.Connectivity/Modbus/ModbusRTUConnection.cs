@@ -3,7 +3,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
 using Jaltelio.DST.Globalization;
-using Jaltelio.DST.Extensions;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.IO.Ports;
 using System.Threading;
@@ -54,7 +53,7 @@ namespace Jaltelio.DST.Services.Connectivity.Modbus
             {
                 this.LogError($"Unable to open port: \"{Method.Path}\". Reason: {e.Message}");
 
-                throw new DeviceConnectionFailedException(DeviceConnectionFailure.PortBusy)
+                throw new DeviceConnectionFailedException(DeviceConnectionFailure.PortAlreadyInUse)
                 {
                     IsAdapter = IsAdapterConnection
                 };
@@ -63,7 +62,7 @@ namespace Jaltelio.DST.Services.Connectivity.Modbus
             {
                 this.LogError($"Unable to open port: \"{Method.Path}\". Reason: {e.Message}");
 
-                throw new DeviceConnectionFailedException(DeviceConnectionFailure.PortBusy)
+                throw new DeviceConnectionFailedException(DeviceConnectionFailure.PortAlreadyInUse)
                 {
                     IsAdapter = IsAdapterConnection
                 };
@@ -106,7 +105,7 @@ namespace Jaltelio.DST.Services.Connectivity.Modbus
         {
             var reasons = base.GetCommunicationFailureReasons(failure).ToList();
 
-            if (failure == DeviceConnectionFailure.CommunicationFailure)
+            if (failure == DeviceConnectionFailure.NotResponding)
             {
                 reasons.Add(_languageServices.GetString("DisconnectPcm"));
                 reasons.Add(_languageServices.GetString("PowerToggleDrive"));

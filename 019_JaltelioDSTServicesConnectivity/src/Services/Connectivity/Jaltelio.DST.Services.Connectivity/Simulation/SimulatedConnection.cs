@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Contracts;
 using Jaltelio.DST.Framework.Domain.Connectivity;
-using Jaltelio.DST.Framework.Log;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Json;
 using Jaltelio.DST.Services.Simulation;
@@ -30,6 +29,11 @@ namespace Jaltelio.DST.Services.Connectivity.Simulation
         [Import(true)]
         private readonly ISimulationServices simulationServices;
 
+        /// <summary>
+        /// The simulator behind the connection.
+        /// </summary>
+        public ISimulator Simulator => simulator;
+
         /// <inheritdoc />
         public override async Task<DeviceDump> CreateDumpAsync()
         {
@@ -37,7 +41,7 @@ namespace Jaltelio.DST.Services.Connectivity.Simulation
             var values = await ReadAsync(elementNames);
             var mappedValues = values.ToDictionary(e => (object) e.Name, e => (object) e.Value);
 
-            return new DeviceDump(DeviceDumpKeyType.ElementName, DeviceDumpValueType.ElementValue, mappedValues);
+            return new DeviceDump(DeviceDumpKeyType.String, DeviceDumpValueType.Any, mappedValues);
         }
 
         /// <inheritdoc />
@@ -175,7 +179,7 @@ namespace Jaltelio.DST.Services.Connectivity.Simulation
         /// </summary>
         private async void HandleDisconnectRequested(object sender, EventArgs e)
         {
-            await DisconnectAsync(DeviceDisconnectionReason.DeviceRequest);
+            await DisconnectAsync(DeviceDisconnectionReason.DeviceConnectionLost);
         }
     }
 }
