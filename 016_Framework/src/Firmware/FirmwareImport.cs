@@ -1,4 +1,3 @@
-using Jaltelio.DST.Framework.FileFormats;
 using Jaltelio.DST.Framework.Firmware;
 
 namespace Jaltelio.DST.Framework.Firmware

@@ -7,7 +7,7 @@ using Jaltelio.DST.Logging;
 
 namespace Jaltelio.DST.Framework
 {
-    [Export(new Type[] { }, LifeStyle = ComponentLifeStyle.Singleton)]
+    [Export(new Type[] { }, LifeStyle = ComponentLifeStyle.Transient)]
     public class DeviceElementDefinition
     {
         [Import(true)]

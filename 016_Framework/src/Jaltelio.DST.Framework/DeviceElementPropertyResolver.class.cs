@@ -33,7 +33,7 @@ namespace Jaltelio.DST.Framework
                     return this.GetLookupValue();
 
                 default:
-                    throw new DeviceElementPropertyResolveException(string.Format("Undefined property type: '{0}'.", this.property.Value));
+                    throw new DeviceElementPropertyResolveException(string.Format("Undefined property type: '{0}'.", this.property.Type));
             }
         }
 

@@ -3,6 +3,7 @@ namespace Jaltelio.DST.Framework
     using System.Diagnostics.CodeAnalysis;
     using System.Threading.Tasks;
     using Newtonsoft.Json.Linq;
+    using Jaltelio.DST.FactoryModel;
     using Jaltelio.DST.FactoryModel.Composition;
 
     public class DeviceOperationBase<TParameters> : IDeviceOperation where TParameters : class
@@ -73,6 +74,8 @@ namespace Jaltelio.DST.Framework
                 : base(null)
             {
             }
+
+            IDeviceOperation IFactory<IDeviceOperation>.Create() => (IDeviceOperation)this.Create();
         }
     }
 }

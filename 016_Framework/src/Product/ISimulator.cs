@@ -22,7 +22,7 @@ namespace Jaltelio.DST.Framework
         SimulatorContract ToContract();
         Task<Dictionary<string, bool>> WriteValuesAsync(DeviceElementValue[] values);
         Task<DeviceElementValue[]> ReadValuesAsync(IEnumerable<string> deviceElementNames);
-        Task<Window> OpenVirtualHMIWindowAsync();
+        Task<object> OpenVirtualHMIWindowAsync();
         Task CloseVirtualHMIWindowAsync();
         Task WriteFirmwareAsync(IFirmwarePackage firmwarePackage);
         Task<IFirmwarePackage> ReadFirmwareAsync();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Jaltelio.DST.BaseModel;
 using Jaltelio.DST.Framework.Content;
 using Jaltelio.DST.Framework.Contracts;
 using Jaltelio.DST.Framework.Domain.Connectivity;

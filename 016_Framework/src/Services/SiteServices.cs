@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Jaltelio.DST.Framework.Contracts;
 using Jaltelio.DST.Framework.Services;
-using Jaltelio.DST.FileFormats;
 
 namespace Jaltelio.DST.Framework.Services
 {

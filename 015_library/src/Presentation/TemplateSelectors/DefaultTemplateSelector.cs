@@ -46,7 +46,7 @@ namespace Jaltelio.DST.Presentation.TemplateSelectors
             if (parent != null)
                 return FindTemplateForType(dataType, parent);
         
-            return FindTemplateForType(dataType, Application.Current.Resources);
+            return FindTemplateForType(dataType, System.Windows.Application.Current.Resources);
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
-using Jaltelio.DST.Framework.Contracts.Firmware;
 using Jaltelio.DST.Framework.Firmware;
 
 namespace Jaltelio.DST.Framework.Firmware

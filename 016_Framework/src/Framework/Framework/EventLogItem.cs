@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Jaltelio.DST.Ioc;
-using Jaltelio.DST.Ioc.Settings;
 using Jaltelio.DST.Framework.Contracts;
 using Jaltelio.DST.Utilities;
 using System.Collections;

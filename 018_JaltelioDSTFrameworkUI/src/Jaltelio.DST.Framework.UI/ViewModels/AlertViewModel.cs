@@ -24,9 +24,9 @@ namespace Jaltelio.DST.Framework.UI.ViewModels
             {
                 switch (Alert)
                 {
-                    case Alert.Update:
+                    case Alert.FirmwareUpgradeAvailable:
                         return ResourceUris.UpgradeImage;
-                    case Alert.Attention:
+                    case Alert.Notification:
                         return ResourceUris.HandSymbol;
                     default:
                         return null;

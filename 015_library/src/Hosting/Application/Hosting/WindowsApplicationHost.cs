@@ -37,7 +37,7 @@ namespace Jaltelio.DST.Application.Hosting
 
             MergeResourceDictionaries();
 
-            MainWindow = this.Application.CreateMainWindow();
+            MainWindow = (Window)this.Application.CreateMainWindow();
             MainWindow?.Show();
         }
 

@@ -177,9 +177,9 @@ namespace Jaltelio.DST.Automation
 				Func<object, Task> set = null;
 
 				if (property.CanWrite && !attribute.ForceReadOnly)
-					set = async value => property.SetValue(obj, value);
+					set = async value => property.SetValue(obj, value.ToJToken().ToObject(property.PropertyType));
 
-				WithProperty(AutomationHelper.AdjustName(property.Name) ?? attribute.Name, get, set); 
+				WithProperty(attribute.Name ?? AutomationHelper.AdjustName(property.Name), get, set); 
 			}
 
 			foreach (var method in type.GetMethods(bindings))

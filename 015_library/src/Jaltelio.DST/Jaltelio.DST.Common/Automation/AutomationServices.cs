@@ -79,6 +79,7 @@ namespace Jaltelio.DST.Automation
 				foreach (var url in urls)
 					this.LogInfo($"Automation web server is hosted on URL: \"{url}\".");
 
+				WebAppConfiguration.AutomationServices = this;
 				webApp = WebApp.Start<WebAppConfiguration>(options);
 			}
 			catch (Exception ex)

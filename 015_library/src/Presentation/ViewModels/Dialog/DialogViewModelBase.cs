@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using Jaltelio.DST.Commands;
 using Jaltelio.DST.Presentation.ViewModels.Forms;
 

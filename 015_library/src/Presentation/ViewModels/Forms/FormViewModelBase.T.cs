@@ -3,7 +3,6 @@ using Jaltelio.DST.Automation;
 using Jaltelio.DST.Forms;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Utilities;
-using Jaltelio.DST.Validation;
 
 namespace Jaltelio.DST.Presentation.ViewModels.Forms
 {

@@ -1,5 +1,4 @@
 using Jaltelio.DST.Ioc;
-using Jaltelio.DST.Ioc.Settings;
 using Jaltelio.DST.Framework.Contracts;
 using Newtonsoft.Json.Linq;
 using Jaltelio.DST.Globalization;

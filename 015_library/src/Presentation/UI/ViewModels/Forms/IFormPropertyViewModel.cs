@@ -54,5 +54,7 @@ namespace Jaltelio.DST.Presentation.ViewModels.Forms
 
         String BrowsingKey { get; }
         String BrowsingFilter { get; }
+
+        void NotifyChanged();
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using System.Windows;
 
 namespace Jaltelio.DST.Application.Hosting
 {
@@ -20,7 +19,7 @@ namespace Jaltelio.DST.Application.Hosting
 
 		void HandleException(Exception exception);
 
-		Window CreateMainWindow();
+		object CreateMainWindow();
 
 		#endregion Methods
 

@@ -8,6 +8,7 @@ namespace Jaltelio.DST.Framework {
         NoSerialNumber,
         InvalidSerialNumber,
         PortAlreadyInUse,
+        PortNotFound,
         UnableToReadIdentificationValues,
         UnableToLoadFullProductSupport,
         ProductMismatch,

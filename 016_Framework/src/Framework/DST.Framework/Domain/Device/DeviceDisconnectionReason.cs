@@ -8,6 +8,7 @@ namespace Jaltelio.DST.Framework {
         ManualShutdown,
         DeviceConnectionLost,
         FirmwareInstallation,
-        InvalidConnection
+        InvalidConnection,
+        Unexplained
     }
 }

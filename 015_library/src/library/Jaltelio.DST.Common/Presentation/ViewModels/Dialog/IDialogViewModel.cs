@@ -1,5 +1,5 @@
 using System;
-using System.Windows.Input;
+using Jaltelio.DST.Commands;
 
 namespace Jaltelio.DST.Presentation.ViewModels.Dialog
 {
