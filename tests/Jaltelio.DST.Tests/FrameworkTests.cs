@@ -11,6 +11,7 @@ using Jaltelio.DST.Framework.Activities;
 using Jaltelio.DST.Framework.Activities.ViewModels;
 using Jaltelio.DST.Framework.Contracts;
 using Jaltelio.DST.Framework.Domain;
+using Jaltelio.DST.Framework.Domain.Connectivity;
 using Jaltelio.DST.Framework.UI.ViewModels;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Ioc.Extensions;
@@ -170,6 +171,26 @@ namespace Jaltelio.DST.Tests
         }
 
         [Fact]
+        public void HandlersSequencesAndRawDumpsLoadFromTheProductComplement()
+        {
+            var complement = LoadContract<ProductContract>(".pc.json");
+            var handler = new DeviceEventHandlerDefinition(complement.EventHandlers.First(h => h.Event == "reset-alarms"));
+            var sequence = new DeviceSequenceDefinition(null, complement.Sequences.Single(s => s.Id == handler.SequenceName));
+            var step = sequence.Steps.Single();
+            var leaveForcedOff = new DeviceSequenceDefinition(null, complement.Sequences.Single(s => s.Id == "leave-forced-off")).Steps.Single();
+            var rawDump = new ModbusDeviceRawDumpDefinition(complement.RawDumps.Single());
+
+            Assert.Equal("Resetting alarms", step.PreLogMessage);
+            Assert.Equal(TimeSpan.FromMilliseconds(500), step.PostDelay);
+            Assert.Equal("AlarmReset", step.Setters.Single().ElementName);
+            Assert.Equal(true, step.Setters.Single().Value.Value);
+            Assert.True(step.Setters.Single().ForceUpdate);
+            Assert.Equal("ForcedOff", leaveForcedOff.Conditions.Single().LeftOperand.Element);
+            Assert.Equal(new ushort[] { 10, 11, 12, 13, 14 }, rawDump.Holding.Select(r => r.Address));
+            Assert.Equal(ProtocolType.Modbus, rawDump.Protocol);
+        }
+
+        [Fact]
         public void AlarmTableResolvesCodesToTitles()
         {
             var alarms = LoadContract<ProductAlarmsContract>(".alm.json");
@@ -198,8 +219,16 @@ namespace Jaltelio.DST.Tests
             Assert.Equal("MaxSpeed", loaded.Elements.Single().Name);
             Assert.Equal(55.5, loaded.Elements.Single().NewValue);
             Assert.Equal("50 -> 55.5", loaded.ToDictionary()["MaxSpeed"].Single());
-            Assert.Contains(SystemErrorEventLogItemType.TypeId, types.Keys);
             Assert.Null(configuration.ContentFromContract(null));
+
+            var systemError = types[SystemErrorEventLogItemType.TypeId];
+            var error = (SystemErrorEventLogItemType.Content)systemError.ContentFromContract(systemError.ContentToContract(new SystemErrorEventLogItemType.Content
+            {
+                Exception = new InvalidOperationException("Port closed"),
+                Metadata = new JObject { ["port"] = "COM3" }
+            }));
+            Assert.Equal("Port closed", error.Exception.Message);
+            Assert.Equal("COM3", (string)error.Metadata["port"]);
         }
 
         // Stands in for the device: keeps the handlers subscribed to its events.

@@ -31,7 +31,7 @@ namespace Jaltelio.DST.Application
 {
     public class DSTApplication : ApplicationBase
     {
-        private MainWindow _mainWindow;
+        private DispatcherObject _mainWindow;
 
         public static void Run(string[] args)
         {
@@ -131,7 +131,7 @@ namespace Jaltelio.DST.Application
                     return;
                 }
 
-                this._eventLogServices.CreateItemAsync("system-error", "SystemError", DateTime.UtcNow, message, new Framework.SystemErrorEventLogItemType.Content { Exception = e, Metadata = metadata });
+                this._eventLogServices.CreateItemAsync("system-error", "SystemError", DateTime.UtcNow, message, new Framework.SystemErrorEventLogItemType.Content { Exception = e, Metadata = metadata }, null, null, null);
             }));
 
             loggerProviders.Add(customLogger);
@@ -144,7 +144,7 @@ namespace Jaltelio.DST.Application
         {
             try
             {
-                var userRootPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                var userRootPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
                 var oldPath = DirectoryHelper.Get(userRootPath, "Valriro Service Tool");
                 var newPath = DirectoryHelper.Get(userRootPath, "Jaltelio DST");
                 if (oldPath.Exists && !newPath.Exists)
@@ -186,12 +186,12 @@ namespace Jaltelio.DST.Application
                     _mainWindow.Dispatcher.BeginInvoke(new Action(async () =>
                     {
                         await Task.Delay(200);
-                        _mainWindow.Close();
+                        ((Window)_mainWindow).Close();
                     }));
                 });
         }
 
-        public override Window CreateMainWindow()
+        public override object CreateMainWindow()
         {
             _mainWindow = this.Container.Resolve<MainWindow>();
             return _mainWindow;

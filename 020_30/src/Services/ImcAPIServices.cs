@@ -13,7 +13,6 @@ using System.Web;
 using Jaltelio.DST.AppData;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Content;
-using Jaltelio.DST.Framework.Device;
 using Jaltelio.DST.Framework.Domain.Device;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Ioc;
@@ -45,7 +44,7 @@ namespace Jaltelio.DST.Services.Domain.Services
                 RedirectStandardOutput = false,
                 RedirectStandardInput = false,
                 UseShellExecute = false,
-                WorkingDirectory = "c:\\temp\\logs\\Jaltelio DST\\",
+                WorkingDirectory = Path.Combine(Path.GetTempPath(), "logs", "Jaltelio DST"),
                 WindowStyle = Settings.SettingsRoot<ApplicationSettings>._.IsExternalProcessOutputWindowsEnabled ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden,
                 CreateNoWindow = !Settings.SettingsRoot<ApplicationSettings>._.IsExternalProcessOutputWindowsEnabled
             };
@@ -151,8 +150,8 @@ namespace Jaltelio.DST.Services.Domain.Services
 
                     var array = JsonConvert.DeserializeObject<dynamic>(responseData);
 
-                    this.LogInfo(string.Format("[{0}] IMC API name: {1}", _selfDiagnosticMessage, array.openapi));
-                    this.LogInfo(string.Format("[{0}] IMC API version: {1}", _selfDiagnosticMessage, array.info.version));
+                    this.LogInfo(string.Format("[{0}] IMC API name: {1}", _selfDiagnosticMessage, (object)array.openapi));
+                    this.LogInfo(string.Format("[{0}] IMC API version: {1}", _selfDiagnosticMessage, (object)array.info.version));
                 }
                 catch (HttpRequestException e)
                 {
@@ -169,13 +168,14 @@ namespace Jaltelio.DST.Services.Domain.Services
         {
             this.LogInfo("Starting IMC API");
 
-            var path = System.IO.Path.Combine(_contentServices.GetContentDirectory("Resources").FullName, "imc_api.exe");
+            var path = System.IO.Path.Combine(_contentServices.GetContentDirectory("Resources").FullName, Settings.SettingsRoot<ApplicationSettings>._.ImcApiPath);
             var arg = string.Format("--port={0}", _port);
 
             var psi = _getProcessStartInfo(arg, path);
 
             this.LogInfo("Starting IMC API on path: " + psi.FileName);
             this.LogInfo("IMC API working directory: " + psi.WorkingDirectory);
+            Directory.CreateDirectory(psi.WorkingDirectory);
 
             _ = Task.Run(() => Process.Start(psi));
         }

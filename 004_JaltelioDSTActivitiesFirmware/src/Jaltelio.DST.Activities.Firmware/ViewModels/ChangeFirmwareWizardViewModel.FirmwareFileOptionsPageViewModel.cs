@@ -125,7 +125,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
                 {
                     return this.FindAncestorViewModelOfType<FirmwareFileOptionsPageViewModel>()
                                .Model.FileContexts
-                               .GetValue(Model);
+                               .GetValueOrNew(Model);
                 }
             }
 

@@ -25,7 +25,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
 
         public override string Title
         {
-            get { return Strings.Get(@"SelectSoftwarePackage"); }
+            get { return Strings.Get(@"SelectPort"); }
         }
 
         public override bool CanMoveNext

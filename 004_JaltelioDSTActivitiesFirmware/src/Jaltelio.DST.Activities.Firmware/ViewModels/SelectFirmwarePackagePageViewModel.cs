@@ -6,7 +6,6 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
     using System.Linq;
     using System.Threading.Tasks;
     using System.Windows.Input;
-    using Jaltelio.DST.Application.ViewModels;
     using Jaltelio.DST.Automation;
     using Jaltelio.DST.Commands;
     using Jaltelio.DST.Framework;
@@ -50,7 +49,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
             this.LoadHelpCommand = this.Commands.CreateAsyncCommand("load-help", this.LoadHelpAsync);
 
             _firmwarePackageListViewModels = this.GetSynchronizableViewModelCollectionFactory<FirmwarePackageListViewModel>()
-                .CreateCollection(
+                .CreateCollection<IFirmwarePackage>(
                     async () =>
                     {
                         var productId = this.WizardViewModel.Device.Product.Meta.Id;
@@ -64,7 +63,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
                                 {
                                     if (!this.WizardViewModel.Device.IsConnectedToSimulator && p.Conditions.Any())
                                     {
-                                        return this.WizardViewModel.Device.EvaluateConditions(p.Conditions, out errorMessage) == true;
+                                        return this.WizardViewModel.Device.EvaluateConditions(p.Conditions, ref errorMessage) == true;
                                     }
 
                                     return true;
@@ -157,7 +156,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
             }
         }
 
-        private IDevice Device => this.FindAncestorViewModelOfType<DeviceWorkspaceAreaViewModel>(false).Model;
+        private IDevice Device => this.WizardViewModel.Device;
 
         public IEnumerable<FirmwarePackageListViewModel> FirmwarePackageListViewModels => _firmwarePackageListViewModels;
 
@@ -197,7 +196,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
             }
             else
             {
-                return (firmwarePackage.FactoryReset.Usage.HasFlag(FactoryResetUsage.Installation));
+                return (firmwarePackage.FactoryReset.Usage.HasFlag(FactoryResetUsage.Upgrade));
             }
         }
 
@@ -253,7 +252,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
             this.SelectedFirmwarePackageListViewModel = _firmwarePackageListViewModels?.FirstOrDefault();
 
             var alertsVm = this.GetViewModelFactory<AlertsViewModel>().CreateViewModel(this.WizardViewModel.Device);
-            alertsVm.EnabledAlerts = new[] { Alert.FirmwareUpdate };
+            alertsVm.EnabledAlerts = new[] { Alert.FirmwareUpgradeAvailable };
             this.CustomHeaderContent = alertsVm;
         }
 
@@ -335,7 +334,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
 
                 if (!IsSoftwarePackage(firmwarePackage))
                 {
-                    throw new FirmwareImportFailedException(FirmwareImportFailure.InvalidSoftwarePackage);
+                    throw new FirmwareImportFailedException(FirmwareImportFailure.Invalid);
                 }
             }
             catch (FirmwareImportFailedException ex)
@@ -344,20 +343,19 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
 
                 switch (ex.Failure)
                 {
-                    case Framework.Firmware.FirmwareImportFailure.DuplicatePackage:
+                    case Framework.Firmware.FirmwareImportFailure.Duplicate:
                         this.ImportFailedMessage = this.Strings.Format(
                             "TheSoftwarePackageAlreadyExists", file.Name);
                         break;
-                    case Framework.Firmware.FirmwareImportFailure.PackageExtractionFailed:
+                    case Framework.Firmware.FirmwareImportFailure.UnableToUnpack:
                         this.ImportFailedMessage = this.Strings.Format(
                             "UnableToUnpackSoftwarePackage", file.Name);
                         break;
-                    case Framework.Firmware.FirmwareImportFailure.PackageLoadFailed:
-                    case Framework.Firmware.FirmwareImportFailure.InvalidSoftwarePackage:
+                    case Framework.Firmware.FirmwareImportFailure.Invalid:
                         this.ImportFailedMessage = this.Strings.Format(
                             "SoftwarePackageIsInvalid", file.Name);
                         break;
-                    case Framework.Firmware.FirmwareImportFailure.MinimumDSTVersion:
+                    case Framework.Firmware.FirmwareImportFailure.IncompatibleVersion:
                         var currentPkg = _firmwareServices.GetCurrentFirmwarePackage();
                         this.ImportFailedMessage = this.Strings.Format(
                             "MinimumDSTVersion", file.Name, currentPkg.MinimumDSTversion);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Jaltelio.DST.Application.ViewModels;
 using Jaltelio.DST.Automation;
 using Jaltelio.DST.Commands;
 using Jaltelio.DST.Forms;
@@ -80,13 +79,13 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 				.ToArray();
 
 			_allConfigurableElementsIncludingDependencies = _configurableElements
-				.Concat(_configurableElements.SelectMany(e => e.GetReferencedDeviceElements(considerForms: true)))
+				.Concat(_configurableElements.SelectMany(e => e.GetReferencedDeviceElements(includeThis: true)))
 				.Distinct()
 				.ToArray();
 
-			if (Device.CheckConnectionState(isConnectionRequired: false, isValidTargetRequired: false, isValidSiteTargetRequired: false))
+			if (Device.CheckConnectionState(isExclusiveModeAccepted: false, isConnectingAccepted: false, isDisconnectingAccepted: false))
 			{
-				await Device.UpdateElementsAsync(_configurableElements.Select(p => p.Name).ToArray());
+				await Device.UpdateElementsAsync(_configurableElements.Select(p => p.Name).ToArray(), TimeSpan.Zero);
 
 				Device.ResetEditedValues();
 			}
@@ -127,7 +126,7 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 		{
 			await base.OnConfigureMenuAsync(menuBuilder);
 
-			if (ApplicationSettings.Instance.IsDeveloperModeEnabled)
+			if (ApplicationSettings._.IsDeveloperModeEnabled)
 			{
 				menuBuilder.AddCaption("Developer");
 				menuBuilder.AddSelectable("print-modified", ResourceUris.ConsoleImage, "Print modified to console", OnPrintModifiedToConsole);
@@ -148,6 +147,8 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 				p.Changed -= HandleFormPropertyChanged;
 			}
 			_formProperties.DisposeMany();
+
+			base.OnDispose();
 		}
 
 		protected override async Task<bool> OnTryLeaveAsync()
@@ -183,10 +184,10 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 				}
 
 				await _eventLogServices.CreateItemAsync(
-					categoryGroup: "configuration",
-					category: "ConfigurionSubmitted",
+					typeId: "configuration",
+					captionStringId: "ConfigurionSubmitted",
 					timestamp: DateTime.UtcNow,
-					label: null,
+					comment: null,
 					content: new ConfigurationEventLogItemType.Content()
 					{
 						Elements = ModifiedElements
@@ -199,11 +200,11 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 							.ToArray(),
 					},
 					deviceId: Device.Id,
-					userId: null,
+					sessionId: null,
 					siteId: Device.SiteId
 				);
 
-				var (result, failedElementNames) = await Device.SubmitEditedValuesAsync(showConfirmation: false);
+				var (result, failedElementNames) = await Device.SubmitEditedValuesAsync(overrideExclusiveMode: false);
 
 				if (failedElementNames.Any())
 				{
@@ -220,7 +221,7 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 
 		private void ToggleLoadingOverlay(bool showOverlay)
 		{
-			var mainWindow = FindAncestorViewModelOfType<MainWindowViewModel>();
+			var mainWindow = this.FindAncestorViewModelOfType<ILoadingIndicatorHost>();
 			mainWindow.ShowLoadingIndicator = showOverlay;
 			mainWindow.ShowCancel = !showOverlay;
 		}
@@ -228,7 +229,7 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 		private bool CanSubmit()
 		{
 			return
-				Device.CheckConnectionState(isConnectionRequired: false, isValidTargetRequired: false, isValidSiteTargetRequired: false) &&
+				Device.CheckConnectionState(isExclusiveModeAccepted: false, isConnectingAccepted: false, isDisconnectingAccepted: false) &&
 				ModifiedElements.Any() &&
 				_formProperties.All(formProperty => formProperty.IsValueValid);
 		}

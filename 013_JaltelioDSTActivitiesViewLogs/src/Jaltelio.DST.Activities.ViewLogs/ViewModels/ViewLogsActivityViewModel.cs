@@ -4,9 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Jaltelio.DST.Automation;
 using Jaltelio.DST.Framework;
+using Jaltelio.DST.Framework.Activities;
 using Jaltelio.DST.Framework.Activities.ViewModels;
-using Jaltelio.DST.Framework.Automation;
-using Jaltelio.DST.Framework.Automation.Results;
 using Jaltelio.DST.Framework.Domain.Logs;
 using Jaltelio.DST.Ioc;
 
@@ -41,7 +40,7 @@ public class ViewLogsActivityViewModel : ActivityViewModel<ViewLogsActivityViewM
     {
         await base.OnSetupAsync(parameters);
 
-        Columns = parameters.Columns.Select(column => GetViewModelFactory<ViewLogsColumnViewModel>().CreateViewModel(Model, vm => vm.Setup(column)));
+        Columns = parameters.Columns.Select(column => GetViewModelFactory<ViewLogsColumnViewModel>().CreateViewModel(Device, vm => vm.Setup(column))).ToArray();
 
         var logColumns = parameters.Columns.Select(column => (column.Type == LogColumnType.Timestamp ? new LogColumnTimestamp(column.Property, column.BaseLine, column.Format) : new LogColumn(column.Property, column.Type))).ToArray();
 

@@ -99,7 +99,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private string CreateCellValue(DeviceDumpValueType valueType, object value)
         {
-            if (valueType == DeviceDumpValueType.Dia)
+            if (valueType == DeviceDumpValueType.Bits16)
             {
                 return Convert.ToString((ushort)value, 2).PadLeft(16, '0');
             }

@@ -123,10 +123,10 @@ namespace Jaltelio.DST.Application.ViewModels
 
                 switch (this.Model.ActivityUsage.Mode)
                 {
-                    case ActivityMode.Activity:
+                    case ActivityMode.InPlace:
                         this.ActivityViewModel = await this.CreateActivityViewModelAsync(this.Model.ActivityUsage);
                         break;
-                    case ActivityMode.Single:
+                    case ActivityMode.Page:
                     case ActivityMode.Dialog:
                         this.ActivityUsageViewModel = await this.CreateActivityUsageViewModelAsync(this.Model.ActivityUsage);
                         break;

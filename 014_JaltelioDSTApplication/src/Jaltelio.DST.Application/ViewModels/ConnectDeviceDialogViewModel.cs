@@ -95,7 +95,7 @@ namespace Jaltelio.DST.Application.ViewModels
         public SerialParity SelectedParity
             => GetConnectionPresetAs<SerialConnectionPresetContent>()?.Parity
                 ?? _selectedParityOption?.Value
-                ?? SerialParity.None;
+                ?? SerialParity.ParityNone;
 
         public SerialStopBits SelectedStopBits
             => GetConnectionPresetAs<SerialConnectionPresetContent>()?.StopBits
@@ -347,9 +347,9 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             protected override string GetCaption(SerialParity parity) => parity switch
             {
-                SerialParity.Even => Context.Strings.Get("Even"),
-                SerialParity.Odd => Context.Strings.Get("Odd"),
-                SerialParity.None => Context.Strings.Get("None"),
+                SerialParity.ParityEven => Context.Strings.Get("Even"),
+                SerialParity.ParityOdd => Context.Strings.Get("Odd"),
+                SerialParity.ParityNone => Context.Strings.Get("None"),
                 _ => base.GetCaption(parity),
             };
         }
@@ -368,7 +368,7 @@ namespace Jaltelio.DST.Application.ViewModels
             ConnectionMethod connectionMethod = null;
             switch (SelectedConnectionPreset.Protocol)
             {
-                case ProtocolType.LCI:
+                case ProtocolType.Modbus:
                     switch (SelectedConnectionPreset.Bus)
                     {
                         case BusType.Serial:
@@ -389,7 +389,7 @@ namespace Jaltelio.DST.Application.ViewModels
                             break;
                     }
                     break;
-                case ProtocolType.DST:
+                case ProtocolType.PimMonitor:
                     switch (SelectedConnectionPreset.Bus)
                     {
                         case BusType.TCP:
@@ -398,7 +398,7 @@ namespace Jaltelio.DST.Application.ViewModels
                                 IPAddress = TcpIPAddress,
                                 Port = TcpPort,
                                 BusType = BusType.TCP,
-                                Protocol = ProtocolType.DST
+                                Protocol = ProtocolType.PimMonitor
 
                             };
                             break;

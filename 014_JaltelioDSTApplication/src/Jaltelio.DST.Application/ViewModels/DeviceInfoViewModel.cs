@@ -138,7 +138,7 @@ namespace Jaltelio.DST.Application.ViewModels
 				var activityOperationContract = new ActivityUsageContract
 				{
 					ActivityId = "auto-off",
-					Mode = ActivityMode.Management,
+					Mode = ActivityMode.InPlace,
 					Parameters = usage.Parameters
 				};
 
@@ -163,7 +163,7 @@ namespace Jaltelio.DST.Application.ViewModels
 				var activityOperationContract = new ActivityUsageContract
 				{
 					ActivityId = "on-off",
-					Mode = ActivityMode.Management,
+					Mode = ActivityMode.InPlace,
 					Parameters = usage.Parameters
 				};
 
@@ -188,7 +188,7 @@ namespace Jaltelio.DST.Application.ViewModels
 				var activityOperationContract = new ActivityUsageContract
 				{
 					ActivityId = "adaptive-level",
-					Mode = ActivityMode.Management,
+					Mode = ActivityMode.InPlace,
 					Parameters = usage.Parameters
 				};
 

@@ -148,7 +148,7 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             switch (activityUsage.Mode)
             {
-                case ActivityMode.Workspace:
+                case ActivityMode.Page:
                     var activityHostWorkspaceAreaViewModel
                         = GetViewModelFactory<ActivityHostWorkspaceAreaViewModel>()
                         .CreateViewModel(activityUsage);
@@ -385,7 +385,7 @@ namespace Jaltelio.DST.Application.ViewModels
             var deviceElementNames = Model.Elements
                 .Select(deviceElement => deviceElement.Name)
                 .Where(deviceElementName => deviceElementName == "MachSerVersion").ToList();
-            await Model.UpdateElementsAsync(deviceElementNames);
+            await Model.UpdateElementsAsync(deviceElementNames, TimeSpan.Zero);
 
             string password = null, serialNumber = null, deviceType = null;
 
@@ -469,7 +469,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private async Task OnDisconnectAsync()
         {
-            await Model.DisconnectAsync(DeviceDisconnectionReason.Sys);
+            await Model.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
             await Model.PerformFirmwareUpgradeAvailabilityAsync();
             await _deviceServices.DeleteAllDevicesAsync();
 
@@ -643,7 +643,7 @@ namespace Jaltelio.DST.Application.ViewModels
                 NotifyAllPropertiesChanged();
                 Commands.NotifyAll();
 
-                if (e.Reason == DeviceDisconnectionReason.CommunicationProblem)
+                if (e.Reason == DeviceDisconnectionReason.DeviceConnectionLost)
                 {
                     IsLoading = false;
                     await DialogServices.ShowOkMessageBoxAsync(Strings.Format("DisconnectedFromDevice", Name), 

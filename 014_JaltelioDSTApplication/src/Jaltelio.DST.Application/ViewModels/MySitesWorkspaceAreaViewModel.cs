@@ -107,7 +107,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
 		internal async Task<SiteWorkspaceAreaViewModel> OpenSiteAsync(string siteId)
 		{
-			var site = _siteServices.GetSites(includeRemote: true).FirstOrDefault(s => s.Id == siteId);
+			var site = _siteServices.GetSites(includeDefault: true).FirstOrDefault(s => s.Id == siteId);
 			return await OpenSiteAsync(site);
 		}
 
@@ -145,7 +145,7 @@ namespace Jaltelio.DST.Application.ViewModels
 		{
 			await base.OnActivatedAsync();
 
-			var sites = _siteServices.GetSites(includeRemote: true);
+			var sites = _siteServices.GetSites(includeDefault: true);
 
 			_sites.Clear();
 			_sites.AddRange(sites);
@@ -156,6 +156,7 @@ namespace Jaltelio.DST.Application.ViewModels
 		protected override async Task OnConfigureMenuAsync(IMenuBuilder menuBuilder)
 		{
 			await base.OnConfigureMenuAsync(menuBuilder);
+			menuBuilder.AddSelectable("add-site", ResourceUris.AddImage, "CreateSite", OnCreateSiteAsync);
 			menuBuilder.AddSelectable("repair-drive", ResourceUris.AddImage, "RepairDrive", OnRepairDriveAsync);
 
 			if (SettingsRoot<ApplicationSettings>._.IsDeveloperModeEnabled)

@@ -160,6 +160,8 @@ namespace Jaltelio.DST.Application.ViewModels
 
 			menuBuilder.AddSeparator()
 				.AddCaption("Site")
+				.AddSelectable("rename", ResourceUris.RenameImage, "RenameSite", OnRenameSiteAsync)
+				.AddSelectable("remove", ResourceUris.RemoveImage, "RemoveSite", OnRemoveSiteAsync)
 				.AddSelectable("remove-all-products", ResourceUris.RemoveImage, "RemoveAllProducts", OnRemoveAllDevicesAsync, () => _devices.Any());
 
 			if (SettingsRoot<ApplicationSettings>._.IsDeveloperModeEnabled)
@@ -199,7 +201,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
 				foreach (var device in connectedDevices)
 				{
-					await device.DisconnectAsync(DeviceDisconnectionReason.User);
+					await device.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
 				}
 			}
 
@@ -218,7 +220,7 @@ namespace Jaltelio.DST.Application.ViewModels
 			using (var dialogViewModel = GetViewModelFactory<RenameDialogViewModel>().CreateViewModel())
 			{
 				dialogViewModel.Name = Model.Name;
-				var allNamesExceptCurrent = _siteServices.GetSites(includeRemote: true).Where(s => s != Model).Select(i => i.Name).ToArray();
+				var allNamesExceptCurrent = _siteServices.GetSites(includeDefault: true).Where(s => s != Model).Select(i => i.Name).ToArray();
 				dialogViewModel.Setup("RenameSite", "ThisNameAlreadyExist", allNamesExceptCurrent);
 				var dialogResult = await DialogServices.ShowDialogAsync(dialogViewModel);
 

@@ -3,7 +3,6 @@ namespace Jaltelio.DST.Application.Windows
     using System;
     using System.Windows;
 
-    using DST.ComponentModel;
     using Ioc;
     using Presentation.ViewServices;
     using ViewModels;

@@ -20,5 +20,11 @@ namespace Jaltelio.DST.Framework
         public int MaxRecentConnectionCount { get; set; } = 1;
 
         public bool IsVerboseLoggingEnabled { get; set; }
+
+        public string ImcApiPath { get; set; } = "imc_api.exe";
+
+        public string ArtifactoryUrl { get; set; } = "https://artifacts.example/artifactory/api/storage/software-deployed-local";
+
+        public string DocumentServerUrl { get; set; } = "https://tpi.example/Home/";
     }
 }

@@ -14,8 +14,8 @@ namespace Jaltelio.DST.Framework.Firmware
 			{
 				switch (Method)
 				{
-					case FirmwareApplicationMethod.UartS20:
-					case FirmwareApplicationMethod.IlcS15:
+					case FirmwareApplicationMethod.CCI:
+					case FirmwareApplicationMethod.Pareo_CCI:
 						{
 							FirmwareApplicationMethodModbusParametersContract modbusContract = ((JToken)contract.Parameters).ToObject<FirmwareApplicationMethodModbusParametersContract>();
 

@@ -33,7 +33,7 @@ namespace Jaltelio.DST.Activities.Alarms.ViewModels
         /// <value>
         ///   <c>true</c> if this instance is active; otherwise, <c>false</c>.
         /// </value>
-        public bool IsActive => Model.Device.CheckConnectionState(allowShutDown: false) && Model.CurrentCode != null;
+        public bool IsActive => Model.Device.CheckConnectionState(isDisconnectingAccepted: false) && Model.CurrentCode != null;
 
         /// <summary>
         /// Gets a value indicating whether this alarm is manually reset.

@@ -144,7 +144,7 @@ namespace Jaltelio.DST.Activities.Alarms.ViewModels
                 foreach (var resetter in Device.Product.AlarmResetters)
                 {
                     await Device.RaiseEventAsync(resetter.Event.EventName, resetter.Event.Target);
-                    await eventLogServices.CreateItemAsync("reset-alarms", "ResettingAlarms", DateTime.UtcNow, content: new ResetAlarmsEventLogItemType.Content() { Resetter = resetter.Title }, deviceId: Device.Id, siteId: Device.SiteId);
+                    await eventLogServices.CreateItemAsync("reset-alarms", "ResettingAlarms", DateTime.UtcNow, comment: null, content: new ResetAlarmsEventLogItemType.Content() { Resetter = resetter.Title }, deviceId: Device.Id, sessionId: null, siteId: Device.SiteId);
                 }
             }
             catch (DeviceSequenceVerificationFailedException ex)
@@ -158,7 +158,7 @@ namespace Jaltelio.DST.Activities.Alarms.ViewModels
             ResetEventHandler?.Invoke(this, EventArgs.Empty);
         }
 
-        private bool CanReset() => Device.CheckConnectionState(allowShutDown: false);
+        private bool CanReset() => Device.CheckConnectionState(isDisconnectingAccepted: false);
 
         private void HandleAlarmCurrentCodeChanged(object sender, EventArgs e)
         {

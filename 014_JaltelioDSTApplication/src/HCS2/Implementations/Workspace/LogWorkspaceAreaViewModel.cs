@@ -194,8 +194,8 @@ namespace Jaltelio.DST.Application.ViewModels
             // Determine the output file format.
             var extension = new FileInfo(filePath).Extension;
             var format = extension.Equals(".csv", StringComparison.OrdinalIgnoreCase)
-                ? EventLogExportFormat.Csv
-                : EventLogExportFormat.Text;
+                ? EventLogExportFormat.CSV
+                : EventLogExportFormat.Log;
 
             //Export
             await this.eventLogServices.ExportItemsAsync(filePath, format, query);

@@ -19,6 +19,7 @@ using Jaltelio.DST.Settings;
 using Jaltelio.DST.Framework.Settings;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Services;
+using Jaltelio.DST.Resources;
 
 namespace Jaltelio.DST.Application.ViewModels
 {
@@ -44,6 +45,7 @@ namespace Jaltelio.DST.Application.ViewModels
         [Import(AllowDefault = true)]
         private readonly ILanguageServices _languageServices;
         private readonly string _fileFilter = "Zip (*.zip)|*.zip";
+        private LogWorkspaceAreaViewModel _logs;
 
         #endregion
 
@@ -94,6 +96,14 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 return this.Strings.Get("Support");
             }
+        }
+
+        protected override async Task OnConfigureMenuAsync(IMenuBuilder menuBuilder)
+        {
+            await base.OnConfigureMenuAsync(menuBuilder);
+
+            // The event log export page.
+            menuBuilder.AddSelectable("show-logs", ResourceUris.EventImage, "Logs", () => this.WorkspaceAreaViewModelManager.PushWorkspaceAreaViewModelAsync(this._logs ?? (this._logs = this.GetViewModelFactory<LogWorkspaceAreaViewModel>().CreateViewModel())));
         }
 
         public ICommand LoadCommand { get; }

@@ -2,7 +2,6 @@ namespace Jaltelio.DST.Presentation.Windows
 {
     using System;
     using System.Windows;
-    using DST.ComponentModel;
     using Ioc;
     using DST.Presentation.Controls.CaptionButtons;
 

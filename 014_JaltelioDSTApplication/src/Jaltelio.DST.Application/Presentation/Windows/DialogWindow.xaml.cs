@@ -4,14 +4,11 @@ namespace Jaltelio.DST.Presentation.Windows
     using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Input;
-    using DST.ComponentModel;
     using Ioc;
-    using View;
     using ViewModels.Dialog;
     using ViewModels.Wizard;
     using Logging;
     using DST.Presentation.Controls.CaptionButtons;
-    using DST.Presentation.Helpers;
 
     /// <summary>
     /// Interaction logic for DialogWindow.xaml

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using Jaltelio.DST.Devices;
 using Jaltelio.DST.Framework.Firmware;
-using Jaltelio.DST.ExecutionEngine;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Logging;
 using Jaltelio.DST.Versioning;
@@ -26,7 +24,7 @@ namespace Jaltelio.DST.Services.Domain.Firmware
         {
             Mode = contract.Mode;
             DumpDefinitionName = contract.DumpDefinitionName;
-            if (Mode == RawConfirationMode.FullDump)
+            if (Mode == RawConfirationMode.External)
             {
                 var rawDumpFile = firmwarePackage.Directory.GetFile(contract.File);
                 if (!rawDumpFile.Exists)

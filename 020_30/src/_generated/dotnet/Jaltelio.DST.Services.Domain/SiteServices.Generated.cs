@@ -150,7 +150,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 
             RaiseSiteDeleted(site);
 
-            IContext context = automationServices.GetContext("global");
+            var context = automationServices.GetContext("global");
 
             context?.EnqueueEvent("site-deleted", siteId);
 
@@ -187,7 +187,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 
             RaiseSiteCreated(site);
 
-            IContext context = automationServices.GetContext("global");
+            var context = automationServices.GetContext("global");
 
             context?.EnqueueEvent("site-created", siteContract);
 

@@ -153,7 +153,7 @@ namespace Jaltelio.DST.Activities.Graph.ViewModels
             if (Device.Session?.IsLive == false) { return; }
 
             var now = DateTime.UtcNow;
-            await Device.UpdateElementsAsync(_allElementNames, TimeSpan.Zero, autoDetectElements: false);
+            await Device.UpdateElementsAsync(_allElementNames, TimeSpan.Zero, overrideExclusiveMode: false);
 
             await UpdatePointCollections(now);
         }
@@ -195,6 +195,18 @@ namespace Jaltelio.DST.Activities.Graph.ViewModels
                 X = outOfArrayTicks,
                 Y = double.NaN
             });
+
+            // Append the value read for the element within the range
+            if (maxTime >= minTime)
+            {
+                pointCollection.Points.Add(new Point
+                {
+                    X = maxTime.Ticks / _xValueDivisor,
+                    Y = element.CurrentValue is null ? double.NaN : Convert.ToDouble(element.CurrentValue)
+                });
+
+                pointCollection.LastTimestamp = maxTime;
+            }
 
             return Task.CompletedTask;
         }

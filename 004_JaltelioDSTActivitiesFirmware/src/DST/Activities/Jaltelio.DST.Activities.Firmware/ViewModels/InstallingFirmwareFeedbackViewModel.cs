@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
-using Jaltelio.DST.Common;
 using Jaltelio.DST.Framework.Firmware;
 using Jaltelio.DST.Globalization;
 using Jaltelio.DST.Ioc;
@@ -84,7 +83,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
             {
                 switch (Status)
                 {
-                    case InstallFirmwareFeedbackStatus.None:
+                    case InstallFirmwareFeedbackStatus.Ongoing:
                         return Strings.Get("Ongoing");
                     case InstallFirmwareFeedbackStatus.Error:
                         return Strings.Get("Error");

@@ -82,7 +82,7 @@ namespace Jaltelio.DST.Activities.Commands.ViewModels
 
 			var names = _conditions.SelectMany(c => c.GetReferencedDeviceElementNames()).ToArray();
 
-			await Model.UpdateElementsAsync(names, TimeSpan.FromMilliseconds(200), ignoreErrors: false);
+			await Model.UpdateElementsAsync(names, TimeSpan.FromMilliseconds(200), overrideExclusiveMode: false);
 
 			return Model.EvaluateConditions(_conditions) ?? false;
 		}
@@ -121,7 +121,7 @@ namespace Jaltelio.DST.Activities.Commands.ViewModels
 				}
 			}
 
-			await Model.RaiseEventAsync(_eventName, DeviceEventTarget.Primary);
+			await Model.RaiseEventAsync(_eventName, DeviceEventTarget.Self);
 
 			UpdateConditionsState();
 		}

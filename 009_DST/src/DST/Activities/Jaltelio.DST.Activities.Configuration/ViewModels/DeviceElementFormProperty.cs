@@ -41,9 +41,9 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
             this.FallbackValue = this.DeviceElement.FallbackValue;
             this.ShowIsRequiredText = this.DeviceElement.ShowIsRequiredText;
             this.Increment = 1.0 / Math.Pow(10, this.DeviceElement.DecimalCount);
-            this.IsReadOnly = this.DeviceElement.Access == DeviceElementAccess.Read;
+            this.IsReadOnly = this.DeviceElement.Access == DeviceElementAccess.ReadOnly;
 
-            if (this.DeviceElement.ValueType == DeviceElementValueType.Decimal)
+            if (this.DeviceElement.ValueType == DeviceElementValueType.Real)
             {
                 this.MinValue = this.DeviceElement.MinValue;
                 this.MaxValue = this.DeviceElement.MaxValue;

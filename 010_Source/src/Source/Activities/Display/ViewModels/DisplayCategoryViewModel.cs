@@ -27,7 +27,7 @@ public class DisplayCategoryViewModel : ViewModelBase<IDevice>
 
 
     
-    public DisplayActivityViewModel ActivityViewModel => this.FindAncestorViewModelOfType<DisplayActivityViewModel>(fromParent: false)!;
+    public DisplayActivityViewModel ActivityViewModel => this.FindAncestorViewModelOfType<DisplayActivityViewModel>()!;
 
 
     

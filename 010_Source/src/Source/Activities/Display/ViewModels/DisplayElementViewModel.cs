@@ -113,10 +113,10 @@ public class DisplayElementViewModel : ViewModelBase<IDevice>
     public TimeSpan UpdateInterval => this._updateInterval ?? this.CategoryViewModel.UpdateInterval;
 
 
-    internal DisplayActivityViewModel ActivityViewModel => this.FindAncestorViewModelOfType<DisplayActivityViewModel>(fromParent: false)!;
+    internal DisplayActivityViewModel ActivityViewModel => this.FindAncestorViewModelOfType<DisplayActivityViewModel>()!;
 
 
-    internal DisplayCategoryViewModel CategoryViewModel => this.FindAncestorViewModelOfType<DisplayCategoryViewModel>(fromParent: false)!;
+    internal DisplayCategoryViewModel CategoryViewModel => this.FindAncestorViewModelOfType<DisplayCategoryViewModel>()!;
 
 
     internal void Setup(DisplayElementConfiguration configuration)
@@ -162,13 +162,13 @@ public class DisplayElementViewModel : ViewModelBase<IDevice>
             return;
         }
 
-        if (this.Model.CheckConnectionState(connectingState: false, disconnectingState: false, disconnectedState: false))
+        if (this.Model.CheckConnectionState(isExclusiveModeAccepted: false, isConnectingAccepted: false, isDisconnectingAccepted: false))
         {
             var elementNames = _conditions.OrEmpty().SelectMany(c => c.GetReferencedDeviceElementNames()).Distinct().ToArray();
 
             if (elementNames.Any())
             {
-                await this.Model.UpdateElementsAsync(elementNames, TimeSpan.FromMilliseconds(100), waitForCompletion: false);
+                await this.Model.UpdateElementsAsync(elementNames, TimeSpan.FromMilliseconds(100), overrideExclusiveMode: false);
             }
         }
 
@@ -190,7 +190,7 @@ public class DisplayElementViewModel : ViewModelBase<IDevice>
             return;
         }
 
-        if (this.Model.CheckConnectionState(connectingState: false, disconnectingState: false, disconnectedState: false) == false)
+        if (this.Model.CheckConnectionState(isExclusiveModeAccepted: false, isConnectingAccepted: false, isDisconnectingAccepted: false) == false)
         {
             return;
         }
@@ -202,13 +202,13 @@ public class DisplayElementViewModel : ViewModelBase<IDevice>
 
         try
         {
-            await this.Model.UpdateElementsAsync([this.DeviceElement.Name], TimeSpan.FromMilliseconds(100), waitForCompletion: false);
+            await this.Model.UpdateElementsAsync([this.DeviceElement.Name], TimeSpan.FromMilliseconds(100), overrideExclusiveMode: false);
 
             this.NotifyPropertyChanged(nameof(this.CurrentValue));
         }
         catch (Exception ex)
         {
-            if (this.Model.CheckConnectionState(connectingState: false, disconnectingState: false, disconnectedState: false) == false)
+            if (this.Model.CheckConnectionState(isExclusiveModeAccepted: false, isConnectingAccepted: false, isDisconnectingAccepted: false) == false)
             {
                 return;
             }

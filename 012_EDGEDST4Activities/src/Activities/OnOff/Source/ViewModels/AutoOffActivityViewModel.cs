@@ -116,12 +116,12 @@ namespace Jaltelio.DST.Activities.OnOff.ViewModels
 
 			switch(deviceElement.ValueType)
 			{
-				case DeviceElementValueType.Short:
+				case DeviceElementValueType.Integer:
 					autoValue = parameters.AutoValue ?? 0;
 					offValue = parameters.OffValue ?? 1;
 					break;
 
-				case DeviceElementValueType.Double:
+				case DeviceElementValueType.Real:
 					autoValue = parameters.AutoValue ?? (double)0;
 					offValue = parameters.OffValue ?? (double)1;
 					break;

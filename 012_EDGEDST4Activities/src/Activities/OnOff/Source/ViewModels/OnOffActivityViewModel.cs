@@ -116,12 +116,12 @@ namespace Jaltelio.DST.Activities.OnOff.ViewModels
 
 			switch(deviceElement.ValueType)
 			{
-				case DeviceElementValueType.Short:
+				case DeviceElementValueType.Integer:
 					onValue = parameters.OnValue ?? 1;
 					offValue = parameters.OffValue ?? 0;
 					break;
 
-				case DeviceElementValueType.Double:
+				case DeviceElementValueType.Real:
 					onValue = parameters.OnValue ?? (double)1;
 					offValue = parameters.OffValue ?? (double)0;
 					break;

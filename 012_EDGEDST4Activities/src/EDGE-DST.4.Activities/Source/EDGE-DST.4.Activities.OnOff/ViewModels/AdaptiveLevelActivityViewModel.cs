@@ -136,7 +136,7 @@ namespace Jaltelio.DST.Activities.OnOff.ViewModels
             // Compute the adaptive value and the level value according with the ValueType.
             switch (_deviceElement.ValueType)
             {
-                case DeviceElementValueType.Float32:
+                case DeviceElementValueType.Real:
                     _adaptiveValue = parameters.AdaptiveValue ?? 0d;
                     _levelValue = parameters.LevelValue ?? 1d;
 

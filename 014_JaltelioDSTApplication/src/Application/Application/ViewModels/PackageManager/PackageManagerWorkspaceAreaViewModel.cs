@@ -55,6 +55,7 @@ namespace Jaltelio.DST.Application.ViewModels
         private int _statusProgress;
         private bool _isLoadingIndicator;
         private Dictionary<string, List<IDeviceFirmwareUsage>> _firmwareUsagesByFirmwarePackageId = new Dictionary<string, List<IDeviceFirmwareUsage>>();
+        private ProductsWorkspaceAreaViewModel _products;
 
         #endregion
 
@@ -123,7 +124,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
             _firmwareUsagesByFirmwarePackageId = new Dictionary<string, List<IDeviceFirmwareUsage>>();
 
-            var sites = _siteServices.GetSites( includeSimulated: true );
+            var sites = _siteServices.GetSites( includeDefault: true );
 
             foreach ( var site in sites )
             {
@@ -174,6 +175,9 @@ namespace Jaltelio.DST.Application.ViewModels
                                        imageUri: ResourceUris.AddImage,
                                        stringKey: "DownloadLatestSwPackages",
                                        onInvokedAsync: OnDownloadAllFirmwarePackagesAsync );
+
+            menuBuilder.AddSelectable( "show-products", ResourceUris.PackageImage, "Products",
+                                       () => WorkspaceAreaViewModelManager.PushWorkspaceAreaViewModelAsync( _products ?? ( _products = GetViewModelFactory< ProductsWorkspaceAreaViewModel >().CreateViewModel() ) ) );
         }
 
         protected override async Task<string> GetAutomationContextPathAsync() => "package-manager-page";
@@ -330,16 +334,16 @@ namespace Jaltelio.DST.Application.ViewModels
             var progress = new Progress<int>();
             progress.ProgressChanged += ( _, e ) => Progress = e;
 
-            var state           = IArtifactorySoftwareService.State.NA;
+            var state           = IArtifactorySoftwareService.State.None;
             ProgressText        = Strings.Get( "DownloadingLatestSwPackages" );
             IsLoading           = true;
             CanCancel           = true;
             Cancel              = new CancellationTokenSource();
             var ct              = Cancel.Token;
 
-            await Task.Run( async () => state = await _artifactorySoftwareService.ImportFirmwarePackageAsync( importPackageAsync: async ( f ) => await _firmwareServices.ImportFirmwarePackageAsync( filePath: f ), progress: progress, ct: ct ) );
+            await Task.Run( async () => state = await _artifactorySoftwareService.ImportFirmwarePackageAsync( ImportFirmwarePackageAsyncFunc: async ( f ) => await _firmwareServices.ImportFirmwarePackageAsync( filePath: f ), progress: progress, ct: ct ) );
 
-            if (state == IArtifactorySoftwareService.State.Successful) ProgressText = Strings.Get( "DownloadSuccessful" );
+            if (state == IArtifactorySoftwareService.State.Success) ProgressText = Strings.Get( "DownloadSuccessful" );
             if (state == IArtifactorySoftwareService.State.Failed)     ProgressText = Strings.Get( "FailedDownload" );
             if (state == IArtifactorySoftwareService.State.Canceled)   ProgressText = Strings.Get( "CanceledDownload" );
 
@@ -361,11 +365,11 @@ namespace Jaltelio.DST.Application.ViewModels
             var progress = new Progress<int>();
             progress.ProgressChanged += ( _, e ) => StatusProgress = e;
 
-            var state = IArtifactorySoftwareService.State.NA;
+            var state = IArtifactorySoftwareService.State.None;
             StatusText = Strings.Get( "DownloadingLatestSwPackages" );
-            await Task.Run( async () => state = await _artifactorySoftwareService.ImportFirmwarePackageAsync( importPackageAsync: async ( f ) => await _firmwareServices.ImportFirmwarePackageAsync( filePath: f ), progress: progress ) );
+            await Task.Run( async () => state = await _artifactorySoftwareService.ImportFirmwarePackageAsync( ImportFirmwarePackageAsyncFunc: async ( f ) => await _firmwareServices.ImportFirmwarePackageAsync( filePath: f ), progress: progress ) );
 
-            if (state == IArtifactorySoftwareService.State.Successful) StatusText = Strings.Get( "DownloadSuccessful" );
+            if (state == IArtifactorySoftwareService.State.Success) StatusText = Strings.Get( "DownloadSuccessful" );
             if (state == IArtifactorySoftwareService.State.Failed)     StatusText = Strings.Get( "FailedDownload" );
             if (state == IArtifactorySoftwareService.State.Canceled)   StatusText = Strings.Get( "CanceledDownload" );
 
@@ -389,7 +393,7 @@ namespace Jaltelio.DST.Application.ViewModels
             try
             {
                 await _firmwareServices.ImportFirmwarePackageAsync( filePath: file.FullName,
-                                                                    askImportUntrustedPackageAsync : () => DialogServices.ShowYesNoMessageBoxAsync( title    : Strings.Get( "Warning" ),
+                                                                    cancelDialogWarning            : () => DialogServices.ShowYesNoMessageBoxAsync( title    : Strings.Get( "Warning" ),
                                                                                                                                                     message  : Strings.Get( "UnsignedPackage" ) + "\n\n" + Strings.Get( "Proceed" ),
                                                                                                                                                     icon     : MessageBoxIcon.Warning ) );
 
@@ -410,24 +414,23 @@ namespace Jaltelio.DST.Application.ViewModels
                 switch ( ex.Failure )
                 {
                 // Reason the import failed has been determined. Provide a user-friendly message.
-                case FirmwareImportFailure.Existing:
+                case FirmwareImportFailure.Duplicate:
                     failMessage = Strings.Format( formatterKey: "TheSoftwarePackageAlreadyExists", arg0: file.Name );
                     break;
 
-                case FirmwareImportFailure.UnpackingFailed:
+                case FirmwareImportFailure.UnableToUnpack:
                     failMessage = Strings.Format( formatterKey: "UnableToUnpackSoftwarePackage", arg0: file.Name );
                     break;
                     
-                case FirmwareImportFailure.FirmwareVersion:
+                case FirmwareImportFailure.IncompatibleVersion:
                     IFirmwarePackage firmwarePackage = _firmwareServices.GetCurrentFirmwarePackage();
                     failMessage = Strings.Format( formatterKey: "MinimumDSTVersion", arg0: file.Name, arg1: firmwarePackage.MinimumDSTversion );
                     break;
 
-                case FirmwareImportFailure.InvalidManifest:
-                case FirmwareImportFailure.InvalidManifestContents:
+                case FirmwareImportFailure.Invalid:
                     failMessage = Strings.Format( formatterKey: "SoftwarePackageIsInvalid", arg0: file.Name );
                     break;
-                case FirmwareImportFailure.InvalidPublisherCert:
+                case FirmwareImportFailure.InvalidPublisherCertificate:
                     failMessage = Strings.Format(formatterKey: "InvalidPublisherCert", arg0: file.Name );
                     break;
 

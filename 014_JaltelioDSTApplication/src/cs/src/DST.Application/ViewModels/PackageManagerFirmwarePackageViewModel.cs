@@ -53,7 +53,7 @@ namespace Jaltelio.DST.Application.ViewModels
             !string.IsNullOrWhiteSpace( this.Model.Description );
 
         public bool HasUsage =>
-            this.FindAncestorViewModelOfType< PackageManagerWorkspaceAreaViewModel >( inclusive: false ).GetFirmwareUsages( this.Model.Id ).Any();
+            this.FindAncestorViewModelOfType< PackageManagerWorkspaceAreaViewModel >( includeCurrent: false ).GetFirmwareUsages( this.Model.Id ).Any();
 
         public HelpInfo HelpInfo
         {
@@ -106,7 +106,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private async Task LoadUsageAsync()
         {
-            var firmwareUsages = this.FindAncestorViewModelOfType< PackageManagerWorkspaceAreaViewModel >( inclusive: false )
+            var firmwareUsages = this.FindAncestorViewModelOfType< PackageManagerWorkspaceAreaViewModel >( includeCurrent: false )
                 .GetFirmwareUsages( this.Model.Id )
                 .OrderByDescending( u => u.Timestamp )
                 .Distinct( u => Tuple.Create( u.Timestamp.Date, u.Device ) )

@@ -37,7 +37,7 @@ namespace Jaltelio.DST.Services.Connectivity
 							break;
 						}
 
-					case BusType.Tcp:
+					case BusType.TCP:
 						{
 							Content = new TcpConnectionPresetContent(((JToken)contract.Content).ToObject<TcpConnectionPresetContentContract>());
 

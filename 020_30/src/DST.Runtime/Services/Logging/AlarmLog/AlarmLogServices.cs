@@ -56,7 +56,7 @@ namespace Jaltelio.DST.Framework
 				{
 					if (byteCount == chunkSize)
 					{
-						string line = unpackData(format, bytes);
+						string line = unpackData(format, format.StartsWith(">") ? ToLittleEndian(format, bytes) : bytes);
 						lineCount++;
 
 						using (StreamWriter writer = new StreamWriter(outputFilePath, true))
@@ -165,6 +165,34 @@ namespace Jaltelio.DST.Framework
 
 			return string.Format("{0}, {1}, {2:F2} deg, ", timestamp, temperature_type, temperature_value) +
 									string.Format("{0:F2} A, {1:F2} A stdev, {2:F2} V", current, currentStdDev, voltageAvg);
+		}
+
+		/// <summary>
+		/// Reverses the bytes of each field of a big-endian record (format codes as in Python's struct: I, H, B, with counts).
+		/// </summary>
+		static private byte[] ToLittleEndian(string format, byte[] data)
+		{
+			byte[] result = (byte[])data.Clone();
+			int offset = 0;
+			int count = 0;
+			foreach (char code in format.Substring(1))
+			{
+				if (char.IsDigit(code))
+				{
+					count = count * 10 + (code - '0');
+					continue;
+				}
+
+				int size = code == 'I' ? 4 : code == 'H' ? 2 : 1;
+				for (int i = 0; i < Math.Max(count, 1); i++, offset += size)
+				{
+					Array.Reverse(result, offset, size);
+				}
+
+				count = 0;
+			}
+
+			return result;
 		}
 
 		static private T ByteArrayToStructure<T>(byte[] bytes) where T : struct

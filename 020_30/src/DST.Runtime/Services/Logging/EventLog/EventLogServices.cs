@@ -59,6 +59,17 @@ namespace Jaltelio.DST.Framework
 		public async Task CreateItemAsync(string typeId, string captionStringId, DateTime timestamp, string comment, EventLogItem.IContent content, string deviceId, string sessionId, string siteId)
 		{
 			this.LogDebug($"Event log item: {GetItemType(typeId)}, {captionStringId}, {comment}, {content}, {deviceId}, {sessionId}, {siteId}");
+
+			IEventLogItemType type = GetItemType(typeId);
+			if (type == null)
+			{
+				this.LogError($"Unknown event log item type: \"{typeId}\".");
+				return;
+			}
+
+			EventLogItem item = _eventLogItemFactory.Create();
+			item.Create(type, captionStringId, timestamp, comment, content, deviceId, sessionId, siteId);
+			await _storageServices.WriteEventLogItemContractAsync(item.ToContract());
 		}
 
 		public IEnumerable<EventLogItem> FindItems(EventLogQuery query)
@@ -99,7 +110,7 @@ namespace Jaltelio.DST.Framework
 					// Empty contents.
 					stream.SetLength(0);
 
-					if (format == EventLogExportFormat.Csv)
+					if (format == EventLogExportFormat.CSV)
 					{
 						await WriteItemsUsingCsvFormatAsync(items, query, stream, stopwatch);
 					}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows;
 
 using Jaltelio.DST.Framework;
@@ -116,8 +117,7 @@ public class DeviceElement : DeviceElementBase, IDeviceElement
 				if (Definition.PopUpMessage.TriggerValue.Equals(editedValue))
 				{
 					this.LogDebug("Displaying messagebox warning for user: " + Definition.PopUpMessage.Text);
-					MessageBox.Show(Definition.PopUpMessage.Text, Definition.PopUpMessage.Caption,
-						MessageBoxButton.OK, MessageBoxImage.Warning);
+					ShowPopUpMessage();
 				}
 			}
 
@@ -135,6 +135,13 @@ public class DeviceElement : DeviceElementBase, IDeviceElement
 			UpdateIsModified();
 			OnEditedValueChanged(oldValue);
 		}
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void ShowPopUpMessage()
+	{
+		MessageBox.Show(Definition.PopUpMessage.Text, Definition.PopUpMessage.Caption,
+			MessageBoxButton.OK, MessageBoxImage.Warning);
 	}
 
 	public object SnapshottedValue { get; internal set; }

@@ -18,7 +18,6 @@ using Jaltelio.DST.Build;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Content;
 using Jaltelio.DST.Framework.Services;
-using Jaltelio.DST.Framework.Settings;
 using Jaltelio.DST.Framework.Storage;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Logging;
@@ -27,11 +26,11 @@ using Jaltelio.DST.Services.Storage;
 namespace Jaltelio.DST.Services.Domain.Services
 {
 	[Export(typeof(IExternalSoftwareServices), AsSelf = true, LifeStyle = ComponentLifeStyle.Singleton)]
-	public class ExternalSoftwareServices : Exception, IExternalSoftwareServices, ILoggable
+	public class ExternalSoftwareServices : IExternalSoftwareServices, ILoggable
 	{
 		private static readonly string _dstInstallationFolder = "DST installation";
 		private static readonly string _iomDownloadFolder = "IOM documents";
-		private static readonly string _baseUrl = "https://tpi.example/Home/{0}";
+		private static string _baseUrl => Settings.SettingsRoot<ApplicationSettings>._.DocumentServerUrl + "{0}";
 
 		[Import(true)]
 		private readonly IStorageServices _storageServices;
@@ -55,7 +54,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 				await PopulateFileRecordsFromTpiAsync();
 
 				var current = Version.Parse(BuildInfo.ProductVersion);
-				var remote = Version.Parse(GetDynamicVal(_zipFileRecord, "rev"));
+				var remote = Version.Parse(GetDynamicVal(_zipFileRecord, "publRev"));
 				return remote > current;
 			}
 			catch
@@ -259,7 +258,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 		internal static bool IsUsbConverterConnected()
 		{
 			uint dataSettingValue = 0;
-			return new FTD2XX_NET.FTDI().GetNumberOfDevices(ref dataSettingValue) == FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
+			return new FTD2XX_NET.FTDI().GetNumberOfDevices(ref dataSettingValue) == FTD2XX_NET.FTDI.FT_STATUS.FT_OK && dataSettingValue > 0;
 		}
 
 

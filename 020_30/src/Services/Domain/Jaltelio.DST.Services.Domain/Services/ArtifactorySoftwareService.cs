@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Content;
 using Jaltelio.DST.Framework.Firmware;
 using Jaltelio.DST.Framework.Services;
@@ -17,10 +18,10 @@ using Jaltelio.DST.Logging;
 namespace Jaltelio.DST.Services.Domain.Services
 {
     [Export(new[] { typeof(IArtifactorySoftwareService) }, AsSelf = true, LifeStyle = ComponentLifeStyle.Singleton)]
-    public class ArtifactorySoftwareService : Exception, IArtifactorySoftwareService, ILoggable
+    public class ArtifactorySoftwareService : IArtifactorySoftwareService, ILoggable
     {
         private static readonly string _downloadFolder = "DST artifactory download";
-        private static readonly string _artifactoryUrl = "https://artifacts.example/artifactory/api/storage/software-deployed-local";
+        private static string _artifactoryUrl => Settings.SettingsRoot<ApplicationSettings>._.ArtifactoryUrl;
         private static readonly string[] _validPaths = new[] { "/6030/180/latest_version", "/6030/090/latest_version", "/6020/181/latest_version", "/6020/091/latest_version", "/6020/182/latest_version", "/6020/092/latest_version", "/2960/180/latest_version", "/2960/180/latest_version", "/4220/011/latest_version", "/4220/090/latest_version", "/4220/611/latest_version", "/4220/690/latest_version", "/4230/010/latest_version", "/4230/610/latest_version", "/4320/011/latest_version", "/4320/091/latest_version", "/DCM711/PumpModule/latest_version", "/Pcm001/latest_version" };
         private string _token;
         [Import(true)]
@@ -62,17 +63,17 @@ namespace Jaltelio.DST.Services.Domain.Services
 
                 this.LogDebug("Importing firmware packages");
                 await ImportPackagesAsync(ImportFirmwarePackageAsyncFunc, downloadFolder.FullName, progress, ct);
-                return IArtifactorySoftwareService.State.Succeeded;
+                return IArtifactorySoftwareService.State.Success;
             }
             catch (OperationCanceledException)
             {
                 this.LogDebug("Cancel request was invoked");
-                return IArtifactorySoftwareService.State.Cancelled;
+                return IArtifactorySoftwareService.State.Canceled;
             }
             catch (Exception)
             {
                 this.LogError("Exiting downloading procedure due to exception");
-                return IArtifactorySoftwareService.State.ExitedDueToExceptions;
+                return IArtifactorySoftwareService.State.Failed;
             }
             finally
             {

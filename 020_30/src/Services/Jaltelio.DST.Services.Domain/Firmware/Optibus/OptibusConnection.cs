@@ -30,7 +30,7 @@ namespace Jaltelio.DST.Services.Domain.Firmware.Optibus {
                     feedback.AddChildMessage(m);
                 }
 
-                var progressFeedback = new ProgressFeedback(feedback.Advance, OnMessage);
+                var progressFeedback = new ProgressFeedback(feedback.AddChildProgress, OnMessage);
 
                 var error = _driveSupport.ApplyFirmware(filePath, progressFeedback, applicationMethod == OptibusFirmwareApplicationMethod.ForceApply);
                 OptibusConnectionException.ThrowOnError(error);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Jaltelio.DST.FactoryModel.Composition;
 using Jaltelio.DST.Framework;
-using Jaltelio.DST.Framework.Connectivity;
 using Jaltelio.DST.Framework.Contracts;
 using Jaltelio.DST.Framework.Domain.Connectivity;
 using Jaltelio.DST.Framework.Services;

@@ -4,6 +4,7 @@ namespace Jaltelio.DST.Services.Domain.Firmware.Optibus
     {
         IO,
         PS,
-        PLC
+        PLC,
+        ForceApply
     }
 }

@@ -35,15 +35,15 @@ namespace Jaltelio.DST.Application.Views
 
             switch (LayoutContainer.Flow)
             {
-                case ProductLayoutFlow.Grid:
+                case ProductLayoutFlow.Distributed:
                     container = grid;
                     break;
-                case ProductLayoutFlow.StackPanel:
+                case ProductLayoutFlow.Stacked:
                     {
                         container = stackPanel;
 
                         stackPanel.FlowDirection = LayoutContainer.IsFlowReversed ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
-                        stackPanel.Orientation = LayoutContainer.Orientation == ProductLayoutOrientation.HORIZONTAL
+                        stackPanel.Orientation = LayoutContainer.Orientation == ProductLayoutOrientation.Horizontal
                             ? System.Windows.Controls.Orientation.Horizontal
                             : System.Windows.Controls.Orientation.Vertical;
 
@@ -63,10 +63,10 @@ namespace Jaltelio.DST.Application.Views
 
                         break;
                     }
-                case ProductLayoutFlow.WrapPanel:
+                case ProductLayoutFlow.Wrapped:
                     container = wrapPanel;
                     wrapPanel.FlowDirection = LayoutContainer.IsFlowReversed ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
-                    wrapPanel.Orientation = LayoutContainer.Orientation == ProductLayoutOrientation.HORIZONTAL
+                    wrapPanel.Orientation = LayoutContainer.Orientation == ProductLayoutOrientation.Horizontal
                         ? System.Windows.Controls.Orientation.Horizontal : System.Windows.Controls.Orientation.Vertical;
                     break;
                 default:
@@ -100,11 +100,11 @@ namespace Jaltelio.DST.Application.Views
                         Content = child
                     };
 
-                    if (LayoutContainer.Flow == ProductLayoutFlow.Grid)
+                    if (LayoutContainer.Flow == ProductLayoutFlow.Distributed)
                     {
                         var childFieldColumn = LayoutContainer.IsFlowReversed ? max - col - spacingCount - 1 : col + spacingCount;
 
-                        if (LayoutContainer.Orientation == ProductLayoutOrientation.HORIZONTAL)
+                        if (LayoutContainer.Orientation == ProductLayoutOrientation.Horizontal)
                         {
                             grid.ColumnDefinitions.Add(new ColumnDefinition
                             {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Jaltelio.DST.Automation;
-using Jaltelio.DST.Common;
 using Jaltelio.DST.FactoryModel;
 using Jaltelio.DST.FactoryModel.Composition;
 using Jaltelio.DST.Framework;
@@ -154,7 +153,7 @@ namespace Jaltelio.DST.Services.Domain.Services
                 await connection.DisconnectAsync(DeviceDisconnectionReason.Unexplained);
                 this.LogError("The device " + device.Product.Meta.Title + " is no longer compatible with product support version " + device.Product.Version +
                               ". Remove the device and reconnect.");
-                throw new DeviceConnectionFailedException(DeviceConnectionFailure.ProductNotSupported)
+                throw new DeviceConnectionFailedException(DeviceConnectionFailure.NoLongerCompatible)
                 {
                     SerialNumber = connection.SerialNumber,
                     IsAdapter = connection.IsAdapterConnection
@@ -208,11 +207,12 @@ namespace Jaltelio.DST.Services.Domain.Services
             IConnection tempConnection = await ConnectAsync(product, connectionMethod);
 
             Device tempDevice =
-                await CreateDeviceAsync("temp", tempConnection.SerialNumber, null, false, product, false);
+                await CreateDeviceAsync("temp", tempConnection.SerialNumber, tempConnection, false, product, false);
 
             bool isCompatible = await EvaluateDeviceWithConditions(tempDevice, tempConnection);
 
             await tempConnection.DisconnectAsync(DeviceDisconnectionReason.Unexplained);
+            await DeleteDeviceAsync(tempDevice.SiteId, tempDevice.Id);
 
             return isCompatible;
         }
@@ -381,6 +381,7 @@ namespace Jaltelio.DST.Services.Domain.Services
             device.Disconnected += HandleDeviceDisconnected;
 
             this.LogInfo("Device created: \"" + device.Name + "\" (" + device.Id + ").");
+            DeviceCreated.Raise(this, new DeviceEventArgs(device));
             _automationServices.GetContext("global")?.EnqueueEvent("device-created", device.ToContract());
 
             return device;
@@ -459,7 +460,7 @@ namespace Jaltelio.DST.Services.Domain.Services
             {
                 await connection.DisconnectAsync(DeviceDisconnectionReason.Unexplained);
                 this.LogError("Unable to read serial number from device.");
-                throw new DeviceConnectionFailedException(DeviceConnectionFailure.CommunicationFailed)
+                throw new DeviceConnectionFailedException(DeviceConnectionFailure.NoSerialNumber)
                 {
                     IsAdapter = connection.IsAdapterConnection
                 };
@@ -543,7 +544,7 @@ namespace Jaltelio.DST.Services.Domain.Services
             string? defaultVersion = versions.FirstOrDefault(v => v == "Default");
             if (defaultVersion == null!)
             {
-                throw new DeviceConnectionFailedException(DeviceConnectionFailure.DefaultVersionFileNotPresent);
+                throw new DeviceConnectionFailedException(DeviceConnectionFailure.UnableToLoadFullProductSupport);
             }
 
             Stack<string> versionsWithoutDefault = versions.Where((x) => !x.Contains("Default")).ToStack();
@@ -817,7 +818,7 @@ namespace Jaltelio.DST.Services.Domain.Services
         }
 
         [Export(LifeStyle = ComponentLifeStyle.Singleton)]
-        private class DeviceSessionFactory : CompositionFactory<DeviceSession>
+        internal class DeviceSessionFactory : CompositionFactory<DeviceSession>
         {
         }
 

@@ -6,7 +6,7 @@ namespace Jaltelio.DST.Services.Domain.Operations {
     [Export]
     public class DisconnectOperation : DeviceOperationBase<DisconnectOperation.Parameters> {
         protected override async Task OnInvokeAsync(Parameters parameters) {
-            await Device.DisconnectAsync(DeviceDisconnectionReason.UserRequest);
+            await Device.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
         }
 
         public class Parameters { }

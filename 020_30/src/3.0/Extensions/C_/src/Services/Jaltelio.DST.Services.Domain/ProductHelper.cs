@@ -17,7 +17,7 @@ namespace Jaltelio.DST.Services.Domain
 							newProductVersion = new ProductVersion(version)
 						}
 					)
-					orderby a.newProductVersion.Number descending
+					orderby a.newProductVersion.Number == 0 ? "" : string.Join(".", a.version.Split('.').Select(p => p.PadLeft(9, '0'))) descending
 					select a.newProductVersion
 			).Cast<IProductVersion>().ToList();
 		}

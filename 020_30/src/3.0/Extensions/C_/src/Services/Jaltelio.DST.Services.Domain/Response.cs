@@ -1,6 +1,7 @@
 namespace Jaltelio.DST.Services.Domain
 {
 	using Jaltelio.DST.Framework;
+	using Jaltelio.DST.Framework.Services;
 	using Jaltelio.DST.Services.Domain;
 	
 	public class Response : IResponse

@@ -17,17 +17,17 @@ namespace Jaltelio.DST.Services.Domain
 			}
 			switch (deco)
 			{
-				case DeviceElementConditionOperator.Equals:
+				case DeviceElementConditionOperator.Equal:
 					return (Compare(left, right) == 0);
-				case DeviceElementConditionOperator.DoesNotEqual:
+				case DeviceElementConditionOperator.NotEqual:
 					return (Compare(left, right) != 0);
 				case DeviceElementConditionOperator.GreaterThan:
 					return (Compare(left, right) > 0);
-				case DeviceElementConditionOperator.GreaterOrEqualThan:
+				case DeviceElementConditionOperator.GreaterThanOrEqual:
 					return (Compare(left, right) >= 0);
 				case DeviceElementConditionOperator.LessThan:
 					return (Compare(left, right) < 0);
-				case DeviceElementConditionOperator.LessOrEqualThan:
+				case DeviceElementConditionOperator.LessThanOrequal:
 					return (Compare(left, right) <= 0);
 				default:
 				{
