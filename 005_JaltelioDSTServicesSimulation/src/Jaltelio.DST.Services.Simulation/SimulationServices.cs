@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Jaltelio.DST.Common;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Content;
 using Jaltelio.DST.FactoryModel.Composition;
@@ -65,9 +64,15 @@ namespace Jaltelio.DST.Services.Simulation
             foreach (var contract in contracts)
             {
                 var product = _productServices.GetProduct(contract.ProductId);
+                if (product == null && _productServices.GetProductMeta(contract.ProductId) is IProductMeta meta)
+                {
+                    product = await _productServices.CreateProduct(meta, null);
+                }
+
                 if (product == null)
                 {
-                    throw new Exception($"Unable to find product with id: \"{contract.ProductId}\".");
+                    this.LogError($"Unable to find product with id: \"{contract.ProductId}\".");
+                    continue;
                 }
 
                 var simulator = _simulatorFactory.Create();
@@ -102,9 +107,7 @@ namespace Jaltelio.DST.Services.Simulation
 
             if (!_simulatorsBySerialNumber.TryGetValue(serialNumber, out var simulator))
             {
-                simulator = _simulatorFactory.Create();
-                _simulatorsBySerialNumber.Add(simulator.SerialNumber!, simulator);
-                this.LogInfo($"Simulator created: \"{simulator.SerialNumber}\".");
+                return null;
             }
 
             return simulator;
@@ -116,6 +119,7 @@ namespace Jaltelio.DST.Services.Simulation
 
             _simulatorsBySerialNumber.Remove(simulator.SerialNumber!);
             simulator.Dispose();
+            (simulator as Simulator)?.File.Delete();
         }
 
         #endregion // ISimulationServices Members

@@ -10,11 +10,13 @@ using Autofac;
 using Jaltelio.DST.Services.Simulation.ViewModels;
 using Jaltelio.DST.Presentation.ViewServices;
 using System.Windows;
-using Jaltelio.DST.Common;
 using Jaltelio.DST.Scheduling;
 using System.Threading.Tasks;
 using Jaltelio.DST.Framework.Firmware;
 using Jaltelio.DST.Logging;
+using Jaltelio.DST.Framework.Content;
+using Jaltelio.DST.Versioning;
+using System.IO;
 
 namespace Jaltelio.DST.Services.Simulation
 {
@@ -41,6 +43,12 @@ namespace Jaltelio.DST.Services.Simulation
         [Import]
         private readonly ILifetimeScope _scope = null;
 
+        [Import]
+        private readonly IContentServices _contentServices = null;
+
+        [Import]
+        private readonly IVersioningServices _versioningServices = null;
+
         #endregion // Private Declarations
         ///////////////////////////////////////////////////////////////////////////
         #region Data Model Properties...
@@ -57,6 +65,8 @@ namespace Jaltelio.DST.Services.Simulation
         public bool IsSaveRequired { get; set; } = false;
 
         public IEnumerable<SimulatorDeviceElement> DeviceElements => _deviceElementsByName.Values.ToArray();
+
+        internal FileInfo File => _contentServices.GetContentDirectory("Simulators").GetFile($"{SerialNumber}.json");
 
         #endregion // Data Model Properties
         ///////////////////////////////////////////////////////////////////////////
@@ -250,7 +260,7 @@ namespace Jaltelio.DST.Services.Simulation
             return values.ToArray();
         }
 
-        public async Task<Window> OpenVirtualHMIWindowAsync()
+        public async Task<object> OpenVirtualHMIWindowAsync()
         {
             var vm = _scope.Resolve<SimulatorVirtualHMIViewModel>(vm =>
             {
@@ -260,10 +270,10 @@ namespace Jaltelio.DST.Services.Simulation
             return _virtualHmiWindow;
         }
 
-        private System.Windows.Window? _virtualHmiWindow = null;
+        private object? _virtualHmiWindow = null;
         public async Task CloseVirtualHMIWindowAsync()
         {
-            _virtualHmiWindow?.Close();
+            (_virtualHmiWindow as Window)?.Close();
         }
 
         public async Task ResetAsync()
@@ -336,6 +346,7 @@ namespace Jaltelio.DST.Services.Simulation
             _isIOErrorOnWriteSimulationEnabled = contract.Settings?.IsIOErrorOnWriteSimulationEnabled ?? false;
             _readValueDelay = contract.Settings?.ReadValueDelay ?? TimeSpan.Zero;
             _writeValueDelay = contract.Settings?.WriteValueDelay ?? TimeSpan.Zero;
+            IsSaveRequired = false;
         }
 
         #endregion // Internal Methods
@@ -395,6 +406,7 @@ namespace Jaltelio.DST.Services.Simulation
             if (!IsSaveRequired) return;
 
             IsSaveRequired = false;
+            _versioningServices.SaveContract(ToContract(), File);
         }
 
         private void UpdateElementBehaviors()

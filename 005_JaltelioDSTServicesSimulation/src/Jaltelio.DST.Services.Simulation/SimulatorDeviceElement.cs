@@ -145,7 +145,7 @@ namespace Jaltelio.DST.Services.Simulation
                     value = !(time / period).FloorToInt().IsOdd() ? 1 : 0;
                     break;
 
-                case DeviceElementSimulationWaveBehaviorMode.Triangular:
+                case DeviceElementSimulationWaveBehaviorMode.Triangle:
                     var cycleValue = (time / period).DecimalPart() - 0.25;
                     if (cycleValue < 0)
                     {

@@ -31,6 +31,9 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
 
         public override Type GetNextPageViewModelType()
         {
+            if (_firmwareFileOptionsViewModels.Any(vm => vm.IsPortRequired))
+                return typeof(SelectPortPageViewModel);
+
             return typeof(ReadyToInstallFirmwarePackagePageViewModel);
         }
 
@@ -97,6 +100,11 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
         [Export]
         public class FirmwareFileOptionsViewModel : FormViewModelBase<IFirmwareFile>
         {        
+            private static readonly FirmwareApplicationMethod[] OptibusMethods = { FirmwareApplicationMethod.OptibusIo, FirmwareApplicationMethod.OptibusPS, FirmwareApplicationMethod.OptibusPLC };
+
+            // The methods whose installer opens a serial port of its own
+            private static readonly FirmwareApplicationMethod[] PortMethods = OptibusMethods.Concat(new[] { FirmwareApplicationMethod.Smart_FLS, FirmwareApplicationMethod.Usb }).ToArray();
+
             private readonly ObservableCollection<MethodSpecificOptionsViewModel> _methodSpecificOptionsViewModels = new ObservableCollection<MethodSpecificOptionsViewModel>();
 
             public string FileName
@@ -117,6 +125,11 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
             public IEnumerable<MethodSpecificOptionsViewModel> MethodSpecificOptionsViewModels
             {
                 get { return _methodSpecificOptionsViewModels; }
+            }
+
+            public bool IsPortRequired
+            {
+                get { return PortMethods.Contains(_selectedApplicationMethod.Value.Method); }
             }
 
             public Dictionary<string, object> FileContext
@@ -157,6 +170,11 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
             public async void UpdateMethodSpecificOptionsViewModels()
             {
                 _methodSpecificOptionsViewModels.Clear();
+
+                if (OptibusMethods.Contains(_selectedApplicationMethod.Value.Method))
+                {
+                    _methodSpecificOptionsViewModels.Add(GetViewModelFactory<OptibusOptionsViewModel>().CreateViewModel(Model));
+                }
 
                 await _methodSpecificOptionsViewModels.Select(vm => vm.IsReadyAsync).WhenAll();
 
@@ -204,6 +222,26 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
 
             public virtual async Task<bool> OnNextAsync()
             {
+                return true;
+            }
+        }
+
+        [Export]
+        public class OptibusOptionsViewModel : MethodSpecificOptionsViewModel
+        {
+            private bool _isForceApplied;
+
+            [FormProperty("ForceApply")]
+            private bool IsForceApplied
+            {
+                get { return _isForceApplied; }
+                set { SetPropertyBackingField(ref _isForceApplied, value); }
+            }
+
+            public override async Task<bool> OnNextAsync()
+            {
+                FileContext.AddOrReplace("force-apply", _isForceApplied);
+
                 return true;
             }
         }

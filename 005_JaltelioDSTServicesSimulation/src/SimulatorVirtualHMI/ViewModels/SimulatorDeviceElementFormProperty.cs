@@ -33,7 +33,7 @@ namespace Jaltelio.DST.Services.Simulation.ViewModels
             this.HelpContent = $"Elements/{this.DeviceElement.Name}.hlp";
             this.Increment = this.DeviceElement.Scaling;
 
-            if (this.DeviceElement.ValueType == DeviceElementValueType.FloatingPoint)
+            if (this.DeviceElement.ValueType == DeviceElementValueType.Real)
             {
                 this.MinValue = this.DeviceElement.MinValue;
                 this.MaxValue = this.DeviceElement.MaxValue;

@@ -10,7 +10,7 @@ namespace Jaltelio.DST.Application.ViewModels
     using System.Runtime.CompilerServices;
     using System.Threading.Tasks;
 
-    [Export(ComponentLifeStyle.Singleton)]
+    [Export(ComponentLifeStyle.Transient)]
     public class ActivityUsageViewModel : ViewModelBase<ActivityUsage>
     {
         private bool _isEnabled;

@@ -9,7 +9,7 @@ namespace Jaltelio.DST.Application.ViewModels
     using System.Collections.ObjectModel;
     using System.Threading.Tasks;
 
-    [Export(ComponentLifeStyle.Singleton)]
+    [Export(ComponentLifeStyle.Transient)]
     public class DeviceDumpViewModel : ViewModelBase<IDevice>
     {
         private readonly Dictionary<string, CellViewModel> cellViewModelsByKey = new Dictionary<string, CellViewModel>();

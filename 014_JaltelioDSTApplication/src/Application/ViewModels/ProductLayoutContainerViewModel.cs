@@ -2,6 +2,7 @@ namespace Jaltelio.DST.Application.ViewModels
 {
     using Jaltelio.DST.Commands;
     using Jaltelio.DST.Framework;
+    using Jaltelio.DST.Framework.Activities;
     using Jaltelio.DST.Framework.Activities.ViewModels;
     using Jaltelio.DST.Framework.UI.ViewModels;
     using Jaltelio.DST.Help;
@@ -14,7 +15,7 @@ namespace Jaltelio.DST.Application.ViewModels
     using Thickness = System.Windows.Thickness;
     using ThicknessConverter = System.Windows.ThicknessConverter;
 
-    [Export(ComponentLifeStyle.Singleton)]
+    [Export(ComponentLifeStyle.Transient)]
     public class ProductLayoutContainerViewModel : ViewModelBase<IProductLayoutContainer>
     {
         [Import(required: true)]
@@ -45,7 +46,7 @@ namespace Jaltelio.DST.Application.ViewModels
             }
         }
 
-        public Thickness Margin
+        public object Margin
         {
             get
             {
@@ -53,7 +54,7 @@ namespace Jaltelio.DST.Application.ViewModels
             }
         }
 
-        public Thickness Padding
+        public object Padding
         {
             get
             {
@@ -204,7 +205,7 @@ namespace Jaltelio.DST.Application.ViewModels
             return this.GetViewModelFactory<ActivityUsageViewModel>().CreateViewModel(activityUsage, vm => vm.Setup(this.Device));
         }
 
-        private Thickness ConvertThickness(string str, [CallerMemberName] string? propertyName = null)
+        private object ConvertThickness(string str, [CallerMemberName] string? propertyName = null)
         {
             if (string.IsNullOrWhiteSpace(str))
             {

@@ -14,7 +14,6 @@ using Jaltelio.DST.Ioc;
 using Jaltelio.DST.IO.Ports;
 using Jaltelio.DST.Presentation.ViewModels.Dialog;
 using Jaltelio.DST.Services.Connectivity;
-using Jaltelio.DST.Services.Connectivity.Http;
 
 namespace Jaltelio.DST.Application.ViewModels
 {
@@ -74,7 +73,7 @@ namespace Jaltelio.DST.Application.ViewModels
             _isSimulated = SimulatorSettings._.IsEnabled;
         }
 
-        public ConnectDeviceDialogViewModel(SelectableOption<IProduct>[] availableProductSupportVersionOptions)
+        internal ConnectDeviceDialogViewModel(SelectableOption<IProduct>[] availableProductSupportVersionOptions)
         {
             _availableProductSupportVersionOptions = availableProductSupportVersionOptions;
         }
@@ -448,7 +447,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
             if (SimulatorSettings._.IsEnabled)
             {
-                _availableProductSupportVersionOptions = _productServices.GetProductSupportAllVersions(SelectedProductMeta).Result
+                _availableProductSupportVersionOptions = Task.Run(() => _productServices.GetProductSupportAllVersions(SelectedProductMeta)).Result
                     .Select(p => new SelectableOption<IProduct>(p.Version, p)).ToArray();
             }
 
@@ -575,7 +574,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private void UpdateProductSupportVersionOptions()
         {
-            _availableProductSupportVersionOptions = _productServices.GetProductSupportAllVersions(SelectedProductMeta).Result
+            _availableProductSupportVersionOptions = Task.Run(() => _productServices.GetProductSupportAllVersions(SelectedProductMeta)).Result
                .Select(p => new SelectableOption<IProduct>(p.Version, p)).ToArray();
             SelectableProductSupportVersionOption = _availableProductSupportVersionOptions.FirstOrDefault();
         }

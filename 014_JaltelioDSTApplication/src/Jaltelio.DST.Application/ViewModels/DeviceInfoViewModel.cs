@@ -253,7 +253,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
 		#region Nested classes
 		[Export]
-		class ActivityUsageFactory : Composition.CompositionFactory<ActivityUsage>
+		class ActivityUsageFactory : FactoryModel.Composition.CompositionFactory<ActivityUsage>
 		{
 		}
 		#endregion

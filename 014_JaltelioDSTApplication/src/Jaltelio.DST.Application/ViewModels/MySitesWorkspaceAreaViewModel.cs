@@ -101,7 +101,7 @@ namespace Jaltelio.DST.Application.ViewModels
 			await base.OnSetupAutomationContextAsync(context);
 
 			context.WithCommand<string>("open-site", async (string input) => await OpenSiteAsync(input));
-			context.WithCommand<Task>("create-site", async () => OnCreateSiteAsync());
+			context.WithCommand("create-site", async () => await OnCreateSiteAsync());
 			context.WithCommand<string>("repair-drive-with-port", async (string port) => await RepairDriveAsync(port));
 		}
 
@@ -226,7 +226,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
 				if (dialogResult)
 				{
-					await dialogViewModel.RepairDriveAsync();
+					await dialogViewModel.RepairDriveAsync(null);
 				}
 			}
 		}

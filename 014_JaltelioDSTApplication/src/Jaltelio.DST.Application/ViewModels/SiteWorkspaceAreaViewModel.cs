@@ -273,7 +273,7 @@ namespace Jaltelio.DST.Application.ViewModels
 					return;
 				}
 
-				await _deviceServices.CreateDeviceAsync(dialogViewModel.DeviceName.Trim(), productTitle: null, productData: null, isAdapter: false, product: dialogViewModel.SelectedProduct, isPrivate: false);
+				await _deviceServices.CreateDeviceAsync(Model.Id, dialogViewModel.DeviceName.Trim(), serialNumber: null, connection: null, isAnonymous: false, product: dialogViewModel.SelectedProduct, isPermanent: true);
 			}
 		}
 
@@ -307,6 +307,11 @@ namespace Jaltelio.DST.Application.ViewModels
 
 		private async void HandleDeviceCreated(object sender, DeviceEventArgs e)
 		{
+			if (e.Device.SiteId != Model.Id)
+			{
+				return;
+			}
+
 			_devices.Add(e.Device);
 			await RefreshDeviceInfoViewModelsAsync();
 		}

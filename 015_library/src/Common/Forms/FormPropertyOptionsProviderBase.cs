@@ -21,6 +21,9 @@ namespace Jaltelio.DST.Forms
 
 		public override int GetHashCode()
 			=> Value?.GetHashCode() ?? 0;
+
+		public override bool Equals(object obj)
+			=> obj is SelectableOption<TValue> other && Equals(Value, other.Value);
 	}
 
 	public abstract class FormPropertyOptionsProviderBase<TContext, TOption>

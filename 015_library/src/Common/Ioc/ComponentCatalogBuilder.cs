@@ -61,7 +61,7 @@ namespace Jaltelio.DST.Ioc
                 try
                 {
                     var definition = ComponentDefinition.FromType(type);
-                    if (definition != null)
+                    if (definition != null && typeof(object).IsAssignableFrom(type)) // throws for a type whose base classes cannot load (WPF under Mono)
                         definitions.Add(definition);
                 }
                 catch (Exception e)

@@ -79,6 +79,13 @@ public static class IEnumerableExtensions
             action(item);
     }
 
+    public static void ForEach<T>(this IEnumerable<T> items, Action<T, int> action)
+    {
+        var index = 0;
+        foreach (var item in items)
+            action(item, index++);
+    }
+
     public static Task<TResult[]> InParallel<T, TResult>(this IEnumerable<T> items, Func<T, Task<TResult>> selector)
     {
         return Task.WhenAll(items.Select(selector));
@@ -386,6 +393,8 @@ public static class NumberExtensions
     public static int FloorToInt(this double value) => (int)Math.Floor(value);
 
     public static int RoundToInt(this double value) => (int)Math.Round(value);
+
+    public static bool IsEven(this int value) => value % 2 == 0;
 
     public static double Abs(this double value) => Math.Abs(value);
 

@@ -52,6 +52,9 @@ namespace Jaltelio.DST.Presentation.Windows
             {
                 this.IsReady = true;
                 this.Ready?.Invoke(this, EventArgs.Empty);
+
+                // Bindings to the window's own properties, set before it was shown, are read again.
+                this.OnPropertyChanged(string.Empty);
             };
             this.Drop += this.HandleDrop;
         }
@@ -73,7 +76,7 @@ namespace Jaltelio.DST.Presentation.Windows
         #endregion
         #region IWindowServices Implementation
 
-        public Window OpenChildWindow(IViewModel viewModel, string titleStringId = null)
+        public object OpenChildWindow(IViewModel viewModel, string titleStringId = null)
         {
             var window = (Window)this.scope.Resolve(this.GetChildWindowType());
             window.Owner = this;
@@ -140,9 +143,9 @@ namespace Jaltelio.DST.Presentation.Windows
             return this.ShowMessageBoxAsync(this, title, message, icon, MessageBoxButton.OK);
         }
 
-        public Task ShowOkMessageBoxAsync(Window owner, string title, string message, MessageBoxIcon icon)
+        public Task ShowOkMessageBoxAsync(object owner, string title, string message, MessageBoxIcon icon)
         {
-            return this.ShowMessageBoxAsync(owner, title, message, icon, MessageBoxButton.OK);
+            return this.ShowMessageBoxAsync(owner as Window, title, message, icon, MessageBoxButton.OK);
         }
 
         public async Task<bool> ShowOkCancelMessageBoxAsync(string title, string message, MessageBoxIcon icon)

@@ -257,7 +257,7 @@ namespace Jaltelio.DST.Framework
         private double? ResolveDeviceElementPropertyAsDouble(DeviceElementProperty property, [CallerMemberName] string propertyName = null)
         {
             var value = ResolveDeviceElementProperty(property, propertyName);
-            return ConversionHelper.TryConvert(out double convertedValue, value) ? convertedValue : (double?)null;
+            return value != null && ConversionHelper.TryConvert(out double convertedValue, value) ? convertedValue : (double?)null;
         }
 
         private DeviceElementValueType ResolveValueType()

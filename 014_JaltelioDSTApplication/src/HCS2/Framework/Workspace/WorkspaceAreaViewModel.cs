@@ -139,6 +139,9 @@ namespace Jaltelio.DST.Application.ViewModels
 
             // Create new.
             this.MenuViewModel = await this.CreateMenuViewModelAsync();
+
+            // The automation context may have been set up before the menu existed.
+            this.AddMenuCommands(this.AutomationContext);
         }
 
         /// <summary>
@@ -215,9 +218,17 @@ namespace Jaltelio.DST.Application.ViewModels
             await base.OnSetupAutomationContextAsync(context);
 
             // Add commands
+            this.AddMenuCommands(context);
+        }
+
+        private void AddMenuCommands(AutomationContext context)
+        {
+            if (context == null || this.menuViewModel == null)
+                return;
+
             foreach (var itemViewModel in this.menuViewModel.ItemViewModels)
             {
-                if (itemViewModel is WorkspaceAreaMenuSelectableViewModel selectableViewModel)
+                if (itemViewModel is WorkspaceAreaMenuSelectableViewModel selectableViewModel && context.GetCommand(selectableViewModel.Id) == null)
                 {
                     context.WithCommand(selectableViewModel.Id, selectableViewModel.SelectCommand);
                 }

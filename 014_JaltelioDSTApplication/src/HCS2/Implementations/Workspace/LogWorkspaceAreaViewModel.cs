@@ -28,7 +28,6 @@ using Ionic.Zip;
 using Jaltelio.DST.Automation;
 using Jaltelio.DST.Build;
 using Jaltelio.DST.Settings;
-using Jaltelio.DST.Framework.Settings;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Services;
 namespace Jaltelio.DST.Application.ViewModels
@@ -177,7 +176,7 @@ namespace Jaltelio.DST.Application.ViewModels
         /// </summary>
         async Task OnExportAsync()
         {
-            string filePath = await this.DialogServices.ShowSaveFileDialogAsync(this.fileFilter);
+            string filePath = await this.DialogServices.ShowSaveFileDialogAsync(this.fileFilter, "export-log-items");
             if (filePath == null)
                 return;
 
@@ -201,7 +200,7 @@ namespace Jaltelio.DST.Application.ViewModels
             await this.eventLogServices.ExportItemsAsync(filePath, format, query);
 
             //Get explorer path
-            string explorer = Environment.GetEnvironmentVariable("windir") + "\\explorer.exe";
+            string explorer = System.Environment.GetEnvironmentVariable("windir") + "\\explorer.exe";
 
             //Display export successful dialog
             if (await DialogServices.ShowYesNoMessageBoxAsync(Strings.Get("LogSuccessfullyExported"), Strings.Get("DoYouWishToOpenTheLogFile"), MessageBoxIcon.Question))

@@ -16,7 +16,6 @@ using Jaltelio.DST.Framework.Storage;
 using Jaltelio.DST.Automation;
 using Jaltelio.DST.Build;
 using Jaltelio.DST.Settings;
-using Jaltelio.DST.Framework.Settings;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Resources;
@@ -137,8 +136,9 @@ namespace Jaltelio.DST.Application.ViewModels
 
                 filePath = await this.DialogServices.ShowSaveFileDialogAsync(
                     _fileFilter,
-                    defaultExtension: defaultExtension,
-                    defaultFileName: defaultFileName
+                    "export-app-logs",
+                    extension: defaultExtension,
+                    fileName: defaultFileName
                 );
                 if (filePath == null)
                 {
@@ -206,7 +206,7 @@ namespace Jaltelio.DST.Application.ViewModels
         /// </summary>
         private async Task OnLoadAsync()
         {
-            string explorer = Environment.GetEnvironmentVariable("windir") + "\\explorer.exe"; //It is opened to have double quotation marks
+            string explorer = System.Environment.GetEnvironmentVariable("windir") + "\\explorer.exe"; //It is opened to have double quotation marks
             var contentFolder = this._contentServices.GetContentDirectory("Resources");
 
             string fileLocation = Path.Combine(contentFolder.ToString(), _defaultIomFileName);
@@ -247,9 +247,9 @@ namespace Jaltelio.DST.Application.ViewModels
             context.WithCommand("export-app-logs-non-interactive", async () =>
             {
                 // Save to the desktop without asking for a file path.
-                var oneDriveFolder = Environment.GetEnvironmentVariable("OneDrive");
+                var oneDriveFolder = System.Environment.GetEnvironmentVariable("OneDrive");
                 var baseFolder = string.IsNullOrEmpty(oneDriveFolder)
-                    ? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
+                    ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile)
                     : oneDriveFolder;
                 var fileName = $"Application_logs_{DateTime.Now:yyyy-MM-dd_HH-mm}.zip";
                 await OnExportAppLogsAsync(Path.Combine(baseFolder, "Desktop", fileName), false);

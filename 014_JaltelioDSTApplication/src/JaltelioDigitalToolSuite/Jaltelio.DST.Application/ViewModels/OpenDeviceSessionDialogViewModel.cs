@@ -3,7 +3,6 @@ using Jaltelio.DST.Framework;
 using Jaltelio.DST.Presentation.ViewModels.Dialog;
 using Jaltelio.DST.Services.Domain;
 using Jaltelio.DST.Framework.Services;
-using Jaltelio.DST.Framework.Sessions;
 using Jaltelio.DST.Framework.Domain.Connectivity;
 using Jaltelio.DST.Services.Connectivity;
 using Jaltelio.DST.Ioc;

@@ -1,9 +1,7 @@
-using Jaltelio.DST.Common;
 using Jaltelio.DST.Forms;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Presentation.ViewModels.Dialog;
-using Jaltelio.DST.Services.Content;
 using Jaltelio.DST.Services.Storage;
 using Jaltelio.DST.Ioc;
 

@@ -6,7 +6,6 @@ using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Domain.Connectivity;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Presentation.ViewModels.Dialog;
-using Jaltelio.DST.Services.Content;
 using Jaltelio.DST.Services.Domain;
 using Jaltelio.DST.Services.Simulation;
 using Jaltelio.DST.Services.Storage;

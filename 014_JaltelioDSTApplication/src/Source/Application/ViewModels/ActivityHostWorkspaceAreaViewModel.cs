@@ -7,7 +7,7 @@ namespace Jaltelio.DST.Application.ViewModels
     using System;
     using System.Threading.Tasks;
 
-    [Export(ComponentLifeStyle.Singleton)]
+    [Export(ComponentLifeStyle.Transient)]
     public class ActivityHostWorkspaceAreaViewModel : WorkspaceAreaViewModel<ActivityUsage>
     {
         private ActivityViewModel? activityViewModel;

@@ -103,13 +103,18 @@ namespace Jaltelio.DST.Application.Hosting
             return Task.CompletedTask;
         }
 
-        // Waits for the work while the dispatcher of this thread keeps running (the work resumes on it).
+        // Waits for the work while the dispatcher of this thread (if it has one) keeps running: the work resumes on it.
         private static void RunToCompletion(Func<Task> work)
         {
-            var dispatcher = Dispatcher.CurrentDispatcher;
-            var frame = new DispatcherFrame();
-
+            var dispatcher = Dispatcher.FromThread(Thread.CurrentThread);
             var task = work();
+            if (dispatcher == null)
+            {
+                task.GetAwaiter().GetResult();
+                return;
+            }
+
+            var frame = new DispatcherFrame();
             task.ContinueWith(_ => dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => frame.Continue = false)), TaskScheduler.Default);
 
             Dispatcher.PushFrame(frame);

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
@@ -87,7 +88,7 @@ namespace Jaltelio.DST.Activities.OnOff.Views
                 double rotationDurationSeconds = revolutionDurationSeconds < 0.5 ? 0.5 : revolutionDurationSeconds; // The rotation speed is capped at 120 RPM.
                 int animationTargetAngle = _rotationSpeed >= 0 ? -360 : 360;
 
-                pumpRotationAnimation.SetValue(Storyboard.TargetProperty, pumpImage);
+                Storyboard.SetTarget(pumpRotationAnimation, animatedRotateTransform);
                 pumpRotationAnimation.From = animatedRotateTransform.Angle;
                 pumpRotationAnimation.To = animatedRotateTransform.Angle + animationTargetAngle;
                 pumpRotationAnimation.Duration = new Duration(TimeSpan.FromSeconds(rotationDurationSeconds));
@@ -108,7 +109,7 @@ namespace Jaltelio.DST.Activities.OnOff.Views
             pumpAnimationStoryboard.Stop();
 
             int animationTargetAngle = 360 * direction;
-            pumpRotationAnimation.SetValue(Storyboard.TargetProperty, pumpImage);
+            Storyboard.SetTarget(pumpRotationAnimation, animatedRotateTransform);
             pumpRotationAnimation.From = 0;
             pumpRotationAnimation.To = animationTargetAngle;
             pumpRotationAnimation.Duration = new Duration(TimeSpan.FromSeconds(5));

@@ -6,13 +6,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Ionic.Zip;
 
-using Jaltelio.DST.Application.ViewModels.Products;
 using Jaltelio.DST.Commands;
-using Jaltelio.DST.Content;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Activities;
-using Jaltelio.DST.Framework.Activities.Persistence;
-using Jaltelio.DST.Framework.Devices;
 using Jaltelio.DST.Framework.Firmware;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Ioc;
@@ -20,7 +16,6 @@ using Jaltelio.DST.IO;
 using Jaltelio.DST.Presentation;
 using Jaltelio.DST.Presentation.ViewModels;
 using Jaltelio.DST.Presentation.ViewServices;
-using Jaltelio.DST.Properties;
 using Jaltelio.DST.Resources;
 using Jaltelio.DST.Utilities;
 using Jaltelio.DST.Application;
@@ -166,15 +161,15 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             await base.OnConfigureMenuAsync( menuBuilder );
 
-            menuBuilder.AddSelectable( key: "import-firmware-package",
-                                       imageUri: ResourceUris.AddImage,
-                                       stringKey: "AddSoftwarePackage",
-                                       onInvokedAsync: OnAddFirmwareAsync );
+            menuBuilder.AddSelectable( id: "import-firmware-package",
+                                       iconUri: ResourceUris.AddImage,
+                                       captionStringId: "AddSoftwarePackage",
+                                       onSelectedAsync: OnAddFirmwareAsync );
 
-            menuBuilder.AddSelectable( key: "update-all-firmware-packages",
-                                       imageUri: ResourceUris.AddImage,
-                                       stringKey: "DownloadLatestSwPackages",
-                                       onInvokedAsync: OnDownloadAllFirmwarePackagesAsync );
+            menuBuilder.AddSelectable( id: "update-all-firmware-packages",
+                                       iconUri: ResourceUris.AddImage,
+                                       captionStringId: "DownloadLatestSwPackages",
+                                       onSelectedAsync: OnDownloadAllFirmwarePackagesAsync );
 
             menuBuilder.AddSelectable( "show-products", ResourceUris.PackageImage, "Products",
                                        () => WorkspaceAreaViewModelManager.PushWorkspaceAreaViewModelAsync( _products ?? ( _products = GetViewModelFactory< ProductsWorkspaceAreaViewModel >().CreateViewModel() ) ) );
@@ -216,7 +211,7 @@ namespace Jaltelio.DST.Application.ViewModels
             var filter = "DST Firmware Packages (*.dfp)|*.dfp";
 
             var filePaths = await DialogServices.ShowOpenFileDialogAsync( filter: filter,
-                                                                          restoreDirectory: "select-firmware" );
+                                                                          key: "select-firmware" );
 
             var filePath = filePaths.OrEmpty().FirstOrDefault();
 
@@ -232,7 +227,7 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _canCancel = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeThis: false );
+                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
                 mainwindow.CanCancel = _canCancel;
                 OnPropertyChanged( nameof( CanCancel ) );
             }
@@ -245,7 +240,7 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _cancel = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeThis: false );
+                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
                 mainwindow.TokenSource = _cancel;
                 OnPropertyChanged( nameof( Cancel ) );
             }
@@ -258,7 +253,7 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _progressText = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeThis: false );
+                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
                 mainwindow.ProgressText = _progressText;
                 OnPropertyChanged( nameof( ProgressText ) );
             }
@@ -271,7 +266,7 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _statusText = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeThis: false );
+                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
                 mainwindow.StatusText = _statusText;
                 OnPropertyChanged( nameof( StatusText ) );
             }
@@ -284,7 +279,7 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _statusProgress = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeThis: false );
+                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
                 mainwindow.StatusProgress = _statusProgress;
                 OnPropertyChanged( nameof( StatusProgress ) );
             }
@@ -297,7 +292,7 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _isLoading = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeThis: false );
+                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
                 mainwindow.ShowProgressBar = _isLoading;
                 OnPropertyChanged( nameof( IsLoading ) );
             }
@@ -310,7 +305,7 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _isLoadingIndicator = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeThis: false );
+                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
                 mainwindow.ShowLoadingIndicator = _isLoadingIndicator;
                 OnPropertyChanged( nameof( IsLoadingIndicator ) );
             }
@@ -323,7 +318,7 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _progress = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeThis: false );
+                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
                 mainwindow.ProgressValue = _progress;
                 OnPropertyChanged( nameof( Progress ) );
             }

@@ -14,7 +14,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         public ProductInfoViewModel()
         {
-            OpenCommand = Commands.CreateAsyncCommand( key: "open", onInvokedAsync: OnOpenProductAsync );
+            OpenCommand = Commands.CreateAsyncCommand( name: "open", execute: OnOpenProductAsync );
         }
 
         #endregion
@@ -33,7 +33,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private async Task OnOpenProductAsync()
         {
-            var productsWorkspaceArea = this.FindAncestorViewModelOfType<ProductsWorkspaceAreaViewModel>( includeThis: false );
+            var productsWorkspaceArea = this.FindAncestorViewModelOfType<ProductsWorkspaceAreaViewModel>( includeCurrent: false );
 
             await productsWorkspaceArea.OpenProductAsync( Model );
         }

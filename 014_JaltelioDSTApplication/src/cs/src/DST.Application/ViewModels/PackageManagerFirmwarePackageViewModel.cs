@@ -4,8 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Logging;
-using Jaltelio.DST.Linq;
 using Jaltelio.DST.Presentation.ViewModels;
+using Jaltelio.DST.Presentation.ViewServices;
 using Jaltelio.DST.Commands;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Firmware;
@@ -78,7 +78,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private async Task OnSaveAsync()
         {
-            var filePath = await this.DialogServices.ShowSaveFileDialogAsync( fileFilter: this.fileFilter, dialogScreenKey: "save-firmware-package", initialFileName: this.Model.Name + ".dfp" );
+            var filePath = await this.DialogServices.ShowSaveFileDialogAsync( filter: this.fileFilter, key: "save-firmware-package", fileName: this.Model.Name + ".dfp" );
             if( filePath is null )
             {
                 return;
@@ -88,7 +88,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private async Task OnRemoveAsync()
         {
-            var result = await this.DialogServices.ShowYesNoMessageBoxAsync( this.Strings.Get( "Confirm" ), this.Strings.Format( "AreYouSureThatYouWantToRemoveTheSoftwarePackage", this.DisplayName ) );
+            var result = await this.DialogServices.ShowYesNoMessageBoxAsync( this.Strings.Get( "Confirm" ), this.Strings.Format( "AreYouSureThatYouWantToRemoveTheSoftwarePackage", this.DisplayName ), MessageBoxIcon.Question );
             if( result == false )
             {
                 return;
@@ -100,8 +100,8 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             this.HelpInfo = await this.helpServices.CreateHelpAsync(
                 this.Model.Description,
-                maximumWidth: 400,
-                maximumHeight: 20.0 + HelpInfo.ComputeHeight( this.Model.Description, 400.0 ) );
+                width: 400,
+                height: 20.0 + HelpInfo.ComputeHeight( this.Model.Description, 400.0 ) );
         }
 
         private async Task LoadUsageAsync()
@@ -114,12 +114,12 @@ namespace Jaltelio.DST.Application.ViewModels
             var usage = "";
             foreach( var firmwareUsage in firmwareUsages )
             {
-                usage += $"{firmwareUsage.Timestamp.ToLongDateString()}: {firmwareUsage.Device.Name} ({firmwareUsage.Device.Product.Meta.Title})";
+                usage += $"{firmwareUsage.Timestamp.ToLongDateString()}: {firmwareUsage.Device.Name} ({firmwareUsage.Device.Product.Meta.Title})<LineBreak />";
             }
             this.UsageInfo = await this.helpServices.CreateHelpAsync(
                 usage,
-                maximumWidth: 600,
-                maximumHeight: 20.0 + ( 30.0 * firmwareUsages.Length ) );
+                width: 600,
+                height: 20.0 + ( 30.0 * firmwareUsages.Length ) );
         }
 
         private string fileFilter = $"DST Firmware Packages (*.dfp)|*.dfp";

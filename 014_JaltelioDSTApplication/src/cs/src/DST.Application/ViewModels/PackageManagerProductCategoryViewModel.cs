@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Logging;
-using Jaltelio.DST.Linq;
 using Jaltelio.DST.Presentation.ViewModels;
 using Jaltelio.DST.Commands;
 using Jaltelio.DST.Framework;

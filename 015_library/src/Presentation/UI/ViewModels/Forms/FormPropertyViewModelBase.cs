@@ -43,6 +43,12 @@ namespace Jaltelio.DST.Presentation.ViewModels.Forms
             get => this.Model.Value;
             set
             {
+                // A text editor gives text: turn it into the property's type.
+                if (value is String text && this.Model.Type != typeof(String) && this.Model.Type != typeof(Object))
+                {
+                    value = ConversionHelper.Convert(text, this.Model.Type);
+                }
+
                 var prevValue = this.Model.Value;
                 if (prevValue.SafeEquals(value))
                 {

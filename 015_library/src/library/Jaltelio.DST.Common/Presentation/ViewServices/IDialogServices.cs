@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Security;
 using System.Threading.Tasks;
-using System.Windows;
 using Jaltelio.DST.Presentation.ViewModels.Dialog;
 
 namespace Jaltelio.DST.Presentation.ViewServices
@@ -22,7 +21,7 @@ namespace Jaltelio.DST.Presentation.ViewServices
 
 		Task ShowOkMessageBoxAsync(string title, string message, MessageBoxIcon icon);
 
-		Task ShowOkMessageBoxAsync(Window owner, string title, string message, MessageBoxIcon icon);
+		Task ShowOkMessageBoxAsync(object owner, string title, string message, MessageBoxIcon icon);
 
 		Task<SecureString> ShowEnterPasswordDialogAsync(string title);
 

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Windows;
 using Jaltelio.DST.Presentation.ViewModels;
 
 namespace Jaltelio.DST.Presentation.ViewServices
@@ -24,7 +23,7 @@ namespace Jaltelio.DST.Presentation.ViewServices
 
 		void Close();
 
-		Window OpenChildWindow(IViewModel viewModel, string titleStringId = null);
+		object OpenChildWindow(IViewModel viewModel, string titleStringId = null);
 
 		#endregion methods
 	}

@@ -3,9 +3,7 @@ using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Forms;
 using System.Linq;
 using System.Collections.Generic;
-using Jaltelio.DST.Common;
 using Jaltelio.DST.Presentation.ViewModels.Dialog;
-using Jaltelio.DST.Presentation.Extensions;
 
 namespace Jaltelio.DST.Application.ViewModels
 {

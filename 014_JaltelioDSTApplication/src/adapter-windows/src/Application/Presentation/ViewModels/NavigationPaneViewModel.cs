@@ -151,7 +151,7 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 connectionViewModel.Setup(
                     timestamp,
-                    onClicked: ( ) => OnActiveConnectionClicked(device));
+                    onSelected: ( ) => OnActiveConnectionClicked(device));
             });
         }
 

@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using Jaltelio.DST.Ioc;
+using Jaltelio.DST.Resources;
+
+namespace Jaltelio.DST.Presentation.Resources
+{
+    [Export(typeof(IResourceDictionaryProvider), LifeStyle = ComponentLifeStyle.Singleton)]
+    public class ResourceDictionaryProvider : ResourceDictionaryProviderBase
+    {
+        protected override IEnumerable<string> GetLocalResourcePaths()
+        {
+            return new[]
+            {
+                "Resources/FormTemplates.xaml"
+            };
+        }
+    }
+}

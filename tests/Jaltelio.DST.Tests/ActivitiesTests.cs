@@ -1,0 +1,212 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Resources;
+using System.Threading;
+using System.Threading.Tasks;
+using Autofac;
+using Jaltelio.DST.Activities.Alarms.ViewModels;
+using Jaltelio.DST.Activities.Commands.ViewModels;
+using Jaltelio.DST.Framework;
+using Jaltelio.DST.Framework.Activities;
+using Jaltelio.DST.Framework.Activities.ViewModels;
+using Jaltelio.DST.Framework.Contracts;
+using Jaltelio.DST.Framework.Domain;
+using Jaltelio.DST.Framework.Domain.Connectivity;
+using Jaltelio.DST.Framework.Services;
+using Jaltelio.DST.Ioc;
+using Jaltelio.DST.Ioc.Extensions;
+using Jaltelio.DST.Resources;
+using Jaltelio.DST.Services.Connectivity;
+using Jaltelio.DST.Services.Simulation;
+using Jaltelio.DST.Versioning;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Jaltelio.DST.Tests
+{
+    public class ActivitiesTests
+    {
+        private static readonly string[] activityAssemblies =
+        {
+            "Jaltelio.DST.Activities.Graphs", "Jaltelio.DST.Activities.Alarms", "Jaltelio.DST.Activities.Commands",
+            "Jaltelio.DST.Activities.Configuration", "Jaltelio.DST.Activities.Display", "Jaltelio.DST.Activities.Messages",
+            "Jaltelio.DST.Activities.ViewLogs",
+        };
+
+        private static readonly string[] activityIds = { "graph", "alarms", "commands", "configuration", "display", "messages", "view-logs" };
+
+        private static readonly Lazy<IContainer> container = new Lazy<IContainer>(() =>
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterCatalog(new ComponentCatalogBuilder().ScanApplication("^Jaltelio.*$").Build());
+            return builder.Build();
+        });
+
+        private static IEnumerable<ActivityUsageContract> GetActivities(ProductLayoutContainerContract container)
+        {
+            return new[] { container.Activity }.Where(a => a != null).Concat(container.Containers.OrEmpty().SelectMany(GetActivities));
+        }
+
+        // The product layouts place the activities by id with their parameters: each id is a definition found by the scan,
+        // and each parameter is one the definition's parameters take.
+        [Theory]
+        [InlineData("concertor_6020")]
+        [InlineData("pim_001")]
+        public void ProductLayoutsPlaceTheActivitiesOfThePlugIns(string productId)
+        {
+            var layoutFile = Path.Combine(CommonServicesTests.FindContent().FullName, "Products", productId, "Default", productId + ".pl.json");
+            var layout = container.Value.Resolve<IVersioningServices>().LoadContract<ProductLayoutContract>(layoutFile);
+            var activityServices = container.Value.Resolve<IActivityServices>();
+            var strict = JsonSerializer.Create(new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error });
+
+            var placed = GetActivities(layout.Root)
+                .Where(a => activityIds.Contains(a.ActivityId))
+                .Select(a => (usage: a, definition: activityServices.GetActivityDefinition(a.ActivityId)))
+                .ToArray();
+
+            Assert.Contains(placed, a => a.usage.ActivityId == "view-logs");
+            foreach (var (usage, definition) in placed)
+            {
+                Assert.True(definition != null, usage.ActivityId);
+                Assert.Contains(definition.GetType().Assembly.GetName().Name, activityAssemblies);
+                var parameters = usage.Parameters?.ToObject(definition.ParametersType, strict);
+                Assert.True(parameters == null || definition.ParametersType.IsInstanceOfType(parameters), usage.Id);
+                Assert.Equal($"Activities/{definition.Id}.hlp", definition.HelpContent);
+            }
+        }
+
+        // Each plug-in adds its data templates and styling to the application resources: the pack URIs its provider
+        // gives name pages compiled into its own assembly.
+        [Fact]
+        public void PlugInsProvideTheirViewsAsResourceDictionaries()
+        {
+            var providers = container.Value.Resolve<IResourceDictionaryProvider[]>()
+                .Where(p => activityAssemblies.Contains(p.GetType().Assembly.GetName().Name))
+                .ToArray();
+
+            Assert.Equal(activityAssemblies.Length, providers.Length);
+            foreach (var provider in providers)
+            {
+                var assembly = provider.GetType().Assembly;
+                var assemblyName = assembly.GetName().Name;
+                var pages = new HashSet<string>();
+                using (var reader = new ResourceReader(assembly.GetManifestResourceStream(assemblyName + ".g.resources")))
+                {
+                    foreach (DictionaryEntry entry in reader)
+                    {
+                        pages.Add((string)entry.Key);
+                    }
+                }
+
+                var uris = provider.GetResourceDictionaryUris().ToArray();
+                Assert.Equal(2, uris.Length);
+                foreach (var uri in uris)
+                {
+                    var prefix = $"/{assemblyName};component/";
+                    Assert.StartsWith(prefix, uri.AbsolutePath);
+                    Assert.Contains(Path.ChangeExtension(uri.AbsolutePath.Substring(prefix.Length), ".baml").ToLowerInvariant(), pages);
+                }
+            }
+        }
+
+        private static IEnumerable<ActivityUsage> GetUsages(IProductLayoutContainer container)
+        {
+            return new[] { container.ActivityUsage }.Where(u => u != null).Concat(container.Containers.OrEmpty().SelectMany(GetUsages));
+        }
+
+        private static async Task WaitUntilAsync(Func<bool> condition)
+        {
+            for (var i = 0; i < 50 && !condition(); i++)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.True(condition());
+        }
+
+        private static async Task<double> ReadRawAsync(ISimulator simulator, string name) => Convert.ToDouble((await simulator.ReadValuesAsync(new[] { name })).Single().Value);
+
+        // Connects a simulated concertor_6020 as the connect dialog does and places its activity as the device page does.
+        private static async Task RunWithActivityAsync<TViewModel>(string activityId, Func<IContainer, ISimulator, TViewModel, Task> test)
+            where TViewModel : ActivityViewModel
+        {
+            var root = DeviceTests.NewUserDataRoot();
+            var container = await DeviceTests.StartAsync(root);
+            var products = container.Resolve<IProductServices>();
+            await products.CreateProduct(products.GetProductMeta("concertor_6020"), "Default");
+            var simulator = await container.Resolve<ISimulationServices>().CreateSimulatorAsync("activities", "concertor_6020");
+            var devices = container.Resolve<IDeviceServices>();
+            try
+            {
+                var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = "activities", BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
+                var device = await devices.GenerateDeviceAsync(products.GetProductMeta("concertor_6020"), BusType.Serial, ProtocolType.Modbus, method, CancellationToken.None);
+
+                var usage = device.Product.Layouts.SelectMany(l => GetUsages(l.RootContainer)).Single(u => u.ActivityDefinition.Id == activityId);
+                var viewModel = container.Resolve<FrameworkTests.HostViewModel>().Create<TViewModel>(usage);
+                await viewModel.SetupAsync(device);
+                await viewModel.ActivateAsync();
+
+                await test(container, simulator, viewModel);
+                viewModel.Dispose();
+            }
+            finally
+            {
+                await devices.DeleteAllDevicesAsync();
+                await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(simulator);
+                container.Dispose();
+                Directory.Delete(root, true);
+            }
+        }
+
+        // One button per configured command, enabled while connected and its conditions hold; executing raises the device event.
+        [Fact]
+        public async Task CommandsRaiseTheirDeviceEventWhileTheirConditionsHold()
+        {
+            await RunWithActivityAsync<CommandsActivityViewModel>("commands", async (container, simulator, commands) =>
+            {
+                Assert.Equal(2, commands.CommandViewModels.Count());
+                var flush = commands.CommandViewModels.First();
+                await WaitUntilAsync(() => flush.IsEnabled);
+
+                flush.ExecuteCommand.Execute(null);
+                await WaitUntilAsync(() => ReadRawAsync(simulator, "FlushRequest").Result == 1);
+
+                // Its condition: the pump is not running.
+                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("RunCommand", 1) });
+                await WaitUntilAsync(() => !flush.IsEnabled);
+
+                await commands.Device.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
+                Assert.False(commands.CommandViewModels.Last().IsEnabled);
+            });
+        }
+
+        // The device's active alarms are listed; reset runs the product's resetters and logs it.
+        [Fact]
+        public async Task AlarmsListTheActiveAlarmsAndResetThroughTheResetters()
+        {
+            await RunWithActivityAsync<AlarmsActivityViewModel>("alarms", async (container, simulator, alarms) =>
+            {
+                Assert.Empty(alarms.AlarmViewModels);
+
+                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("AlarmCode", 2) });
+                await WaitUntilAsync(() => alarms.AlarmViewModels.Count() == 1);
+                var alarm = alarms.AlarmViewModels.Single();
+                Assert.True(alarm.IsActive);
+                Assert.Equal(alarms.Device.Alarms.Single(a => a.CurrentCode != null).CurrentCode.Title, alarm.Title);
+
+                alarms.ResetCommand.Execute(null);
+                await WaitUntilAsync(() => ReadRawAsync(simulator, "AlarmReset").Result == 1);
+                Assert.True(alarm.IsManuallyReset);
+                var resets = new EventLogQuery();
+                resets.TypeIds.Add(ResetAlarmsEventLogItemType.TypeId);
+                await WaitUntilAsync(() => container.Resolve<IEventLogServices>().FindItems(resets).Any());
+
+                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("AlarmCode", 0) });
+                await WaitUntilAsync(() => !alarms.AlarmViewModels.Any());
+            });
+        }
+    }
+}

@@ -1,0 +1,280 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Threading.Tasks;
+using Autofac;
+using Jaltelio.DST.Application;
+using Jaltelio.DST.Application.Environment;
+using Jaltelio.DST.Application.ViewModels;
+using Jaltelio.DST.Automation;
+using Jaltelio.DST.Forms;
+using Jaltelio.DST.Framework;
+using Jaltelio.DST.Framework.Activities;
+using Jaltelio.DST.Framework.Content;
+using Jaltelio.DST.Framework.Firmware;
+using Jaltelio.DST.Framework.Services;
+using Jaltelio.DST.Framework.Simulator;
+using Jaltelio.DST.Globalization;
+using Jaltelio.DST.Ioc;
+using Jaltelio.DST.Ioc.Extensions;
+using Jaltelio.DST.Presentation.ViewModels;
+using Jaltelio.DST.Presentation.ViewModels.Dialog;
+using Jaltelio.DST.Presentation.ViewServices;
+using Jaltelio.DST.Services.Simulation;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Jaltelio.DST.Tests
+{
+    public class ApplicationPagesTests
+    {
+        // Stands in for the main window's dialog services: answers dialogs and message boxes as the test's user would.
+        // (A proxy, so that no class names the WPF window of IDialogServices.ShowOkMessageBoxAsync.)
+        private class Dialogs : RealProxy
+        {
+            public Dialogs()
+                : base(typeof(IDialogServices))
+            {
+            }
+
+            public Func<IDialogViewModel, Task<bool>> Answer { get; set; }
+
+            public bool YesNo { get; set; } = true;
+
+            public string FilePath { get; set; }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                var call = (IMethodCallMessage)message;
+                object result;
+                switch (call.MethodName)
+                {
+                    case "ShowDialogAsync":
+                        result = this.AnswerAsync((IDialogViewModel)call.Args[0]);
+                        break;
+                    case "ShowYesNoMessageBoxAsync":
+                    case "ShowOkCancelMessageBoxAsync":
+                        result = Task.FromResult(this.YesNo);
+                        break;
+                    case "ShowSaveFileDialogAsync":
+                        result = Task.FromResult(this.FilePath);
+                        break;
+                    case "ShowOpenFileDialogAsync":
+                        result = Task.FromResult<IEnumerable<string>>(new[] { this.FilePath });
+                        break;
+                    default:
+                        result = Task.CompletedTask;
+                        break;
+                }
+
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
+
+            private async Task<bool> AnswerAsync(IDialogViewModel viewModel)
+            {
+                await ((ViewModelBase)viewModel).IsReadyAsync;
+                return await this.Answer(viewModel);
+            }
+        }
+
+        private static async Task<(IContainer container, MainWindowViewModel mainWindow, Dialogs dialogs)> StartAsync(string userDataRoot)
+        {
+            var dialogs = new Dialogs();
+            var builder = new ContainerBuilder();
+            builder.RegisterCatalog(new ComponentCatalogBuilder().ScanApplication("^Jaltelio.*$").Build());
+            builder.RegisterInstance((IDialogServices)dialogs.GetTransparentProxy());
+            var container = builder.Build();
+
+            var contentServices = container.Resolve<IContentServices>();
+            contentServices.Initialize(CommonServicesTests.FindContent());
+            container.Resolve<IEnvironmentServices>().RegisterPath("user-data-root", userDataRoot);
+            container.Resolve<ILanguageServices>().Initialize(typeof(LanguageStrings), contentServices.GetContentDirectory("Languages"));
+            await container.Resolve<IProductServices>().InitializeAsync();
+            await container.Resolve<ISiteServices>().InitializeAsync();
+            await container.Resolve<IActivityServices>().InitializeAsync();
+            await container.Resolve<IFirmwareServices>().InitializeAsync();
+            await container.Resolve<ISimulationServices>().InitializeAsync();
+
+            var mainWindow = container.Resolve<MainWindowViewModel>();
+            await mainWindow.IsReadyAsync;
+            await WaitUntil(() => mainWindow.CurrentWorkspaceAreaViewModel is MySitesWorkspaceAreaViewModel);
+            await CurrentAsync<MySitesWorkspaceAreaViewModel>(mainWindow);
+            return (container, mainWindow, dialogs);
+        }
+
+        private static async Task<T> CurrentAsync<T>(MainWindowViewModel mainWindow)
+        {
+            var page = Assert.IsType<T>(mainWindow.CurrentWorkspaceAreaViewModel);
+            await ((ViewModelBase)(object)page).IsReadyAsync;
+            return page;
+        }
+
+        private static string ReadShared(string path)
+        {
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        private static async Task WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 300 && !condition(); i++)
+                await Task.Delay(10);
+
+            Assert.True(condition());
+        }
+
+        private static Task<JToken> RunAsync(IContainer container, string contextPath, string command, JToken input = null)
+        {
+            return container.Resolve<IAutomationServices>().GetContext(contextPath).GetCommand(command).ExecuteAsync(input);
+        }
+
+        private static string NewFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "dst-pages-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        // J11, J17, J24, J25, J28: the connect dialog (concertor_6020 preselected) connects a simulated product and lands on its device page;
+        // the site page lists it; an activity opens as a page; disconnecting leaves the device page.
+        [Fact]
+        public async Task ConnectingASimulatedProductLandsOnItsDevicePage()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            dialogs.Answer = async viewModel =>
+            {
+                var connect = (ConnectDeviceDialogViewModel)viewModel;
+                Assert.Equal("concertor_6020", connect.SelectedProductMeta.Id);
+                // (pim_001: the messages activity of concertor_6020's layout holds a WPF brush, which Mono cannot load.)
+                var product = connect.AllFormPropertyViewModels.Single(p => p.Model.Category == "product");
+                product.Value = product.Model.Options.Cast<SelectableOption<IProductMeta>>().Single(o => o.Value.Id == "pim_001");
+                connect.IsSimulated = true;
+                Assert.True(connect.CreateConnectionMethod().IsSimulated);
+                return true;
+            };
+
+            Assert.True(await mainWindow.ConnectToDeviceAsync());
+
+            var devicePage = await CurrentAsync<DeviceWorkspaceAreaViewModel>(mainWindow);
+            Assert.True(devicePage.IsConnected);
+            Assert.Equal("pim_001", devicePage.Model.Product.Meta.Id);
+            Assert.NotNull(devicePage.RootLayoutContainerViewModel);
+
+            IEnumerable<ProductLayoutContainerViewModel> All(ProductLayoutContainerViewModel c) => new[] { c }.Concat(c.ChildContainersViewModels.SelectMany(All));
+            var usage = All(devicePage.RootLayoutContainerViewModel).Select(c => c.ActivityUsageViewModel).FirstOrDefault(u => u?.Model.Mode == ActivityMode.Page);
+            Assert.NotNull(usage);
+            await devicePage.OpenActivityAsync(usage.Model);
+            var activityPage = Assert.IsType<ActivityHostWorkspaceAreaViewModel>(mainWindow.CurrentWorkspaceAreaViewModel);
+            Assert.Same(usage.Model, activityPage.Model);
+            Assert.True(await mainWindow.PopWorkspaceAreaViewModelAsync(true));
+
+            await mainWindow.PopWorkspaceAreaViewModelAsync(false);
+            var sitePage = await CurrentAsync<SiteWorkspaceAreaViewModel>(mainWindow);
+            await WaitUntil(() => sitePage.DeviceInfoViewModels.Any(d => d.Model == devicePage.Model));
+            Assert.True(sitePage.DeviceInfoViewModels.Single(d => d.Model == devicePage.Model).IsConnected);
+
+            await mainWindow.PushWorkspaceAreaViewModelAsync(devicePage);
+            devicePage.DisconnectCommand.Execute(null);
+            await WaitUntil(() => !devicePage.Model.IsConnected && mainWindow.CurrentWorkspaceAreaViewModel != devicePage);
+        }
+
+        // J12-J14, J20, J21: a site is created through its dialog (an empty name is refused), renamed and removed.
+        [Fact]
+        public async Task SiteIsCreatedRenamedAndRemovedThroughItsDialogs()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            var sites = container.Resolve<ISiteServices>();
+            var name = "Plant " + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+            dialogs.Answer = async viewModel =>
+            {
+                var create = (CreateSiteDialogViewModel)viewModel;
+                var field = create.AllFormPropertyViewModels.Single();
+                field.Value = "";
+                Assert.False(create.OkCommand.CanExecute(null));
+                field.Value = name;
+                Assert.True(create.OkCommand.CanExecute(null));
+                return true;
+            };
+            await RunAsync(container, "sites-page", "create-site");
+            var site = sites.GetSites(true).Single(s => s.Name == name);
+
+            await RunAsync(container, "sites-page", "open-site", site.Id);
+            await CurrentAsync<SiteWorkspaceAreaViewModel>(mainWindow);
+            dialogs.Answer = async viewModel =>
+            {
+                ((RenameDialogViewModel)viewModel).AllFormPropertyViewModels.Single().Value = name + " renamed";
+                return true;
+            };
+            await RunAsync(container, "site-page." + site.Id, "rename-site");
+            Assert.Equal(name + " renamed", sites.GetSites(true).Single(s => s.Id == site.Id).Name);
+
+            await RunAsync(container, "site-page." + site.Id, "remove-site");
+            Assert.DoesNotContain(sites.GetSites(true), s => s.Id == site.Id);
+            Assert.IsType<MySitesWorkspaceAreaViewModel>(mainWindow.CurrentWorkspaceAreaViewModel);
+        }
+
+        // J37: the package manager imports a package file and lists it under its product.
+        [Fact]
+        public async Task PackageManagerImportsAPackage()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            var name = "pages-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            dialogs.FilePath = FirmwareTests.MakePackage(NewFolder(), name);
+
+            Assert.True(await mainWindow.ShowPackageManagerAsync());
+            var packageManager = await CurrentAsync<PackageManagerWorkspaceAreaViewModel>(mainWindow);
+            await RunAsync(container, "package-manager-page", "import-firmware-package");
+
+            await WaitUntil(() => packageManager.ProductCategoryViewModels.SelectMany(c => c.FirmwarePackageViewModels).Any(p => p.Model.Name == name));
+            Assert.Contains(container.Resolve<IFirmwareServices>().GetFirmwarePackages(), p => p.Name == name);
+        }
+
+        // J40: the UI scaling set on the settings page is kept for the next start.
+        [Fact]
+        public async Task SettingsPageKeepsTheUIScaling()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            var before = container.Resolve<IApplicationServices>().UIScaling;
+            try
+            {
+                Assert.True(await mainWindow.ShowSettingsAsync());
+                var settings = await CurrentAsync<SettingsWorkspaceAreaViewModel>(mainWindow);
+                settings.DefaultFormPropertyViewModels.Single(p => p.Name == "UIScaling").Value = "1.5";
+
+                var next = await StartAsync(NewFolder());
+                Assert.Equal(1.5, next.container.Resolve<IApplicationServices>().UIScaling);
+            }
+            finally
+            {
+                container.Resolve<IApplicationServices>().UIScaling = before;
+            }
+        }
+
+        // J44: the event-log page exports the items of the chosen types as CSV.
+        [Fact]
+        public async Task EventLogPageExportsCsv()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            await container.Resolve<IEventLogServices>().CreateItemAsync(SystemErrorEventLogItemType.TypeId, "SystemError", DateTime.Now, "pages test",
+                new SystemErrorEventLogItemType.Content { Exception = new InvalidOperationException("Port closed") }, null, null, null);
+            dialogs.FilePath = Path.Combine(NewFolder(), "log.csv");
+            dialogs.YesNo = false;
+
+            Assert.True(await mainWindow.ShowSupportAsync());
+            await CurrentAsync<SupportWorkspaceAreaViewModel>(mainWindow);
+            await RunAsync(container, "support-page", "show-logs");
+            var logPage = await CurrentAsync<LogWorkspaceAreaViewModel>(mainWindow);
+            Assert.NotEmpty(logPage.ItemTypeOptionViewModels);
+            logPage.SelectAllItemTypesCommand.Execute(null);
+            logPage.ExportCommand.Execute(null);
+
+            await WaitUntil(() => File.Exists(dialogs.FilePath) && ReadShared(dialogs.FilePath).Contains("pages test"));
+        }
+    }
+}

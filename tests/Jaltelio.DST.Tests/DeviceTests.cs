@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Autofac;
+using Jaltelio.DST.Application.Environment;
+using Jaltelio.DST.Framework;
+using Jaltelio.DST.Framework.Content;
+using Jaltelio.DST.Framework.Contracts;
+using Jaltelio.DST.Framework.Domain;
+using Jaltelio.DST.Framework.Domain.Connectivity;
+using Jaltelio.DST.Framework.Services;
+using Jaltelio.DST.Globalization;
+using Jaltelio.DST.Ioc;
+using Jaltelio.DST.Ioc.Extensions;
+using Jaltelio.DST.Services.Connectivity;
+using Jaltelio.DST.Services.Simulation;
+using Xunit;
+
+namespace Jaltelio.DST.Tests
+{
+    public class DeviceTests
+    {
+        private const string ProductId = "concertor_6020";
+
+        // A container started as DSTApplication starts it, with the user data in a folder of its own.
+        internal static async Task<IContainer> StartAsync(string userDataRoot)
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterCatalog(new ComponentCatalogBuilder().ScanApplication("^Jaltelio.*$").Build());
+            var container = builder.Build();
+
+            var content = container.Resolve<IContentServices>();
+            content.Initialize(CommonServicesTests.FindContent());
+            container.Resolve<IEnvironmentServices>().RegisterPath("user-data-root", userDataRoot);
+            container.Resolve<ILanguageServices>().Initialize(typeof(LanguageStrings), content.GetContentDirectory("Languages"));
+
+            await container.Resolve<IProductServices>().InitializeAsync();
+            await container.Resolve<ISiteServices>().InitializeAsync();
+            await container.Resolve<ISimulationServices>().InitializeAsync();
+            return container;
+        }
+
+        internal static string NewUserDataRoot() => Path.Combine(Path.GetTempPath(), "dst-tests-" + Guid.NewGuid().ToString("N"));
+
+        private sealed class SimulatedDevice : IDisposable
+        {
+            public IContainer Container;
+            public IDeviceServices Devices;
+            public ISimulator Simulator;
+            public IDevice Device;
+            public string Root;
+
+            public async Task<double> ReadRawAsync(string name) => Convert.ToDouble((await Simulator.ReadValuesAsync(new[] { name })).Single().Value);
+
+            public Task WriteRawAsync(string name, object value) => Simulator.WriteValuesAsync(new[] { new DeviceElementValue(name, value) });
+
+            public void Dispose()
+            {
+                Devices.DeleteAllDevicesAsync().Wait();
+                Container.Resolve<ISimulationServices>().DeleteSimulatorAsync(Simulator).Wait();
+                Container.Dispose();
+                if (Directory.Exists(Root))
+                {
+                    Directory.Delete(Root, true);
+                }
+            }
+        }
+
+        // Connects a simulated concertor_6020 the way the connect dialog does: product meta, bus, protocol, simulated method.
+        private static async Task<SimulatedDevice> ConnectAsync(List<string> serviceEvents = null)
+        {
+            var root = NewUserDataRoot();
+            var container = await StartAsync(root);
+            var products = container.Resolve<IProductServices>();
+            await products.CreateProduct(products.GetProductMeta(ProductId), "Default");
+            var simulator = await container.Resolve<ISimulationServices>().CreateSimulatorAsync("test", ProductId);
+
+            var devices = container.Resolve<IDeviceServices>();
+            if (serviceEvents != null)
+            {
+                devices.DeviceCreated += (s, e) => serviceEvents.Add("created");
+                devices.DeviceConnected += (s, e) => serviceEvents.Add("connected");
+                devices.DeviceDisconnected += (s, e) => serviceEvents.Add("disconnected");
+                devices.DeviceDeleted += (s, e) => serviceEvents.Add("deleted");
+            }
+
+            var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = "test", BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
+            var device = await devices.GenerateDeviceAsync(products.GetProductMeta(ProductId), BusType.Serial, ProtocolType.Modbus, method, System.Threading.CancellationToken.None);
+            return new SimulatedDevice { Container = container, Devices = devices, Simulator = simulator, Device = device, Root = root };
+        }
+
+        private static async Task WaitUntilAsync(Func<bool> condition)
+        {
+            for (var i = 0; i < 50 && !condition(); i++)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public async Task SimulatedDeviceConnectsReadsSubmitsEditsAndDisconnects()
+        {
+            var serviceEvents = new List<string>();
+            using (var s = await ConnectAsync(serviceEvents))
+            {
+                var device = s.Device;
+                Assert.True(device.IsConnected);
+                Assert.True(device.IsConnectedToSimulator);
+                Assert.Equal(s.Simulator.SerialNumber, device.SerialNumber);
+                Assert.Equal("Default", device.Product.Version);
+                Assert.Equal(new[] { "created", "connected" }, serviceEvents);
+                Assert.True(device.Session.IsLive);
+                Assert.Equal(1, await s.ReadRawAsync("RemoteControl"));  // did-connect ran its sequence
+
+                Assert.True(await device.UpdateElementsAsync(new[] { "MaxSpeed", "StatusMessage" }, TimeSpan.Zero));
+                Assert.Equal(50.0, device.GetElement("MaxSpeed").CurrentValue);
+
+                device.GetElement("MaxSpeed").EditedValue = 45.5;
+                Assert.Single(device.ModifiedElements);
+                var result = await device.SubmitEditedValuesAsync();
+                Assert.True(result.successful);
+                Assert.Empty(device.ModifiedElements);
+                Assert.Equal(455, await s.ReadRawAsync("MaxSpeed"));
+
+                await s.WriteRawAsync("MaxSpeed", 300);
+                Assert.True(await device.UpdateElementsAsync(new[] { "MaxSpeed" }, TimeSpan.Zero));
+                Assert.Equal(30.0, device.GetElement("MaxSpeed").CurrentValue);
+
+                // Exclusive mode holds back reads that do not override it.
+                await device.RequestExclusiveModeAsync(true);
+                Assert.False(await device.UpdateElementsAsync(new[] { "MaxSpeed" }, TimeSpan.Zero));
+                Assert.True(await device.UpdateElementsAsync(new[] { "MaxSpeed" }, TimeSpan.Zero, true));
+                await device.RequestExclusiveModeAsync(false);
+
+                DeviceDisconnectedEventArgs disconnected = null;
+                device.Disconnected += (sender, e) => disconnected = e;
+                await device.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
+                Assert.Equal(DeviceDisconnectionReason.ManualDisconnect, disconnected.Reason);
+                Assert.False(device.IsConnected);
+                Assert.False(device.Session.IsLive);
+                Assert.Equal(0, await s.ReadRawAsync("RemoteControl"));  // will-disconnect ran its sequence
+                Assert.Contains("disconnected", serviceEvents);
+
+                await s.Devices.DeleteDeviceAsync(device.SiteId, device.Id);
+                Assert.Equal("deleted", serviceEvents.Last());
+                Assert.False(s.Devices.TryGetExistingDeviceAsync(out _, device.Id));
+            }
+        }
+
+        [Fact]
+        public async Task AlarmFromTheDeviceIsListedAndItsResetterRunsTheResetSequence()
+        {
+            using (var s = await ConnectAsync())
+            {
+                var device = s.Device;
+                await s.WriteRawAsync("AlarmCode", 2);
+                await WaitUntilAsync(() => device.Alarms.Any(a => a.CurrentCode != null));
+                Assert.Equal("A02", device.Alarms.Single(a => a.CurrentCode != null).CurrentCode.Code);
+                Assert.True(device.IsAlertAvailable(Alert.Notification));
+
+                var resetter = device.Product.GetAlarmResetter("reset");
+                await device.RaiseEventAsync(resetter.Event.EventName, resetter.Event.Target);
+                Assert.Equal(1, await s.ReadRawAsync("AlarmReset"));
+
+                // The pump clears its code once reset; the device's list follows.
+                await s.WriteRawAsync("AlarmCode", 0);
+                await WaitUntilAsync(() => device.Alarms.All(a => a.CurrentCode == null));
+                Assert.False(device.IsAlertAvailable(Alert.Notification));
+            }
+        }
+
+        [Fact]
+        public async Task DeviceOfAnotherProductIsRefusedAndAnOperationRunsByName()
+        {
+            using (var s = await ConnectAsync())
+            {
+                var device = s.Device;
+                await device.InvokeOperationAsync("disconnect", null, false);
+                Assert.False(device.IsConnected);
+
+                // The same simulator now answers as another product: connecting concertor_6020 to it is refused.
+                await s.WriteRawAsync("ProductCode", 6021);
+                var products = s.Container.Resolve<IProductServices>();
+                var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = s.Simulator.SerialNumber, BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
+                var exception = await Assert.ThrowsAsync<DeviceConnectionFailedException>(() => s.Devices.GenerateDeviceAsync(products.GetProductMeta(ProductId), BusType.Serial, ProtocolType.Modbus, method, System.Threading.CancellationToken.None));
+                Assert.Equal(DeviceConnectionFailure.ProductMismatch, exception.Failure);
+                Assert.Empty(s.Devices.GetConnectedDevices());
+
+                var failures = new EventLogQuery();
+                failures.TypeIds.Add("device-connection");
+                Assert.Contains(s.Container.Resolve<IEventLogServices>().FindItems(failures), i => ((DeviceConnectionEventLogItemType.Content)i.Content).Failure == DeviceConnectionFailure.ProductMismatch);
+            }
+        }
+
+        [Fact]
+        public async Task ConditionsCombineAndCompareVersionsNumerically()
+        {
+            using (var s = await ConnectAsync())
+            {
+                var device = s.Device;
+                await device.UpdateElementsAsync(new[] { "MaxSpeed", "SoftwareVersionMajor" }, TimeSpan.Zero);
+
+                DeviceElementCondition Condition(string json) => new DeviceElementCondition(Newtonsoft.Json.JsonConvert.DeserializeObject<DeviceElementConditionContract>(json));
+
+                Assert.True(device.EvaluateConditions(new[] { Condition("{ element: 'MaxSpeed', operator: 'GreaterThan', value: 40 }") }));
+                Assert.False(device.EvaluateConditions(new[] { Condition("{ element: 'MaxSpeed', operator: 'LessThanOrequal', value: 40 }") }));
+                Assert.True(device.EvaluateConditions(new[] { Condition("{ operator: 'Or', conditions: [ { element: 'MaxSpeed', operator: 'Equal', value: 1 }, { element: 'SoftwareVersionMajor', operator: 'Equal', value: 1 } ] }") }));
+                Assert.True(device.EvaluateConditions(new[] { Condition("{ operator: 'Not', conditions: [ { element: 'MaxSpeed', operator: 'Equal', value: 1 } ] }") }));
+                Assert.Null(device.EvaluateConditions(new[] { Condition("{ element: 'TripCode', operator: 'Equal', value: 0 }") }));  // never read
+                Assert.True(device.EvaluateConditions(new[] { Condition("{ conditionType: 'Version', left: { type: 'Constant', value: '1.0.10' }, operator: 'GreaterThan', value: '1.0.9' }") }));
+            }
+        }
+
+        [Fact]
+        public async Task PareoEventLogRecordsAreDecodedBigEndian()
+        {
+            var input = Path.GetTempFileName();
+            var output = Path.GetTempFileName();
+            try
+            {
+                // timestamp 2021-01-01 00:00:00, event 0 (pump running), 300 starts, 1200 h
+                File.WriteAllBytes(input, new byte[] { 0x5F, 0xEE, 0x66, 0x00, 0x00, 0x01, 0x2C, 0x04, 0xB0 });
+                File.Delete(output);
+                var builder = new ContainerBuilder();
+                builder.RegisterCatalog(new ComponentCatalogBuilder().ScanApplication("^Jaltelio.*$").Build());
+                using (var container = builder.Build())
+                {
+                    await container.Resolve<IAlarmLogServices>().DecodePareoLog(input, output, "event");
+                }
+
+                Assert.Equal("2021/01/01, 00:00:00, pump running, 300 starts, 1200 h", File.ReadAllLines(output).Single());
+            }
+            finally
+            {
+                File.Delete(input);
+                File.Delete(output);
+            }
+        }
+    }
+}
