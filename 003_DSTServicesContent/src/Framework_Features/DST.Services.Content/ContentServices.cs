@@ -39,8 +39,7 @@ namespace Jaltelio.DST.Framework.Content
         {
             if (contentDirectory == null)
             {
-                var path = FileHelper.Get(Assembly.GetEntryAssembly().Location);
-                var directory = path.Directory;
+                var directory = new DirectoryInfo(System.AppDomain.CurrentDomain.BaseDirectory);
                 this.contentDirectory = this.FindContentDirectory(directory, "Content");
                 this.devContentDirectory = this.FindContentDirectory(directory, "DevContent");
             }

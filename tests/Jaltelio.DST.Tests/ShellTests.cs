@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Security;
+using System.Threading.Tasks;
+using Autofac;
+using Jaltelio.DST.Application;
+using Jaltelio.DST.Application.Hosting;
+using Jaltelio.DST.Application.ViewModels;
+using Jaltelio.DST.Framework;
+using Jaltelio.DST.Framework.Services;
+using Jaltelio.DST.Ioc;
+using Jaltelio.DST.Logging;
+using Jaltelio.DST.Presentation.ViewModels;
+using Jaltelio.DST.Presentation.ViewModels.Dialog;
+using Jaltelio.DST.Presentation.ViewServices;
+using Xunit;
+
+namespace Jaltelio.DST.Tests
+{
+    public class ShellTests
+    {
+        // The main window's WPF services, replaced by a double that answers every dialog with "no" / "cancel".
+        [Export(typeof(IDialogServices), typeof(IDispatcherServices), typeof(IWindowServices), LifeStyle = ComponentLifeStyle.Singleton, AsSelf = true)]
+        public class WindowServicesDouble : IDialogServices, IDispatcherServices, IWindowServices
+        {
+            public readonly List<object> Shown = new List<object>();
+
+            public Task<string> ShowSaveFileDialogAsync(string filter, string key, string initialDirectoryPath = null, string extension = null, string fileName = null) => Task.FromResult<string>(null);
+            public Task<IEnumerable<string>> ShowOpenFileDialogAsync(string filter, string key, bool allowMultipleFiles = false, string initialDirectoryPath = null, string extension = null) => Task.FromResult<IEnumerable<string>>(null);
+            public Task<string> ShowFolderBrowserDialogAsync(string key, string initialDirectoryPath = null) => Task.FromResult<string>(null);
+            public Task<bool> ShowYesNoMessageBoxAsync(string title, string message, MessageBoxIcon icon) => Answer(title, false);
+            public Task<bool?> ShowYesNoCancelMessageBoxAsync(string title, string message, MessageBoxIcon icon) => Answer(title, (bool?)null);
+            public Task ShowOkMessageBoxAsync(string title, string message, MessageBoxIcon icon) => Answer(title, true);
+            public Task ShowOkMessageBoxAsync(object owner, string title, string message, MessageBoxIcon icon) => Answer(title, true);
+            public Task<SecureString> ShowEnterPasswordDialogAsync(string title) => Answer(title, (SecureString)null);
+            public Task<bool> ShowDialogAsync(IDialogViewModel viewModel, string groupBoxTitle = null, bool hasCancelButton = true) => Answer(viewModel, false);
+            public Task<bool> ShowOkCancelMessageBoxAsync(string title, string message, MessageBoxIcon icon) => Answer(title, false);
+            public Task<TResult> InvokeAsync<TResult>(Func<TResult> operation) => Task.FromResult(operation());
+            public Task InvokeAsync(Func<Task> operation) => operation();
+            public Task<TResult> InvokeAsync<TResult>(Func<Task<TResult>> operation) => operation();
+            public bool IsReady => true;
+            public event EventHandler Ready;
+            public event CancelEventHandler Closing;
+            public void Close() { }
+            public object OpenChildWindow(IViewModel viewModel, string titleStringId = null) => null;
+
+            private Task<T> Answer<T>(object shown, T answer)
+            {
+                lock (Shown) Shown.Add(shown);
+                return Task.FromResult(answer);
+            }
+        }
+
+        // A page that records its activations and may refuse to be left.
+        [Export]
+        public class TestPage : WorkspaceAreaViewModel
+        {
+            public readonly List<string> Steps = new List<string>();
+            public bool RefusesToLeave;
+            public override string Caption => "Test";
+            public override bool ShouldDisposeWhenPopped => true;
+            protected override async Task OnActivatedAsync() => Steps.Add("active");
+            protected override async Task<bool> OnInactivatedAsync(bool isPopped) { Steps.Add(isPopped ? "popped" : "covered"); return !(isPopped && RefusesToLeave); }
+        }
+
+        private sealed class Host : IApplicationHost
+        {
+            public Task ForceShutdown(int exitCode) => Task.CompletedTask;
+        }
+
+        // The program started as WindowsApplicationHost starts it; its main window view model as MainWindow gets it.
+        private static readonly Lazy<(IApplication App, MainWindowViewModel MainWindow)> started = new Lazy<(IApplication, MainWindowViewModel)>(() =>
+        {
+            // The log folder is a Windows path, relative here: keep it in the output folder.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            var application = (IApplication)Activator.CreateInstance(typeof(DSTApplication), true);
+            Assert.True(application.Initialize(new Host()));
+            return (application, application.Container.Resolve<MainWindowViewModel>());
+        });
+
+        private static async Task UntilAsync(Func<bool> condition)
+        {
+            for (var i = 0; i < 200 && !condition(); i++)
+                await Task.Delay(50);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public async Task StartShowsTheNavigationPaneAndTheMySitesPage()
+        {
+            var mainWindow = started.Value.MainWindow;
+            await UntilAsync(() => mainWindow.CurrentWorkspaceAreaViewModel is MySitesWorkspaceAreaViewModel);
+
+            Assert.Equal(new[] { "connect", "sites", "package-manager", "settings", "support" }, mainWindow.NavigationPaneViewModel.MenuItemViewModels.Select(i => i.Name));
+        }
+
+        [Fact]
+        public async Task PagesArePushedPoppedAndLeftOnlyWhenAllowed()
+        {
+            var mainWindow = started.Value.MainWindow;
+            Assert.True(await mainWindow.ShowSettingsAsync());
+            var root = mainWindow.CurrentWorkspaceAreaViewModel;
+            var page = started.Value.App.Container.Resolve<TestPage>();
+            var top = started.Value.App.Container.Resolve<TestPage>();
+
+            await mainWindow.PushWorkspaceAreaViewModelAsync(page);
+            await mainWindow.PushWorkspaceAreaViewModelAsync(top);
+            Assert.False(root.IsActive);
+            Assert.Equal(new[] { "active", "covered" }, page.Steps);
+            Assert.Equal(5, mainWindow.BreadcrumbViewModels.Count());
+
+            // The breadcrumb's first item pops back to its page; a page that refuses stays unless forced.
+            top.RefusesToLeave = true;
+            mainWindow.BreadcrumbViewModels.OfType<BreadcrumbItemViewModel>().First().GotoCommand.Execute(null);
+            await Task.Delay(200);
+            Assert.Same(top, mainWindow.CurrentWorkspaceAreaViewModel);
+            Assert.False(await mainWindow.PopWorkspaceAreaViewModelAsync(false));
+            Assert.True(await mainWindow.PopWorkspaceAreaViewModelAsync(true));
+            Assert.True(top.IsDisposed);
+            Assert.Equal(new[] { "active", "covered", "active" }, page.Steps);
+
+            mainWindow.BreadcrumbViewModels.OfType<BreadcrumbItemViewModel>().First().GotoCommand.Execute(null);
+            await UntilAsync(() => mainWindow.CurrentWorkspaceAreaViewModel == root && root.IsActive);
+            Assert.True(page.IsDisposed);
+        }
+
+        [Fact]
+        public async Task ConnectShowsTheConnectDialog()
+        {
+            var mainWindow = started.Value.MainWindow;
+            var dialogs = started.Value.App.Container.Resolve<WindowServicesDouble>();
+
+            Assert.False(await mainWindow.ConnectToDeviceAsync());
+            Assert.Contains(dialogs.Shown, d => d is ConnectDeviceDialogViewModel);
+        }
+
+        [Fact]
+        public async Task AnErrorLoggedBecomesASystemErrorEvent()
+        {
+            var events = started.Value.App.Container.Resolve<IEventLogServices>();
+            LogManager.Current.GetLogger<ShellTests>().Error("shell-test-error");
+
+            var query = new EventLogQuery();
+            query.TypeIds.Add("system-error");
+            await UntilAsync(() => events.FindItems(query).Any(i => i.Comment == "shell-test-error"));
+        }
+    }
+}
