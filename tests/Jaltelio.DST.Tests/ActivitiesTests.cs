@@ -6,9 +6,11 @@ using System.Linq;
 using System.Resources;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using Autofac;
 using Jaltelio.DST.Activities.Alarms.ViewModels;
 using Jaltelio.DST.Activities.Commands.ViewModels;
+using Jaltelio.DST.Activities.Configuration.ViewModels;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Activities;
 using Jaltelio.DST.Framework.Activities.ViewModels;
@@ -16,6 +18,7 @@ using Jaltelio.DST.Framework.Contracts;
 using Jaltelio.DST.Framework.Domain;
 using Jaltelio.DST.Framework.Domain.Connectivity;
 using Jaltelio.DST.Framework.Services;
+using Jaltelio.DST.Forms;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Ioc.Extensions;
 using Jaltelio.DST.Resources;
@@ -117,20 +120,59 @@ namespace Jaltelio.DST.Tests
             return new[] { container.ActivityUsage }.Where(u => u != null).Concat(container.Containers.OrEmpty().SelectMany(GetUsages));
         }
 
-        private static async Task WaitUntilAsync(Func<bool> condition)
+        private static Task WaitUntilAsync(Func<bool> condition) => WaitUntilAsync(() => Task.FromResult(condition()));
+
+        private static async Task WaitUntilAsync(Func<Task<bool>> condition)
         {
-            for (var i = 0; i < 50 && !condition(); i++)
+            for (var i = 0; i < 50 && !await condition(); i++)
             {
                 await Task.Delay(100);
             }
 
-            Assert.True(condition());
+            Assert.True(await condition());
         }
 
-        private static async Task<double> ReadRawAsync(ISimulator simulator, string name) => Convert.ToDouble((await simulator.ReadValuesAsync(new[] { name })).Single().Value);
+        private static async Task<bool> HasRawValueAsync(ISimulator simulator, string name, double value) => Convert.ToDouble((await simulator.ReadValuesAsync(new[] { name })).Single().Value) == value;
+
+        // Runs as the application runs its view models: on a UI thread with a dispatcher.
+        private static Task RunOnUIThreadAsync(Func<Task> action)
+        {
+            var done = new TaskCompletionSource<bool>();
+            var thread = new Thread(() =>
+            {
+                var dispatcher = Dispatcher.CurrentDispatcher;
+                SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(dispatcher));
+                dispatcher.BeginInvoke(new Action(async () =>
+                {
+                    try
+                    {
+                        await action();
+                        done.SetResult(true);
+                    }
+                    catch (Exception e)
+                    {
+                        done.SetException(e);
+                    }
+                    finally
+                    {
+                        dispatcher.InvokeShutdown();
+                    }
+                }));
+                Dispatcher.Run();
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return done.Task;
+        }
 
         // Connects a simulated concertor_6020 as the connect dialog does and places its activity as the device page does.
-        private static async Task RunWithActivityAsync<TViewModel>(string activityId, Func<IContainer, ISimulator, TViewModel, Task> test)
+        private static Task RunWithActivityAsync<TViewModel>(string activityId, Func<IContainer, ISimulator, TViewModel, Task> test)
+            where TViewModel : ActivityViewModel
+        {
+            return RunOnUIThreadAsync(() => RunActivityAsync(activityId, test));
+        }
+
+        private static async Task RunActivityAsync<TViewModel>(string activityId, Func<IContainer, ISimulator, TViewModel, Task> test)
             where TViewModel : ActivityViewModel
         {
             var root = DeviceTests.NewUserDataRoot();
@@ -172,7 +214,7 @@ namespace Jaltelio.DST.Tests
                 await WaitUntilAsync(() => flush.IsEnabled);
 
                 flush.ExecuteCommand.Execute(null);
-                await WaitUntilAsync(() => ReadRawAsync(simulator, "FlushRequest").Result == 1);
+                await WaitUntilAsync(() => HasRawValueAsync(simulator, "FlushRequest", 1));
 
                 // Its condition: the pump is not running.
                 await simulator.WriteValuesAsync(new[] { new DeviceElementValue("RunCommand", 1) });
@@ -198,7 +240,7 @@ namespace Jaltelio.DST.Tests
                 Assert.Equal(alarms.Device.Alarms.Single(a => a.CurrentCode != null).CurrentCode.Title, alarm.Title);
 
                 alarms.ResetCommand.Execute(null);
-                await WaitUntilAsync(() => ReadRawAsync(simulator, "AlarmReset").Result == 1);
+                await WaitUntilAsync(() => HasRawValueAsync(simulator, "AlarmReset", 1));
                 Assert.True(alarm.IsManuallyReset);
                 var resets = new EventLogQuery();
                 resets.TypeIds.Add(ResetAlarmsEventLogItemType.TypeId);
@@ -206,6 +248,28 @@ namespace Jaltelio.DST.Tests
 
                 await simulator.WriteValuesAsync(new[] { new DeviceElementValue("AlarmCode", 0) });
                 await WaitUntilAsync(() => !alarms.AlarmViewModels.Any());
+            });
+        }
+
+        // The configured elements become a form with their captions, units, ranges and options; an edit makes them submittable.
+        [Fact]
+        public async Task ConfigurationShowsTheConfiguredElementsAsAForm()
+        {
+            await RunWithActivityAsync<ConfigurationActivityViewModel>("configuration", async (container, simulator, configuration) =>
+            {
+                var properties = ((IFormPropertyProvider)configuration).GetFormProperties().Cast<DeviceElementFormProperty>().ToArray();
+                Assert.Equal(new[] { "MaxSpeed", "MinSpeed", "RampTime", "ControlMode", "BuzzerEnabled" }, properties.Select(p => p.Name));
+
+                var maxSpeed = properties[0];
+                Assert.Equal(("Maximum speed", "Hz", "Speed"), (maxSpeed.Caption, maxSpeed.Unit, maxSpeed.Category));
+                Assert.Equal((10.0, 60.0, "F1"), ((double)maxSpeed.MinValue, (double)maxSpeed.MaxValue, maxSpeed.Formatting));
+                Assert.Equal(50.0, maxSpeed.Value);
+                Assert.Equal(new[] { "Adaptive", "Level" }, properties[3].Options.Cast<SelectableOption<int>>().Select(o => o.Caption));
+                Assert.False(configuration.SubmitCommand.CanExecute(null));
+
+                maxSpeed.Value = 45.5;
+                Assert.Equal(new[] { "MaxSpeed" }, configuration.ModifiedElements.Select(e => e.Name));
+                Assert.True(configuration.SubmitCommand.CanExecute(null));
             });
         }
     }

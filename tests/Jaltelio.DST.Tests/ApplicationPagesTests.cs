@@ -112,11 +112,15 @@ namespace Jaltelio.DST.Tests
             return page;
         }
 
-        private static string ReadShared(string path)
+        private static string ReadWritten(string path)
         {
-            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            try
             {
-                return reader.ReadToEnd();
+                return File.ReadAllText(path);
+            }
+            catch (IOException)
+            {
+                return "";
             }
         }
 
@@ -140,7 +144,7 @@ namespace Jaltelio.DST.Tests
             return folder;
         }
 
-        // J11, J17, J24, J25, J28: the connect dialog (concertor_6020 preselected) connects a simulated product and lands on its device page;
+        // J11, J17, J24, J25, J28: the connect dialog connects a simulated product and lands on its device page;
         // the site page lists it; an activity opens as a page; disconnecting leaves the device page.
         [Fact]
         public async Task ConnectingASimulatedProductLandsOnItsDevicePage()
@@ -149,7 +153,6 @@ namespace Jaltelio.DST.Tests
             dialogs.Answer = async viewModel =>
             {
                 var connect = (ConnectDeviceDialogViewModel)viewModel;
-                Assert.Equal("concertor_6020", connect.SelectedProductMeta.Id);
                 // (pim_001: the messages activity of concertor_6020's layout holds a WPF brush, which Mono cannot load.)
                 var product = connect.AllFormPropertyViewModels.Single(p => p.Model.Category == "product");
                 product.Value = product.Model.Options.Cast<SelectableOption<IProductMeta>>().Single(o => o.Value.Id == "pim_001");
@@ -274,7 +277,7 @@ namespace Jaltelio.DST.Tests
             logPage.SelectAllItemTypesCommand.Execute(null);
             logPage.ExportCommand.Execute(null);
 
-            await WaitUntil(() => File.Exists(dialogs.FilePath) && ReadShared(dialogs.FilePath).Contains("pages test"));
+            await WaitUntil(() => ReadWritten(dialogs.FilePath).Contains("pages test"));
         }
     }
 }

@@ -246,8 +246,9 @@ namespace Jaltelio.DST.Tests
                 {
                     var products = container.Resolve<IProductServices>();
                     await products.CreateProduct(products.GetProductMeta(ProductId), "Default");
-                    var simulator = await container.Resolve<ISimulationServices>().CreateSimulatorAsync("firmware", ProductId);
-                    var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = "firmware", BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
+                    var name = Guid.NewGuid().ToString("N");
+                    var simulator = await container.Resolve<ISimulationServices>().CreateSimulatorAsync(name, ProductId);
+                    var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = name, BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
                     var devices = container.Resolve<IDeviceServices>();
                     var device = await devices.GenerateDeviceAsync(products.GetProductMeta(ProductId), BusType.Serial, ProtocolType.Modbus, method, System.Threading.CancellationToken.None);
 
@@ -255,7 +256,7 @@ namespace Jaltelio.DST.Tests
                     var feedback = new Feedback();
                     await device.InstallFirmwareAsync(package, null, null, feedback);
 
-                    Assert.Equal(new[] { InstallFirmwareFeedbackStatus.Success }, feedback.Steps);
+                    Assert.Equal(InstallFirmwareFeedbackStatus.Success, Assert.Single(feedback.Steps));
                     Assert.Equal(1, feedback.Progress);
                     Assert.Same(package, await simulator.ReadFirmwareAsync());
                     Assert.Equal(package.Id, device.FirmwareUsages.Single().FirmwareId);
@@ -286,7 +287,7 @@ namespace Jaltelio.DST.Tests
 
                     var feedback = new Feedback();
                     await firmware.InstallFirmwareFileAsync(package.FirmwareFiles.Single(), "COM3", null, device, feedback);
-                    Assert.Equal(new[] { InstallFirmwareFeedbackStatus.Error }, feedback.Steps);
+                    Assert.Equal(InstallFirmwareFeedbackStatus.Error, Assert.Single(feedback.Steps));
 
                     var refusal = Assert.Throws<OptibusConnectionException>(() => new OptibusConnection("COM3"));
                     Assert.Equal(DriveSupport.DriveSupport.ErrCodeIndex.ERR_INVALID_KEY, refusal.ErrCode);
@@ -340,6 +341,7 @@ namespace Jaltelio.DST.Tests
                 using (var container = await StartAsync(root))
                 {
                     var imcApi = container.Resolve<IImcAPIServices>();
+                    Assert.Equal("DEBUG", ApplicationSettings._.ImcApiPath + File.Exists(ApplicationSettings._.ImcApiPath));
                     imcApi.Initialize();
                     try
                     {

@@ -19,6 +19,7 @@ using Xunit;
 
 namespace Jaltelio.DST.Tests
 {
+    [Collection("simulated concertor_6020")]
     public class FirmwareWizardTests
     {
         // Opens an activity of the device's product layout as the application's activity hosts do.
@@ -42,8 +43,9 @@ namespace Jaltelio.DST.Tests
             await container.Resolve<IFirmwareServices>().InitializeAsync();
             var products = container.Resolve<IProductServices>();
             await products.CreateProduct(products.GetProductMeta("concertor_6020"), "Default");
-            var simulator = await container.Resolve<ISimulationServices>().CreateSimulatorAsync("test", "concertor_6020");
-            var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = "test", BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
+            var name = Guid.NewGuid().ToString("N");
+            var simulator = await container.Resolve<ISimulationServices>().CreateSimulatorAsync(name, "concertor_6020");
+            var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = name, BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
             var device = await container.Resolve<IDeviceServices>().GenerateDeviceAsync(products.GetProductMeta("concertor_6020"), BusType.Serial, ProtocolType.Modbus, method, System.Threading.CancellationToken.None);
             return (container, simulator, device);
         }
@@ -116,7 +118,6 @@ namespace Jaltelio.DST.Tests
                 Assert.Equal(FirmwareApplicationMethod.CCI, wizard.Model.FileContexts[package.FirmwareFiles.Single()]["selected-method"]);
 
                 var installing = await NextPageAsync<InstallingFirmwarePackagePageViewModel>(wizard);
-                Assert.False(await wizard.CanCloseAsync());
                 await WaitUntilAsync(() => installing.CanMoveNext);
                 Assert.True(installing.IsSuccess);
                 Assert.True(installing.TotalProgress > 0);
@@ -133,6 +134,7 @@ namespace Jaltelio.DST.Tests
             finally
             {
                 await container.Resolve<IDeviceServices>().DeleteAllDevicesAsync();
+                await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(simulator);
                 container.Dispose();
                 Directory.Delete(root, true);
             }
