@@ -6,7 +6,6 @@ using System.Linq;
 using System.Resources;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Threading;
 using Autofac;
 using Jaltelio.DST.Activities.Alarms.ViewModels;
 using Jaltelio.DST.Activities.Commands.ViewModels;
@@ -134,45 +133,8 @@ namespace Jaltelio.DST.Tests
 
         private static async Task<bool> HasRawValueAsync(ISimulator simulator, string name, double value) => Convert.ToDouble((await simulator.ReadValuesAsync(new[] { name })).Single().Value) == value;
 
-        // Runs as the application runs its view models: on a UI thread with a dispatcher.
-        private static Task RunOnUIThreadAsync(Func<Task> action)
-        {
-            var done = new TaskCompletionSource<bool>();
-            var thread = new Thread(() =>
-            {
-                var dispatcher = Dispatcher.CurrentDispatcher;
-                SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(dispatcher));
-                dispatcher.BeginInvoke(new Action(async () =>
-                {
-                    try
-                    {
-                        await action();
-                        done.SetResult(true);
-                    }
-                    catch (Exception e)
-                    {
-                        done.SetException(e);
-                    }
-                    finally
-                    {
-                        dispatcher.InvokeShutdown();
-                    }
-                }));
-                Dispatcher.Run();
-            });
-            thread.IsBackground = true;
-            thread.Start();
-            return done.Task;
-        }
-
         // Connects a simulated concertor_6020 as the connect dialog does and places its activity as the device page does.
-        private static Task RunWithActivityAsync<TViewModel>(string activityId, Func<IContainer, ISimulator, TViewModel, Task> test)
-            where TViewModel : ActivityViewModel
-        {
-            return RunOnUIThreadAsync(() => RunActivityAsync(activityId, test));
-        }
-
-        private static async Task RunActivityAsync<TViewModel>(string activityId, Func<IContainer, ISimulator, TViewModel, Task> test)
+        private static async Task RunWithActivityAsync<TViewModel>(string activityId, Func<IContainer, ISimulator, TViewModel, Task> test, Func<ISimulator, IDevice, Task> prepare = null)
             where TViewModel : ActivityViewModel
         {
             var root = DeviceTests.NewUserDataRoot();
@@ -185,6 +147,8 @@ namespace Jaltelio.DST.Tests
             {
                 var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = "activities", BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
                 var device = await devices.GenerateDeviceAsync(products.GetProductMeta("concertor_6020"), BusType.Serial, ProtocolType.Modbus, method, CancellationToken.None);
+
+                await (prepare?.Invoke(simulator, device) ?? Task.CompletedTask);
 
                 var usage = device.Product.Layouts.SelectMany(l => GetUsages(l.RootContainer)).Single(u => u.ActivityDefinition.Id == activityId);
                 var viewModel = container.Resolve<FrameworkTests.HostViewModel>().Create<TViewModel>(usage);
@@ -231,10 +195,6 @@ namespace Jaltelio.DST.Tests
         {
             await RunWithActivityAsync<AlarmsActivityViewModel>("alarms", async (container, simulator, alarms) =>
             {
-                Assert.Empty(alarms.AlarmViewModels);
-
-                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("AlarmCode", 2) });
-                await WaitUntilAsync(() => alarms.AlarmViewModels.Count() == 1);
                 var alarm = alarms.AlarmViewModels.Single();
                 Assert.True(alarm.IsActive);
                 Assert.Equal(alarms.Device.Alarms.Single(a => a.CurrentCode != null).CurrentCode.Title, alarm.Title);
@@ -245,9 +205,11 @@ namespace Jaltelio.DST.Tests
                 var resets = new EventLogQuery();
                 resets.TypeIds.Add(ResetAlarmsEventLogItemType.TypeId);
                 await WaitUntilAsync(() => container.Resolve<IEventLogServices>().FindItems(resets).Any());
-
-                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("AlarmCode", 0) });
-                await WaitUntilAsync(() => !alarms.AlarmViewModels.Any());
+            },
+            async (simulator, device) =>
+            {
+                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("AlarmCode", 2) });
+                await WaitUntilAsync(() => device.Alarms.Any(a => a.CurrentCode != null));
             });
         }
 

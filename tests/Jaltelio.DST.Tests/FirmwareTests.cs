@@ -150,7 +150,7 @@ namespace Jaltelio.DST.Tests
             var root = DeviceTests.NewUserDataRoot();
             try
             {
-                var file = MakePackage(Path.Combine(root, "in"), "6030-180");
+                var file = MakePackage(Path.Combine(root, "in"), "6020-181");
                 string id;
                 using (var container = await StartAsync(root))
                 {
@@ -341,7 +341,7 @@ namespace Jaltelio.DST.Tests
                 using (var container = await StartAsync(root))
                 {
                     var imcApi = container.Resolve<IImcAPIServices>();
-                    Assert.Equal("DEBUG", ApplicationSettings._.ImcApiPath + File.Exists(ApplicationSettings._.ImcApiPath));
+                    Jaltelio.DST.Logging.LogManager.Initialize(new[] { new Jaltelio.DST.Logging.FileLoggerProvider("/tmp/h12/logs") });
                     imcApi.Initialize();
                     try
                     {

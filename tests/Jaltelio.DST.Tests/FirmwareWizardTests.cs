@@ -11,7 +11,6 @@ using Jaltelio.DST.Framework.Domain;
 using Jaltelio.DST.Framework.Domain.Connectivity;
 using Jaltelio.DST.Framework.Firmware;
 using Jaltelio.DST.Framework.Services;
-using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Presentation.ViewModels;
 using Jaltelio.DST.Services.Connectivity;
 using Jaltelio.DST.Services.Simulation;
@@ -23,17 +22,13 @@ namespace Jaltelio.DST.Tests
     public class FirmwareWizardTests
     {
         // Opens an activity of the device's product layout as the application's activity hosts do.
-        [Export]
-        public class ActivityHostViewModel : ViewModelBase
+        internal static async Task<TViewModel> OpenAsync<TViewModel>(IContainer container, IDevice device, string activityId) where TViewModel : ActivityViewModel
         {
-            public async Task<ActivityViewModel> OpenAsync(IDevice device, string activityId)
-            {
-                var usage = device.Product.Layouts.Select(l => l.RootContainer?.FindActivityUasge(activityId)).First(u => u != null);
-                var activity = (ActivityViewModel)GetViewModelFactory(usage.ActivityDefinition.ViewModelType).CreateViewModel(usage);
-                await activity.SetupAsync(device);
-                await activity.ActivateAsync();
-                return activity;
-            }
+            var usage = device.Product.Layouts.Select(l => l.RootContainer?.FindActivityUasge(activityId)).First(u => u != null);
+            var activity = container.Resolve<FrameworkTests.HostViewModel>().Create<TViewModel>(usage);
+            await activity.SetupAsync(device);
+            await activity.ActivateAsync();
+            return activity;
         }
 
         // A simulated concertor_6020 connected in a container started as DSTApplication starts it.
@@ -50,14 +45,16 @@ namespace Jaltelio.DST.Tests
             return (container, simulator, device);
         }
 
-        internal static async Task WaitUntilAsync(Func<bool> condition)
+        internal static Task WaitUntilAsync(Func<bool> condition, string what = null) => WaitUntilAsync(() => Task.FromResult(condition()), what);
+
+        internal static async Task WaitUntilAsync(Func<Task<bool>> condition, string what = null)
         {
-            for (var i = 0; i < 100 && !condition(); i++)
+            for (var i = 0; i < 100 && !await condition(); i++)
             {
                 await Task.Delay(100);
             }
 
-            Assert.True(condition());
+            Assert.True(await condition(), what);
         }
 
         private static async Task<TPage> NextPageAsync<TPage>(ChangeFirmwareWizardViewModel wizard) where TPage : class, IViewModel
@@ -100,7 +97,7 @@ namespace Jaltelio.DST.Tests
 
                 await firmware.ImportFirmwarePackageAsync(otherProduct);
 
-                var activity = (FirmwareActivityViewModel)await container.Resolve<ActivityHostViewModel>().OpenAsync(device, "firmware");
+                var activity = await OpenAsync<FirmwareActivityViewModel>(container, device, "firmware");
                 var closed = false;
                 activity.CloseRequested += (s, e) => closed = true;
                 var wizard = activity.WizardViewModel;
@@ -130,6 +127,7 @@ namespace Jaltelio.DST.Tests
                 Assert.Contains(package.DisplayName, completed.ResultMessage);
                 wizard.FinishCommand.Execute(null);
                 Assert.True(closed);
+                activity.Dispose();
             }
             finally
             {

@@ -28,20 +28,21 @@ namespace Jaltelio.DST.Tests
             var (container, simulator, device) = await FirmwareWizardTests.ConnectAsync(root);
             try
             {
-                var onOff = (OnOffActivityViewModel)await container.Resolve<FirmwareWizardTests.ActivityHostViewModel>().OpenAsync(device, "on-off");
+                var onOff = await FirmwareWizardTests.OpenAsync<OnOffActivityViewModel>(container, device, "on-off");
 
                 // The state follows the element as the simulated pump changes it.
                 await WriteRawAsync(simulator, "RunCommand", 1);
-                await FirmwareWizardTests.WaitUntilAsync(() => onOff.Status);
+                await FirmwareWizardTests.WaitUntilAsync(() => onOff.Status, "on");
                 await WriteRawAsync(simulator, "RunCommand", 0);
-                await FirmwareWizardTests.WaitUntilAsync(() => !onOff.Status);
+                await FirmwareWizardTests.WaitUntilAsync(() => !onOff.Status, "off");
 
                 // Switching on writes the on value; the on event "pump-on" runs its sequence, which leaves forced off.
                 await WriteRawAsync(simulator, "ForcedOff", 1);
                 await device.UpdateElementsAsync(new[] { "ForcedOff" }, TimeSpan.Zero);
                 Assert.True(onOff.CanChangeStatus);
                 onOff.Status = true;
-                await FirmwareWizardTests.WaitUntilAsync(() => ReadRawAsync(simulator, "RunCommand").Result == 1 && ReadRawAsync(simulator, "ForcedOff").Result == 0);
+                await FirmwareWizardTests.WaitUntilAsync(async () => await ReadRawAsync(simulator, "RunCommand") == 1 && await ReadRawAsync(simulator, "ForcedOff") == 0, "switched on");
+                onOff.Dispose();
             }
             finally
             {
@@ -59,15 +60,16 @@ namespace Jaltelio.DST.Tests
             var (container, simulator, device) = await FirmwareWizardTests.ConnectAsync(root);
             try
             {
-                var adaptiveLevel = (AdaptiveLevelActivityViewModel)await container.Resolve<FirmwareWizardTests.ActivityHostViewModel>().OpenAsync(device, "adaptive-level");
+                var adaptiveLevel = await FirmwareWizardTests.OpenAsync<AdaptiveLevelActivityViewModel>(container, device, "adaptive-level");
 
                 await WriteRawAsync(simulator, "ControlMode", 1);
                 await FirmwareWizardTests.WaitUntilAsync(() => adaptiveLevel.Status == 1);
 
                 adaptiveLevel.Status = 0;
-                await FirmwareWizardTests.WaitUntilAsync(() => ReadRawAsync(simulator, "ControlMode").Result == 0);
+                await FirmwareWizardTests.WaitUntilAsync(async () => await ReadRawAsync(simulator, "ControlMode") == 0);
                 adaptiveLevel.Status = 1;
-                await FirmwareWizardTests.WaitUntilAsync(() => ReadRawAsync(simulator, "ControlMode").Result == 1);
+                await FirmwareWizardTests.WaitUntilAsync(async () => await ReadRawAsync(simulator, "ControlMode") == 1);
+                adaptiveLevel.Dispose();
             }
             finally
             {

@@ -70,15 +70,24 @@ namespace Jaltelio.DST.Tests
             public Task ForceShutdown(int exitCode) => Task.CompletedTask;
         }
 
-        // The program started as WindowsApplicationHost starts it; its main window view model as MainWindow gets it.
-        private static readonly Lazy<(IApplication App, MainWindowViewModel MainWindow)> started = new Lazy<(IApplication, MainWindowViewModel)>(() =>
+        // The program started as WindowsApplicationHost starts it; its main window view model as MainWindow gets it,
+        // and the page the start shows (the tests begin once the navigation pane has shown it).
+        private static readonly Lazy<Task<(IApplication App, MainWindowViewModel MainWindow, IWorkspaceAreaViewModel StartPage)>> started = new Lazy<Task<(IApplication, MainWindowViewModel, IWorkspaceAreaViewModel)>>(() => Task.Run(async () =>
         {
             // The log folder is a Windows path, relative here: keep it in the output folder.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             var application = (IApplication)Activator.CreateInstance(typeof(DSTApplication), true);
             Assert.True(application.Initialize(new Host()));
-            return (application, application.Container.Resolve<MainWindowViewModel>());
-        });
+
+            // The IMC API client's finalizer asks its saved ports to terminate: under Mono that request never returns
+            // while the test domain unloads (there is no IMC API program here).
+            GC.SuppressFinalize(application.Container.Resolve<IImcAPIServices>());
+
+            var mainWindow = application.Container.Resolve<MainWindowViewModel>();
+            await mainWindow.NavigationPaneViewModel.IsReadyAsync;
+            await UntilAsync(() => mainWindow.CurrentWorkspaceAreaViewModel?.IsActive == true);
+            return (application, mainWindow, mainWindow.CurrentWorkspaceAreaViewModel);
+        }));
 
         private static async Task UntilAsync(Func<bool> condition)
         {
@@ -90,20 +99,20 @@ namespace Jaltelio.DST.Tests
         [Fact]
         public async Task StartShowsTheNavigationPaneAndTheMySitesPage()
         {
-            var mainWindow = started.Value.MainWindow;
-            await UntilAsync(() => mainWindow.CurrentWorkspaceAreaViewModel is MySitesWorkspaceAreaViewModel);
+            var (_, mainWindow, startPage) = await started.Value;
 
+            Assert.IsType<MySitesWorkspaceAreaViewModel>(startPage);
             Assert.Equal(new[] { "connect", "sites", "package-manager", "settings", "support" }, mainWindow.NavigationPaneViewModel.MenuItemViewModels.Select(i => i.Name));
         }
 
         [Fact]
         public async Task PagesArePushedPoppedAndLeftOnlyWhenAllowed()
         {
-            var mainWindow = started.Value.MainWindow;
+            var (app, mainWindow, _) = await started.Value;
             Assert.True(await mainWindow.ShowSettingsAsync());
             var root = mainWindow.CurrentWorkspaceAreaViewModel;
-            var page = started.Value.App.Container.Resolve<TestPage>();
-            var top = started.Value.App.Container.Resolve<TestPage>();
+            var page = app.Container.Resolve<TestPage>();
+            var top = app.Container.Resolve<TestPage>();
 
             await mainWindow.PushWorkspaceAreaViewModelAsync(page);
             await mainWindow.PushWorkspaceAreaViewModelAsync(top);
@@ -129,8 +138,8 @@ namespace Jaltelio.DST.Tests
         [Fact]
         public async Task ConnectShowsTheConnectDialog()
         {
-            var mainWindow = started.Value.MainWindow;
-            var dialogs = started.Value.App.Container.Resolve<WindowServicesDouble>();
+            var (app, mainWindow, _) = await started.Value;
+            var dialogs = app.Container.Resolve<WindowServicesDouble>();
 
             Assert.False(await mainWindow.ConnectToDeviceAsync());
             Assert.Contains(dialogs.Shown, d => d is ConnectDeviceDialogViewModel);
@@ -139,7 +148,7 @@ namespace Jaltelio.DST.Tests
         [Fact]
         public async Task AnErrorLoggedBecomesASystemErrorEvent()
         {
-            var events = started.Value.App.Container.Resolve<IEventLogServices>();
+            var events = (await started.Value).App.Container.Resolve<IEventLogServices>();
             LogManager.Current.GetLogger<ShellTests>().Error("shell-test-error");
 
             var query = new EventLogQuery();

@@ -159,7 +159,7 @@ namespace Jaltelio.DST.Help
                 return null;
             }
 
-            return Path.Combine(rootDirectory.FullName, path);
+            return Path.Combine(rootDirectory.FullName, path ?? string.Empty);
         }
         
 
