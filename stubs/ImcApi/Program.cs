@@ -38,7 +38,6 @@ namespace ImcApi
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
-            Console.WriteLine($"imc_api stand-in listening on http://127.0.0.1:{port}/");
 
             var isRunning = true;
             while (isRunning)

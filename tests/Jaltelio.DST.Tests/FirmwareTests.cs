@@ -44,7 +44,7 @@ namespace Jaltelio.DST.Tests
 
             var application = (JObject)JObject.Parse(File.ReadAllText(Path.Combine(shipped.FullName, "settings.json")))["Application"];
             application["ArtifactoryUrl"] = server.StorageUrl;
-            application["ImcApiPath"] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "imc_api.exe");
+            application["ImcApiPath"] = new Uri(typeof(ImcApi.Program).Assembly.CodeBase).LocalPath;
             var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dst-firmware-settings-" + Guid.NewGuid().ToString("N")));
             File.WriteAllText(Path.Combine(directory.FullName, "firmware.json"), new JObject { ["Application"] = application }.ToString());
             Config.Initialize(null, directory.FullName);
@@ -341,7 +341,6 @@ namespace Jaltelio.DST.Tests
                 using (var container = await StartAsync(root))
                 {
                     var imcApi = container.Resolve<IImcAPIServices>();
-                    Jaltelio.DST.Logging.LogManager.Initialize(new[] { new Jaltelio.DST.Logging.FileLoggerProvider("/tmp/h12/logs") });
                     imcApi.Initialize();
                     try
                     {

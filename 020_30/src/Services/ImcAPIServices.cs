@@ -53,7 +53,10 @@ namespace Jaltelio.DST.Services.Domain.Services
 
         ~ImcAPIServices()
         {
-            TryTerminateServer();
+            if (_port != 0)
+            {
+                TryTerminateServer();
+            }
         }
 
         public void Initialize()
