@@ -41,8 +41,7 @@ namespace Jaltelio.DST.Tests
                 await device.UpdateElementsAsync(new[] { "ForcedOff" }, TimeSpan.Zero);
                 Assert.True(onOff.CanChangeStatus);
                 onOff.Status = true;
-                try { await FirmwareWizardTests.WaitUntilAsync(async () => await ReadRawAsync(simulator, "RunCommand") == 1 && await ReadRawAsync(simulator, "ForcedOff") == 0, "switched on"); }
-                catch (Exception e) { throw new Exception($"DBG RunCommand={await ReadRawAsync(simulator, "RunCommand")} ForcedOff={await ReadRawAsync(simulator, "ForcedOff")} status={onOff.Status} connected={device.CheckConnectionState()} dev={device.GetElement("RunCommand").CurrentValue}/{device.GetElement("ForcedOff").CurrentValue}", e); }
+                await FirmwareWizardTests.WaitUntilAsync(async () => await ReadRawAsync(simulator, "RunCommand") == 1 && await ReadRawAsync(simulator, "ForcedOff") == 0, "switched on");
                 onOff.Dispose();
             }
             finally

@@ -12,6 +12,7 @@ namespace Jaltelio.DST.Framework.Activities.ViewModels
     public abstract class ActivityViewModel : FormViewModelBase<ActivityUsage>
     {
         private bool isActive;
+        private readonly TaskCompletionSource<bool> setupCompletionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         /// <summary>
         /// Raised when the activity asks its host to close it
@@ -57,6 +58,7 @@ namespace Jaltelio.DST.Framework.Activities.ViewModels
             this.Device.Disconnected += this.HandleDeviceDisconnected;
             this.Device.SessionOpened += this.HandleDeviceSessionOpened;
             this.Device.SessionClosed += this.HandleDeviceSessionClosed;
+            this.setupCompletionSource.TrySetResult(true);
         }
 
         /// <summary>
@@ -116,6 +118,16 @@ namespace Jaltelio.DST.Framework.Activities.ViewModels
         /// <returns></returns>
         protected virtual async Task OnSetupAsync(object parameters)
         {
+        }
+
+        /// <summary>
+        /// Becomes ready once set up: the activities' OnReadyAsync use what their OnSetupAsync read from the parameters
+        /// </summary>
+        /// <returns></returns>
+        protected override async Task OnReadyAsync()
+        {
+            await this.setupCompletionSource.Task;
+            await base.OnReadyAsync();
         }
 
         protected virtual async Task OnActivatedAsync()
