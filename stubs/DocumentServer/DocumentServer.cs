@@ -7,36 +7,22 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using PackageServer;
 
 namespace DocumentServer
 {
-    public class DocumentServer : IDisposable
+    public class DocumentServer : LoopbackHttpServer
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly string rootFolder;
 
         public DocumentServer(string rootFolder, int port = 0)
+            : base(port)
         {
             this.rootFolder = Path.GetFullPath(rootFolder);
-            if (port == 0)
-            {
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-            }
-
-            this.Port = port;
-            this.listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            this.listener.Start();
-            Task.Run(() => this.Serve());
+            this.Start();
         }
-
-        public int Port { get; }
 
         // The address the program's setting names, to which it appends the call's name.
         public string Url => $"http://127.0.0.1:{this.Port}/Home/";
@@ -50,32 +36,7 @@ namespace DocumentServer
             }
         }
 
-        private void Serve()
-        {
-            while (this.listener.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = this.listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                try
-                {
-                    this.Handle(context);
-                }
-                catch (Exception e)
-                {
-                    Reply(context, 500, Encoding.UTF8.GetBytes(e.Message), "text/plain");
-                }
-            }
-        }
-
-        private void Handle(HttpListenerContext context)
+        protected override void Handle(HttpListenerContext context)
         {
             var request = context.Request;
             var documents = JArray.Parse(File.ReadAllText(Path.Combine(this.rootFolder, "documents.json")));
@@ -101,20 +62,6 @@ namespace DocumentServer
             {
                 Reply(context, 404, Encoding.UTF8.GetBytes("Not found"), "text/plain");
             }
-        }
-
-        private static void Reply(HttpListenerContext context, int status, byte[] body, string contentType)
-        {
-            context.Response.StatusCode = status;
-            context.Response.ContentType = contentType;
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-        }
-
-        public void Dispose()
-        {
-            this.listener.Close();
         }
     }
 }

@@ -7,38 +7,23 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
 namespace PackageServer
 {
-    public class PackageServer : IDisposable
+    public class PackageServer : LoopbackHttpServer
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly string rootFolder;
         private readonly string repository;
 
         public PackageServer(string rootFolder, int port = 0, string repository = "software-deployed-local")
+            : base(port)
         {
             this.rootFolder = Path.GetFullPath(rootFolder);
             this.repository = repository;
-            if (port == 0)
-            {
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-            }
-
-            this.Port = port;
-            this.listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            this.listener.Start();
-            Task.Run(() => this.Serve());
+            this.Start();
         }
-
-        public int Port { get; }
 
         // The storage API address of the repository, as the program's setting names it.
         public string StorageUrl => $"http://127.0.0.1:{this.Port}/artifactory/api/storage/{this.repository}";
@@ -53,32 +38,13 @@ namespace PackageServer
             }
         }
 
-        private void Serve()
+        protected override byte[] ErrorBody(Exception e, out string contentType)
         {
-            while (this.listener.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = this.listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                try
-                {
-                    this.Handle(context);
-                }
-                catch (Exception e)
-                {
-                    Reply(context, 500, Encoding.UTF8.GetBytes(new JObject { ["errors"] = new JArray(new JObject { ["status"] = 500, ["message"] = e.Message }) }.ToString()), "application/json");
-                }
-            }
+            contentType = "application/json";
+            return Encoding.UTF8.GetBytes(new JObject { ["errors"] = new JArray(new JObject { ["status"] = 500, ["message"] = e.Message }) }.ToString());
         }
 
-        private void Handle(HttpListenerContext context)
+        protected override void Handle(HttpListenerContext context)
         {
             var storagePrefix = $"/artifactory/api/storage/{this.repository}";
             var downloadPrefix = $"/artifactory/{this.repository}";
@@ -135,20 +101,6 @@ namespace PackageServer
         private void NotFound(HttpListenerContext context)
         {
             Reply(context, 404, Encoding.UTF8.GetBytes(new JObject { ["errors"] = new JArray(new JObject { ["status"] = 404, ["message"] = "Unable to find item" }) }.ToString()), "application/json");
-        }
-
-        private static void Reply(HttpListenerContext context, int status, byte[] body, string contentType)
-        {
-            context.Response.StatusCode = status;
-            context.Response.ContentType = contentType;
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-        }
-
-        public void Dispose()
-        {
-            this.listener.Close();
         }
     }
 }
