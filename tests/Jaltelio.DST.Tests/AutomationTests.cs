@@ -8,7 +8,9 @@ using System.Text;
 using System.Threading.Tasks;
 using Autofac;
 using Jaltelio.DST.Automation;
+using Jaltelio.DST.Application.Environment;
 using Jaltelio.DST.Build;
+using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Ioc.Extensions;
 using Jaltelio.DST.Presentation.ViewServices.Automation;
@@ -134,6 +136,27 @@ namespace Jaltelio.DST.Tests
 
             (_, events) = await SendAsync(HttpMethod.Get, "contexts/events/events");
             Assert.Equal(new[] { "device-created" }, events.Select(e => (string)e["Name"]));
+        }
+
+        [Fact]
+        public async Task SiteCreatedThroughTheSiteServicesShowsAsASiteCreatedEvent()
+        {
+            var container = (await started.Value).Container;
+            var root = DeviceTests.NewUserDataRoot();
+            container.Resolve<IEnvironmentServices>().RegisterPath("user-data-root", root);
+            try
+            {
+                var sites = container.Resolve<ISiteServices>();
+                await sites.InitializeAsync();
+                var site = await sites.CreateSiteAsync("Plant automated");
+
+                var (_, events) = await SendAsync(HttpMethod.Get, "contexts/global/events?name=^site-created$");
+                Assert.Equal(site.Id, (string)events.Last()["Data"]["Id"]);
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
         }
 
         [Fact]
