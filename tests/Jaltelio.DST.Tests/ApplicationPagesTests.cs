@@ -20,6 +20,7 @@ using Jaltelio.DST.Framework.Simulator;
 using Jaltelio.DST.Globalization;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Ioc.Extensions;
+using Jaltelio.DST.Logging;
 using Jaltelio.DST.Presentation.ViewModels;
 using Jaltelio.DST.Presentation.ViewModels.Dialog;
 using Jaltelio.DST.Presentation.ViewServices;
@@ -278,6 +279,45 @@ namespace Jaltelio.DST.Tests
             logPage.ExportCommand.Execute(null);
 
             await WaitUntil(() => ReadWritten(dialogs.FilePath).Contains("pages test"));
+        }
+
+        // J42, J43: the support page deletes log files older than 90 days from the file logger's folder and exports
+        // the rest, with the dumps, as a zip.
+        [Fact]
+        public async Task SupportPageExportsTheLogFilesAsAZip()
+        {
+            var logs = NewFolder();
+            File.WriteAllText(Path.Combine(logs, "old.log"), "old");
+            File.SetLastWriteTime(Path.Combine(logs, "old.log"), DateTime.Now.AddDays(-100));
+            File.WriteAllText(Path.Combine(logs, "recent.log"), "recent");
+            Directory.CreateDirectory(Path.Combine(logs, "dumps"));
+            File.WriteAllText(Path.Combine(logs, "dumps", "raw.dmp.json"), "{}");
+            var before = LogManager.Current.Providers.ToArray();
+            LogManager.Initialize(new[] { new FileLoggerProvider(logs) });
+            try
+            {
+                var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+                dialogs.FilePath = Path.Combine(NewFolder(), "logs.zip");
+                dialogs.YesNo = false;
+
+                Assert.True(await mainWindow.ShowSupportAsync());
+                var support = await CurrentAsync<SupportWorkspaceAreaViewModel>(mainWindow);
+                Assert.False(File.Exists(Path.Combine(logs, "old.log")));
+                support.ExportAppLogsCommand.Execute(null);
+
+                await WaitUntil(() => Directory.GetFiles(logs).Any(f => ReadWritten(f).Contains("successfully saved")));
+                using (var zip = System.IO.Compression.ZipFile.OpenRead(dialogs.FilePath))
+                {
+                    var names = zip.Entries.Select(e => e.FullName).ToArray();
+                    Assert.Contains("recent.log", names);
+                    Assert.Contains("dumps/raw.dmp.json", names);
+                    Assert.DoesNotContain("old.log", names);
+                }
+            }
+            finally
+            {
+                LogManager.Initialize(before);
+            }
         }
     }
 }

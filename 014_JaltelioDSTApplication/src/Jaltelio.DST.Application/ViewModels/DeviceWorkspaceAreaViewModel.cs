@@ -610,6 +610,7 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             if (Model.AdapterDevice != null)
             {
+                Model.AdapterDevice.Connected -= HandleAdapterDeviceConnected;
                 Model.AdapterDevice.Connected += HandleAdapterDeviceConnected;
             }
             
@@ -625,6 +626,7 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             if (Model.AdapterDevice != null)
             {
+                Model.AdapterDevice.Disconnected -= HandleAdapterDeviceDisconnected;
                 Model.AdapterDevice.Disconnected += HandleAdapterDeviceDisconnected;
             }
 

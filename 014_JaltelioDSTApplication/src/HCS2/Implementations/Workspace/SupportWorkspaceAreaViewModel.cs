@@ -19,6 +19,7 @@ using Jaltelio.DST.Settings;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Resources;
+using Jaltelio.DST.Logging;
 
 namespace Jaltelio.DST.Application.ViewModels
 {
@@ -28,8 +29,8 @@ namespace Jaltelio.DST.Application.ViewModels
         #region Fields
         private static readonly string _defaultIomFileName = "IOM_DST_PCM.pdf";
         private static readonly string _iomDownloadFolder = "IOM documents";
-        private static readonly string _logFolder = @"C:\Temp\logs\Jaltelio DST";
-        private static readonly string _dumpFolder = Path.Combine(_logFolder, "dumps");
+        private static string _logFolder => LogManager.Current.Providers.OfType<FileLoggerProvider>().FirstOrDefault()?.DirectoryPath ?? @"C:\Temp\logs\Jaltelio DST";
+        private static string _dumpFolder => Path.Combine(_logFolder, "dumps");
         private static readonly int _saveLogsDays = 90;
 
         [Import(AllowDefault = true)]

@@ -1190,7 +1190,7 @@ namespace Jaltelio.DST.Services.Domain
         public async Task SaveRawDumpToLogsAsync()
         {
             var logDirectory = LogManager.Current.Providers.OfType<FileLoggerProvider>().FirstOrDefault()?.DirectoryPath ?? Path.GetTempPath();
-            var directory = DirectoryHelper.Get(logDirectory).GetDirectory("RawDumps").Ensure();
+            var directory = DirectoryHelper.Get(logDirectory).GetDirectory("dumps").Ensure();
             foreach (var definition in Product.RawDumpDefinitions.OrEmpty())
             {
                 var contract = await ReadRawDumpAsync(definition);
