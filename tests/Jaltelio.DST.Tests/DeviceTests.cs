@@ -16,6 +16,7 @@ using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Ioc.Extensions;
 using Jaltelio.DST.Services.Connectivity;
 using Jaltelio.DST.Services.Simulation;
+using PimDevice;
 using Xunit;
 
 namespace Jaltelio.DST.Tests
@@ -25,14 +26,14 @@ namespace Jaltelio.DST.Tests
         private const string ProductId = "concertor_6020";
 
         // A container started as DSTApplication starts it, with the user data in a folder of its own.
-        internal static async Task<IContainer> StartAsync(string userDataRoot)
+        internal static async Task<IContainer> StartAsync(string userDataRoot, DirectoryInfo contentDirectory = null)
         {
             var builder = new ContainerBuilder();
             builder.RegisterCatalog(new ComponentCatalogBuilder().ScanApplication("^Jaltelio.*$").Build());
             var container = builder.Build();
 
             var content = container.Resolve<IContentServices>();
-            content.Initialize(CommonServicesTests.FindContent());
+            content.Initialize(contentDirectory ?? CommonServicesTests.FindContent());
             container.Resolve<IEnvironmentServices>().RegisterPath("user-data-root", userDataRoot);
             container.Resolve<ILanguageServices>().Initialize(typeof(LanguageStrings), content.GetContentDirectory("Languages"));
 
@@ -193,6 +194,49 @@ namespace Jaltelio.DST.Tests
                 var failures = new EventLogQuery();
                 failures.TypeIds.Add("device-connection");
                 Assert.Contains(s.Container.Resolve<IEventLogServices>().FindItems(failures), i => ((DeviceConnectionEventLogItemType.Content)i.Content).Failure == DeviceConnectionFailure.ProductMismatch);
+            }
+        }
+
+        [Fact]
+        public async Task DeviceNotMeetingTheProductConditionsIsRefusedAndItsTrialDeviceRemoved()
+        {
+            // A copy of the content (its settings are process-wide, so left out) in which pim_001 asks for software version 2 or later; the PIM stand-in reports 1.4.
+            var root = NewUserDataRoot();
+            var shipped = CommonServicesTests.FindContent();
+            foreach (var file in shipped.GetFiles("*", SearchOption.AllDirectories).Where(f => !f.FullName.Contains(Path.DirectorySeparatorChar + "Settings" + Path.DirectorySeparatorChar)))
+            {
+                var target = new FileInfo(Path.Combine(root, "Content") + file.FullName.Substring(shipped.FullName.Length));
+                target.Directory.Create();
+                file.CopyTo(target.FullName);
+            }
+
+            var conditions = Path.Combine(root, "Content", "Products", "pim_001", "Default", "pim_001.pc.json");
+            File.WriteAllText(conditions, File.ReadAllText(conditions).Replace("\"conditions\": []", "\"conditions\": [ { \"element\": \"SoftwareVersionMajor\", \"operator\": \"GreaterThanOrEqual\", \"value\": 2 } ]"));
+            try
+            {
+                using (var pim = new PimMonitorDevice())
+                using (var container = await StartAsync(root, new DirectoryInfo(Path.Combine(root, "Content"))))
+                {
+                    pim.SetValue("PumpInfo", "name", null, "PIM-001");
+                    pim.SetValue("PumpInfo", "serial", null, "P1234");
+                    pim.SetValue("PumpInfo", "version", "0", "1");
+                    pim.SetValue("PumpInfo", "version", "1", "4");
+                    var devices = container.Resolve<IDeviceServices>();
+                    var deleted = new List<IDevice>();
+                    devices.DeviceDeleted += (s, e) => deleted.Add(e.Device);
+
+                    var method = new TCPConnectionMethod { IPAddress = "127.0.0.1", Port = pim.Port, BusType = BusType.TCP, Protocol = ProtocolType.PimMonitor };
+                    var exception = await Assert.ThrowsAsync<DeviceConnectionFailedException>(() => devices.GenerateDeviceAsync(container.Resolve<IProductServices>().GetProductMeta("pim_001"), BusType.TCP, ProtocolType.PimMonitor, method, System.Threading.CancellationToken.None));
+
+                    Assert.Equal(DeviceConnectionFailure.NoLongerCompatible, exception.Failure);
+                    Assert.Equal("P1234", deleted.Single().SerialNumber);  // the device connected to evaluate the conditions
+                    Assert.False(deleted.Single().IsConnected);
+                    Assert.False(devices.TryGetExistingDeviceAsync(out _, deleted.Single().Id));
+                }
+            }
+            finally
+            {
+                Directory.Delete(root, true);
             }
         }
 

@@ -563,7 +563,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 
             cancellationToken.ThrowIfCancellationRequested();
             return await GetDeviceWithCorrectProductSupportVersion(selectedProductMeta, bus, protocol, connection,
-                selectedSite, defaultVersion, cancellationToken);
+                selectedSite, defaultVersion, cancellationToken) ?? throw new DeviceConnectionFailedException(DeviceConnectionFailure.NoLongerCompatible);
         }
 
         public async Task RestartPcm(string selectedProduct, object connection, ProtocolType protocol, BusType bus,
