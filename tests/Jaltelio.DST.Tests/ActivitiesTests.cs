@@ -10,6 +10,10 @@ using Autofac;
 using Jaltelio.DST.Activities.Alarms.ViewModels;
 using Jaltelio.DST.Activities.Commands.ViewModels;
 using Jaltelio.DST.Activities.Configuration.ViewModels;
+using Jaltelio.DST.Activities.Display.ViewModels;
+using Jaltelio.DST.Activities.Graph.ViewModels;
+using Jaltelio.DST.Activities.Messages.ViewModels;
+using Jaltelio.DST.Activities.ViewLogs.ViewModels;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Activities;
 using Jaltelio.DST.Framework.Activities.ViewModels;
@@ -25,6 +29,7 @@ using Jaltelio.DST.Services.Connectivity;
 using Jaltelio.DST.Services.Simulation;
 using Jaltelio.DST.Versioning;
 using Newtonsoft.Json;
+using PimDevice;
 using Xunit;
 
 namespace Jaltelio.DST.Tests
@@ -133,24 +138,28 @@ namespace Jaltelio.DST.Tests
 
         private static async Task<bool> HasRawValueAsync(ISimulator simulator, string name, double value) => Convert.ToDouble((await simulator.ReadValuesAsync(new[] { name })).Single().Value) == value;
 
-        // Connects a simulated concertor_6020 as the connect dialog does and places its activity as the device page does.
-        private static async Task RunWithActivityAsync<TViewModel>(string activityId, Func<IContainer, ISimulator, TViewModel, Task> test, Func<ISimulator, IDevice, Task> prepare = null)
+        // Connects a simulated concertor_6020 (or pim_001 through the PIM stand-in) as the connect dialog does and places the
+        // activity usage as the device page does.
+        private static async Task RunWithActivityAsync<TViewModel>(string usageId, Func<IContainer, ISimulator, TViewModel, Task> test, Func<ISimulator, IDevice, Task> prepare = null, PimMonitorDevice pim = null)
             where TViewModel : ActivityViewModel
         {
             var root = DeviceTests.NewUserDataRoot();
             var container = await DeviceTests.StartAsync(root);
             var products = container.Resolve<IProductServices>();
-            await products.CreateProduct(products.GetProductMeta("concertor_6020"), "Default");
-            var simulator = await container.Resolve<ISimulationServices>().CreateSimulatorAsync("activities", "concertor_6020");
+            var product = products.GetProductMeta(pim == null ? "concertor_6020" : "pim_001");
+            await products.CreateProduct(product, "Default");
+            var simulator = pim == null ? await container.Resolve<ISimulationServices>().CreateSimulatorAsync("activities", "concertor_6020") : null;
             var devices = container.Resolve<IDeviceServices>();
             try
             {
-                var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = "activities", BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
-                var device = await devices.GenerateDeviceAsync(products.GetProductMeta("concertor_6020"), BusType.Serial, ProtocolType.Modbus, method, CancellationToken.None);
+                var method = pim == null
+                    ? new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = "activities", BusType = BusType.Serial, Protocol = ProtocolType.Modbus }
+                    : (ConnectionMethod)new TCPConnectionMethod { IPAddress = "127.0.0.1", Port = pim.Port, BusType = BusType.TCP, Protocol = ProtocolType.PimMonitor };
+                var device = await devices.GenerateDeviceAsync(product, method.BusType, method.Protocol, method, CancellationToken.None);
 
                 await (prepare?.Invoke(simulator, device) ?? Task.CompletedTask);
 
-                var usage = device.Product.Layouts.SelectMany(l => GetUsages(l.RootContainer)).Single(u => u.ActivityDefinition.Id == activityId);
+                var usage = device.Product.Layouts.SelectMany(l => GetUsages(l.RootContainer)).Single(u => u.Id == usageId);
                 var viewModel = container.Resolve<FrameworkTests.HostViewModel>().Create<TViewModel>(usage);
                 await viewModel.SetupAsync(device);
                 await viewModel.ActivateAsync();
@@ -161,7 +170,10 @@ namespace Jaltelio.DST.Tests
             finally
             {
                 await devices.DeleteAllDevicesAsync();
-                await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(simulator);
+                if (simulator != null)
+                {
+                    await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(simulator);
+                }
                 container.Dispose();
                 Directory.Delete(root, true);
             }
@@ -233,6 +245,86 @@ namespace Jaltelio.DST.Tests
                 Assert.Equal(new[] { "MaxSpeed" }, configuration.ModifiedElements.Select(e => e.Name));
                 Assert.True(configuration.SubmitCommand.CanExecute(null));
             });
+        }
+
+        // Each configured element shows the value read from the device, formatted with the element's decimals.
+        [Fact]
+        public async Task DisplayShowsTheFormattedValuesOfItsElements()
+        {
+            await RunWithActivityAsync<DisplayActivityViewModel>("display", async (container, simulator, display) =>
+            {
+                var elements = display.CategoryViewModels.SelectMany(c => c.ElementViewModels).ToArray();
+                Assert.Equal(new[] { "MotorSpeed", "MotorCurrent", "Temperature", "OperatingHours", "AlarmCode" }, elements.Select(e => e.DeviceElement.Name));
+                Assert.Equal(("Motor current", "A"), (elements[1].Caption, elements[1].Unit));
+
+                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("MotorCurrent", 310), new DeviceElementValue("Temperature", -125) });
+                await WaitUntilAsync(() => elements[1].CurrentValue == "3.10" && elements[2].CurrentValue == "-12.5");
+            });
+        }
+
+        // Each update reads the graphed elements and appends the value read as a point of the element's series.
+        [Fact]
+        public async Task GraphGainsAPointPerUpdate()
+        {
+            await RunWithActivityAsync<GraphActivityViewModel>("graph", async (container, simulator, graph) =>
+            {
+                Assert.Equal(new[] { "Motor speed", "Temperature" }, graph.Axes.Select(a => a.Title));
+                double[] Values() => graph.SeriesCollection[1].Values.Cast<object>().Select(p => (double)p.GetType().GetField("Y").GetValue(p)).Where(y => !double.IsNaN(y)).ToArray();
+
+                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("Temperature", 421) });
+                await WaitUntilAsync(() => Values().Any(v => Math.Abs(v - 42.1) < 1e-9));
+                var count = Values().Length;
+                await WaitUntilAsync(() => Values().Length > count);
+                Assert.Equal(count + 1, Values().Length);
+                Assert.Equal(42.1, Values().Last(), 9);
+            });
+        }
+
+        // A message shows only while its conditions hold: the alarm message comes with an alarm code and goes when it clears,
+        // and the view is told so (the activity's periodic refresh).
+        [Fact]
+        public async Task MessagesShowOnlyWhileTheirConditionsHold()
+        {
+            await RunWithActivityAsync<MessagesActivityViewModel>("messages", async (container, simulator, messages) =>
+            {
+                var status = messages.MessageElementViewModels.First();
+                var alarm = messages.MessageElementViewModels.Last();
+                bool? shown = null;
+                alarm.PropertyChanged += (s, e) => shown = e.PropertyName == nameof(alarm.IsAvailable) ? alarm.IsAvailable : shown;
+                await WaitUntilAsync(() => status.IsAvailable);
+                Assert.False(alarm.IsAvailable);
+
+                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("AlarmCode", 2) });
+                await WaitUntilAsync(() => shown == true);
+                Assert.Equal("An alarm is active: see Alarms.", alarm.CurrentValue);
+
+                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("AlarmCode", 0) });
+                await WaitUntilAsync(() => shown == false);
+            });
+        }
+
+        // The log's rows as the device returns them, in the configured columns, newest first as the usage asks (reverse).
+        [Fact]
+        public async Task ViewLogsListsTheRowsTheDeviceReturns()
+        {
+            using (var pim = new PimMonitorDevice())
+            {
+                pim.SetValue("PumpInfo", "name", null, "PIM-001");
+                pim.SetValue("PumpInfo", "serial", null, "P1234");
+                pim.SetValue("PumpInfo", "version", "0", "2");
+                pim.SetValue("PumpInfo", "version", "1", "4");
+                pim.AddLogRow("Alarm", "60000", "Overheat", "Active");
+                pim.AddLogRow("Alarm", "120000", "Overheat", "Cleared");
+
+                await RunWithActivityAsync<ViewLogsActivityViewModel>("alarm-log", async (container, simulator, logs) =>
+                {
+                    Assert.Equal(new[] { "Time", "Alarm", "Status" }, logs.Columns.Select(c => c.Header));
+                    Assert.Equal(new[] { "Timestamp", "Alarm", "Status" }, logs.Columns.Select(c => c.Property));
+                    Assert.Equal(new object[] { "Cleared", "Active" }, logs.LogItems.Select(i => i["Status"]));
+                    Assert.Equal("1970-01-01 00:02:00", logs.LogItems.First()["Timestamp"]);
+                },
+                pim: pim);
+            }
         }
     }
 }

@@ -10,6 +10,7 @@ using Jaltelio.DST.Framework.Contracts;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Presentation;
 using Jaltelio.DST.Presentation.ViewModels;
+using Jaltelio.DST.Scheduling;
 using Timer = System.Timers.Timer;
 
 namespace Jaltelio.DST.Activities.Display.ViewModels
@@ -20,10 +21,13 @@ namespace Jaltelio.DST.Activities.Display.ViewModels
         private string _elementName;
         private bool _isReady;
         private bool _isAvailable;
-        private Brush _color;
+        private MessageType? _messageType;
         private TimeSpan? _updateInterval;
 
         private DeviceElementCondition[] _conditions;
+
+        [Import(true)]
+        private readonly ISchedulingServices _schedulingServices;
 
         #region Public properties
 
@@ -37,7 +41,15 @@ namespace Jaltelio.DST.Activities.Display.ViewModels
             set => SetPropertyBackingField(ref _isAvailable, value);
         }
 
-        public Brush Color => _color;
+        // A WPF brush, made only when a view asks for it (typed object so that the view model runs without WPF loaded).
+        public object Color => _messageType switch
+        {
+            MessageType.Info => Brushes.Black,
+            MessageType.Success => Brushes.Green,
+            MessageType.Warning => Brushes.Orange,
+            MessageType.Alert => Brushes.Red,
+            _ => Brushes.Black
+        };
 
         internal MessagesActivityViewModel ActivityViewModel => this.FindAncestorViewModelOfType<MessagesActivityViewModel>();
 
@@ -49,14 +61,7 @@ namespace Jaltelio.DST.Activities.Display.ViewModels
             _elementName = configuration.ElementName;
             DeviceElement = Model.GetElement(configuration.ElementName);
             _updateInterval = configuration.UpdateInterval;
-            _color = configuration.MessageType switch
-            {
-                MessageType.Info => Brushes.Black,
-                MessageType.Success => Brushes.Green,
-                MessageType.Warning => Brushes.Orange,
-                MessageType.Alert => Brushes.Red,
-                _ => Brushes.Black
-            };
+            _messageType = configuration.MessageType;
 
             _conditions = (configuration.Conditions).OrEmpty().Select(c => new DeviceElementCondition(c)).ToArray();
         }
@@ -72,6 +77,8 @@ namespace Jaltelio.DST.Activities.Display.ViewModels
             await EvaluateAvailabilityAsync();
 
             _isReady = true;
+
+            _schedulingServices.Schedule(_updateInterval ?? ActivityViewModel.UpdateInterval, SchedulationMode.WaitForCompletion, () => _ = EvaluateAvailabilityAsync(), () => IsDisposed);
         }
         #endregion
 

@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -106,9 +107,15 @@ namespace Jaltelio.DST.Activities.Graph.ViewModels
 
                 if (_pointCollectionsByElement.ContainsKey(element)) { continue; }
 
-                var color = (Color)ColorConverter.ConvertFromString(graph.Color);
-                var stroke = new SolidColorBrush(color);
-                var fill = new SolidColorBrush(Color.FromArgb(17, color.R, color.G, color.B));
+                object stroke = null, fill = null;
+                try
+                {
+                    (stroke, fill) = CreateBrushes(graph.Color);
+                }
+                catch (FileNotFoundException)
+                {
+                    // No WPF here (PresentationCore does not load, e.g. under Mono): the graph is kept without its colours.
+                }
 
                 var axis = new Axis()
                 {
@@ -137,6 +144,13 @@ namespace Jaltelio.DST.Activities.Graph.ViewModels
 
                 SeriesCollection.Add(lineSeries);
             }
+        }
+
+        // The only WPF of the set-up, in its own method so that SetupGraph runs without WPF loaded.
+        private static (object Stroke, object Fill) CreateBrushes(string graphColor)
+        {
+            var color = (Color)ColorConverter.ConvertFromString(graphColor);
+            return (new SolidColorBrush(color), new SolidColorBrush(Color.FromArgb(17, color.R, color.G, color.B)));
         }
 
         private void ClearGraph()
