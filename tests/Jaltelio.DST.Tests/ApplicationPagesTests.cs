@@ -154,9 +154,8 @@ namespace Jaltelio.DST.Tests
             dialogs.Answer = async viewModel =>
             {
                 var connect = (ConnectDeviceDialogViewModel)viewModel;
-                // (pim_001: the messages activity of concertor_6020's layout holds a WPF brush, which Mono cannot load.)
                 var product = connect.AllFormPropertyViewModels.Single(p => p.Model.Category == "product");
-                product.Value = product.Model.Options.Cast<SelectableOption<IProductMeta>>().Single(o => o.Value.Id == "pim_001");
+                product.Value = product.Model.Options.Cast<SelectableOption<IProductMeta>>().Single(o => o.Value.Id == "concertor_6020");
                 connect.IsSimulated = true;
                 Assert.True(connect.CreateConnectionMethod().IsSimulated);
                 return true;
@@ -166,7 +165,7 @@ namespace Jaltelio.DST.Tests
 
             var devicePage = await CurrentAsync<DeviceWorkspaceAreaViewModel>(mainWindow);
             Assert.True(devicePage.IsConnected);
-            Assert.Equal("pim_001", devicePage.Model.Product.Meta.Id);
+            Assert.Equal("concertor_6020", devicePage.Model.Product.Meta.Id);
             Assert.NotNull(devicePage.RootLayoutContainerViewModel);
 
             IEnumerable<ProductLayoutContainerViewModel> All(ProductLayoutContainerViewModel c) => new[] { c }.Concat(c.ChildContainersViewModels.SelectMany(All));
