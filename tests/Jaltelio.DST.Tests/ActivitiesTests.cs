@@ -225,9 +225,9 @@ namespace Jaltelio.DST.Tests
             });
         }
 
-        // The configured elements become a form with their captions, units, ranges and options; an edit makes them submittable.
+        // The configured elements become a form with their captions, units, ranges and options; an edit is submitted to the device.
         [Fact]
-        public async Task ConfigurationShowsTheConfiguredElementsAsAForm()
+        public async Task ConfigurationSubmitsAnEditToTheDevice()
         {
             await RunWithActivityAsync<ConfigurationActivityViewModel>("configuration", async (container, simulator, configuration) =>
             {
@@ -244,6 +244,8 @@ namespace Jaltelio.DST.Tests
                 maxSpeed.Value = 45.5;
                 Assert.Equal(new[] { "MaxSpeed" }, configuration.ModifiedElements.Select(e => e.Name));
                 Assert.True(configuration.SubmitCommand.CanExecute(null));
+                configuration.SubmitCommand.Execute(null);
+                await WaitUntilAsync(() => HasRawValueAsync(simulator, "MaxSpeed", 455));
             });
         }
 

@@ -270,8 +270,12 @@ namespace Jaltelio.DST.Tests
         }
 
         [Export]
-        public class HostViewModel : ViewModelBase
+        public class HostViewModel : ViewModelBase, ILoadingIndicatorHost
         {
+            public bool ShowLoadingIndicator { get; set; }
+
+            public bool ShowCancel { get; set; }
+
             public TViewModel Create<TViewModel>(object model) where TViewModel : class, IViewModel => this.GetViewModelFactory<TViewModel>().CreateViewModel(model);
         }
 
