@@ -332,7 +332,7 @@ namespace Jaltelio.DST.Tests
             }
         }
 
-        [Fact(Skip = "Open: under the test host the imc_api stand-in started by ImcAPIServices never answers (it does when started alone); see issue 10.")]
+        [Fact]
         public async Task ImcApiProgramAnswersADriveRecovery()
         {
             var root = DeviceTests.NewUserDataRoot();
@@ -365,6 +365,9 @@ namespace Jaltelio.DST.Tests
                         {
                             await client.PostAsync($"http://127.0.0.1:{imcApi.GetPortNumber()}/terminate", null);
                         }
+
+                        // Stopped above; under Mono the finalizer's /terminate request at the host's shutdown never returns.
+                        GC.SuppressFinalize(imcApi);
                     }
                 }
             }

@@ -461,6 +461,7 @@ namespace Jaltelio.DST.Services.Domain.Services
             var request = WebRequest.Create(url);
             request.ContentType = "application/xml";
             request.Method = "PUT";
+            request.ContentLength = 0;
 
             var response = await WebRequestAsync(request);
             return response;
