@@ -184,6 +184,7 @@ namespace Jaltelio.DST.Tests
             await mainWindow.PushWorkspaceAreaViewModelAsync(devicePage);
             devicePage.DisconnectCommand.Execute(null);
             await WaitUntil(() => !devicePage.Model.IsConnected && mainWindow.CurrentWorkspaceAreaViewModel != devicePage);
+            await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(devicePage.Model.Simulator);
         }
 
         // J12-J14, J20, J21: a site is created through its dialog (an empty name is refused), renamed and removed.
