@@ -24,6 +24,11 @@ namespace Jaltelio.DST.Logging
 
         public IEnumerable<ILoggerProvider> Providers => providers;
 
+        /// <summary>
+        /// The folder the file logger writes to, if there is one.
+        /// </summary>
+        public string FileLogDirectory => providers.OfType<FileLoggerProvider>().FirstOrDefault()?.DirectoryPath;
+
 
         //  Methods
         //

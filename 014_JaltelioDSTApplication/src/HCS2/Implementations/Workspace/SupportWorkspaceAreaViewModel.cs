@@ -29,7 +29,7 @@ namespace Jaltelio.DST.Application.ViewModels
         #region Fields
         private static readonly string _defaultIomFileName = "IOM_DST_PCM.pdf";
         private static readonly string _iomDownloadFolder = "IOM documents";
-        private static string _logFolder => LogManager.Current.Providers.OfType<FileLoggerProvider>().FirstOrDefault()?.DirectoryPath ?? @"C:\Temp\logs\Jaltelio DST";
+        private static string _logFolder => LogManager.Current.FileLogDirectory ?? @"C:\Temp\logs\Jaltelio DST";
         private static string _dumpFolder => Path.Combine(_logFolder, "dumps");
         private static readonly int _saveLogsDays = 90;
 

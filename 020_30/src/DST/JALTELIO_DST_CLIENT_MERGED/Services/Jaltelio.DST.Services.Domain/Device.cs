@@ -1189,7 +1189,7 @@ namespace Jaltelio.DST.Services.Domain
 
         public async Task SaveRawDumpToLogsAsync()
         {
-            var logDirectory = LogManager.Current.Providers.OfType<FileLoggerProvider>().FirstOrDefault()?.DirectoryPath ?? Path.GetTempPath();
+            var logDirectory = LogManager.Current.FileLogDirectory ?? Path.GetTempPath();
             var directory = DirectoryHelper.Get(logDirectory).GetDirectory("dumps").Ensure();
             foreach (var definition in Product.RawDumpDefinitions.OrEmpty())
             {
