@@ -309,12 +309,8 @@ namespace Jaltelio.DST.Tests
         [Fact]
         public async Task ViewLogsListsTheRowsTheDeviceReturns()
         {
-            using (var pim = new PimMonitorDevice())
+            using (var pim = DeviceTests.NewPimDevice("2"))
             {
-                pim.SetValue("PumpInfo", "name", null, "PIM-001");
-                pim.SetValue("PumpInfo", "serial", null, "P1234");
-                pim.SetValue("PumpInfo", "version", "0", "2");
-                pim.SetValue("PumpInfo", "version", "1", "4");
                 pim.AddLogRow("Alarm", "60000", "Overheat", "Active");
                 pim.AddLogRow("Alarm", "120000", "Overheat", "Cleared");
 

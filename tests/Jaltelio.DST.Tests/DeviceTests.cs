@@ -43,6 +43,17 @@ namespace Jaltelio.DST.Tests
             return container;
         }
 
+        // The PIM stand-in on 127.0.0.1, identifying itself as PIM-001 P1234 with software version <major>.4.
+        internal static PimMonitorDevice NewPimDevice(string major)
+        {
+            var pim = new PimMonitorDevice();
+            pim.SetValue("PumpInfo", "name", null, "PIM-001");
+            pim.SetValue("PumpInfo", "serial", null, "P1234");
+            pim.SetValue("PumpInfo", "version", "0", major);
+            pim.SetValue("PumpInfo", "version", "1", "4");
+            return pim;
+        }
+
         internal static string NewUserDataRoot() => Path.Combine(Path.GetTempPath(), "dst-tests-" + Guid.NewGuid().ToString("N"));
 
         private sealed class SimulatedDevice : IDisposable
@@ -214,13 +225,9 @@ namespace Jaltelio.DST.Tests
             File.WriteAllText(conditions, File.ReadAllText(conditions).Replace("\"conditions\": []", "\"conditions\": [ { \"element\": \"SoftwareVersionMajor\", \"operator\": \"GreaterThanOrEqual\", \"value\": 2 } ]"));
             try
             {
-                using (var pim = new PimMonitorDevice())
+                using (var pim = NewPimDevice("1"))
                 using (var container = await StartAsync(root, new DirectoryInfo(Path.Combine(root, "Content"))))
                 {
-                    pim.SetValue("PumpInfo", "name", null, "PIM-001");
-                    pim.SetValue("PumpInfo", "serial", null, "P1234");
-                    pim.SetValue("PumpInfo", "version", "0", "1");
-                    pim.SetValue("PumpInfo", "version", "1", "4");
                     var devices = container.Resolve<IDeviceServices>();
                     var deleted = new List<IDevice>();
                     devices.DeviceDeleted += (s, e) => deleted.Add(e.Device);
