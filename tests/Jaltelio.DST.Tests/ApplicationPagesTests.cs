@@ -14,6 +14,7 @@ using Jaltelio.DST.Forms;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Activities;
 using Jaltelio.DST.Framework.Content;
+using Jaltelio.DST.Framework.Domain.Connectivity;
 using Jaltelio.DST.Framework.Firmware;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Framework.Simulator;
@@ -24,6 +25,7 @@ using Jaltelio.DST.Logging;
 using Jaltelio.DST.Presentation.ViewModels;
 using Jaltelio.DST.Presentation.ViewModels.Dialog;
 using Jaltelio.DST.Presentation.ViewServices;
+using Jaltelio.DST.Services.Connectivity;
 using Jaltelio.DST.Services.Simulation;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -47,6 +49,8 @@ namespace Jaltelio.DST.Tests
 
             public string FilePath { get; set; }
 
+            public List<string> Messages { get; } = new List<string>();
+
             public override IMessage Invoke(IMessage message)
             {
                 var call = (IMethodCallMessage)message;
@@ -58,7 +62,12 @@ namespace Jaltelio.DST.Tests
                         break;
                     case "ShowYesNoMessageBoxAsync":
                     case "ShowOkCancelMessageBoxAsync":
+                        this.Messages.Add(string.Join("|", call.Args.OfType<string>()));
                         result = Task.FromResult(this.YesNo);
+                        break;
+                    case "ShowOkMessageBoxAsync":
+                        this.Messages.Add(string.Join("|", call.Args.OfType<string>()));
+                        result = Task.CompletedTask;
                         break;
                     case "ShowSaveFileDialogAsync":
                         result = Task.FromResult(this.FilePath);
@@ -146,7 +155,8 @@ namespace Jaltelio.DST.Tests
         }
 
         // J11, J17, J24, J25, J28: the connect dialog connects a simulated product and lands on its device page;
-        // the site page lists it; an activity opens as a page; disconnecting leaves the device page.
+        // the site page lists it, and the PCM connected through it among its adapters; an activity opens as a page;
+        // disconnecting leaves the device page and takes the PCM along.
         [Fact]
         public async Task ConnectingASimulatedProductLandsOnItsDevicePage()
         {
@@ -167,6 +177,8 @@ namespace Jaltelio.DST.Tests
             Assert.True(devicePage.IsConnected);
             Assert.Equal("concertor_6020", devicePage.Model.Product.Meta.Id);
             Assert.NotNull(devicePage.RootLayoutContainerViewModel);
+            var adapter = devicePage.Model.AdapterDevice;
+            Assert.Equal("pcm_001", adapter.Product.Id);
 
             IEnumerable<ProductLayoutContainerViewModel> All(ProductLayoutContainerViewModel c) => new[] { c }.Concat(c.ChildContainersViewModels.SelectMany(All));
             var usage = All(devicePage.RootLayoutContainerViewModel).Select(c => c.ActivityUsageViewModel).FirstOrDefault(u => u?.Model.Mode == ActivityMode.Page);
@@ -180,11 +192,67 @@ namespace Jaltelio.DST.Tests
             var sitePage = await CurrentAsync<SiteWorkspaceAreaViewModel>(mainWindow);
             await WaitUntil(() => sitePage.DeviceInfoViewModels.Any(d => d.Model == devicePage.Model));
             Assert.True(sitePage.DeviceInfoViewModels.Single(d => d.Model == devicePage.Model).IsConnected);
+            Assert.Contains(sitePage.AdapterDeviceInfoViewModels, d => d.Model == adapter);
 
             await mainWindow.PushWorkspaceAreaViewModelAsync(devicePage);
             devicePage.DisconnectCommand.Execute(null);
             await WaitUntil(() => !devicePage.Model.IsConnected && mainWindow.CurrentWorkspaceAreaViewModel != devicePage);
+            Assert.False(adapter.IsConnected);
             await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(devicePage.Model.Simulator);
+            await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(adapter.Simulator);
+        }
+
+        // The PIM monitor is reached at its preset's address (127.0.0.1:5020); while nothing answers there, the failure says why.
+        [Fact]
+        public async Task PimMonitorConnectsThroughItsPresetAndAFailureSaysWhy()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            dialogs.Answer = async viewModel =>
+            {
+                var connect = (ConnectDeviceDialogViewModel)viewModel;
+                var product = connect.AllFormPropertyViewModels.Single(p => p.Model.Category == "product");
+                product.Value = product.Model.Options.Cast<SelectableOption<IProductMeta>>().Single(o => o.Value.Id == "pim_001");
+                connect.IsSimulated = false;
+                return true;
+            };
+
+            Assert.False(await mainWindow.ConnectToDeviceAsync());
+            Assert.Contains("Failed to connect to device|The product is not responding", dialogs.Messages);
+
+            using (DeviceTests.NewPimDevice("2", 5020))
+            {
+                Assert.True(await mainWindow.ConnectToDeviceAsync());
+                var devicePage = await CurrentAsync<DeviceWorkspaceAreaViewModel>(mainWindow);
+                Assert.Equal("P1234", devicePage.Model.SerialNumber);
+                await devicePage.Model.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
+            }
+        }
+
+        // Closing the main window while a device is connected asks first: No keeps it open, Yes disconnects and closes.
+        [Fact]
+        public async Task ClosingWithAConnectedDeviceAsksBeforeDisconnecting()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            var window = container.Resolve<ShellTests.WindowServicesDouble>();
+            var products = container.Resolve<IProductServices>();
+            var device = await container.Resolve<IDeviceServices>().GenerateDeviceAsync(products.GetProductMeta("concertor_6020"), BusType.Serial, ProtocolType.Modbus,
+                new SerialConnectionMethod { IsSimulated = true }, System.Threading.CancellationToken.None);
+            var adapter = device.AdapterDevice;
+            var closing = new System.ComponentModel.CancelEventArgs();
+
+            dialogs.YesNo = false;
+            window.RaiseClosing(closing);
+            await WaitUntil(() => dialogs.Messages.Any(m => m.StartsWith("Active connections")));
+            Assert.True(closing.Cancel);
+            Assert.Contains(device.Name, dialogs.Messages.Last());
+            Assert.True(device.IsConnected);
+
+            dialogs.YesNo = true;
+            window.RaiseClosing(new System.ComponentModel.CancelEventArgs());
+            await WaitUntil(() => window.CloseCount == 1);
+            Assert.False(device.IsConnected || adapter.IsConnected);
+            await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(device.Simulator);
+            await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(adapter.Simulator);
         }
 
         // J12-J14, J20, J21: a site is created through its dialog (an empty name is refused), renamed and removed.

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Autofac;
+using Jaltelio.DST.Application.ViewModels;
 using Jaltelio.DST.Application.Environment;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Content;
@@ -44,9 +45,9 @@ namespace Jaltelio.DST.Tests
         }
 
         // The PIM stand-in on 127.0.0.1, identifying itself as PIM-001 P1234 with software version <major>.4.
-        internal static PimMonitorDevice NewPimDevice(string major)
+        internal static PimMonitorDevice NewPimDevice(string major, int port = 0)
         {
-            var pim = new PimMonitorDevice();
+            var pim = new PimMonitorDevice(port);
             pim.SetValue("PumpInfo", "name", null, "PIM-001");
             pim.SetValue("PumpInfo", "serial", null, "P1234");
             pim.SetValue("PumpInfo", "version", "0", major);
@@ -61,6 +62,7 @@ namespace Jaltelio.DST.Tests
             public IContainer Container;
             public IDeviceServices Devices;
             public ISimulator Simulator;
+            public ISimulator AdapterSimulator;
             public IDevice Device;
             public string Root;
 
@@ -72,6 +74,7 @@ namespace Jaltelio.DST.Tests
             {
                 Devices.DeleteAllDevicesAsync().Wait();
                 Container.Resolve<ISimulationServices>().DeleteSimulatorAsync(Simulator).Wait();
+                Container.Resolve<ISimulationServices>().DeleteSimulatorAsync(AdapterSimulator).Wait();
                 Container.Dispose();
                 if (Directory.Exists(Root))
                 {
@@ -87,20 +90,22 @@ namespace Jaltelio.DST.Tests
             var container = await StartAsync(root);
             var products = container.Resolve<IProductServices>();
             await products.CreateProduct(products.GetProductMeta(ProductId), "Default");
-            var simulator = await container.Resolve<ISimulationServices>().CreateSimulatorAsync("test", ProductId);
 
             var devices = container.Resolve<IDeviceServices>();
             if (serviceEvents != null)
             {
-                devices.DeviceCreated += (s, e) => serviceEvents.Add("created");
-                devices.DeviceConnected += (s, e) => serviceEvents.Add("connected");
-                devices.DeviceDisconnected += (s, e) => serviceEvents.Add("disconnected");
-                devices.DeviceDeleted += (s, e) => serviceEvents.Add("deleted");
+                // The events of concertor_6020 itself, not of the PCM connected through it.
+                void Add(DeviceEventArgs e, string name) { if (e.Device.Product.Id == ProductId) serviceEvents.Add(name); }
+                devices.DeviceCreated += (s, e) => Add(e, "created");
+                devices.DeviceConnected += (s, e) => Add(e, "connected");
+                devices.DeviceDisconnected += (s, e) => Add(e, "disconnected");
+                devices.DeviceDeleted += (s, e) => Add(e, "deleted");
             }
 
-            var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = simulator.SerialNumber, SimulatorName = "test", BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
+            // As the connect dialog makes it: the connection makes a new simulator.
+            var method = new SerialConnectionMethod { IsSimulated = true, SimulatorName = "test", BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
             var device = await devices.GenerateDeviceAsync(products.GetProductMeta(ProductId), BusType.Serial, ProtocolType.Modbus, method, System.Threading.CancellationToken.None);
-            return new SimulatedDevice { Container = container, Devices = devices, Simulator = simulator, Device = device, Root = root };
+            return new SimulatedDevice { Container = container, Devices = devices, Simulator = device.Simulator, AdapterSimulator = device.AdapterDevice.Simulator, Device = device, Root = root };
         }
 
         private static async Task WaitUntilAsync(Func<bool> condition)
@@ -160,6 +165,34 @@ namespace Jaltelio.DST.Tests
                 await s.Devices.DeleteDeviceAsync(device.SiteId, device.Id);
                 Assert.Equal("deleted", serviceEvents.Last());
                 Assert.False(s.Devices.TryGetExistingDeviceAsync(out _, device.Id));
+            }
+        }
+
+        [Fact]
+        public async Task ReconnectProductReachesTheSameSimulatedDevice()
+        {
+            using (var s = await ConnectAsync())
+            {
+                await s.WriteRawAsync("MaxSpeed", 300);
+                await s.Device.InvokeOperationAsync("reconnect-product", null, false);
+
+                Assert.True(s.Device.IsConnected);
+                Assert.Equal(s.Simulator.SerialNumber, s.Device.SerialNumber);
+                Assert.True(await s.Device.UpdateElementsAsync(new[] { "MaxSpeed" }, TimeSpan.Zero));
+                Assert.Equal(30.0, s.Device.GetElement("MaxSpeed").CurrentValue);
+            }
+        }
+
+        [Fact]
+        public async Task ChangeProductDialogOffersTheProfilesOfTheProduct()
+        {
+            using (var s = await ConnectAsync())
+            {
+                var dialog = s.Container.Resolve<ChangeProductDialogViewModel>();
+                dialog.Setup(s.Device.Product);
+
+                Assert.Equal("CONCERTOR_6020_modbus_rtu", dialog.SelectedProfile.Name);
+                Assert.True(dialog.OkCommand.CanExecute(null));
             }
         }
 

@@ -43,7 +43,9 @@ namespace Jaltelio.DST.Tests
             public bool IsReady => true;
             public event EventHandler Ready;
             public event CancelEventHandler Closing;
-            public void Close() { }
+            public int CloseCount;
+            public void Close() => CloseCount++;
+            public void RaiseClosing(CancelEventArgs e) => Closing?.Invoke(this, e);
             public object OpenChildWindow(IViewModel viewModel, string titleStringId = null) => null;
 
             private Task<T> Answer<T>(object shown, T answer)

@@ -382,8 +382,8 @@ namespace Jaltelio.DST.Application.ViewModels
                         case BusType.TCP:
                             connectionMethod = new TCPConnectionMethod
                             {
-                                IPAddress = TcpIPAddress,
-                                Port = TcpPort
+                                IPAddress = GetConnectionPresetAs<TcpConnectionPresetContent>()?.IPAddress ?? TcpIPAddress,
+                                Port = GetConnectionPresetAs<TcpConnectionPresetContent>()?.Port ?? TcpPort
                             };
                             break;
                     }
@@ -394,8 +394,8 @@ namespace Jaltelio.DST.Application.ViewModels
                         case BusType.TCP:
                             connectionMethod = new TCPConnectionMethod
                             {
-                                IPAddress = TcpIPAddress,
-                                Port = TcpPort,
+                                IPAddress = GetConnectionPresetAs<TcpConnectionPresetContent>()?.IPAddress ?? TcpIPAddress,
+                                Port = GetConnectionPresetAs<TcpConnectionPresetContent>()?.Port ?? TcpPort,
                                 BusType = BusType.TCP,
                                 Protocol = ProtocolType.PimMonitor
 

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Jaltelio.DST.AppData;
 using Jaltelio.DST.Commands;
+using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Presentation.ViewModels;
@@ -50,6 +52,7 @@ namespace Jaltelio.DST.Application.ViewModels
         private bool _showProgressBar;
         private string _statusText;
         private int _statusProgress;
+        private bool _isDisconnectionOnExitConfirmed;
 
         #endregion
 
@@ -146,29 +149,59 @@ namespace Jaltelio.DST.Application.ViewModels
                     return false;
                 }
 
-                ShowLoadingIndicator = true;
-                try
+                while (true)
                 {
-                    var connectionMethod = dialogViewModel.CreateConnectionMethod();
-                    var siteId = dialogViewModel.SelectedSite?.Id;
+                    ShowLoadingIndicator = true;
+                    try
+                    {
+                        var connectionMethod = dialogViewModel.CreateConnectionMethod();
+                        var siteId = dialogViewModel.SelectedSite?.Id;
 
-                    var device = dialogViewModel.IsSimulated && dialogViewModel.SelectedProductSupportVersion != null
-                        ? await _deviceServices.GenerateDeviceWithSpecificProductSupportVersion(dialogViewModel.SelectedProductSupportVersion, connectionMethod, siteId, CancellationToken.None)
-                        : await _deviceServices.GenerateDeviceAsync(dialogViewModel.SelectedProductMeta, dialogViewModel.SelectedConnectionPreset.Bus, dialogViewModel.SelectedConnectionPreset.Protocol, connectionMethod, siteId, CancellationToken.None);
+                        var device = dialogViewModel.IsSimulated && dialogViewModel.SelectedProductSupportVersion != null
+                            ? await _deviceServices.GenerateDeviceWithSpecificProductSupportVersion(dialogViewModel.SelectedProductSupportVersion, connectionMethod, siteId, CancellationToken.None)
+                            : await _deviceServices.GenerateDeviceAsync(dialogViewModel.SelectedProductMeta, dialogViewModel.SelectedConnectionPreset.Bus, dialogViewModel.SelectedConnectionPreset.Protocol, connectionMethod, siteId, CancellationToken.None);
 
-                    await NavigateToDeviceAsync(device.SiteId, device.Id);
-                    return true;
+                        await NavigateToDeviceAsync(device.SiteId, device.Id);
+                        return true;
+                    }
+                    catch (Exception e)
+                    {
+                        this.LogError(e, $"Failed to connect to a device. Reason: {e.Message}");
+                        var failure = e as DeviceConnectionFailedException;
+                        var title = Strings.Get(failure?.IsAdapter == true ? "FailedToConnectToAdapter" : "FailedToConnectToDevice");
+                        var message = failure == null ? e.Message : GetConnectionFailureMessage(failure, dialogViewModel.SelectedProductMeta);
+
+                        // The steps of a failure end with "Press Ok to reconnect".
+                        if (failure?.Reasons.Any() != true)
+                        {
+                            await DialogServices.ShowOkMessageBoxAsync(title, message, MessageBoxIcon.Error);
+                            return false;
+                        }
+
+                        if (!await DialogServices.ShowOkCancelMessageBoxAsync(title, message, MessageBoxIcon.Error))
+                        {
+                            return false;
+                        }
+                    }
+                    finally
+                    {
+                        ShowLoadingIndicator = false;
+                    }
                 }
-                catch (Exception e)
-                {
-                    this.LogError(e, $"Failed to connect to a device. Reason: {e.Message}");
-                    await DialogServices.ShowOkMessageBoxAsync(Strings.Get("ConnectToDevice"), e.Message, MessageBoxIcon.Error);
-                    return false;
-                }
-                finally
-                {
-                    ShowLoadingIndicator = false;
-                }
+            }
+        }
+
+        private string GetConnectionFailureMessage(DeviceConnectionFailedException failure, IProductMeta productMeta)
+        {
+            switch (failure.Failure)
+            {
+                case DeviceConnectionFailure.NotResponding:
+                    return Strings.Get("TheDeviceIsNotResponding")
+                        + (failure.Reasons.Any() ? "\n\n" + Strings.Get("ConnectionFailedSteps") + ":\n" + string.Join("\n", failure.Reasons) : "");
+                case DeviceConnectionFailure.NoLongerCompatible:
+                    return Strings.Get("ProductIsNoLongerCompatible");
+                default:
+                    return Strings.Format("ReconnectToDisconnectedDevice", productMeta.Title);
             }
         }
 
@@ -327,6 +360,12 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             await base.OnReadyAsync();
 
+            var windowServices = GetViewServices<IWindowServices>();
+            if (windowServices != null)
+            {
+                windowServices.Closing += HandleWindowClosing;
+            }
+
             _ = RunStartupJobsAsync();
         }
 
@@ -336,6 +375,40 @@ namespace Jaltelio.DST.Application.ViewModels
 
             // Files dropped on the window go to the current page.
             RegisterDropHandler(".*", filePaths => (CurrentWorkspaceAreaViewModel as ViewModelBase)?.HandleDrop(filePaths));
+        }
+
+        #endregion
+
+        #region Closing
+
+        /// <summary>
+        /// Asks before closing while devices are connected (setting IsDeviceDisconnectionOnExitCheckEnabled): the window
+        /// stays open on No, and closes once they are disconnected on Yes.
+        /// </summary>
+        private void HandleWindowClosing(object sender, CancelEventArgs e)
+        {
+            var devices = _deviceServices.GetConnectedDevices().ToArray();
+            if (_isDisconnectionOnExitConfirmed || !ApplicationSettings._.IsDeviceDisconnectionOnExitCheckEnabled || devices.Length == 0)
+            {
+                return;
+            }
+
+            e.Cancel = true;
+            _ = ConfirmDisconnectionOnExitAsync(devices, (IWindowServices)sender);
+        }
+
+        private async Task ConfirmDisconnectionOnExitAsync(IEnumerable<IDevice> devices, IWindowServices windowServices)
+        {
+            var message = Strings.Get("TheFollowingDevicesAreStillConnected") + "\n" + string.Join("\n", devices.Select(d => d.Name))
+                + "\n\n" + Strings.Get("TheseDevicesWillBeDisconnected") + "\n" + Strings.Get("DoYouWishToContinue");
+            if (!await DialogServices.ShowYesNoMessageBoxAsync(Strings.Get("ActiveConnections"), message, MessageBoxIcon.Question))
+            {
+                return;
+            }
+
+            await _deviceServices.DisconnectAllConnectedDevicesAsync(DeviceDisconnectionReason.ManualShutdown);
+            _isDisconnectionOnExitConfirmed = true;
+            windowServices.Close();
         }
 
         #endregion

@@ -92,7 +92,7 @@ namespace Jaltelio.DST.Services.Connectivity
 
         public IEnumerable<Profile> GetProfilesForProduct(string productId)
         {
-            foreach (var productList in this.profilesByProductId.GetValueOrDefault(productId))
+            foreach (var productList in this.profilesByProductId.GetValueOrDefault(productId).OrEmpty())
             {
                 // return the List of profiles corresponding to a product ID
                 return productList.Values.Where(p => p.ProductId == productId).ToArray();

@@ -14,12 +14,14 @@ namespace Jaltelio.DST.Application.ViewModels
     {
         [Import(Required = true)]
         private readonly IProductServices _productServices = null;
+        [Import(Required = true)]
+        private readonly IProfileServices _profileServices = null;
         private bool _discardSessions = true;
 
         private SelectableOption<IProduct> _selectedProductOption;
         private SelectableOption<IProduct>[] _availableProductsOptions;
         private SelectableOption<Profile> _selectedProfileOption;
-        private readonly SelectableOption<Profile>[] _availableProfileOptions;
+        private SelectableOption<Profile>[] _availableProfileOptions;
 
         public override string Title => "Change product";
 
@@ -65,7 +67,7 @@ namespace Jaltelio.DST.Application.ViewModels
                 return;
             }
 
-            SelectedProductOption = _availableProductsOptions.FirstOrDefault( p => p.Value == selectedProduct );
+            SelectedProductOption = _availableProductsOptions.FirstOrDefault( p => p.Value.Id == selectedProduct.Id );
             UpdateProfileOptions();
         }
 
@@ -77,6 +79,7 @@ namespace Jaltelio.DST.Application.ViewModels
         private void UpdateProfileOptions()
         {
             SelectedProfileOption = null;
+            _availableProfileOptions = _profileServices.GetProfilesForProduct(SelectedProduct.Id)?.Select(p => new SelectableOption<Profile>(p.DisplayName, p)).ToArray();
 
             var formPropertyViewModel = GetFormPropertyViewModel( "SelectedProfileOption" );
             formPropertyViewModel?.Model.NotifyOptionsChanged();

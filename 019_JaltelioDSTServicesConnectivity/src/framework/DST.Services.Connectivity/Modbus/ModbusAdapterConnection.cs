@@ -7,7 +7,8 @@ using Jaltelio.DST.Ioc;
 namespace Jaltelio.DST.Services.Connectivity.Modbus
 {
     /// <summary>
-    /// Modbus connection to a device behind an adapter: it talks through the master of the adapter's (primary) connection.
+    /// Modbus connection to an adapter (PCM) on the line of the device it is used with: it talks through the master of that
+    /// device's (primary) connection.
     /// </summary>
     [Export]
     [SuppressMessage("ReSharper", "ClassNeverInstantiated.Global", Justification = "Instantiated by the IOC")]

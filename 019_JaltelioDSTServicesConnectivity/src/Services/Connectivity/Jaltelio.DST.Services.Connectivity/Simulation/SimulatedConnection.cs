@@ -171,6 +171,7 @@ namespace Jaltelio.DST.Services.Connectivity.Simulation
             // Save simulator for future use and subscribe to DisconnectRequested event.
 
             this.simulator = simulator;
+            Method.SerialNumber = simulator.SerialNumber;
             this.simulator.DisconnectRequested += HandleDisconnectRequested;
         }
 

@@ -104,20 +104,10 @@ namespace Jaltelio.DST.Services.Domain
         public IEnumerable<IDeviceFirmwareUsage> FirmwareUsages => _firmwareUsages.ToArray();
 
         /// <summary>
-        /// The adapter (PCM) device whose connection this device is reached through.
+        /// The adapter (PCM) device connected through this device's connection (its adapter connection method's primary).
         /// </summary>
-        public Device AdapterDevice
-        {
-            get
-            {
-                if (!(Connection?.Method is AdapterConnectionMethod adapterMethod))
-                {
-                    return null;
-                }
-
-                return _deviceServices.GetConnectedDevices().OfType<Device>().FirstOrDefault(d => d.Connection == adapterMethod.PrimaryConnection);
-            }
-        }
+        public Device AdapterDevice => Connection == null ? null : _deviceServices.GetConnectedDevices().OfType<Device>()
+            .FirstOrDefault(d => (d.Connection?.Method as AdapterConnectionMethod)?.PrimaryConnection == Connection);
 
         IDevice IDevice.AdapterDevice => AdapterDevice;
 
@@ -508,6 +498,9 @@ namespace Jaltelio.DST.Services.Domain
             {
                 return;
             }
+
+            // The adapter connected through this device's connection goes with it.
+            await (AdapterDevice?.DisconnectAsync(reason) ?? Task.CompletedTask);
 
             IsDisconnecting = true;
             try

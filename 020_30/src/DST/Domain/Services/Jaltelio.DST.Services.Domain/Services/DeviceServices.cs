@@ -109,6 +109,7 @@ namespace Jaltelio.DST.Services.Domain.Services
                         connection.SerialNumber, connection, true, product, isPermanent);
                 ct.ThrowIfCancellationRequested();
                 await device.UseConnectionAsync(connection);
+                await ConnectAdaptersAsync(product, connection, siteId, isPermanent);
 
                 return device;
             }
@@ -120,6 +121,35 @@ namespace Jaltelio.DST.Services.Domain.Services
                     _languageServices.GetString("FailedToConnectToDevice"), DateTime.UtcNow,
                     null!, eventLogItemContent, null!, null!, null!);
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// Connects the adapters the product is used with (a PCM on its line) through the device's connection, where one answers.
+        /// </summary>
+        private async Task ConnectAdaptersAsync(IProduct product, IConnection primaryConnection, string siteId, bool isPermanent)
+        {
+            foreach (string adapterProductId in product.AdapterProductIds)
+            {
+                IProduct adapterProduct = await _productServices.CreateProduct(_productServices.GetProductMeta(adapterProductId),
+                    primaryConnection.Profile.Bus, primaryConnection.Profile.Protocol, "Default");
+                Profile profile = await _profileServices.GetProfileByVersionAsync(adapterProductId, adapterProduct.Version);
+                AdapterConnectionMethod method = new AdapterConnectionMethod
+                {
+                    PrimaryConnection = primaryConnection,
+                    IsSimulated = primaryConnection.Method.IsSimulated,
+                    BusType = profile.Bus,
+                    Protocol = profile.Protocol
+                };
+
+                try
+                {
+                    await GetConnectedCompatibleDevice(await ConnectToDeviceAsync(adapterProduct, profile.Name, method, siteId, isPermanent));
+                }
+                catch (DeviceConnectionFailedException ex)
+                {
+                    this.LogInfo("No " + adapterProduct.Meta.Title + " answers through the connection: " + ex.Failure + ".");
+                }
             }
         }
 
