@@ -1,7 +1,9 @@
 // Stand-in for the imc_api helper program: the local HTTP service that the IMC API client of the program
 // (ImcAPIServices) starts with --port=N and that reaches IO units, Smart FLS units and ICS drives over a serial port.
 // No unit is attached here: each serial port has a stand-in unit that takes firmware (its progress follows the
-// bytes as they would be written), keeps no alarm or blackbox records and whose drive is not bricked.
+// bytes as they would be written) and keeps no alarm or blackbox records. A drive recovery writes the drive's recovery
+// image over the port (it takes the time the bytes would) and answers an empty body when done; a port still busy with
+// a firmware upload refuses it.
 // The log conversions decode alarm logs in the JSON form its alarm_log answers with, and meta info as a JSON object.
 // It listens on 127.0.0.1 only and stops on POST /terminate.
 using System;
@@ -19,6 +21,7 @@ namespace ImcApi
     public static class Program
     {
         private const int BytesPerSecond = 256 * 1024;
+        private const int RecoveryImageBytes = 128 * 1024;
         private const string LogFormat = "{0,-20}{1,-15}{2,-15}{3,-15}";
 
         private static readonly Dictionary<string, Upload> uploads = new Dictionary<string, Upload>();
@@ -120,7 +123,14 @@ namespace ImcApi
 
                 case "PUT /ics/recover":
                     RequirePort(port);
-                    Reply(context, 200, $"The drive on {port} responds: no recovery was needed.", "text/plain");
+                    if (uploads.Values.Any(u => u.Port == port && Current(u) < u.Total))
+                    {
+                        Reply(context, 409, JsonConvert.SerializeObject(new { detail = $"The port {port} is busy with a firmware upload." }), "application/json");
+                        return true;
+                    }
+
+                    System.Threading.Thread.Sleep(RecoveryImageBytes * 1000 / BytesPerSecond);
+                    Reply(context, 200, string.Empty, "text/plain");
                     return true;
 
                 default:
@@ -147,9 +157,12 @@ namespace ImcApi
                 return new { finished = false, current = 0, total = 0, error = "No firmware upload was started." };
             }
 
-            var current = Math.Min(upload.Total, (long)(upload.Elapsed.Elapsed.TotalSeconds * BytesPerSecond));
+            var current = Current(upload);
             return new { finished = current == upload.Total, current, total = upload.Total, error = (string)null };
         }
+
+        // The bytes of an upload written so far.
+        private static long Current(Upload upload) => Math.Min(upload.Total, (long)(upload.Elapsed.Elapsed.TotalSeconds * BytesPerSecond));
 
         private static void RequirePort(string port)
         {

@@ -44,29 +44,13 @@ namespace Jaltelio.DST.Tests
 
             var application = (JObject)JObject.Parse(File.ReadAllText(Path.Combine(shipped.FullName, "settings.json")))["Application"];
             application["ArtifactoryUrl"] = server.StorageUrl;
-            application["ImcApiPath"] = new Uri(typeof(ImcApi.Program).Assembly.CodeBase).LocalPath;
             var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dst-firmware-settings-" + Guid.NewGuid().ToString("N")));
             File.WriteAllText(Path.Combine(directory.FullName, "firmware.json"), new JObject { ["Application"] = application }.ToString());
             Config.Initialize(null, directory.FullName);
             return server;
         });
 
-        // The program's content with an access token for the package server in its resources (its value is not checked).
-        private static readonly Lazy<DirectoryInfo> contentWithToken = new Lazy<DirectoryInfo>(() =>
-        {
-            var content = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "dst-firmware-content-" + Guid.NewGuid().ToString("N")));
-            foreach (var file in CommonServicesTests.FindContent().GetFiles("*", SearchOption.AllDirectories).Where(f => !f.FullName.Contains(Path.DirectorySeparatorChar + "Settings" + Path.DirectorySeparatorChar)))
-            {
-                var target = new FileInfo(content.FullName + file.FullName.Substring(CommonServicesTests.FindContent().FullName.Length));
-                target.Directory.Create();
-                file.CopyTo(target.FullName);
-            }
-
-            File.WriteAllText(Path.Combine(content.FullName, "Resources", "artifactory token.bin"), Convert.ToBase64String(Encoding.UTF8.GetBytes("test run")));
-            return content;
-        });
-
-        private static async Task<IContainer> StartAsync(string userDataRoot, DirectoryInfo content = null)
+        private static async Task<IContainer> StartAsync(string userDataRoot)
         {
             _ = packageServer.Value;
             var builder = new ContainerBuilder();
@@ -74,7 +58,7 @@ namespace Jaltelio.DST.Tests
             var container = builder.Build();
 
             var contentServices = container.Resolve<IContentServices>();
-            contentServices.Initialize(content ?? CommonServicesTests.FindContent());
+            contentServices.Initialize(CommonServicesTests.FindContent());
             container.Resolve<IEnvironmentServices>().RegisterPath("user-data-root", userDataRoot);
             container.Resolve<ILanguageServices>().Initialize(typeof(LanguageStrings), contentServices.GetContentDirectory("Languages"));
 
@@ -305,7 +289,7 @@ namespace Jaltelio.DST.Tests
             var root = DeviceTests.NewUserDataRoot();
             try
             {
-                using (var container = await StartAsync(root, contentWithToken.Value))
+                using (var container = await StartAsync(root))
                 {
                     var repository = servedFolder.FullName;
                     MakePackage(Path.Combine(repository, "6030", "180", "latest_version"), "6030-180");
@@ -357,7 +341,7 @@ namespace Jaltelio.DST.Tests
                             }
                         }
 
-                        Assert.Contains("COM3", message);
+                        Assert.Equal(string.Empty, message);
                     }
                     finally
                     {
