@@ -25,6 +25,7 @@ using Jaltelio.DST.Presentation.ViewModels;
 using Jaltelio.DST.Presentation.ViewModels.Dialog;
 using Jaltelio.DST.Presentation.ViewServices;
 using Jaltelio.DST.Services.Simulation;
+using Jaltelio.DST.Settings;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -47,6 +48,9 @@ namespace Jaltelio.DST.Tests
 
             public string FilePath { get; set; }
 
+            // The title of the last yes/no/cancel question, answered "cancel".
+            public string Asked { get; private set; }
+
             public override IMessage Invoke(IMessage message)
             {
                 var call = (IMethodCallMessage)message;
@@ -59,6 +63,10 @@ namespace Jaltelio.DST.Tests
                     case "ShowYesNoMessageBoxAsync":
                     case "ShowOkCancelMessageBoxAsync":
                         result = Task.FromResult(this.YesNo);
+                        break;
+                    case "ShowYesNoCancelMessageBoxAsync":
+                        this.Asked = (string)call.Args[0];
+                        result = Task.FromResult<bool?>(null);
                         break;
                     case "ShowSaveFileDialogAsync":
                         result = Task.FromResult(this.FilePath);
@@ -125,9 +133,9 @@ namespace Jaltelio.DST.Tests
             }
         }
 
-        private static async Task WaitUntil(Func<bool> condition)
+        private static async Task WaitUntil(Func<bool> condition, int tries = 300)
         {
-            for (var i = 0; i < 300 && !condition(); i++)
+            for (var i = 0; i < tries && !condition(); i++)
                 await Task.Delay(10);
 
             Assert.True(condition());
@@ -257,6 +265,36 @@ namespace Jaltelio.DST.Tests
             finally
             {
                 container.Resolve<IApplicationServices>().UIScaling = before;
+            }
+        }
+
+        // Startup jobs over the document server: a newer DST is offered (the user says "not now") and the latest IOM is
+        // downloaded where the Support page looks for it.
+        [Fact]
+        public async Task StartupOffersTheNewerDstAndDownloadsTheLatestIom()
+        {
+            var served = NewFolder();
+            JObject Document(string fileName, string revision, string category) => new JObject { ["SALES_CODE"] = "DST 001", ["FILE_NAME"] = fileName, ["PHYS_DOC_ID"] = "1", ["PUBL_NO"] = "1", ["PUBL_REV"] = revision, ["Category"] = new JObject { ["ID"] = category } };
+            File.WriteAllText(Path.Combine(served, "documents.json"), new JArray(Document("DST 99.0.0.zip", "99.0.0", "2"), Document("IOM DST en.pdf", "A", "1")).ToString());
+            File.WriteAllText(Path.Combine(served, "IOM DST en.pdf"), "IOM");
+            Config.Initialize(null, CommonServicesTests.FindContent().GetDirectory("Settings").FullName);
+            var url = ApplicationSettings._.DocumentServerUrl;
+            using (var server = new DocumentServer.DocumentServer(served))
+            {
+                ApplicationSettings._.DocumentServerUrl = server.Url;
+                try
+                {
+                    var root = NewFolder();
+                    var (container, mainWindow, dialogs) = await StartAsync(root);
+
+                    await WaitUntil(() => mainWindow.StatusText == "Successfully downloaded latest IOM", 1000);
+                    Assert.Equal("Software Update", dialogs.Asked);
+                    await WaitUntil(() => ReadWritten(Path.Combine(root, "IOM documents", "IOM DST en.pdf")) == "IOM");
+                }
+                finally
+                {
+                    ApplicationSettings._.DocumentServerUrl = url;
+                }
             }
         }
 

@@ -344,15 +344,102 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private async Task RunStartupJobsAsync()
         {
+            // One job failing does not skip the others. The IOM download needs the records the update check fills.
+            await RunStartupJobAsync(RemindOfFtdiDriversAsync);
+            await RunStartupJobAsync(OfferNewerDstAsync);
+            await RunStartupJobAsync(DownloadLatestIomAsync);
+            await RunStartupJobAsync(() => PackageManager.DownloadSoftwarePackagesAsync());
+        }
+
+        private async Task RunStartupJobAsync(Func<Task> job)
+        {
             try
             {
-                await RemindOfFtdiDriversAsync();
-                await PackageManager.DownloadSoftwarePackagesAsync();
+                await job();
             }
             catch (Exception e)
             {
                 this.LogError(e, $"A startup job failed. Reason: {e.Message}");
             }
+        }
+
+        /// <summary>
+        /// Asks whether to download and install a newer DST, once its release notes were read if the user wishes;
+        /// downloads it with the main window's progress bar (cancellable) and starts its installer.
+        /// </summary>
+        private async Task OfferNewerDstAsync()
+        {
+            if (_externalSoftwareServices == null || !await Task.Run(() => _externalSoftwareServices.IsNewerDSTAvailableAsync()))
+            {
+                return;
+            }
+
+            // Yes: update, No: read the release notes first (asked again), Cancel: not now.
+            var message = Strings.Get("InstallNewestDST") + "\n\n" + Strings.Get("Yes") + ": " + Strings.Get("Update") + "\n" + Strings.Get("No") + ": " + Strings.Get("ReleaseNote");
+            bool? answer;
+            while ((answer = await DialogServices.ShowYesNoCancelMessageBoxAsync(Strings.Get("SoftwareUpdate"), message, MessageBoxIcon.Question)) == false)
+            {
+                await _externalSoftwareServices.OpenReleaseNoteAsync();
+            }
+
+            if (answer != true)
+            {
+                return;
+            }
+
+            ProgressText = Strings.Get("DownloadDst");
+            ProgressValue = 0;
+            ShowProgressBar = true;
+            TokenSource = new CancellationTokenSource();
+            CanCancel = true;
+            try
+            {
+                var path = await _externalSoftwareServices.DownloadLatestDstAsync(new Progress<int>(p => ProgressValue = p), TokenSource.Token);
+                ProgressText = Strings.Get("DownloadSuccessful");
+                await _externalSoftwareServices.InstallDstAsync(path);
+            }
+            catch (OperationCanceledException)
+            {
+                ProgressText = Strings.Get("UpdateCanceled");
+            }
+            catch (Exception e)
+            {
+                LogWarning($"The latest DST could not be downloaded. Reason: {e.Message}");
+                ProgressText = Strings.Get("UpdateInterrupted");
+            }
+            finally
+            {
+                CanCancel = false;
+                TokenSource = null;
+                await Task.Delay(1000);
+                ShowProgressBar = false;
+            }
+        }
+
+        /// <summary>
+        /// Downloads the latest IOM documents (the Support page opens the one of the current language), with its status text.
+        /// </summary>
+        private async Task DownloadLatestIomAsync()
+        {
+            if (_externalSoftwareServices == null)
+            {
+                return;
+            }
+
+            StatusText = Strings.Get("DownloadingLatestIOM");
+            try
+            {
+                await _externalSoftwareServices.DownloadLatestIomAsync();
+                StatusText = Strings.Get("DownloadedLatestIOM");
+            }
+            catch (Exception e)
+            {
+                LogWarning($"The latest IOM could not be downloaded. Reason: {e.Message}");
+                StatusText = Strings.Get("FailedIOMDownload");
+            }
+
+            await Task.Delay(5000);
+            StatusText = string.Empty;
         }
 
         /// <summary>
