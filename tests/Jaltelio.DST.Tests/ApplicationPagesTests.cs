@@ -27,6 +27,7 @@ using Jaltelio.DST.Presentation.ViewModels.Dialog;
 using Jaltelio.DST.Presentation.ViewServices;
 using Jaltelio.DST.Services.Connectivity;
 using Jaltelio.DST.Services.Simulation;
+using Jaltelio.DST.Settings;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -49,6 +50,7 @@ namespace Jaltelio.DST.Tests
 
             public string FilePath { get; set; }
 
+            // Title and text of the message boxes shown; a yes/no/cancel question is answered "cancel".
             public List<string> Messages { get; } = new List<string>();
 
             public override IMessage Invoke(IMessage message)
@@ -68,6 +70,10 @@ namespace Jaltelio.DST.Tests
                     case "ShowOkMessageBoxAsync":
                         this.Messages.Add(string.Join("|", call.Args.OfType<string>()));
                         result = Task.CompletedTask;
+                        break;
+                    case "ShowYesNoCancelMessageBoxAsync":
+                        this.Messages.Add(string.Join("|", call.Args.OfType<string>()));
+                        result = Task.FromResult<bool?>(null);
                         break;
                     case "ShowSaveFileDialogAsync":
                         result = Task.FromResult(this.FilePath);
@@ -134,9 +140,9 @@ namespace Jaltelio.DST.Tests
             }
         }
 
-        private static async Task WaitUntil(Func<bool> condition)
+        private static async Task WaitUntil(Func<bool> condition, int tries = 300)
         {
-            for (var i = 0; i < 300 && !condition(); i++)
+            for (var i = 0; i < tries && !condition(); i++)
                 await Task.Delay(10);
 
             Assert.True(condition());
@@ -325,6 +331,36 @@ namespace Jaltelio.DST.Tests
             finally
             {
                 container.Resolve<IApplicationServices>().UIScaling = before;
+            }
+        }
+
+        // Startup jobs over the document server: a newer DST is offered (the user says "not now") and the latest IOM is
+        // downloaded where the Support page looks for it.
+        [Fact]
+        public async Task StartupOffersTheNewerDstAndDownloadsTheLatestIom()
+        {
+            var served = NewFolder();
+            JObject Document(string fileName, string revision, string category) => new JObject { ["SALES_CODE"] = "DST 001", ["FILE_NAME"] = fileName, ["PHYS_DOC_ID"] = "1", ["PUBL_NO"] = "1", ["PUBL_REV"] = revision, ["Category"] = new JObject { ["ID"] = category } };
+            File.WriteAllText(Path.Combine(served, "documents.json"), new JArray(Document("DST 99.0.0.zip", "99.0.0", "2"), Document("IOM DST en.pdf", "A", "1")).ToString());
+            File.WriteAllText(Path.Combine(served, "IOM DST en.pdf"), "IOM");
+            Config.Initialize(null, CommonServicesTests.FindContent().GetDirectory("Settings").FullName);
+            var url = ApplicationSettings._.DocumentServerUrl;
+            using (var server = new DocumentServer.DocumentServer(served))
+            {
+                ApplicationSettings._.DocumentServerUrl = server.Url;
+                try
+                {
+                    var root = NewFolder();
+                    var (container, mainWindow, dialogs) = await StartAsync(root);
+
+                    await WaitUntil(() => mainWindow.StatusText == "Successfully downloaded latest IOM", 1000);
+                    Assert.Contains(dialogs.Messages, m => m.StartsWith("Software Update|"));
+                    await WaitUntil(() => ReadWritten(Path.Combine(root, "IOM documents", "IOM DST en.pdf")) == "IOM");
+                }
+                finally
+                {
+                    ApplicationSettings._.DocumentServerUrl = url;
+                }
             }
         }
 
