@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Remoting.Messaging;
@@ -47,6 +48,8 @@ namespace Jaltelio.DST.Tests
 
             public string FilePath { get; set; }
 
+            public string Message { get; set; }
+
             public override IMessage Invoke(IMessage message)
             {
                 var call = (IMethodCallMessage)message;
@@ -65,6 +68,10 @@ namespace Jaltelio.DST.Tests
                         break;
                     case "ShowOpenFileDialogAsync":
                         result = Task.FromResult<IEnumerable<string>>(new[] { this.FilePath });
+                        break;
+                    case "ShowOkMessageBoxAsync":
+                        this.Message = (string)call.Args[1];
+                        result = Task.CompletedTask;
                         break;
                     default:
                         result = Task.CompletedTask;
@@ -279,6 +286,43 @@ namespace Jaltelio.DST.Tests
             logPage.ExportCommand.Execute(null);
 
             await WaitUntil(() => ReadWritten(dialogs.FilePath).Contains("pages test"));
+
+            // With every type deselected, the export holds no item.
+            logPage.DeselectAllItemTypesCommand.Execute(null);
+            dialogs.FilePath = Path.Combine(NewFolder(), "log.log");
+            logPage.ExportCommand.Execute(null);
+            await WaitUntil(() => ReadWritten(dialogs.FilePath).Contains("items exported"));
+            Assert.DoesNotContain("pages test", ReadWritten(dialogs.FilePath));
+        }
+
+        // The IOM manual is chosen by the file's name in the user's language: an English user with only the German
+        // manual downloaded (in "IOM documents", a name that holds "en") gets the shipped one. Explorer here is a script
+        // that records what it is asked to open; where no manual ships, the page says which file it could not open.
+        [Fact]
+        public async Task SupportPageOpensTheManualOfTheUsersLanguage()
+        {
+            var root = NewFolder();
+            Directory.CreateDirectory(Path.Combine(root, "IOM documents"));
+            File.WriteAllText(Path.Combine(root, "IOM documents", "IOM_DST_PCM_de.pdf"), "");
+            var windir = NewFolder();
+            var opened = Path.Combine(windir, "opened.txt");
+            File.WriteAllText(Path.Combine(windir, "explorer.exe"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+            Process.Start("chmod", "+x " + Path.Combine(windir, "explorer.exe")).WaitForExit();
+            Environment.SetEnvironmentVariable("windir", windir);
+            try
+            {
+                var (container, mainWindow, dialogs) = await StartAsync(root);
+                Assert.True(await mainWindow.ShowSupportAsync());
+                var support = await CurrentAsync<SupportWorkspaceAreaViewModel>(mainWindow);
+                support.LoadCommand.Execute(null);
+
+                await WaitUntil(() => ReadWritten(opened) != "" || dialogs.Message != null);
+                Assert.EndsWith(Path.Combine("Resources", "IOM_DST_PCM.pdf"), (ReadWritten(opened) + dialogs.Message).Trim());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("windir", null);
+            }
         }
 
         // J42, J43: the support page deletes log files older than 90 days from the file logger's folder and exports

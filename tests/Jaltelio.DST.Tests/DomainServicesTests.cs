@@ -125,7 +125,7 @@ namespace Jaltelio.DST.Tests
                     var time = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
 
                     await eventLog.CreateItemAsync("reset-alarms", "ResettingAlarms", time, "by hand", new ResetAlarmsEventLogItemType.Content { Resetter = "Reset alarms" }, null, null, siteId);
-                    await eventLog.CreateItemAsync("alarm-activated", "TheAlarmWasActivated", time.AddDays(1), null, new AlarmEventLogItemTypeBase.Content { Code = "A01", ElementValue = 1 }, null, null, siteId);
+                    await eventLog.CreateItemAsync("alarm-activated", "TheAlarmWasActivated", time.AddDays(1), null, new AlarmEventLogItemTypeBase.Content { Code = "A01", ElementValue = 1 }, "drive-7", null, siteId);
 
                     var resets = new EventLogQuery();
                     resets.TypeIds.Add("reset-alarms");
@@ -137,10 +137,13 @@ namespace Jaltelio.DST.Tests
                     Assert.Equal(2, eventLog.FindItems(new EventLogQuery()).Count());
 
                     var csv = Path.Combine(root, "export.csv");
-                    await eventLog.ExportItemsAsync(csv, EventLogExportFormat.CSV, new EventLogQuery());
+                    var both = new EventLogQuery();
+                    both.TypeIds.UnionWith(new[] { "reset-alarms", "alarm-activated" });
+                    await eventLog.ExportItemsAsync(csv, EventLogExportFormat.CSV, both);
                     var lines = File.ReadAllLines(csv);
                     Assert.Equal("Id,Timestamp,Type,Message,Device,Site,Comment", lines[0].Replace("\"", "").Replace(";", ","));
                     Assert.Contains(lines, l => l.Contains("by hand"));
+                    Assert.Contains(lines, l => l.Contains("unknown name (drive-7)"));  // the device's own id
 
                     var text = Path.Combine(root, "export.log");
                     await eventLog.ExportItemsAsync(text, EventLogExportFormat.Log, resets);

@@ -215,7 +215,7 @@ namespace Jaltelio.DST.Application.ViewModels
             var downloadFolder = this._storageServices.GetDynamicContentRootFolder().GetDirectory(_iomDownloadFolder).Ensure();
             var langId = this._languageServices.CurrentLanguage.Id;        
 
-            var iomOtherLanguageFile = downloadFolder.GetFiles().FirstOrDefault(f => f.FullName.Contains(langId));
+            var iomOtherLanguageFile = downloadFolder.GetFiles().FirstOrDefault(f => f.Name.Contains(langId));
             if (iomOtherLanguageFile != null)
             {
                 fileLocation = iomOtherLanguageFile.FullName;

@@ -102,8 +102,8 @@ namespace Jaltelio.DST.Framework
 				// Get a reference to the file.
 				FileInfo logFile = FileHelper.Get(filePath);
 
-				// Find the items.
-				IEnumerable<EventLogItem> items = FindItems(query);
+				// Find the items (an export holds the chosen types only: none chosen, none exported).
+				IEnumerable<EventLogItem> items = query.TypeIds.Count == 0 ? Enumerable.Empty<EventLogItem>() : FindItems(query);
 
 				using (FileStream stream = logFile.OpenWrite())
 				{
@@ -162,7 +162,7 @@ namespace Jaltelio.DST.Framework
 					// Get the device.
 					IDevice device = await _deviceServices.GetDeviceAsync(item.SiteId, item.DeviceId);
 
-					deviceString = $"{device?.Name ?? "unknown name"} ({item.SiteId})";
+					deviceString = $"{device?.Name ?? "unknown name"} ({item.DeviceId})";
 				}
 
 				builder.Add(deviceString, siteString, item.Comment ?? "");
