@@ -74,7 +74,7 @@ namespace Jaltelio.DST.Tests
                 .Select(a => (usage: a, definition: activityServices.GetActivityDefinition(a.ActivityId)))
                 .ToArray();
 
-            Assert.Contains(placed, a => a.usage.ActivityId == "view-logs");
+            Assert.Equal(productId == "pim_001", placed.Any(a => a.usage.ActivityId == "view-logs"));  // only a PIM connection has logs
             foreach (var (usage, definition) in placed)
             {
                 Assert.True(definition != null, usage.ActivityId);
