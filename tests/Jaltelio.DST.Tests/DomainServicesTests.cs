@@ -25,6 +25,7 @@ namespace Jaltelio.DST.Tests
                     var meta = products.GetProductMeta("concertor_6020");
                     Assert.Equal("Concertor 6020", meta.Title);
 
+                    var loaded = products.GetProduct("concertor_6020");  // by a saved concertor simulator, if any
                     var product = await products.CreateProduct(meta, "Default");
                     Assert.Equal("concertor_6020", product.Id);
                     Assert.Equal("Default", product.Version);
@@ -37,7 +38,7 @@ namespace Jaltelio.DST.Tests
                     Assert.Equal("A01", product.GetAlarmTable("alarms").GetCode(1).Code);
                     Assert.NotNull(product.GetAlarmTable("trips"));  // from Products/Trips.json
                     Assert.Equal("reset-alarms", product.GetAlarmResetter("reset").Event.EventName);
-                    Assert.Same(product, products.GetProduct("concertor_6020"));
+                    Assert.Same(loaded ?? product, products.GetProduct("concertor_6020"));
                 }
             }
             finally
