@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -340,35 +339,23 @@ namespace Jaltelio.DST.Tests
             {
                 using (var container = await StartAsync(root))
                 {
+                    // The IMC API client stops the imc_api it started when the container is disposed.
                     var imcApi = container.Resolve<IImcAPIServices>();
                     imcApi.Initialize();
-                    try
+                    string message = null;
+                    for (var attempt = 0; message == null && attempt < 50; attempt++)
                     {
-                        string message = null;
-                        for (var attempt = 0; message == null && attempt < 50; attempt++)
+                        try
                         {
-                            try
-                            {
-                                message = await imcApi.BrickedDriveRecoveryAsync("COM3");
-                            }
-                            catch (Exception)
-                            {
-                                await Task.Delay(200);
-                            }
+                            message = await imcApi.BrickedDriveRecoveryAsync("COM3");
                         }
-
-                        Assert.Contains("COM3", message);
-                    }
-                    finally
-                    {
-                        using (var client = new HttpClient())
+                        catch (Exception)
                         {
-                            await client.PostAsync($"http://127.0.0.1:{imcApi.GetPortNumber()}/terminate", null);
+                            await Task.Delay(200);
                         }
-
-                        // Stopped above; under Mono the finalizer's /terminate request at the host's shutdown never returns.
-                        GC.SuppressFinalize(imcApi);
                     }
+
+                    Assert.Contains("COM3", message);
                 }
             }
             finally

@@ -9,7 +9,6 @@ using Jaltelio.DST.Application;
 using Jaltelio.DST.Application.Hosting;
 using Jaltelio.DST.Application.ViewModels;
 using Jaltelio.DST.Framework;
-using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Logging;
 using Jaltelio.DST.Presentation.ViewModels;
@@ -19,7 +18,7 @@ using Xunit;
 
 namespace Jaltelio.DST.Tests
 {
-    public class ShellTests
+    public class ShellTests : IClassFixture<ShellTests.Exit>
     {
         // The main window's WPF services, replaced by a double that answers every dialog with "no" / "cancel".
         [Export(typeof(IDialogServices), typeof(IDispatcherServices), typeof(IWindowServices), LifeStyle = ComponentLifeStyle.Singleton, AsSelf = true)]
@@ -79,15 +78,24 @@ namespace Jaltelio.DST.Tests
             var application = (IApplication)Activator.CreateInstance(typeof(DSTApplication), true);
             Assert.True(application.Initialize(new Host()));
 
-            // The IMC API client's finalizer asks its saved ports to terminate: under Mono that request never returns
-            // while the test domain unloads (there is no IMC API program here).
-            GC.SuppressFinalize(application.Container.Resolve<IImcAPIServices>());
-
             var mainWindow = application.Container.Resolve<MainWindowViewModel>();
             await mainWindow.NavigationPaneViewModel.IsReadyAsync;
             await UntilAsync(() => mainWindow.CurrentWorkspaceAreaViewModel?.IsActive == true);
             return (application, mainWindow, mainWindow.CurrentWorkspaceAreaViewModel);
         }));
+
+        // After the last shell test the program ends as its host ends it at exit: the IMC API client stops the imc_api
+        // the program started.
+        public sealed class Exit : IDisposable
+        {
+            public void Dispose()
+            {
+                if (started.IsValueCreated)
+                {
+                    started.Value.Result.App.Uninitialize();
+                }
+            }
+        }
 
         private static async Task UntilAsync(Func<bool> condition)
         {

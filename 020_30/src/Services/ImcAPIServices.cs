@@ -21,7 +21,7 @@ using Jaltelio.DST.Logging;
 namespace Jaltelio.DST.Services.Domain.Services
 {
     [Export(typeof(IImcAPIServices), AsSelf = true, LifeStyle = ComponentLifeStyle.Singleton)]
-    public class ImcAPIServices : IImcAPIServices, ILoggable
+    public class ImcAPIServices : IImcAPIServices, ILoggable, IDisposable
     {
         private int _port;
         private string _baseUrl;
@@ -57,6 +57,17 @@ namespace Jaltelio.DST.Services.Domain.Services
             {
                 TryTerminateServer();
             }
+        }
+
+        // The program's exit disposes the container: the server stops then, not only when the finalizer runs.
+        public void Dispose()
+        {
+            if (_port != 0)
+            {
+                TryTerminateServer();
+            }
+
+            GC.SuppressFinalize(this);
         }
 
         public void Initialize()
@@ -220,6 +231,7 @@ namespace Jaltelio.DST.Services.Domain.Services
                     var request = WebRequest.Create(string.Format("http://127.0.0.1:{0}/terminate", port));
                     request.Method = "POST";
                     request.Timeout = 1000;
+                    request.ContentLength = 0;
                     request.GetResponse().Close();
 
                     this.LogWarning(
