@@ -2,8 +2,7 @@
 // (ImcAPIServices) starts with --port=N and that reaches IO units, Smart FLS units and ICS drives over a serial port.
 // No unit is attached here: each serial port has a stand-in unit that takes firmware (its progress follows the
 // bytes as they would be written) and keeps no alarm or blackbox records. A drive recovery writes the drive's recovery
-// image over the port (it takes the time the bytes would) and answers an empty body when done; a port still busy with
-// a firmware upload refuses it.
+// image over the port (it takes the time the bytes would) and answers an empty body when done.
 // The log conversions decode alarm logs in the JSON form its alarm_log answers with, and meta info as a JSON object.
 // It listens on 127.0.0.1 only and stops on POST /terminate.
 using System;
@@ -123,12 +122,6 @@ namespace ImcApi
 
                 case "PUT /ics/recover":
                     RequirePort(port);
-                    if (uploads.Values.Any(u => u.Port == port && Current(u) < u.Total))
-                    {
-                        Reply(context, 409, JsonConvert.SerializeObject(new { detail = $"The port {port} is busy with a firmware upload." }), "application/json");
-                        return true;
-                    }
-
                     System.Threading.Thread.Sleep(RecoveryImageBytes * 1000 / BytesPerSecond);
                     Reply(context, 200, string.Empty, "text/plain");
                     return true;
@@ -157,12 +150,9 @@ namespace ImcApi
                 return new { finished = false, current = 0, total = 0, error = "No firmware upload was started." };
             }
 
-            var current = Current(upload);
+            var current = Math.Min(upload.Total, (long)(upload.Elapsed.Elapsed.TotalSeconds * BytesPerSecond));
             return new { finished = current == upload.Total, current, total = upload.Total, error = (string)null };
         }
-
-        // The bytes of an upload written so far.
-        private static long Current(Upload upload) => Math.Min(upload.Total, (long)(upload.Elapsed.Elapsed.TotalSeconds * BytesPerSecond));
 
         private static void RequirePort(string port)
         {

@@ -44,6 +44,11 @@ namespace PimDevice
         {
             using (var device = new PimMonitorDevice(args.Length > 0 ? int.Parse(args[0]) : 5020))
             {
+                // Run alone, it is a PIM-001 with serial number P0010001 and software version 2.4.
+                device.SetValue("PumpInfo", "name", null, "PIM-001");
+                device.SetValue("PumpInfo", "serial", null, "P0010001");
+                device.SetValue("PumpInfo", "version", "0", "2");
+                device.SetValue("PumpInfo", "version", "1", "4");
                 Console.WriteLine("PIM device stand-in listening on 127.0.0.1:" + device.Port + ". Press Enter to stop.");
                 Console.ReadLine();
             }

@@ -260,7 +260,7 @@ namespace Jaltelio.DST.Framework
 					// Get the device.
 					IDevice device = await _deviceServices.GetDeviceAsync(item.SiteId, item.DeviceId);
 
-					writer.WriteLine("Device: " + device.GetLogString() + $" ({item.SiteId})\"");
+					writer.WriteLine("Device: " + device.GetLogString() + $" ({item.DeviceId})\"");
 				}
 
 				if (item.Comment != null)
