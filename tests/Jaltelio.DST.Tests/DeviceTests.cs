@@ -190,8 +190,12 @@ namespace Jaltelio.DST.Tests
             {
                 var dialog = s.Container.Resolve<ChangeProductDialogViewModel>();
                 dialog.Setup(s.Device.Product);
-
                 Assert.Equal("CONCERTOR_6020_modbus_rtu", dialog.SelectedProfile.Name);
+
+                // The profile offered is picked in the form, and the dialog can be confirmed.
+                await dialog.IsReadyAsync;
+                var profile = dialog.AllFormPropertyViewModels.Single(p => p.Name == "SelectedProfileOption");
+                profile.Value = profile.Model.Options.Cast<object>().Single();
                 Assert.True(dialog.OkCommand.CanExecute(null));
             }
         }
