@@ -18,6 +18,7 @@ using Jaltelio.DST.Framework.Firmware;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Framework.Simulator;
 using Jaltelio.DST.Globalization;
+using Jaltelio.DST.Help;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Ioc.Extensions;
 using Jaltelio.DST.Logging;
@@ -93,6 +94,7 @@ namespace Jaltelio.DST.Tests
             contentServices.Initialize(CommonServicesTests.FindContent());
             container.Resolve<IEnvironmentServices>().RegisterPath("user-data-root", userDataRoot);
             container.Resolve<ILanguageServices>().Initialize(typeof(LanguageStrings), contentServices.GetContentDirectory("Languages"));
+            container.Resolve<IHelpServices>().RegisterHelpContext("default", contentServices.GetContentDirectory("Help"));
             await container.Resolve<IProductServices>().InitializeAsync();
             await container.Resolve<ISiteServices>().InitializeAsync();
             await container.Resolve<IActivityServices>().InitializeAsync();
@@ -258,6 +260,22 @@ namespace Jaltelio.DST.Tests
             {
                 container.Resolve<IApplicationServices>().UIScaling = before;
             }
+        }
+
+        // The settings page's help loads from Content/Help, below the help root.
+        [Fact]
+        public async Task SettingsPageLoadsTheHelpOfASetting()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            Assert.True(await mainWindow.ShowSettingsAsync());
+            var settings = await CurrentAsync<SettingsWorkspaceAreaViewModel>(mainWindow);
+            var rendering = settings.DefaultFormPropertyViewModels.Single(p => p.Name == "IsSoftwareRenderingForced");
+            Assert.True(rendering.HasHelp);
+
+            rendering.LoadHelpCommand.Execute(null);
+            await WaitUntil(() => rendering.HelpInfo != null);
+            Assert.Contains("without graphics hardware acceleration", rendering.HelpInfo.Content);
+            Assert.Equal(300, rendering.HelpInfo.Width);
         }
 
         // J44: the event-log page exports the items of the chosen types as CSV.

@@ -91,9 +91,9 @@ namespace Jaltelio.DST.Help
                 CreateUrl(
                     null,
                     "master.hlp"),
-                CreateUrl(
+                new Uri(CreateUrl(
                     contextId,
-                    string.Empty));
+                    string.Empty).AbsoluteUri + "/")); // a folder: the help path resolves below it
 
             flowDocumentManager.SetVariable(
                 "ZOOM",
