@@ -147,8 +147,8 @@ namespace Jaltelio.DST.Tests
             return folder;
         }
 
-        // J11, J17, J24, J25, J28: the connect dialog connects a simulated product and lands on its device page;
-        // the site page lists it; an activity opens as a page; disconnecting leaves the device page.
+        // J11, J17, J24, J25, J28: the connect dialog connects a simulated product and lands on its device page (an activity's
+        // help loads); the site page lists it; an activity opens as a page; disconnecting leaves the device page.
         [Fact]
         public async Task ConnectingASimulatedProductLandsOnItsDevicePage()
         {
@@ -173,6 +173,9 @@ namespace Jaltelio.DST.Tests
             IEnumerable<ProductLayoutContainerViewModel> All(ProductLayoutContainerViewModel c) => new[] { c }.Concat(c.ChildContainersViewModels.SelectMany(All));
             var usage = All(devicePage.RootLayoutContainerViewModel).Select(c => c.ActivityUsageViewModel).FirstOrDefault(u => u?.Model.Mode == ActivityMode.Page);
             Assert.NotNull(usage);
+            var helped = All(devicePage.RootLayoutContainerViewModel).First(c => c.HasHelp);
+            helped.LoadHelpCommand.Execute(null);
+            await WaitUntil(() => helped.HelpInfo?.Content.Contains("Concertor 6020") == true);
             await devicePage.OpenActivityAsync(usage.Model);
             var activityPage = Assert.IsType<ActivityHostWorkspaceAreaViewModel>(mainWindow.CurrentWorkspaceAreaViewModel);
             Assert.Same(usage.Model, activityPage.Model);
