@@ -244,9 +244,9 @@ namespace Jaltelio.DST.Tests
             Assert.Contains(container.Resolve<IFirmwareServices>().GetFirmwarePackages(), p => p.Name == name);
         }
 
-        // J40: the UI scaling set on the settings page is kept for the next start.
+        // J40: the UI scaling and the language set on the settings page are kept for the next start.
         [Fact]
-        public async Task SettingsPageKeepsTheUIScaling()
+        public async Task SettingsPageKeepsTheUIScalingAndTheLanguage()
         {
             var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
             var before = container.Resolve<IApplicationServices>().UIScaling;
@@ -255,13 +255,16 @@ namespace Jaltelio.DST.Tests
                 Assert.True(await mainWindow.ShowSettingsAsync());
                 var settings = await CurrentAsync<SettingsWorkspaceAreaViewModel>(mainWindow);
                 settings.DefaultFormPropertyViewModels.Single(p => p.Name == "UIScaling").Value = "1.5";
+                settings.DefaultFormPropertyViewModels.Single(p => p.Name == "Language").Value = "Deutsch";
 
                 var next = await StartAsync(NewFolder());
                 Assert.Equal(1.5, next.container.Resolve<IApplicationServices>().UIScaling);
+                Assert.Equal("de", next.container.Resolve<ILanguageServices>().CurrentLanguage.Id);
             }
             finally
             {
                 container.Resolve<IApplicationServices>().UIScaling = before;
+                container.Resolve<ILanguageServices>().SelectLanguage("en");
             }
         }
 

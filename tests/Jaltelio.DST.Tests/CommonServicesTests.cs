@@ -168,6 +168,7 @@ namespace Jaltelio.DST.Tests
             Assert.True(changed);
             Assert.Equal("Fehler", languageServices.GetString("Error"));
             Assert.Equal("Fehler", languageServices.CreateProxy("Error").ToString());
+            languageServices.SelectLanguage("en"); // the choice is kept for the next start
         }
 
         [Fact]

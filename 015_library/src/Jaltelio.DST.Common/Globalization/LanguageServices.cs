@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 
+using Jaltelio.DST.AppData;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Logging;
 using Jaltelio.DST.Versioning;
@@ -24,6 +25,8 @@ namespace Jaltelio.DST.Globalization
         //
         [Import]
         private readonly IVersioningServices versioningServices;
+        [Import]
+        private readonly IAppDataServices appDataServices;
 
 
         //  Properties
@@ -94,7 +97,9 @@ namespace Jaltelio.DST.Globalization
                 languages.Add(new Language(contract));
             }
 
-            CurrentLanguage = FindLanguage(GlobalizationSettings._.DefaultLanguage) ?? FindLanguage(EnglishId);
+            // The language chosen last, kept in the user's app data, else the default one.
+            CurrentLanguage = FindLanguage(appDataServices.User.GetValue("language", (string)null))
+                ?? FindLanguage(GlobalizationSettings._.DefaultLanguage) ?? FindLanguage(EnglishId);
 
             this.LogInfo($"Languages: {string.Join(", ", LanguageNames)}; current: \"{CurrentLanguage.Name}\".");
         }
@@ -174,6 +179,7 @@ namespace Jaltelio.DST.Globalization
 
             this.LogInfo($"Changing language to \"{language.Name}\".");
             CurrentLanguage = language;
+            appDataServices.User.SetValue("language", language.Id);
             LanguageChanged?.Raise(this);
         }
 
