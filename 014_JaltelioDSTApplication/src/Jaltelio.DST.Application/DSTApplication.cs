@@ -86,6 +86,9 @@ namespace Jaltelio.DST.Application
         [Import(true)]
         private readonly IComponentValidatorServices _componentValidatorServices;
 
+        [Import(true)]
+        private readonly IApplicationServices _applicationServices;
+
         protected override void OnSetupContainerBuilder(Autofac.ContainerBuilder builder)
         {
             var catalogBuilder = new ComponentCatalogBuilder();
@@ -193,6 +196,11 @@ namespace Jaltelio.DST.Application
 
         public override object CreateMainWindow()
         {
+            if (_applicationServices.IsSoftwareRenderingForced)
+            {
+                System.Windows.Media.RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+            }
+
             _mainWindow = this.Container.Resolve<MainWindow>();
             return _mainWindow;
         }

@@ -2,6 +2,7 @@ namespace Jaltelio.DST.Application.Windows
 {
     using System;
     using System.Windows;
+    using System.Windows.Media;
 
     using Ioc;
     using Presentation.ViewServices;
@@ -21,6 +22,9 @@ namespace Jaltelio.DST.Application.Windows
         AsSelf = true)]
     public partial class MainWindow : WindowBase
     {
+        [Import(true)]
+        private readonly IApplicationServices applicationServices;
+
         [Initialize]
         private void Initialize(MainWindowViewModel viewModel)
         {
@@ -28,6 +32,15 @@ namespace Jaltelio.DST.Application.Windows
 
             this.InitializeComponent();
             this.Loaded += this.HandleLoaded;
+
+            this.ApplyUIScaling();
+            this.applicationServices.UIScalingChanged += (sender, e) => this.Dispatcher.Invoke(this.ApplyUIScaling);
+        }
+
+        // The content is drawn at the user's UI scaling.
+        private void ApplyUIScaling()
+        {
+            this.root.LayoutTransform = new ScaleTransform(this.applicationServices.UIScaling, this.applicationServices.UIScaling);
         }
 
         private void HandleLoaded(Object sender, RoutedEventArgs e)
