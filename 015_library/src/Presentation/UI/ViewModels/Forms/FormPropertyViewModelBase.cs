@@ -43,10 +43,10 @@ namespace Jaltelio.DST.Presentation.ViewModels.Forms
             get => this.Model.Value;
             set
             {
-                // A text editor gives text: turn it into the property's type.
-                if (value is String text && this.Model.Type != typeof(String) && this.Model.Type != typeof(Object))
+                // A text editor gives text, a range editor a double: turn it into the property's type.
+                if ((value is String || value is Double) && this.Model.Type != typeof(String) && this.Model.Type != typeof(Object))
                 {
-                    value = ConversionHelper.Convert(text, this.Model.Type);
+                    value = ConversionHelper.Convert(value, this.Model.Type);
                 }
 
                 var prevValue = this.Model.Value;
@@ -76,6 +76,7 @@ namespace Jaltelio.DST.Presentation.ViewModels.Forms
         public Object MinValue => this.Model.MinValue ?? this.GetDefaultMinValue();
         public Object MaxValue => this.Model.MaxValue ?? this.GetDefaultMaxValue();
         public Object Increment => this.Model.Increment ?? this.GetDefaultIncrement();
+        public Boolean HasRange => this.Model.MinValue != null && this.Model.MaxValue != null;
 
         public String Formatting => this.Model.Formatting;
 
