@@ -20,6 +20,7 @@ using Jaltelio.DST.Framework.Firmware;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Framework.Simulator;
 using Jaltelio.DST.Globalization;
+using Jaltelio.DST.Help;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Ioc.Extensions;
 using Jaltelio.DST.Logging;
@@ -109,6 +110,7 @@ namespace Jaltelio.DST.Tests
             contentServices.Initialize(CommonServicesTests.FindContent());
             container.Resolve<IEnvironmentServices>().RegisterPath("user-data-root", userDataRoot);
             container.Resolve<ILanguageServices>().Initialize(typeof(LanguageStrings), contentServices.GetContentDirectory("Languages"));
+            container.Resolve<IHelpServices>().RegisterHelpContext("default", contentServices.GetContentDirectory("Help"));
             await container.Resolve<IProductServices>().InitializeAsync();
             await container.Resolve<ISiteServices>().InitializeAsync();
             await container.Resolve<IActivityServices>().InitializeAsync();
@@ -161,9 +163,9 @@ namespace Jaltelio.DST.Tests
             return folder;
         }
 
-        // J11, J17, J24, J25, J28: the connect dialog connects a simulated product and lands on its device page;
-        // the site page lists it, and the PCM connected through it among its adapters; an activity opens as a page;
-        // disconnecting leaves the device page and takes the PCM along.
+        // J11, J17, J24, J25, J28: the connect dialog connects a simulated product and lands on its device page (an activity's
+        // help loads); the site page lists it, and the PCM connected through it among its adapters; an activity opens as a
+        // page; disconnecting leaves the device page and takes the PCM along.
         [Fact]
         public async Task ConnectingASimulatedProductLandsOnItsDevicePage()
         {
@@ -190,6 +192,9 @@ namespace Jaltelio.DST.Tests
             IEnumerable<ProductLayoutContainerViewModel> All(ProductLayoutContainerViewModel c) => new[] { c }.Concat(c.ChildContainersViewModels.SelectMany(All));
             var usage = All(devicePage.RootLayoutContainerViewModel).Select(c => c.ActivityUsageViewModel).FirstOrDefault(u => u?.Model.Mode == ActivityMode.Page);
             Assert.NotNull(usage);
+            var helped = All(devicePage.RootLayoutContainerViewModel).First(c => c.HasHelp);
+            helped.LoadHelpCommand.Execute(null);
+            await WaitUntil(() => helped.HelpInfo?.Content.Contains("Concertor 6020") == true);
             await devicePage.OpenActivityAsync(usage.Model);
             var activityPage = Assert.IsType<ActivityHostWorkspaceAreaViewModel>(mainWindow.CurrentWorkspaceAreaViewModel);
             Assert.Same(usage.Model, activityPage.Model);
@@ -314,9 +319,9 @@ namespace Jaltelio.DST.Tests
             Assert.Contains(container.Resolve<IFirmwareServices>().GetFirmwarePackages(), p => p.Name == name);
         }
 
-        // J40: the UI scaling set on the settings page is kept for the next start.
+        // J40: the UI scaling and the language set on the settings page are kept for the next start.
         [Fact]
-        public async Task SettingsPageKeepsTheUIScaling()
+        public async Task SettingsPageKeepsTheUIScalingAndTheLanguage()
         {
             var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
             var before = container.Resolve<IApplicationServices>().UIScaling;
@@ -325,13 +330,16 @@ namespace Jaltelio.DST.Tests
                 Assert.True(await mainWindow.ShowSettingsAsync());
                 var settings = await CurrentAsync<SettingsWorkspaceAreaViewModel>(mainWindow);
                 settings.DefaultFormPropertyViewModels.Single(p => p.Name == "UIScaling").Value = "1.5";
+                settings.DefaultFormPropertyViewModels.Single(p => p.Name == "Language").Value = "Deutsch";
 
                 var next = await StartAsync(NewFolder());
                 Assert.Equal(1.5, next.container.Resolve<IApplicationServices>().UIScaling);
+                Assert.Equal("de", next.container.Resolve<ILanguageServices>().CurrentLanguage.Id);
             }
             finally
             {
                 container.Resolve<IApplicationServices>().UIScaling = before;
+                container.Resolve<ILanguageServices>().SelectLanguage("en");
             }
         }
 
@@ -363,6 +371,22 @@ namespace Jaltelio.DST.Tests
                     ApplicationSettings._.DocumentServerUrl = url;
                 }
             }
+        }
+
+        // The settings page's help loads from Content/Help, below the help root.
+        [Fact]
+        public async Task SettingsPageLoadsTheHelpOfASetting()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            Assert.True(await mainWindow.ShowSettingsAsync());
+            var settings = await CurrentAsync<SettingsWorkspaceAreaViewModel>(mainWindow);
+            var rendering = settings.DefaultFormPropertyViewModels.Single(p => p.Name == "IsSoftwareRenderingForced");
+            Assert.True(rendering.HasHelp);
+
+            rendering.LoadHelpCommand.Execute(null);
+            await WaitUntil(() => rendering.HelpInfo != null);
+            Assert.Contains("without graphics hardware acceleration", rendering.HelpInfo.Content);
+            Assert.Equal(300, rendering.HelpInfo.Width);
         }
 
         // J44: the event-log page exports the items of the chosen types as CSV.
