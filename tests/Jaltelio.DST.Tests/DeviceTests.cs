@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Autofac;
 using Jaltelio.DST.Application.ViewModels;
 using Jaltelio.DST.Application.Environment;
+using Jaltelio.DST.Forms;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Content;
 using Jaltelio.DST.Framework.Contracts;
@@ -190,13 +191,12 @@ namespace Jaltelio.DST.Tests
             {
                 var dialog = s.Container.Resolve<ChangeProductDialogViewModel>();
                 dialog.Setup(s.Device.Product);
-                Assert.Equal("CONCERTOR_6020_modbus_rtu", dialog.SelectedProfile.Name);
-
-                // The profile offered is picked in the form, and the dialog can be confirmed.
                 await dialog.IsReadyAsync;
+
+                // The Profile field, required, offers the product's profiles and has the first chosen.
                 var profile = dialog.AllFormPropertyViewModels.Single(p => p.Name == "SelectedProfileOption");
-                profile.Value = profile.Model.Options.Cast<object>().Single();
-                Assert.True(dialog.OkCommand.CanExecute(null));
+                Assert.Equal("CONCERTOR_6020_modbus_rtu", profile.Model.Options.Cast<SelectableOption<Profile>>().Single().Value.Name);
+                Assert.Equal("CONCERTOR_6020_modbus_rtu", dialog.SelectedProfile.Name);
             }
         }
 

@@ -87,7 +87,8 @@ namespace Jaltelio.DST.Tests
         }));
 
         // After the last shell test the program ends as its host ends it at exit: the IMC API client stops the imc_api
-        // the program started.
+        // the program started. Its file logger's Windows path is relative here: nothing writes there afterwards (the test
+        // host may be in the project's folder by then, where such a folder breaks the next build).
         public sealed class Exit : IDisposable
         {
             public void Dispose()
@@ -95,6 +96,7 @@ namespace Jaltelio.DST.Tests
                 if (started.IsValueCreated)
                 {
                     started.Value.Result.App.Uninitialize();
+                    LogManager.Initialize(new ILoggerProvider[0]);
                 }
             }
         }
