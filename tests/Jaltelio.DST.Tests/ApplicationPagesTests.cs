@@ -156,6 +156,16 @@ namespace Jaltelio.DST.Tests
             return container.Resolve<IAutomationServices>().GetContext(contextPath).GetCommand(command).ExecuteAsync(input);
         }
 
+        // The connect dialog's user chooses a product and whether it is simulated.
+        private static ConnectDeviceDialogViewModel ChooseProduct(IDialogViewModel viewModel, string productId, bool isSimulated)
+        {
+            var connect = (ConnectDeviceDialogViewModel)viewModel;
+            var product = connect.AllFormPropertyViewModels.Single(p => p.Model.Category == "product");
+            product.Value = product.Model.Options.Cast<SelectableOption<IProductMeta>>().Single(o => o.Value.Id == productId);
+            connect.IsSimulated = isSimulated;
+            return connect;
+        }
+
         private static string NewFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), "dst-pages-" + Guid.NewGuid().ToString("N"));
@@ -172,11 +182,7 @@ namespace Jaltelio.DST.Tests
             var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
             dialogs.Answer = async viewModel =>
             {
-                var connect = (ConnectDeviceDialogViewModel)viewModel;
-                var product = connect.AllFormPropertyViewModels.Single(p => p.Model.Category == "product");
-                product.Value = product.Model.Options.Cast<SelectableOption<IProductMeta>>().Single(o => o.Value.Id == "concertor_6020");
-                connect.IsSimulated = true;
-                Assert.True(connect.CreateConnectionMethod().IsSimulated);
+                Assert.True(ChooseProduct(viewModel, "concertor_6020", true).CreateConnectionMethod().IsSimulated);
                 return true;
             };
 
@@ -221,10 +227,7 @@ namespace Jaltelio.DST.Tests
             var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
             dialogs.Answer = async viewModel =>
             {
-                var connect = (ConnectDeviceDialogViewModel)viewModel;
-                var product = connect.AllFormPropertyViewModels.Single(p => p.Model.Category == "product");
-                product.Value = product.Model.Options.Cast<SelectableOption<IProductMeta>>().Single(o => o.Value.Id == "pim_001");
-                connect.IsSimulated = false;
+                ChooseProduct(viewModel, "pim_001", false);
                 return true;
             };
 
