@@ -226,11 +226,15 @@ namespace Jaltelio.DST.Application.ViewModels
             if (context == null || this.menuViewModel == null)
                 return;
 
-            foreach (var itemViewModel in this.menuViewModel.ItemViewModels)
+            // Both the menu's set-up and the context's may add them; off a UI thread the two run at once.
+            lock (context)
             {
-                if (itemViewModel is WorkspaceAreaMenuSelectableViewModel selectableViewModel && context.GetCommand(selectableViewModel.Id) == null)
+                foreach (var itemViewModel in this.menuViewModel.ItemViewModels)
                 {
-                    context.WithCommand(selectableViewModel.Id, selectableViewModel.SelectCommand);
+                    if (itemViewModel is WorkspaceAreaMenuSelectableViewModel selectableViewModel && context.GetCommand(selectableViewModel.Id) == null)
+                    {
+                        context.WithCommand(selectableViewModel.Id, selectableViewModel.SelectCommand);
+                    }
                 }
             }
         }

@@ -41,7 +41,8 @@ namespace Jaltelio.DST.Automation
 
 		public AutomationContext WithCommand(AutomationCommand command)
 		{
-			commands.Add(command.Name, command);
+			lock (commands)
+				commands.Add(command.Name, command);
 
 			return this;
 		}
@@ -109,7 +110,8 @@ namespace Jaltelio.DST.Automation
 
 		public AutomationCommand GetCommand(string name)
 		{
-			return commands.GetValueOrDefault(name);
+			lock (commands)
+				return commands.GetValueOrDefault(name);
 		}
 
 		public AutomationContext WithProperty(AutomationProperty property)
