@@ -306,6 +306,46 @@ namespace Jaltelio.DST.Tests
             Assert.IsType<MySitesWorkspaceAreaViewModel>(mainWindow.CurrentWorkspaceAreaViewModel);
         }
 
+        // A site page lists the devices of its own site only (not a concertor connected into the default site), and its
+        // "create product" refuses an empty name, creates the named product in the site and lists it, also when shown again.
+        [Fact]
+        public async Task SitePageListsItsOwnDevicesAndCreatesAProductInIt()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            var site = await container.Resolve<ISiteServices>().CreateSiteAsync("Hall B");
+            var device = await container.Resolve<IDeviceServices>().GenerateDeviceAsync(container.Resolve<IProductServices>().GetProductMeta("concertor_6020"),
+                BusType.Serial, ProtocolType.Modbus, new SerialConnectionMethod { IsSimulated = true }, System.Threading.CancellationToken.None);
+            var adapter = device.AdapterDevice;
+            dialogs.Answer = async viewModel =>
+            {
+                var create = (CreateDeviceDialogViewModel)viewModel;
+                var product = create.AllFormPropertyViewModels.Single(p => p.Name == "SelectedProductOption");
+                product.Value = product.Model.Options.Cast<SelectableOption<IProduct>>().First(o => o.Value.Id == "concertor_6020");
+                var name = create.AllFormPropertyViewModels.Single(p => p.Name == "DeviceName");
+                name.Value = "";
+                Assert.False(create.OkCommand.CanExecute(null));
+                name.Value = "Pump 1";
+                Assert.True(create.OkCommand.CanExecute(null));
+                return true;
+            };
+
+            await RunAsync(container, "sites-page", "open-site", site.Id);
+            var sitePage = await CurrentAsync<SiteWorkspaceAreaViewModel>(mainWindow);
+            Assert.Empty(sitePage.DeviceInfoViewModels.Concat(sitePage.AdapterDeviceInfoViewModels));
+            sitePage.MenuViewModel.ItemViewModels.OfType<WorkspaceAreaMenuSelectableViewModel>().Single(i => i.Id == "create-product").SelectCommand.Execute(null);
+            await WaitUntil(() => sitePage.DeviceInfoViewModels.Any(d => d.Model.Name == "Pump 1"));
+
+            await mainWindow.PopWorkspaceAreaViewModelAsync(true);
+            await RunAsync(container, "sites-page", "open-site", site.Id);
+            sitePage = await CurrentAsync<SiteWorkspaceAreaViewModel>(mainWindow);
+            Assert.Equal("Pump 1", sitePage.DeviceInfoViewModels.Single().Model.Name);
+            Assert.Empty(sitePage.AdapterDeviceInfoViewModels);
+
+            await device.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
+            await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(device.Simulator);
+            await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(adapter.Simulator);
+        }
+
         // J37: the package manager imports a package file and lists it under its product.
         [Fact]
         public async Task PackageManagerImportsAPackage()

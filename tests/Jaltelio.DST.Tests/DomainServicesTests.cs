@@ -143,7 +143,7 @@ namespace Jaltelio.DST.Tests
                     await eventLog.ExportItemsAsync(csv, EventLogExportFormat.CSV, both);
                     var lines = File.ReadAllLines(csv);
                     Assert.Equal("Id,Timestamp,Type,Message,Device,Site,Comment", lines[0].Replace("\"", "").Replace(";", ","));
-                    Assert.Contains(lines, l => l.Contains("by hand"));
+                    Assert.Contains("Reset alarms", lines.Single(l => l.Contains("by hand")));  // the type's caption
                     Assert.Contains(lines, l => l.Contains("unknown name (drive-7)"));  // the device's own id
 
                     var text = Path.Combine(root, "export.log");

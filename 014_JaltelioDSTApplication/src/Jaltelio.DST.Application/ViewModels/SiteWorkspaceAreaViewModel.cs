@@ -160,6 +160,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
 			menuBuilder.AddSeparator()
 				.AddCaption("Site")
+				.AddSelectable("create-product", ResourceUris.AddImage, "CreateDevice", OnCreateDeviceAsync)
 				.AddSelectable("rename", ResourceUris.RenameImage, "RenameSite", OnRenameSiteAsync)
 				.AddSelectable("remove", ResourceUris.RemoveImage, "RemoveSite", OnRemoveSiteAsync)
 				.AddSelectable("remove-all-products", ResourceUris.RemoveImage, "RemoveAllProducts", OnRemoveAllDevicesAsync, () => _devices.Any());

@@ -144,7 +144,7 @@ namespace Jaltelio.DST.Framework
 			foreach (EventLogItem item in items)
 			{
 				// Add a row to represent the item.
-				builder.Add(++itemId, item.Timestamp, item.Type, item.Caption);
+				builder.Add(++itemId, item.Timestamp, item.Type.Caption, item.Caption);
 
 				string siteString = "";
 				string deviceString = "";

@@ -193,7 +193,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 
         async Task<IEnumerable<IDevice>> IDeviceServices.GetDevicesAsync(string siteId)
         {
-            return await GetDevicesAsync();
+            return _devicesById.Values.Where(d => d.SiteId == siteId).ToArray();
         }
 
         public async Task<IEnumerable<Device>> GetDevicesAsync()
