@@ -365,6 +365,7 @@ namespace Jaltelio.DST.Application.ViewModels
         public ConnectionMethod CreateConnectionMethod()
         {
             ConnectionMethod connectionMethod = null;
+            var tcpPreset = GetConnectionPresetAs<TcpConnectionPresetContent>();
             switch (SelectedConnectionPreset.Protocol)
             {
                 case ProtocolType.Modbus:
@@ -382,8 +383,8 @@ namespace Jaltelio.DST.Application.ViewModels
                         case BusType.TCP:
                             connectionMethod = new TCPConnectionMethod
                             {
-                                IPAddress = GetConnectionPresetAs<TcpConnectionPresetContent>()?.IPAddress ?? TcpIPAddress,
-                                Port = GetConnectionPresetAs<TcpConnectionPresetContent>()?.Port ?? TcpPort
+                                IPAddress = tcpPreset?.IPAddress ?? TcpIPAddress,
+                                Port = tcpPreset?.Port ?? TcpPort
                             };
                             break;
                     }
@@ -394,8 +395,8 @@ namespace Jaltelio.DST.Application.ViewModels
                         case BusType.TCP:
                             connectionMethod = new TCPConnectionMethod
                             {
-                                IPAddress = GetConnectionPresetAs<TcpConnectionPresetContent>()?.IPAddress ?? TcpIPAddress,
-                                Port = GetConnectionPresetAs<TcpConnectionPresetContent>()?.Port ?? TcpPort,
+                                IPAddress = tcpPreset?.IPAddress ?? TcpIPAddress,
+                                Port = tcpPreset?.Port ?? TcpPort,
                                 BusType = BusType.TCP,
                                 Protocol = ProtocolType.PimMonitor
 
