@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -36,7 +37,7 @@ namespace Jaltelio.DST.Services.Domain
         private readonly Dictionary<string, DeviceElement> _elementsByName = new Dictionary<string, DeviceElement>();
         private readonly List<Alarm> _alarms = new List<Alarm>();
         private readonly List<DeviceFirmwareUsage> _firmwareUsages = new List<DeviceFirmwareUsage>();
-        private readonly Dictionary<string, DateTime> _readTimestampsByName = new Dictionary<string, DateTime>();
+        private readonly ConcurrentDictionary<string, DateTime> _readTimestampsByName = new ConcurrentDictionary<string, DateTime>();
         private readonly SemaphoreSlim _connectionLock = new SemaphoreSlim(1, 1);
         private int _schedulingGeneration;
         private bool _isUpdating;
@@ -333,7 +334,7 @@ namespace Jaltelio.DST.Services.Domain
             foreach (var element in elements.Except(failed))
             {
                 element.ApplyEditedValue();
-                _readTimestampsByName.Remove(element.Name);
+                _readTimestampsByName.TryRemove(element.Name, out _);
             }
 
             foreach (var element in failed)
