@@ -211,6 +211,13 @@ namespace Jaltelio.DST.Tests
                 Assert.True(alarm.IsActive);
                 Assert.Equal(alarms.Device.Alarms.Single(a => a.CurrentCode != null).CurrentCode.Title, alarm.Title);
 
+                // A new code of the listed alarm gives it a new title, and the view is told so.
+                var titleChanged = false;
+                alarm.PropertyChanged += (s, e) => titleChanged |= e.PropertyName == nameof(alarm.Title);
+                await simulator.WriteValuesAsync(new[] { new DeviceElementValue("AlarmCode", 3) });
+                await WaitUntilAsync(() => titleChanged);
+                Assert.Equal("High water level", alarm.Title);
+
                 alarms.ResetCommand.Execute(null);
                 await WaitUntilAsync(() => HasRawValueAsync(simulator, "AlarmReset", 1));
                 Assert.True(alarm.IsManuallyReset);
@@ -279,6 +286,15 @@ namespace Jaltelio.DST.Tests
                 await WaitUntilAsync(() => Values().Length > count);
                 Assert.Equal(count + 1, Values().Length);
                 Assert.Equal(42.1, Values().Last(), 9);
+
+                // Set up without graphs, the activity still follows the device's session closing and its connecting.
+                var usage = container.Resolve<ActivityUsage>();
+                usage.Load(new ActivityUsageContract { Id = "no-graphs", Mode = ActivityMode.Page }, graph.Model.ActivityDefinition);
+                var noGraphs = container.Resolve<FrameworkTests.HostViewModel>().Create<GraphActivityViewModel>(usage);
+                await noGraphs.SetupAsync(graph.Device);
+                await graph.Device.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
+                await graph.Device.ReconnectAsync();
+                noGraphs.Dispose();
             });
         }
 

@@ -91,7 +91,15 @@ namespace Jaltelio.DST.Activities.Display.ViewModels
                 return _isAvailable;
             }
 
-            return Model.EvaluateConditions(_conditions.OrEmpty()).GetValueOrDefault();
+            try
+            {
+                return Model.EvaluateConditions(_conditions.OrEmpty()).GetValueOrDefault();
+            }
+            catch (Exception)
+            {
+                // As the scheduled evaluation: the last availability stays.
+                return _isAvailable;
+            }
         }
         private string GetCurrentValue()
         {

@@ -59,7 +59,7 @@ namespace Jaltelio.DST.Activities.Messages.ViewModels
         private void LoadMessageElements()
         {
             // Map any loaded messages to a view model
-            _messageElementViewModels = _parameters.MessageElements
+            _messageElementViewModels = (_parameters?.MessageElements).OrEmpty()
                 .Select(me => GetViewModelFactory<MessageElementViewModel>().CreateViewModel(Device, vm => vm.Setup(me))).ToArray();
         }
 

@@ -78,6 +78,7 @@ namespace Jaltelio.DST.Activities.Alarms.ViewModels
 
         private void NotifyPropertiesAndCommands()
         {
+            NotifyPropertyChanged(nameof(Title));
             NotifyPropertyChanged(nameof(IsActive));
             NotifyPropertyChanged(nameof(IsManuallyReset));
         }

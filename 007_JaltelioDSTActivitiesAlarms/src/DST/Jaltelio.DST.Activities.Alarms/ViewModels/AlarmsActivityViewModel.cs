@@ -144,7 +144,7 @@ namespace Jaltelio.DST.Activities.Alarms.ViewModels
                 foreach (var resetter in Device.Product.AlarmResetters)
                 {
                     await Device.RaiseEventAsync(resetter.Event.EventName, resetter.Event.Target);
-                    await eventLogServices.CreateItemAsync("reset-alarms", "ResettingAlarms", DateTime.UtcNow, comment: null, content: new ResetAlarmsEventLogItemType.Content() { Resetter = resetter.Title }, deviceId: Device.Id, sessionId: null, siteId: Device.SiteId);
+                    await (eventLogServices?.CreateItemAsync("reset-alarms", "ResettingAlarms", DateTime.UtcNow, comment: null, content: new ResetAlarmsEventLogItemType.Content() { Resetter = resetter.Title }, deviceId: Device.Id, sessionId: null, siteId: Device.SiteId) ?? Task.CompletedTask);
                 }
             }
             catch (DeviceSequenceVerificationFailedException ex)

@@ -31,7 +31,7 @@ namespace Jaltelio.DST.Activities.Graph.ViewModels
         [Import(true)]
         private readonly ISchedulingServices _schedulingServices;
 
-        private Dictionary<IDeviceElement, PointCollection> _pointCollectionsByElement;
+        private Dictionary<IDeviceElement, PointCollection> _pointCollectionsByElement = new Dictionary<IDeviceElement, PointCollection>();
 
         private string[] _allElementNames;
 
@@ -116,6 +116,10 @@ namespace Jaltelio.DST.Activities.Graph.ViewModels
                 {
                     // No WPF here (PresentationCore does not load, e.g. under Mono): the graph is kept without its colours.
                 }
+                catch (FormatException)
+                {
+                    // An unparsable colour: the graph is kept without its colours.
+                }
 
                 var axis = new Axis()
                 {
@@ -149,7 +153,7 @@ namespace Jaltelio.DST.Activities.Graph.ViewModels
         // The only WPF of the set-up, in its own method so that SetupGraph runs without WPF loaded.
         private static (object Stroke, object Fill) CreateBrushes(string graphColor)
         {
-            var color = (Color)ColorConverter.ConvertFromString(graphColor);
+            if (!(ColorConverter.ConvertFromString(graphColor) is Color color)) { return (null, null); }
             return (new SolidColorBrush(color), new SolidColorBrush(Color.FromArgb(17, color.R, color.G, color.B)));
         }
 
