@@ -153,6 +153,8 @@ namespace Jaltelio.DST.Tests
             Assert.Equal(190.0, Resolve());
             level = 0;
             Assert.Equal("out of range", Resolve());
+            level = "high";
+            Assert.StartsWith("Property of type 'Lookup' has an input", Assert.Throws<DeviceElementPropertyResolveException>(() => Resolve()).Message);
             Assert.Equal(new[] { "Level" }, property.GetReferencedDeviceElementNames());
         }
 
@@ -204,6 +206,11 @@ namespace Jaltelio.DST.Tests
             Assert.Equal("reset-alarms", new AlarmResetter(alarms.Resetters[0]).Event.EventName);
         }
 
+        private class TimedContent : EventLogItem.ContentBase
+        {
+            public DateTime Time { get; set; }
+        }
+
         [Fact]
         public void EventLogItemTypesRoundTripTheirContent()
         {
@@ -220,6 +227,8 @@ namespace Jaltelio.DST.Tests
             Assert.Equal(55.5, loaded.Elements.Single().NewValue);
             Assert.Equal("50 -> 55.5", loaded.ToDictionary()["MaxSpeed"].Single());
             Assert.Null(configuration.ContentFromContract(null));
+            var time = new DateTime(2024, 5, 1, 12, 30, 0);
+            Assert.Equal(time, new TimedContent { Time = time }.ToDictionary()["Time"].Single());
 
             var systemError = types[SystemErrorEventLogItemType.TypeId];
             var error = (SystemErrorEventLogItemType.Content)systemError.ContentFromContract(systemError.ContentToContract(new SystemErrorEventLogItemType.Content
@@ -229,6 +238,13 @@ namespace Jaltelio.DST.Tests
             }));
             Assert.Equal("Port closed", error.Exception.Message);
             Assert.Equal("COM3", (string)error.Metadata["port"]);
+        }
+
+        [Fact]
+        public void RunningSessionIsNamedWithItsDurationSoFar()
+        {
+            var session = new DeviceSessionInfo("s", "Service visit", null, DateTime.UtcNow.AddMinutes(-5), null, true);
+            Assert.StartsWith("Service visit (", session.DisplayName);
         }
 
         // Stands in for the device: keeps the handlers subscribed to its events.

@@ -12,6 +12,7 @@ using Jaltelio.DST.Ioc.Extensions;
 using Jaltelio.DST.Services.Connectivity;
 using Jaltelio.DST.Services.Connectivity.Simulation;
 using Jaltelio.DST.Services.Simulation;
+using Jaltelio.DST.Services.Simulation.ViewModels;
 using Xunit;
 
 namespace Jaltelio.DST.Tests
@@ -91,6 +92,31 @@ namespace Jaltelio.DST.Tests
             }
             finally
             {
+                await simulation.DeleteSimulatorAsync(simulator);
+                container.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task VirtualHMIShowsTheElementsThatMatchItsFilter()
+        {
+            var container = await StartAsync();
+            var simulation = container.Resolve<ISimulationServices>();
+            var simulator = (Simulator)await simulation.CreateSimulatorAsync("test", ProductId);
+            var hmi = container.Resolve<SimulatorVirtualHMIViewModel>(vm => vm.Setup(simulator));
+            try
+            {
+                await hmi.IsReadyAsync;
+                string[] Visible() => hmi.DeviceElementFormPropertyViewModels.Where(p => p.IsVisible).Select(p => p.Model.Name).ToArray();
+
+                hmi.Filter = "^m..speed";
+                Assert.Equal(new[] { "MaxSpeed", "MinSpeed" }, Visible().OrderBy(n => n));
+                hmi.Filter = "(high";
+                Assert.Equal(new[] { "SerialNumberHigh" }, Visible());
+            }
+            finally
+            {
+                hmi.Filter = "";
                 await simulation.DeleteSimulatorAsync(simulator);
                 container.Dispose();
             }

@@ -141,6 +141,11 @@ namespace Jaltelio.DST.Framework
 
             var resolvedInput = this.ResolveChildPropertyAsDouble(input);
 
+            if (resolvedInput == null)
+            {
+                throw new DeviceElementPropertyResolveException(string.Format("Property of type 'Lookup' has an input that is not a number: {0}.", input));
+            }
+
             var preparedCases = this.property.LookupCases
                 .OrEmpty()
                 .Select(c => (@case: c, min: c.Min != null ? this.ResolveChildPropertyAsDouble(c.Min) : null, max: c.Max != null ? this.ResolveChildPropertyAsDouble(c.Max) : null))

@@ -33,9 +33,9 @@ namespace Jaltelio.DST.Framework
             get
             {
                 var duration = "";
-                var span = this.EndTime.Value - this.StartTime;
+                var span = (this.EndTime ?? DateTime.UtcNow) - this.StartTime;
 
-                if (span.TotalMinutes > 0)
+                if (span.TotalHours >= 1)
                 {
                     duration += $"{span.TotalHours.FloorToInt()}h ";
                 }
@@ -50,7 +50,7 @@ namespace Jaltelio.DST.Framework
                     duration += $"{span.Seconds}s   ";
                 }
 
-                duration += $"{this.StartTime.ToLocalTime()} - {this.EndTime.Value.ToLocalTime()}";
+                duration += $"{this.StartTime.ToLocalTime()} - {this.EndTime?.ToLocalTime()}";
 
                 if (this.Name == null)
                 {

@@ -172,7 +172,15 @@ namespace Jaltelio.DST.Services.Simulation.ViewModels
                     .Where(f => f.Length > 0)
                     .ToArray())
             {
-                var regex = new Regex(filter.ToLower());
+                Regex regex;
+                try
+                {
+                    regex = new Regex(filter.ToLower());
+                }
+                catch (ArgumentException)
+                {
+                    regex = new Regex(Regex.Escape(filter.ToLower()));
+                }
 
                 if (regex.IsMatch(formProperty.Caption?.ToLower() ?? "") || 
                     regex.IsMatch(simulatorDeviceElementFormProperty.DeviceElement.Name.ToLower()))

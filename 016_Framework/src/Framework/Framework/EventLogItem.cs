@@ -139,7 +139,7 @@ namespace Jaltelio.DST.Framework
                 if (value is string)
                     return true;
                 var valueType = value.GetType();
-                if (valueType.IsPrimitive || valueType.IsEnum)
+                if (valueType.IsPrimitive || valueType.IsEnum || value is DateTime)
                     return true;
                 return false;
             }

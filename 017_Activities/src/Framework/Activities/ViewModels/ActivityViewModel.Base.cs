@@ -47,12 +47,20 @@ namespace Jaltelio.DST.Framework.Activities.ViewModels
         {
             this.Device = device;
 
-            var parametersType = this.Model.ActivityDefinition.ParametersType;
-            var parameters = this.Model.Parameters != null
-                ? this.Model.Parameters.ToObject(parametersType)
-                : Activator.CreateInstance(parametersType);
+            try
+            {
+                var parametersType = this.Model.ActivityDefinition.ParametersType;
+                var parameters = this.Model.Parameters != null
+                    ? this.Model.Parameters.ToObject(parametersType)
+                    : Activator.CreateInstance(parametersType);
 
-            await this.OnSetupAsync(parameters);
+                await this.OnSetupAsync(parameters);
+            }
+            catch (Exception e)
+            {
+                this.setupCompletionSource.TrySetException(e);
+                throw;
+            }
 
             this.Device.Connected += this.HandleDeviceConnected;
             this.Device.Disconnected += this.HandleDeviceDisconnected;

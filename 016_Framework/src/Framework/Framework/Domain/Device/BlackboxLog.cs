@@ -16,7 +16,7 @@ namespace Jaltelio.DST.Framework.Domain.Device
             blackbox.AppendLine("Time = " + Alarm.ConvertedTime + ", Alarm = " + Alarm.Id + ", Description = " + Alarm.Name);
             Regs[0].Where(r => r.Address != ushort.MaxValue.ToString()).ToList().ForEach(r => blackbox.Append(r.Address + "\t"));
             blackbox.AppendLine(string.Empty);
-            blackbox.Append(string.Concat(Enumerable.Repeat(new string('-', 8), Regs.Count)));
+            blackbox.Append(string.Concat(Enumerable.Repeat(new string('-', 8), Regs[0].Count(r => r.Address != ushort.MaxValue.ToString()))));
             blackbox.AppendLine(string.Empty);
             Regs.ForEach(regList =>
             {
