@@ -166,6 +166,15 @@ namespace Jaltelio.DST.Tests
                 await s.Devices.DeleteDeviceAsync(device.SiteId, device.Id);
                 Assert.Equal("deleted", serviceEvents.Last());
                 Assert.False(s.Devices.TryGetExistingDeviceAsync(out _, device.Id));
+
+                // A connection cancelled once its device is made leaves neither the device nor its connection behind.
+                var cancellation = new System.Threading.CancellationTokenSource();
+                IDevice cancelled = null;
+                s.Devices.DeviceCreated += (sender, e) => { cancelled = cancelled ?? e.Device; cancellation.Cancel(); };
+                var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = s.Simulator.SerialNumber, BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => s.Devices.GenerateDeviceAsync(s.Container.Resolve<IProductServices>().GetProductMeta(ProductId), BusType.Serial, ProtocolType.Modbus, method, cancellation.Token));
+                Assert.False(s.Devices.TryGetExistingDeviceAsync(out _, cancelled.Id));
+                Assert.False(((Services.Domain.Device)cancelled).Connection.IsConnected);
             }
         }
 
@@ -228,6 +237,12 @@ namespace Jaltelio.DST.Tests
             using (var s = await ConnectAsync())
             {
                 var device = s.Device;
+
+                // Copying the adapter's values passes over an element the device lacks and copies the others.
+                var copy = new { elements = new[] { new { source = "BaudRate", target = "NoSuchElement" }, new { source = "BaudRate", target = "RampTime" } } };
+                await device.InvokeOperationAsync("copy-adapter-values", Newtonsoft.Json.Linq.JObject.FromObject(copy), false);
+                Assert.Equal(192, await s.ReadRawAsync("RampTime"));
+
                 await device.InvokeOperationAsync("disconnect", null, false);
                 Assert.False(device.IsConnected);
 
@@ -300,6 +315,7 @@ namespace Jaltelio.DST.Tests
                 Assert.True(device.EvaluateConditions(new[] { Condition("{ operator: 'Not', conditions: [ { element: 'MaxSpeed', operator: 'Equal', value: 1 } ] }") }));
                 Assert.Null(device.EvaluateConditions(new[] { Condition("{ element: 'TripCode', operator: 'Equal', value: 0 }") }));  // never read
                 Assert.True(device.EvaluateConditions(new[] { Condition("{ conditionType: 'Version', left: { type: 'Constant', value: '1.0.10' }, operator: 'GreaterThan', value: '1.0.9' }") }));
+                Assert.False(device.EvaluateConditions(new[] { Condition("{ conditionType: 'Version', left: { type: 'Constant', value: '1.0.x' }, operator: 'GreaterThan', value: '1.0.9' }") }));  // not a version number
             }
         }
 

@@ -40,6 +40,31 @@ namespace Jaltelio.DST.Tests
                     Assert.Equal("reset-alarms", product.GetAlarmResetter("reset").Event.EventName);
                     Assert.Same(loaded ?? product, products.GetProduct("concertor_6020"));
                 }
+
+                // A copy of the content (its settings are process-wide, so left out) with a product that has no versions, and two more
+                // versions of concertor_6020: 1.0.1 whose definition (the shipped complement) declares the conditions, 1.0.2 with no definition.
+                var shipped = CommonServicesTests.FindContent();
+                foreach (var file in shipped.GetFiles("*", SearchOption.AllDirectories).Where(f => !f.FullName.Contains(Path.DirectorySeparatorChar + "Settings" + Path.DirectorySeparatorChar)))
+                {
+                    var target = new FileInfo(Path.Combine(root, "Content") + file.FullName.Substring(shipped.FullName.Length));
+                    target.Directory.Create();
+                    file.CopyTo(target.FullName);
+                }
+
+                var copied = Path.Combine(root, "Content", "Products");
+                Directory.CreateDirectory(Path.Combine(copied, "empty_001"));
+                File.WriteAllText(Path.Combine(copied, "empty_001", "empty_001.meta.json"), File.ReadAllText(Path.Combine(copied, "pcm_001", "pcm_001.meta.json")).Replace("\"pcm_001\"", "\"empty_001\""));
+                Directory.CreateDirectory(Path.Combine(copied, "concertor_6020", "1.0.1"));
+                File.Copy(Path.Combine(copied, "concertor_6020", "Default", "concertor_6020.pc.json"), Path.Combine(copied, "concertor_6020", "1.0.1", "concertor_6020.pd.json"));
+                Directory.CreateDirectory(Path.Combine(copied, "concertor_6020", "1.0.2"));
+                using (var container = await DeviceTests.StartAsync(root, new DirectoryInfo(Path.Combine(root, "Content"))))
+                {
+                    var products = container.Resolve<IProductServices>();
+                    Assert.Empty(await products.GetProductVersions(products.GetProductMeta("empty_001")));
+                    Assert.Single((await products.CreateProduct(products.GetProductMeta("concertor_6020"), "1.0.1")).CompatibilityConditions);
+                    var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => products.CreateProduct(products.GetProductMeta("concertor_6020"), "1.0.2"));
+                    Assert.Contains("1.0.2", missing.Message);
+                }
             }
             finally
             {

@@ -120,6 +120,11 @@ namespace Jaltelio.DST.Services.Domain.Services
             var versionDirectory = productMeta.Directory.GetDirectory(version);
 
             var contractPackage = ReadProductContractPackage(versionDirectory);
+            if (contractPackage == null)
+            {
+                throw new InvalidOperationException("Unable to load the product contracts from folder: " + versionDirectory.FullName + ".");
+            }
+
             var mergedContract = MergeProductContracts(contractPackage);
 
             var product = _productFactory.Create();
@@ -164,7 +169,7 @@ namespace Jaltelio.DST.Services.Domain.Services
         }
         public async Task<IEnumerable<IProduct>> GetProductVersions(IProductMeta productMeta)
         {
-            return GetProductVersionDirectories(productMeta).Select(version => version.Name).NullIfEmpty().Select(versionName => CreateProduct(productMeta, versionName).Result ).ToList();
+            return (await Task.WhenAll(GetProductVersionDirectories(productMeta).OrEmpty().Select(version => version.Name).Select(versionName => CreateProduct(productMeta, versionName)))).ToList();
         }
 
         public int GetNumberOfProducts()
@@ -189,9 +194,9 @@ namespace Jaltelio.DST.Services.Domain.Services
                 // Consume product meta
                 var productMetaFile = productDirectory.GetFiles("*.meta.json").FirstOrDefault();
 
-                if (productMetaFile != null && !productMetaFile.Exists)
+                if (productMetaFile == null || !productMetaFile.Exists)
                 {
-                    this.LogError("Missing product definition file when loading product contracts from folder: " + productDirectory.FullName + ".");
+                    this.LogError("Missing product meta file when loading product contracts from folder: " + productDirectory.FullName + ".");
                     return null;
                 }
 
@@ -212,7 +217,7 @@ namespace Jaltelio.DST.Services.Domain.Services
                 // Consume product definition
                 var productDefinitionFile = productDirectory.GetFiles("*.pd.json").FirstOrDefault();
 
-                if (productDefinitionFile != null && !productDefinitionFile.Exists)
+                if (productDefinitionFile == null || !productDefinitionFile.Exists)
                 {
                     this.LogError("Missing product definition file when loading product contracts from folder: " + productDirectory.FullName + ".");
                     return null;
@@ -282,7 +287,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 
             var complementDeviceElements = (contractPackage.ProductComplementContract?.DeviceElements).OrEmpty().Where(e => e.Name != null).ToArray();
 
-            var productConditions = contractPackage.ProductComplementContract?.Conditions.OrEmpty()?.ToArray();
+            var productConditions = (contractPackage.ProductComplementContract ?? contractPackage.ProductDefinitionContract).Conditions.OrEmpty().ToArray();
 
             foreach (var complementDeviceElement in complementDeviceElements)
             {

@@ -136,6 +136,12 @@ namespace Jaltelio.DST.Services.Domain.Services
         {
             ISite site = GetSite(siteId);
 
+            if (site == null)
+            {
+                this.LogError($"Cannot delete the unknown site: {siteId}.");
+                return;
+            }
+
             if (site.IsDefault)
             {
                 this.LogError("Cannot delete the default site.");

@@ -88,6 +88,11 @@ public class Alarm : DisposableBase, IAlarm, ILoggable
 			}
 		}
 
+		if (element == null)
+		{
+			return;
+		}
+
 		await Device.UpdateElementsAsync(new[] { element.Name }, maxDelay ?? TimeSpan.FromSeconds(1.0), false);
 
 		int code;

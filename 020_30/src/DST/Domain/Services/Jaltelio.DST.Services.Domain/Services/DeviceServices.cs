@@ -103,11 +103,20 @@ namespace Jaltelio.DST.Services.Domain.Services
             {
                 IConnection connection = await ConnectAsync(product, connectionMethod, ct);
 
-                ct.ThrowIfCancellationRequested();
+                if (ct.IsCancellationRequested)
+                {
+                    await connection.DisconnectAsync(DeviceDisconnectionReason.Unexplained);
+                    ct.ThrowIfCancellationRequested();
+                }
                 Device device =
                     await CreateDeviceAsync(siteId ?? _siteServices.DefaultSiteId, connection.SerialNumber,
                         connection.SerialNumber, connection, true, product, isPermanent);
-                ct.ThrowIfCancellationRequested();
+                if (ct.IsCancellationRequested)
+                {
+                    await connection.DisconnectAsync(DeviceDisconnectionReason.Unexplained);
+                    await DeleteDeviceAsync(device.SiteId, device.Id);
+                    ct.ThrowIfCancellationRequested();
+                }
                 await device.UseConnectionAsync(connection);
                 await ConnectAdaptersAsync(product, connection, siteId, isPermanent);
 
@@ -476,7 +485,11 @@ namespace Jaltelio.DST.Services.Domain.Services
         {
             IConnection connection = await _connectionServices.ConnectAsync(product, connectionMethod, ct);
 
-            ct.ThrowIfCancellationRequested();
+            if (ct.IsCancellationRequested)
+            {
+                await (connection?.DisconnectAsync(DeviceDisconnectionReason.Unexplained) ?? Task.CompletedTask);
+                ct.ThrowIfCancellationRequested();
+            }
             if (connection == null! || !connection.IsConnected)
             {
                 this.LogError("Unable to establish connection.");
@@ -682,7 +695,11 @@ namespace Jaltelio.DST.Services.Domain.Services
             Stack<DeviceElementCondition> deviceConditions = new Stack<DeviceElementCondition>();
             foreach (DeviceElementCondition current in p.CompatibilityConditions)
             {
-                cancellationToken.ThrowIfCancellationRequested();
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    await RemoveIncompatibleDevice(device);
+                    cancellationToken.ThrowIfCancellationRequested();
+                }
                 deviceConditions.Push(current);
                 if (!device.IsAdapter && device.AdapterDevice != null && current.Target == "Adapter")
                 {
@@ -714,7 +731,11 @@ namespace Jaltelio.DST.Services.Domain.Services
                 }
             }
 
-            cancellationToken.ThrowIfCancellationRequested();
+            if (cancellationToken.IsCancellationRequested)
+            {
+                await RemoveIncompatibleDevice(device);
+                cancellationToken.ThrowIfCancellationRequested();
+            }
             if (!device.IsConnectedAsAdapter)
             {
                 await device.UpdateSnapshottedValuesAsync();
@@ -773,7 +794,11 @@ namespace Jaltelio.DST.Services.Domain.Services
             ct.ThrowIfCancellationRequested();
             Device device = await ConnectToDeviceAsync(productSupportVersion, p.Name, connectionMethod, siteId, true);
 
-            ct.ThrowIfCancellationRequested();
+            if (ct.IsCancellationRequested)
+            {
+                await RemoveIncompatibleDevice(device);
+                ct.ThrowIfCancellationRequested();
+            }
             return await GetConnectedCompatibleDevice(device);
         }
 

@@ -27,7 +27,7 @@ namespace Jaltelio.DST.Services.Domain.Operations {
                     if (source == null)
                     {
                         this.LogWarning("Unable to find source element: \"" + element.Source + " on device: " + sourceDevice.GetLogString() + ".");
-                        break;
+                        continue;
                     }
 
                     var target = targetDevice.GetElement(element.Target);
@@ -35,7 +35,7 @@ namespace Jaltelio.DST.Services.Domain.Operations {
                     if (target == null)
                     {
                         this.LogWarning("Unable to find target element: \"" + element.Target + " on device: " + targetDevice.GetLogString() + ".");
-                        break;
+                        continue;
                     }
 
                     var value = source.CurrentValue;

@@ -85,10 +85,12 @@ namespace Jaltelio.DST.Services.Domain
 				if (activityDefinition == null)
 				{
 					this.LogError($@"Unable to find activity: ""{contract.Activity.ActivityId}"" used in layout ""{Layout.Name}"" for product: ""{Product.Meta.Title}"".");
-					return;
 				}
-				ActivityUsage = activityUsageFactory.Create();
-				ActivityUsage.Load(contract.Activity, activityDefinition);
+				else
+				{
+					ActivityUsage = activityUsageFactory.Create();
+					ActivityUsage.Load(contract.Activity, activityDefinition);
+				}
 			}
 
 			productLayoutContainers = contract.Containers.OrEmpty().Select(c =>

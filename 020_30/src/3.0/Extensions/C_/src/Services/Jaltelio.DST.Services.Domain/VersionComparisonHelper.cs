@@ -11,7 +11,8 @@ namespace Jaltelio.DST.Services.Domain
 		{
 			if (leftValue == null || rightValue == null ||
 				!ConversionHelper.TryConvert(out string left, leftValue) ||
-				!ConversionHelper.TryConvert(out string right, rightValue))
+				!ConversionHelper.TryConvert(out string right, rightValue) ||
+				ParseVersion(left) == null || ParseVersion(right) == null)
 			{
 				return false;
 			}
@@ -60,7 +61,10 @@ namespace Jaltelio.DST.Services.Domain
 			int[] vv = new int[co.Length];
 			for (int i = 0; i < co.Length; ++i)
 			{
-				vv[i] = int.Parse(co[i]);
+				if (!int.TryParse(co[i], out vv[i]))
+				{
+					return null;
+				}
 			}
 			return vv;
 		}
