@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Autofac;
 using Jaltelio.DST.AppData;
 using Jaltelio.DST.Globalization;
@@ -119,6 +120,10 @@ namespace Jaltelio.DST.Tests
         {
             [Range(0, 100)]
             public int Value { get; set; } = 1;
+
+            public string Folder { get; set; } = "$(CommonTest.Folder)";
+
+            public string Copy { get; set; }
         }
 
         [Fact]
@@ -135,12 +140,14 @@ namespace Jaltelio.DST.Tests
             {
                 EventHandler handler = (s, e) => changed.Set();
                 CommonTestSettings.Changed += handler;
-                File.WriteAllText(file, "{ \"CommonTest\": { \"Value\": 7 } }");
+                // A value referring to a value that holds a reference itself is expanded once.
+                File.WriteAllText(file, "{ \"CommonTest\": { \"Value\": 7, \"Copy\": \"in $(CommonTest.Folder)\" } }");
                 Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
                 CommonTestSettings.Changed -= handler;
             }
 
             Assert.Equal(7, CommonTestSettings._.Value);
+            Assert.Equal("in $(CommonTest.Folder)", CommonTestSettings._.Copy);
 
             File.WriteAllText(file, "{ \"CommonTest\": { \"Value\": 500 } }");
             Thread.Sleep(2000);
@@ -169,6 +176,12 @@ namespace Jaltelio.DST.Tests
             Assert.Equal("Fehler", languageServices.GetString("Error"));
             Assert.Equal("Fehler", languageServices.CreateProxy("Error").ToString());
             languageServices.SelectLanguage("en"); // the choice is kept for the next start
+
+            // A file of a built-in language without strings keeps the built-in ones.
+            var languages = NewTempDirectory();
+            File.WriteAllText(Path.Combine(languages.FullName, "en.json"), "{ \"version\": \"1.0\", \"data\": { \"name\": \"English\", \"id\": \"en\" } }");
+            languageServices.Initialize(typeof(LanguageStrings), languages);
+            Assert.Equal("Error", languageServices.GetString("Error"));
         }
 
         [Fact]
@@ -203,9 +216,23 @@ namespace Jaltelio.DST.Tests
             cancel = true;
 
             Assert.Equal(42, scheduling.InvokeAsync(TimeSpan.FromMilliseconds(10), async () => 42).Result);
+            Assert.IsType<TaskCanceledException>(Assert.Throws<AggregateException>(() => scheduling.InvokeAsync(TimeSpan.Zero, async () => 42, () => true).Wait(TimeSpan.FromSeconds(5))).InnerException);
+            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => scheduling.InvokeAsync<int>(TimeSpan.Zero, async () => throw new InvalidOperationException()).Wait(TimeSpan.FromSeconds(5))).InnerException);
             Thread.Sleep(500);
             Assert.Equal(3, repeated);
             Assert.Equal(0, cancelledRuns);
+        }
+
+        [Fact]
+        public void KeyedDistinctAndSortByHoldOnEveryUse()
+        {
+            var firstByParity = new[] { 1, 2, 3, 4 }.Distinct(i => i % 2);
+            Assert.Equal(new[] { 1, 2 }, firstByParity.ToArray());
+            Assert.Equal(new[] { 1, 2 }, firstByParity.ToArray());
+
+            var values = new System.Collections.ObjectModel.ObservableCollection<int> { 2, 1, 1, 3, 1 };
+            values.SortBy(i => i);
+            Assert.Equal(new[] { 1, 1, 1, 2, 3 }, values);
         }
 
         [Contract(1, 0)]

@@ -70,7 +70,11 @@ public static class IEnumerableExtensions
     public static IEnumerable<T> Distinct<T, TKey>(this IEnumerable<T> items, Func<T, TKey> keySelector)
     {
         var keys = new HashSet<TKey>();
-        return items.Where(i => keys.Add(keySelector(i)));
+        foreach (var item in items)
+        {
+            if (keys.Add(keySelector(item)))
+                yield return item;
+        }
     }
 
     public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
@@ -150,7 +154,7 @@ public static class IEnumerableExtensions
         var sorted = descending ? items.OrderByDescending(keySelector).ToArray() : items.OrderBy(keySelector).ToArray();
         for (var i = 0; i < sorted.Length; i++)
         {
-            var current = items.IndexOf(sorted[i]);
+            var current = i + items.Skip(i).ToList().IndexOf(sorted[i]);
             if (current == i)
                 continue;
 

@@ -80,6 +80,8 @@ namespace Jaltelio.DST.Globalization
                     continue;
                 }
 
+                contract.Strings = contract.Strings ?? new Dictionary<string, string>();
+
                 // A file of the same language completes and overrides the built-in strings.
                 var existing = languages.FirstOrDefault(l => l.Id == contract.Id);
                 if (existing != null)
@@ -93,7 +95,6 @@ namespace Jaltelio.DST.Globalization
                     }
                 }
 
-                contract.Strings = contract.Strings ?? new Dictionary<string, string>();
                 languages.Add(new Language(contract));
             }
 

@@ -60,7 +60,7 @@ namespace Jaltelio.DST.Presentation.TemplateSelectors
             var dataTemplate = resources.Cast<DictionaryEntry>()
                 .Where(e => (e.Key is DataTemplateKey) && e.Value is DataTemplate)
                 .Select(e => new { templateType = (Type)((DataTemplateKey)e.Key).DataType, template = (DataTemplate)e.Value })
-                .Where(a => dataType.IsAssignableFrom(a.templateType))
+                .Where(a => a.templateType.IsAssignableFrom(dataType))
                 .Select(a => a.template)
                 .FirstOrDefault();
 

@@ -94,7 +94,7 @@ namespace Jaltelio.DST.Presentation.Utilities
         /// <returns>Dependency property.</returns>
         public System.Windows.DependencyProperty Register()
         {
-            if (onValueChanged == null && defaultValue == null)
+            if (onValueChanged == null && defaultValue == null && dependingPropertyNames.Count == 0)
                 return System.Windows.DependencyProperty.Register(name, typeof(TValue), typeof(TOwner));
             return System.Windows.DependencyProperty.Register(name, typeof(TValue), typeof(TOwner), new System.Windows.FrameworkPropertyMetadata(defaultValue, (obj, args) =>
             {

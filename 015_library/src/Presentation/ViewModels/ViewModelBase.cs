@@ -141,7 +141,7 @@ namespace Jaltelio.DST.Presentation.ViewModels
 
         protected StringProxy CreateStringProxy(string stringId, params object[] args)
         {
-            return this.languageServices.CreateProxy(stringId, args);
+            return this.languageServices?.CreateProxy(stringId, args);
         }
 
         protected void RegisterDropHandler(string filePathPattern, Action<string[]> onDrop)

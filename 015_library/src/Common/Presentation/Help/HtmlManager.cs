@@ -92,10 +92,13 @@ namespace Jaltelio.DST
 
 		private Task< string > ReadFromUrlAsync( Uri url )
 		{
-			using ( var client = new WebClient() { Encoding = Encoding.UTF8 } )
+			return Task.Run( () =>
 			{
-				return Task.Run( () => client.DownloadString( url ) );
-			}
+				using ( var client = new WebClient() { Encoding = Encoding.UTF8 } )
+				{
+					return client.DownloadString( url );
+				}
+			} );
 		}
 
 		#endregion

@@ -167,7 +167,8 @@ namespace Jaltelio.DST.Settings
                 var value = Config.GetValue<string>(path);
 
 
-                working = working.Replace($"$({path})", value);
+                working = working.Remove(index, last + 1 - index).Insert(index, value ?? string.Empty);
+                current = index + (value?.Length ?? 0);
             }
 
             return working;

@@ -50,7 +50,7 @@ namespace Jaltelio.DST.Automation
 					if (char.IsUpper(c) && !char.IsUpper(prevChar))
 						result += "-";
 
-					if (char.IsDigit(c))
+					if (char.IsDigit(c) && !char.IsDigit(prevChar))
 						result += "-";
 				}
 

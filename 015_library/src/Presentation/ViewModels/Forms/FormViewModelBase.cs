@@ -309,6 +309,7 @@ namespace Jaltelio.DST.Presentation.ViewModels.Forms
             await OnPrepareFormPropertyDependenciesAsync();
 
             AllFormPropertyViewModels.DisposeMany();
+            FormPropertyCategoryViewModels.DisposeMany();
 
             var formPropertyViewModels = (await GetFormPropertiesAsync()).Select(CreateFormPropertyViewModel).ToArray();
 

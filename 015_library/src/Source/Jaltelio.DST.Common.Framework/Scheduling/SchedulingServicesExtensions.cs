@@ -14,8 +14,18 @@ public static class ISchedulingServicesExtensions
 		(
 			delay,
 			SchedulationMode.Once,
-			async () => cs.SetResult( await callback() ),
-			isCancelled
+			async () =>
+			{
+				try
+				{
+					cs.SetResult( await callback() );
+				}
+				catch ( Exception e )
+				{
+					cs.SetException( e );
+				}
+			},
+			() => isCancelled() && cs.TrySetCanceled()
 		);
 		return cs.Task;
 	}
