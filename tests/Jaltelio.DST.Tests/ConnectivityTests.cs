@@ -38,7 +38,19 @@ namespace Jaltelio.DST.Tests
                 { ""Name"": ""Next"", ""Content"": { ""RegisterType"": ""Holding"", ""Address"": { ""Type"": ""single"", ""SingleValue"": 11 } } },
                 { ""Name"": ""Far"", ""Content"": { ""RegisterType"": ""Holding"", ""Address"": { ""Type"": ""single"", ""SingleValue"": 20 } } },
                 { ""Name"": ""Unmapped"", ""Content"": { ""RegisterType"": ""Holding"", ""Address"": { ""Type"": ""single"", ""SingleValue"": 30 } } },
-                { ""Name"": ""Absent"", ""Content"": { ""RegisterType"": ""Holding"", ""Address"": { ""Type"": ""single"", ""SingleValue"": 10 }, ""ModbusId"": 2 } } ] } }";
+                { ""Name"": ""Absent"", ""Content"": { ""RegisterType"": ""Holding"", ""Address"": { ""Type"": ""single"", ""SingleValue"": 10 }, ""ModbusId"": 2 } },
+                { ""Name"": ""Block"", ""Content"": { ""RegisterType"": ""Holding"", ""Address"": { ""Type"": ""range"", ""RangeValue"": { ""Min"": 40, ""Max"": 43 } }, ""Security"": ""service"" } } ] } }";
+
+        private const string DumpProfile = @"{ ""version"": ""1.0"", ""data"": {
+            ""Name"": ""test_modbus_dump"", ""DisplayName"": ""Test"", ""Bus"": ""Serial"", ""Protocol"": ""Modbus"", ""Content"": { ""ModbusId"": 1 },
+            ""DeviceElements"": [
+                { ""Name"": ""Relay"", ""Content"": { ""RegisterType"": ""Coil"", ""Address"": { ""Type"": ""single"", ""SingleValue"": 10 } } },
+                { ""Name"": ""Level"", ""Content"": { ""RegisterType"": ""Holding"", ""Address"": { ""Type"": ""single"", ""SingleValue"": 10 } } },
+                { ""Name"": ""Next"", ""Content"": { ""RegisterType"": ""Holding"", ""Address"": { ""Type"": ""single"", ""SingleValue"": 11 } } } ] } }";
+
+        private const string PimRangeProfile = @"{ ""version"": ""1.0"", ""data"": {
+            ""name"": ""test_pim_range"", ""displayName"": ""Test"", ""bus"": ""TCP"", ""protocol"": ""PimMonitor"",
+            ""deviceElements"": [ { ""name"": ""PhaseCurrents"", ""content"": { ""propertyType"": ""Misc"", ""key"": ""current"", ""isRange"": true } } ] } }";
 
         [Fact]
         public async Task ModbusReadsAdjacentRegistersInOneFramedRequestAndMasksBitFields()
@@ -71,6 +83,26 @@ namespace Jaltelio.DST.Tests
                 Assert.True(await line.Connection.WriteAsync("Low", 3));
 
                 Assert.Equal((ushort)0x00A3, line.Registers[10]);
+
+                // A value wider than its 4-bit field changes no bit outside the field.
+                Assert.True(await line.Connection.WriteAsync("Low", 0x13));
+                Assert.Equal((ushort)0x00A3, line.Registers[10]);
+            }
+        }
+
+        [Fact]
+        public async Task ModbusDumpHoldsTheRegistersOfTheProfile()
+        {
+            // A coil and a holding register share address 10; each register type has its own addresses.
+            using (var line = await ConnectModbusAsync("test_modbus_dump", DumpProfile))
+            {
+                line.Coils[10] = true;
+                line.Registers[11] = 7;
+
+                var dump = await line.Connection.CreateDumpAsync();
+
+                Assert.Equal(new object[] { (ushort)10, (ushort)11 }, dump.Keys);
+                Assert.Equal((ushort)7, dump.GetValue((ushort)11));
             }
         }
 
@@ -130,6 +162,27 @@ namespace Jaltelio.DST.Tests
         }
 
         [Fact]
+        public async Task PimRawDumpWritesARangeBackOnOneRequestLine()
+        {
+            var meta = WriteProductMeta("test_pim_range", ("Default", PimRangeProfile));
+            await container.Value.Resolve<IProfileServices>().LoadProfileAsync(meta, "Default", BusType.TCP, ProtocolType.PimMonitor);
+            using (var device = new PimMonitorDevice())
+            {
+                device.SetValue("Misc", "current", "*", "1.5,2.5");
+                var connection = await container.Value.Resolve<IConnectionServices>().ConnectAsync(
+                    new TestProduct(meta, "Default"), new TCPConnectionMethod { IPAddress = "127.0.0.1", Port = device.Port, BusType = BusType.TCP, Protocol = ProtocolType.PimMonitor });
+
+                var dump = await connection.ReadRawDumpContentAsync(null);
+                device.SetValue("Misc", "current", "*", "0,0");
+                await connection.WriteRawDumpContentAsync(dump);
+
+                Assert.Equal("1.5,2.5", device.GetValue("Misc", "current", "*"));
+                Assert.Equal(new object[] { 1.5, 2.5 }, (object[])(await connection.ReadAsync(new[] { "PhaseCurrents" })).Single().Value);
+                await connection.DisconnectAsync();
+            }
+        }
+
+        [Fact]
         public async Task LoadingAProfileTwiceKeepsOneProfilePerVersion()
         {
             var profileServices = container.Value.Resolve<IProfileServices>();
@@ -142,17 +195,24 @@ namespace Jaltelio.DST.Tests
             Assert.Same(second, again);
             Assert.Same(second, await profileServices.GetProfileByVersionAsync("test_twice", "2.0"));
             Assert.Same(first, await profileServices.GetProfileByVersionAsync("test_twice", "1.0"));
+            Assert.Equal(new[] { first, second }, profileServices.GetProfilesForProduct("test_twice"));
+            Assert.Null(profileServices.FindMostCompatibleProfileForProduct("test_none", first));
+            Assert.Empty(profileServices.GetDeviceElements("test_twice", "3.0", new[] { "Low" }));
+            var next = (ModbusDeviceElement)first["Next"];
+            Assert.Equal(((ushort)11, (ushort)11), (next.AddressStart, next.AddressEnd));
             var clone = profileServices.CloneProfile("test_modbus_rtu", "copy", "Copy");
             Assert.Equal("copy", clone.Name);
             Assert.Equal((byte?)2, ((ModbusDeviceElement)clone["Absent"]).ModbusId);
+            var block = (ModbusDeviceElement)clone["Block"];
+            Assert.Equal(((ushort)40, (ushort)43, "service"), (block.AddressStart, block.AddressEnd, block.Security));
         }
 
         #region Helpers
 
-        private static async Task<ModbusLine> ConnectModbusAsync()
+        private static async Task<ModbusLine> ConnectModbusAsync(string id = "test_modbus", string profile = ModbusProfile)
         {
-            var line = new ModbusLine(await LoadProductAsync("test_modbus", "1.0", ModbusProfile, BusType.Serial, ProtocolType.Modbus));
-            await line.Connection.SetupAsync(line.Product, await container.Value.Resolve<IProfileServices>().GetProfileByVersionAsync("test_modbus", "1.0"),
+            var line = new ModbusLine(await LoadProductAsync(id, "1.0", profile, BusType.Serial, ProtocolType.Modbus));
+            await line.Connection.SetupAsync(line.Product, await container.Value.Resolve<IProfileServices>().GetProfileByVersionAsync(id, "1.0"),
                 new SerialConnectionMethod { Path = "line" });
             await line.Connection.ConnectAsync();
             return line;
@@ -172,7 +232,9 @@ namespace Jaltelio.DST.Tests
                 InMemoryStreamResource.CreatePair(out var masterEnd, out var deviceEnd);
                 masterEnd.ReadTimeout = 200;
                 slave = new ModbusRtuSlave(deviceEnd);
-                Registers = slave.AddUnit(1).HoldingRegisters;
+                var unit = slave.AddUnit(1);
+                Registers = unit.HoldingRegisters;
+                Coils = unit.Coils;
                 foreach (var address in new ushort[] { 10, 11, 20 })
                 {
                     Registers[address] = 0;
@@ -183,6 +245,7 @@ namespace Jaltelio.DST.Tests
 
             public IProduct Product { get; }
             public Dictionary<ushort, ushort> Registers { get; }
+            public Dictionary<ushort, bool> Coils { get; }
             public List<byte[]> Frames { get; } = new List<byte[]>();
             public List<DeviceDisconnectionReason> Disconnections { get; } = new List<DeviceDisconnectionReason>();
             public StreamModbusConnection Connection { get; }

@@ -379,7 +379,7 @@ namespace Jaltelio.DST.Services.Connectivity
             }
             catch (Exception ex)
             {
-                await OnWriteErrorAsync(ex);
+                await OnReadErrorAsync(ex);
             }
 
             return softwareVersion;

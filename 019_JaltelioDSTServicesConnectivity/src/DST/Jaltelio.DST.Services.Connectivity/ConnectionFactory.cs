@@ -119,7 +119,7 @@ namespace Jaltelio.DST.Services.Connectivity
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
         }
 

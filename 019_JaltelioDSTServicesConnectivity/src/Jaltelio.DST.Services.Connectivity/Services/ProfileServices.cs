@@ -92,13 +92,14 @@ namespace Jaltelio.DST.Services.Connectivity
 
         public IEnumerable<Profile> GetProfilesForProduct(string productId)
         {
+            var profiles = new List<Profile>();
             foreach (var productList in this.profilesByProductId.GetValueOrDefault(productId).OrEmpty())
             {
-                // return the List of profiles corresponding to a product ID
-                return productList.Values.Where(p => p.ProductId == productId).ToArray();
+                // add the profiles of each version corresponding to a product ID
+                profiles.AddRange(productList.Values.Where(p => p.ProductId == productId));
             }
 
-            return null;
+            return profiles.ToArray();
         }
 
         public Profile GetProfile(string version)
@@ -153,7 +154,7 @@ namespace Jaltelio.DST.Services.Connectivity
         public ProfileDeviceElement GetDeviceElement(string productId, string version, string elementName)
         {
             var profile = this.GetProfileByVersionAsync(productId, version).Result;
-            if (!profile.HasElement(elementName))
+            if (profile?.HasElement(elementName) != true)
             {
                 throw new ConnectivityException($"There is no element named \"{elementName}\" in the profile version \"{version}\"");
             }

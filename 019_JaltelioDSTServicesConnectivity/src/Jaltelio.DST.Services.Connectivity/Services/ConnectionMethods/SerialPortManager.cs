@@ -110,9 +110,9 @@ namespace Jaltelio.DST.Services.Connectivity
             // Refresh, so we know if it has been deleted or not
             this.ScanForPorts();
 
-            if (this.availablePorts.ContainsKey(port.PortName))
+            if (this.availablePorts.ContainsKey(port.PortName) && this.availablePorts[port.PortName]?.Port == port)
             {
-                // The current disposed port still exists, mark it as available (null = available)
+                // The current disposed port still exists and is the one stored for its name, mark it as available (null = available)
                 this.availablePorts[port.PortName] = null;
             }
         }

@@ -67,12 +67,14 @@ namespace Jaltelio.DST.Services.Connectivity
             : base(other)
         {
             this.Address = other.Address;
+            this.addressRange = other.addressRange;
             this.RegType = other.RegType;
             this.RangeMin = other.RangeMin;
             this.RangeMax = other.RangeMax;
             this.BitsMax = other.BitsMax;
             this.BitsMin = other.BitsMin;
             this.ModbusId = other.ModbusId;
+            this.Security = other.Security;
         }
 
         protected override ProfileDeviceElement Clone()
@@ -84,7 +86,18 @@ namespace Jaltelio.DST.Services.Connectivity
 
         public ModbusRegisterType RegType { get; set; }
 
-        public ushort Address { get; set; }
+        public ushort Address
+        {
+            get
+            {
+                return this.address ?? 0;
+            }
+
+            set
+            {
+                this.address = value;
+            }
+        }
 
         public byte? ModbusId { get; set; }
 
@@ -256,7 +269,7 @@ namespace Jaltelio.DST.Services.Connectivity
             }
 
             regVal &= (ushort)~mask; // clear out the mask from the current value
-            regVal |= setVal; // set the value read in
+            regVal |= (ushort)(setVal & mask); // set the value read in, kept to the mask
             return regVal;
         }
 

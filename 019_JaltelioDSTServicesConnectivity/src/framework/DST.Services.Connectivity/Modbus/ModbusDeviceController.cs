@@ -47,7 +47,7 @@ namespace Jaltelio.DST.Services.Connectivity.Modbus
 
                 for (var i = 0; i < rawValues.Length; i++)
                 {
-                    rawValuesByAddress.Add((ushort)(range.AddressStart + i), rawValues[i]);
+                    rawValuesByAddress[(ushort)(range.AddressStart + i)] = rawValues[i];
                 }
             }
 

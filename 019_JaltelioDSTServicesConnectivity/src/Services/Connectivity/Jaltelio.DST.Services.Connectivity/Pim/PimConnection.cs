@@ -160,7 +160,7 @@ namespace Jaltelio.DST.Services.Connectivity.Pim
 
         public override async Task WriteRawDumpContentAsync(JObject content)
         {
-            await WriteAsync(content.Properties().Select(p => new DeviceElementValue(p.Name, p.Value.ToObject<object>())).ToArray());
+            await WriteAsync(content.Properties().Select(p => new DeviceElementValue(p.Name, p.Value is JArray ? p.Value.ToObject<object[]>() : p.Value.ToObject<object>())).ToArray());
         }
 
         public override IEnumerable<LogItem> GetLogs(string logType, LogColumn[] columns)
