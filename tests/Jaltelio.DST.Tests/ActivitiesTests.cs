@@ -234,12 +234,23 @@ namespace Jaltelio.DST.Tests
                 var properties = ((IFormPropertyProvider)configuration).GetFormProperties().Cast<DeviceElementFormProperty>().ToArray();
                 Assert.Equal(new[] { "MaxSpeed", "MinSpeed", "RampTime", "ControlMode", "BuzzerEnabled" }, properties.Select(p => p.Name));
 
+                // A pattern makes every element it matches configurable.
+                configuration.Model.Parameters["deviceElements"] = new Newtonsoft.Json.Linq.JArray("M..Speed");
+                var patterned = container.Resolve<FrameworkTests.HostViewModel>().Create<ConfigurationActivityViewModel>(configuration.Model);
+                await patterned.SetupAsync(configuration.Device);
+                Assert.Equal(new[] { "MaxSpeed", "MinSpeed" }, ((IFormPropertyProvider)patterned).GetFormProperties().Select(p => p.Name));
+                patterned.Dispose();
+
                 var maxSpeed = properties[0];
                 Assert.Equal(("Maximum speed", "Hz", "Speed"), (maxSpeed.Caption, maxSpeed.Unit, maxSpeed.Category));
                 Assert.Equal((10.0, 60.0, "F1"), ((double)maxSpeed.MinValue, (double)maxSpeed.MaxValue, maxSpeed.Formatting));
                 Assert.Equal(50.0, maxSpeed.Value);
                 Assert.Equal(new[] { "Adaptive", "Level" }, properties[3].Options.Cast<SelectableOption<int>>().Select(o => o.Caption));
                 Assert.False(configuration.SubmitCommand.CanExecute(null));
+
+                // An edit made elsewhere (another editor of the element) shows in the form.
+                maxSpeed.DeviceElement.EditedValue = 40.0;
+                Assert.Equal(40.0, maxSpeed.Value);
 
                 maxSpeed.Value = 45.5;
                 Assert.Equal(new[] { "MaxSpeed" }, configuration.ModifiedElements.Select(e => e.Name));

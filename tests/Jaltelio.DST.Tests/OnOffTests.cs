@@ -69,6 +69,11 @@ namespace Jaltelio.DST.Tests
                 await FirmwareWizardTests.WaitUntilAsync(async () => await ReadRawAsync(simulator, "ControlMode") == 0);
                 adaptiveLevel.Status = 1;
                 await FirmwareWizardTests.WaitUntilAsync(async () => await ReadRawAsync(simulator, "ControlMode") == 1);
+
+                // Disconnecting leaves the status undefined: neither adaptive nor level.
+                await device.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
+                Assert.NotEqual(0, adaptiveLevel.Status);
+                Assert.NotEqual(1, adaptiveLevel.Status);
                 adaptiveLevel.Dispose();
             }
             finally

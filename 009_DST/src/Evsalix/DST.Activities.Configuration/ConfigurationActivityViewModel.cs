@@ -74,7 +74,7 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 				.ToArray();
 
 			_configurableElements = _regexps
-				.Select(regexp => Device.Elements.FirstOrDefault(element => regexp.IsMatch(element.Name)))
+				.SelectMany(regexp => Device.Elements.Where(element => regexp.IsMatch(element.Name)))
 				.WhereNotNull()
 				.ToArray();
 

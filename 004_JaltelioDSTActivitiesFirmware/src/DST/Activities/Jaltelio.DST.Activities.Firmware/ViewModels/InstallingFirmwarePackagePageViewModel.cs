@@ -87,7 +87,7 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
         {
             await base.OnReadyAsync();
 
-            var usbCablesCount = _deviceServices.IsPcmConnectedWithDualCables(WizardViewModel.Device) ? 2 : 1;
+            var usbCablesCount = _deviceServices?.IsPcmConnectedWithDualCables(WizardViewModel.Device) == true ? 2 : 1;
 
             if (usbCablesCount == 2)
             {
@@ -175,6 +175,11 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
 
         void IInstallFirmwareFeedback.AddChildMessage(string childMessageStringId, params object[] args)
         {
+            if (IsMeasuring)
+            {
+                return;
+            }
+
             InvokeOnUIThreadAsync(() =>
             {
                 Debug.Assert(_feedbackViewModels.Count > 0);
@@ -186,6 +191,11 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
 
         void IInstallFirmwareFeedback.AddChildProgress(double amount)
         {
+            if (IsMeasuring)
+            {
+                return;
+            }
+
             InvokeOnUIThreadAsync(() =>
             {
                 Debug.Assert(_feedbackViewModels.Count > 0);

@@ -113,6 +113,7 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 
         private void HandleEditedValueChanged(object sender, DeviceElementValueChangedEventArgs e)
         {
+            _value = _options != null ? _options.FirstOrDefault(o => o.Value.Equals(e.NewValue)) : e.NewValue;
             this.OnChanged(e.OldValue, e.NewValue);
         }
     }

@@ -20,7 +20,7 @@ namespace Jaltelio.DST.Activities.OnOff.ViewModels
     {
         #region Constants
 
-        private const int BUTTON_UNDEFINED = 0;
+        private const int BUTTON_UNDEFINED = -1;
         private const int BUTTON_ADAPTIVE = 0;
         private const int BUTTON_LEVEL = 1;
 
@@ -183,7 +183,7 @@ namespace Jaltelio.DST.Activities.OnOff.ViewModels
 
         private async void UpdateValueFromDeviceAsync()
         {
-            if (!IsActive)
+            if (!IsActive || _deviceElement == null)
             {
                 return;
             }
@@ -191,7 +191,7 @@ namespace Jaltelio.DST.Activities.OnOff.ViewModels
             await Device.UpdateElementsAsync(new[] { _deviceElement.Name },
                                              TimeSpan.FromMilliseconds(200));
 
-            int? newStatus = BUTTON_UNDEFINED;
+            int? newStatus = null;
             if (Convert.ToInt64(_adaptiveValue) == Convert.ToInt64(_deviceElement.CurrentValue))
             {
                 newStatus = BUTTON_ADAPTIVE;
@@ -280,7 +280,7 @@ namespace Jaltelio.DST.Activities.OnOff.ViewModels
                 eventsToRaise = _levelEvents;
             }
 
-            foreach (var item in eventsToRaise)
+            foreach (var item in eventsToRaise.OrEmpty())
             {
                 await Device.RaiseEventAsync(item.EventName, item.Target);
             }

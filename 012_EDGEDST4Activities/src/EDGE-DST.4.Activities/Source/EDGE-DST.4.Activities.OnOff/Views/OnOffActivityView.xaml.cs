@@ -77,6 +77,7 @@ namespace Jaltelio.DST.Activities.OnOff.Views
             if (double.IsNaN(viewModel.RPM) || viewModel.RPM.IsAlmostZero(0.0001))
             {
                 pumpAnimationStoryboard.Pause();
+                _rotationSpeed = 0;
                 return;
             }
 
