@@ -206,6 +206,21 @@ namespace Jaltelio.DST.Tests
             Assert.Same(usage.Model, activityPage.Model);
             Assert.True(await mainWindow.PopWorkspaceAreaViewModelAsync(true));
 
+            // Setting the serial number: after a wrong password, "try again" asks for the password anew (here cancelled).
+            var passwordsAsked = 0;
+            dialogs.Answer = async viewModel =>
+            {
+                Assert.IsType<SetPasswordDialogViewModel>(viewModel);
+                passwordsAsked++;
+                return false;
+            };
+            var setSerial = Task.Run(() => RunAsync(container, "device-page." + devicePage.Model.Id, "set-serial-with-properties", new JArray("wrong", "P42", "A")));
+            await Task.WhenAny(setSerial, Task.Delay(3000));
+            dialogs.YesNo = false;
+            await setSerial;
+            Assert.Equal(1, passwordsAsked);
+            dialogs.YesNo = true;
+
             await mainWindow.PopWorkspaceAreaViewModelAsync(false);
             var sitePage = await CurrentAsync<SiteWorkspaceAreaViewModel>(mainWindow);
             await WaitUntil(() => sitePage.DeviceInfoViewModels.Any(d => d.Model == devicePage.Model));
@@ -341,6 +356,37 @@ namespace Jaltelio.DST.Tests
             Assert.Equal("Pump 1", sitePage.DeviceInfoViewModels.Single().Model.Name);
             Assert.Empty(sitePage.AdapterDeviceInfoViewModels);
 
+            // Changed to a product without on/off, auto-off and adaptive level, its info offers none of them any more.
+            var info = sitePage.DeviceInfoViewModels.Single();
+            await WaitUntil(() => info.OnOffActivityViewModel != null && info.AutoOffActivityViewModel != null && info.AdaptiveLevelActivityViewModel != null);
+            var products = container.Resolve<IProductServices>();
+            await info.Model.ChangeProductAsync(await products.CreateProduct(products.GetProductMeta("pim_001"), "Default"));
+            await WaitUntil(() => info.OnOffActivityViewModel == null && info.AutoOffActivityViewModel == null && info.AdaptiveLevelActivityViewModel == null);
+
+            await device.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
+            await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(device.Simulator);
+            await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(adapter.Simulator);
+        }
+
+        // The developer's dump view lists the device's values; its filter is a regular expression matched regardless of
+        // case, also against the values read after it was typed, and one still being typed ("Motor[") changes nothing.
+        [Fact]
+        public async Task DumpViewFiltersTheValuesByARegularExpression()
+        {
+            var (container, mainWindow, dialogs) = await StartAsync(NewFolder());
+            var device = await container.Resolve<IDeviceServices>().GenerateDeviceAsync(container.Resolve<IProductServices>().GetProductMeta("concertor_6020"),
+                BusType.Serial, ProtocolType.Modbus, new SerialConnectionMethod { IsSimulated = true }, System.Threading.CancellationToken.None);
+            var adapter = device.AdapterDevice;
+            var dump = container.Resolve<FrameworkTests.HostViewModel>().Create<DeviceDumpViewModel>(device);
+            dump.Filter = "speed";
+            await dump.IsReadyAsync;
+
+            Assert.Contains(dump.CellViewModels, c => c.Key == "MotorSpeed");
+            Assert.All(dump.CellViewModels, c => Assert.Equal(c.Key.Contains("Speed"), c.IsAvailable));
+            dump.Filter = "Motor[";
+            dump.Filter = @"^\S+$";
+            Assert.All(dump.CellViewModels, c => Assert.True(c.IsAvailable));
+
             await device.DisconnectAsync(DeviceDisconnectionReason.ManualDisconnect);
             await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(device.Simulator);
             await container.Resolve<ISimulationServices>().DeleteSimulatorAsync(adapter.Simulator);
@@ -360,6 +406,15 @@ namespace Jaltelio.DST.Tests
 
             await WaitUntil(() => packageManager.ProductCategoryViewModels.SelectMany(c => c.FirmwarePackageViewModels).Any(p => p.Model.Name == name));
             Assert.Contains(container.Resolve<IFirmwareServices>().GetFirmwarePackages(), p => p.Name == name);
+
+            // An import the user cancels at the unsigned-package warning imports nothing and leaves no loading indicator on.
+            var cancelled = "pages-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            dialogs.FilePath = FirmwareTests.MakePackage(NewFolder(), cancelled);
+            dialogs.YesNo = false;
+            await RunAsync(container, "package-manager-page", "import-firmware-package");
+            await WaitUntil(() => dialogs.Messages.Count == 2);
+            await WaitUntil(() => !packageManager.IsLoadingIndicator && !mainWindow.ShowLoadingIndicator);
+            Assert.DoesNotContain(container.Resolve<IFirmwareServices>().GetFirmwarePackages(), p => p.Name == cancelled);
         }
 
         // J40: the UI scaling and the language set on the settings page are kept for the next start.
@@ -521,6 +576,16 @@ namespace Jaltelio.DST.Tests
                     Assert.Contains("recent.log", names);
                     Assert.Contains("dumps/raw.dmp.json", names);
                     Assert.DoesNotContain("old.log", names);
+                }
+
+                // Exported again to the same file (the user picks the earlier export), the zip is written anew.
+                support.ExportAppLogsCommand.Execute(null);
+                await WaitUntil(() => dialogs.Messages.Count == 2);
+                Assert.Equal(dialogs.Messages[0], dialogs.Messages[1]);
+                using (var zip = System.IO.Compression.ZipFile.OpenRead(dialogs.FilePath))
+                {
+                    var names = zip.Entries.Select(e => e.FullName).ToArray();
+                    Assert.Equal(names.Distinct(), names);
                 }
             }
             finally

@@ -59,10 +59,20 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private void OnFilterChanged()
         {
-            var regex = new System.Text.RegularExpressions.Regex((this.filter ?? ".*").ToLower());
+            System.Text.RegularExpressions.Regex regex;
+            try
+            {
+                regex = new System.Text.RegularExpressions.Regex(this.filter ?? ".*", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            }
+            catch (ArgumentException)
+            {
+                // Not (yet) a valid expression while the user types: keep the cells as they are.
+                return;
+            }
+
             foreach (var cellViewModel in this.cellViewModels)
             {
-                cellViewModel.IsAvailable = regex.IsMatch(cellViewModel.Key.ToLower());
+                cellViewModel.IsAvailable = regex.IsMatch(cellViewModel.Key);
             }
         }
 
@@ -95,6 +105,8 @@ namespace Jaltelio.DST.Application.ViewModels
                 var value = dump.GetValue(key);
                 cellViewModel.Value = this.CreateCellValue(dump.ValueType, value);
             }
+
+            this.OnFilterChanged();
         }
 
         private string CreateCellValue(DeviceDumpValueType valueType, object value)

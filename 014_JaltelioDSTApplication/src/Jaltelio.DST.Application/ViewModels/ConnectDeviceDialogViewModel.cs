@@ -435,7 +435,7 @@ namespace Jaltelio.DST.Application.ViewModels
                 if (previousSelectedProduct is null)
                 {
                     previousSelectedProduct = _availableProductsMetaOptions
-                    .FirstOrDefault(p => p.Value.Id == "concertor_6020");
+                    .FirstOrDefault(p => p.Value.Id == "concertor_6020") ?? _availableProductsMetaOptions.FirstOrDefault();
                 }
 
                 SelectedProductOption = previousSelectedProduct;
@@ -470,14 +470,18 @@ namespace Jaltelio.DST.Application.ViewModels
                     if (SerialPortHelper.NewPortsDetected())
                     {
                         this.LogInfo($"Detecting new serial ports");
-                        _availablePortsOptions = SerialPortHelper.GetSelectableSerialPorts();
-                        UpdateCategoriesAndRefresh();
-                        if (_availablePortsOptions == null || _availablePortsOptions.IsEmpty()
-                                || !_availablePortsOptions.Contains(this.SelectedPortOption))
+                        var availablePortsOptions = SerialPortHelper.GetSelectableSerialPorts();
+                        InvokeOnUIThread(() =>
                         {
-                            SelectedPortOption = _availablePortsOptions.FirstOrDefault();
-                            InvokeOnUIThread(() => NotifyFormPropertyViewModelsChanged());
-                        }
+                            _availablePortsOptions = availablePortsOptions;
+                            UpdateCategoriesAndRefresh();
+                            if (_availablePortsOptions == null || _availablePortsOptions.IsEmpty()
+                                    || !_availablePortsOptions.Contains(this.SelectedPortOption))
+                            {
+                                SelectedPortOption = _availablePortsOptions.FirstOrDefault();
+                                NotifyFormPropertyViewModelsChanged();
+                            }
+                        });
                     }
                     Task.Delay(1000).Wait();
                 }

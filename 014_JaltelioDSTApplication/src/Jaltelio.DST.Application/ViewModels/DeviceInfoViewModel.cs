@@ -215,7 +215,14 @@ namespace Jaltelio.DST.Application.ViewModels
 			InvokeOnUIThread(async () =>
 			{
 				OnOffActivityViewModel?.Dispose();
+				OnOffActivityViewModel = null;
 				await SetupOnOffActivityAsync();
+				AutoOffActivityViewModel?.Dispose();
+				AutoOffActivityViewModel = null;
+				await SetupAutoOffActivityAsync();
+				AdaptiveLevelActivityViewModel?.Dispose();
+				AdaptiveLevelActivityViewModel = null;
+				await SetupAdaptiveLevelActivityAsync();
 
 				Commands.NotifyAll();
 				NotifyAllPropertiesChanged();

@@ -152,6 +152,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
                     await DialogServices.ShowDialogAsync(
                         activityHostDialogViewModel);
+                    activityHostDialogViewModel.Dispose();
 
                     if (_deviceServices.GetConnectedDevices().IsEmpty())
                     {
@@ -407,6 +408,8 @@ namespace Jaltelio.DST.Application.ViewModels
 
                     if (!await DialogServices.ShowYesNoMessageBoxAsync(Strings.Get("InvalidPassword"), Strings.Get("TryPasswordEntryAgain"), MessageBoxIcon.Error))
                         return;
+
+                    password = null;
                 }
             }
 

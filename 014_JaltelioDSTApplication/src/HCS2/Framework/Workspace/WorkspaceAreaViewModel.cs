@@ -114,7 +114,11 @@ namespace Jaltelio.DST.Application.ViewModels
 
             // Check whether to inactivate.
             if (!await this.OnInactivatedAsync(isPopped))
+            {
+                // Refused: stays active.
+                IsActive = true;
                 return false;
+            }
 
             // Log.
             this.LogDebug($"Workspace area \"{this.Caption}\" inactivated.");

@@ -191,14 +191,14 @@ namespace Jaltelio.DST.Application.ViewModels
                     .Take(noOfFiles));
             }
 
-            using (ZipFile zipFile = new ZipFile(filePath))
+            using (ZipFile zipFile = new ZipFile())
             {
                 foreach (var file in recentFiles)
                 {
                     string directoryInZip = file.DirectoryName == _dumpFolder ? "dumps" : "";
                     zipFile.AddFile(file.FullName, directoryInZip);
                 }
-                await Task.Run(() => zipFile.Save());
+                await Task.Run(() => zipFile.Save(filePath));
             }
         }
 

@@ -452,7 +452,7 @@ namespace Jaltelio.DST.Application.ViewModels
             }
             catch ( OperationCanceledException )
             {
-                IsLoading = false;
+                IsLoadingIndicator = false;
                 CanCancel = true;
                 this.LogInfo( message: "Imported firmware package was canceled by user." );
             }

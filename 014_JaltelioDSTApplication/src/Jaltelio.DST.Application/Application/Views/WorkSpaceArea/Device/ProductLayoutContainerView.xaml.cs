@@ -92,6 +92,7 @@ namespace Jaltelio.DST.Application.Views
                 int col = 0;
                 int spacingCount = 0;
                 int max = ViewModel.ChildContainersViewModels.Count();
+                int total = ViewModel.Model.Spacing != null ? 2 * max - 1 : max;
 
                 foreach (var child in ViewModel.ChildContainersViewModels)
                 {
@@ -102,11 +103,11 @@ namespace Jaltelio.DST.Application.Views
 
                     if (LayoutContainer.Flow == ProductLayoutFlow.Distributed)
                     {
-                        var childFieldColumn = LayoutContainer.IsFlowReversed ? max - col - spacingCount - 1 : col + spacingCount;
+                        var childFieldColumn = LayoutContainer.IsFlowReversed ? total - col - spacingCount - 1 : col + spacingCount;
 
                         if (LayoutContainer.Orientation == ProductLayoutOrientation.Horizontal)
                         {
-                            grid.ColumnDefinitions.Add(new ColumnDefinition
+                            grid.ColumnDefinitions.Insert(LayoutContainer.IsFlowReversed ? 0 : grid.ColumnDefinitions.Count, new ColumnDefinition
                             {
                                 Width = (GridLength)new GridLengthConverter().ConvertFrom(child.Model.Size)
                             });
@@ -117,7 +118,7 @@ namespace Jaltelio.DST.Application.Views
                             {
                                 if (ViewModel.Model.Spacing != null)
                                 {
-                                    grid.ColumnDefinitions.Add(new ColumnDefinition
+                                    grid.ColumnDefinitions.Insert(LayoutContainer.IsFlowReversed ? 0 : grid.ColumnDefinitions.Count, new ColumnDefinition
                                     {
                                         Width = (GridLength)new GridLengthConverter().ConvertFrom(ViewModel.Model.Spacing.Value)
                                     });
@@ -127,7 +128,7 @@ namespace Jaltelio.DST.Application.Views
                         }
                         else
                         {
-                            grid.RowDefinitions.Add(new RowDefinition
+                            grid.RowDefinitions.Insert(LayoutContainer.IsFlowReversed ? 0 : grid.RowDefinitions.Count, new RowDefinition
                             {
                                 Height = (GridLength)new GridLengthConverter().ConvertFrom(child.Model.Size)
                             });
@@ -138,7 +139,7 @@ namespace Jaltelio.DST.Application.Views
                             {
                                 if (ViewModel.Model.Spacing != null)
                                 {
-                                    grid.RowDefinitions.Add(new RowDefinition
+                                    grid.RowDefinitions.Insert(LayoutContainer.IsFlowReversed ? 0 : grid.RowDefinitions.Count, new RowDefinition
                                     {
                                         Height = (GridLength)new GridLengthConverter().ConvertFrom(ViewModel.Model.Spacing.Value)
                                     });

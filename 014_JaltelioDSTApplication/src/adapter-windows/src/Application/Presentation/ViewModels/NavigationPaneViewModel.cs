@@ -188,6 +188,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
                 while (_activeConnectionViewModels.Count > SettingsRoot<ApplicationSettings>._.MaxRecentConnectionCount)
                 {
+                    _activeConnectionViewModels.Last( ).Dispose( );
                     _activeConnectionViewModels.RemoveLast( );
                 }
                 
