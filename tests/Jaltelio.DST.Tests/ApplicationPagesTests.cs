@@ -393,8 +393,9 @@ namespace Jaltelio.DST.Tests
         {
             var served = NewFolder();
             JObject Document(string fileName, string revision, string category) => new JObject { ["SALES_CODE"] = "DST 001", ["FILE_NAME"] = fileName, ["PHYS_DOC_ID"] = "1", ["PUBL_NO"] = "1", ["PUBL_REV"] = revision, ["Category"] = new JObject { ["ID"] = category } };
-            File.WriteAllText(Path.Combine(served, "documents.json"), new JArray(Document("DST 99.0.0.zip", "99.0.0", "2"), Document("IOM DST en.pdf", "A", "1")).ToString());
+            File.WriteAllText(Path.Combine(served, "documents.json"), new JArray(Document("DST 99.0.0.zip", "99.0.0", "2"), Document("IOM DST en.pdf", "A", "1"), Document("IOM DST de.pdf", "A", "1")).ToString());
             File.WriteAllText(Path.Combine(served, "IOM DST en.pdf"), "IOM");
+            File.WriteAllText(Path.Combine(served, "IOM DST de.pdf"), "IOM de");
             Config.Initialize(null, CommonServicesTests.FindContent().GetDirectory("Settings").FullName);
             var url = ApplicationSettings._.DocumentServerUrl;
             using (var server = new DocumentServer.DocumentServer(served))
@@ -408,6 +409,12 @@ namespace Jaltelio.DST.Tests
                     await WaitUntil(() => mainWindow.StatusText == "Successfully downloaded latest IOM", 1000);
                     Assert.Contains(dialogs.Messages, m => m.StartsWith("Software Update|"));
                     await WaitUntil(() => ReadWritten(Path.Combine(root, "IOM documents", "IOM DST en.pdf")) == "IOM");
+                    // Both manuals download side by side: neither empties the folder under the other.
+                    Assert.Equal("IOM de", ReadWritten(Path.Combine(root, "IOM documents", "IOM DST de.pdf")));
+
+                    // A document the server no longer has fails the download.
+                    File.WriteAllText(Path.Combine(served, "documents.json"), new JArray(Document("IOM DST de.pdf", "A", "1")).ToString());
+                    await Assert.ThrowsAsync<System.Net.WebException>(() => container.Resolve<IExternalSoftwareServices>().DownloadLatestIomAsync());
                 }
                 finally
                 {

@@ -7,6 +7,7 @@ using Autofac;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Services.Domain;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Jaltelio.DST.Tests
@@ -150,6 +151,23 @@ namespace Jaltelio.DST.Tests
                     await eventLog.ExportItemsAsync(text, EventLogExportFormat.Log, resets);
                     Assert.Contains("Comment: by hand", File.ReadAllText(text));
                     Assert.Contains("1 items exported", File.ReadAllText(text));
+
+                    // A device id that no longer names a device is written as unknown, as in the CSV export.
+                    await eventLog.ExportItemsAsync(text, EventLogExportFormat.Log, both);
+                    Assert.Contains("(drive-7)", File.ReadAllText(text));
+                    Assert.Contains("2 items exported", File.ReadAllText(text));
+
+                    // An error's content: one value under each exception key, two under the metadata; a row each, every value under its key.
+                    var error = Record.Exception(new Action(() => throw new InvalidOperationException("Port closed")));
+                    await eventLog.CreateItemAsync("system-error", "SystemError", time.AddDays(2), "port", new SystemErrorEventLogItemType.Content { Exception = error, Metadata = new JObject { ["port"] = "COM3", ["baud"] = 9600 } }, null, null, null);
+                    var errors = new EventLogQuery();
+                    errors.TypeIds.Add("system-error");
+                    await eventLog.ExportItemsAsync(csv, EventLogExportFormat.CSV, errors);
+                    lines = File.ReadAllLines(csv);
+                    Assert.Equal(4, lines.Length);
+                    var metadata = Array.IndexOf(lines[1].Split(';'), "Metadata");
+                    Assert.Equal("\"port\": \"COM3\"", lines[2].Split(';')[metadata]);
+                    Assert.Equal("\"baud\": 9600", lines[3].Split(';')[metadata]);
                 }
             }
             finally

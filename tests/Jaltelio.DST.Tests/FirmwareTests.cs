@@ -69,7 +69,7 @@ namespace Jaltelio.DST.Tests
         }
 
         // A package as the package tools make it: meta.json (versioned) and one firmware file, no signature.
-        internal static string MakePackage(string folder, string name, string method = "OptibusIo", string sha256 = null, string minimumDstVersion = "1.0.0")
+        internal static string MakePackage(string folder, string name, string method = "OptibusIo", string sha256 = null, string minimumDstVersion = "1.0.0", JObject resetConfiguration = null)
         {
             var firmware = Encoding.ASCII.GetBytes($"firmware of {name}");
             var meta = new JObject
@@ -91,6 +91,11 @@ namespace Jaltelio.DST.Tests
                     })
                 }
             };
+
+            if (resetConfiguration != null)
+            {
+                meta["data"]["resetConfiguration"] = resetConfiguration;
+            }
 
             Directory.CreateDirectory(folder);
             var path = Path.Combine(folder, name + ".dfp");
@@ -133,7 +138,9 @@ namespace Jaltelio.DST.Tests
             var root = DeviceTests.NewUserDataRoot();
             try
             {
-                var file = MakePackage(Path.Combine(root, "in"), "6020-181");
+                // The reset configuration names an element twice: the later value is kept.
+                var reset = new JObject { ["values"] = new JArray(new JObject { ["element"] = "MaxSpeed", ["value"] = 1 }, new JObject { ["element"] = "MaxSpeed", ["value"] = 2 }) };
+                var file = MakePackage(Path.Combine(root, "in"), "6020-181", resetConfiguration: reset);
                 string id;
                 using (var container = await StartAsync(root))
                 {
@@ -147,6 +154,10 @@ namespace Jaltelio.DST.Tests
                     Assert.Equal(new[] { id }, firmware.GetFirmwarePackagesForProduct(ProductId).Select(p => p.Id));
                     Assert.Empty(firmware.GetFirmwarePackagesForProduct("pim_001"));
                     Assert.Equal(id, firmware.GetCurrentFirmwarePackage().Id);
+                    Assert.Equal(2L, package.ResetConfiguration.Values["MaxSpeed"]);
+
+                    // The import's checks leave the package file closed.
+                    File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
                 }
 
                 using (var container = await StartAsync(root))
@@ -307,6 +318,11 @@ namespace Jaltelio.DST.Tests
                     Assert.Equal(IArtifactorySoftwareService.State.Success, state);
                     Assert.Equal(new[] { "6030-180 (1.0.0)", "pcm-001 (1.0.0)" }, firmware.GetFirmwarePackages().Select(p => p.Id).OrderBy(i => i));
                     Assert.False(Directory.Exists(Path.Combine(root, "DST artifactory download")));
+
+                    // Packages imported before are no failure; a package that is refused is.
+                    Assert.Equal(IArtifactorySoftwareService.State.Success, await container.Resolve<IArtifactorySoftwareService>().ImportFirmwarePackageAsync(f => firmware.ImportFirmwarePackageAsync(f), new Progress<int>()));
+                    MakePackage(Path.Combine(repository, "6020", "181", "latest_version"), "6020-181", sha256: new string('0', 64));
+                    Assert.Equal(IArtifactorySoftwareService.State.Failed, await container.Resolve<IArtifactorySoftwareService>().ImportFirmwarePackageAsync(f => firmware.ImportFirmwarePackageAsync(f), new Progress<int>()));
                 }
             }
             finally

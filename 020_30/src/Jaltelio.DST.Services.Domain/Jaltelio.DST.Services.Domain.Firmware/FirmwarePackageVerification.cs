@@ -34,18 +34,19 @@ namespace Jaltelio.DST.Services.Domain.Firmware
         {
             try
             {
-                ZipArchive zipArchive = ZipFile.OpenRead(zipPath);
-
-                JObject metaFileJson = this.GetTextContent(zipArchive, "meta.json");
-                var firmwares = metaFileJson["data"]["firmwares"];
-                //Check file hashes
-                bool hashResult = this.VerifyHashes(firmwares, zipArchive);
-                bool factoryResetHashResult = this.VerifyFactoryReset(metaFileJson, zipArchive);
-                //Get the cert and signature files
-                bool signatureResult = this.VerifySignature(zipArchive);
-                //Verify package date is within root cert validity and check root is itself valid
-                bool certResult = this.VerifyCertificate(metaFileJson, zipArchive, certificatePath);
-                return (hashResult & factoryResetHashResult & signatureResult & certResult) ? PackageState.Verified : PackageState.Nonvalid;
+                using (ZipArchive zipArchive = ZipFile.OpenRead(zipPath))
+                {
+                    JObject metaFileJson = this.GetTextContent(zipArchive, "meta.json");
+                    var firmwares = metaFileJson["data"]["firmwares"];
+                    //Check file hashes
+                    bool hashResult = this.VerifyHashes(firmwares, zipArchive);
+                    bool factoryResetHashResult = this.VerifyFactoryReset(metaFileJson, zipArchive);
+                    //Get the cert and signature files
+                    bool signatureResult = this.VerifySignature(zipArchive);
+                    //Verify package date is within root cert validity and check root is itself valid
+                    bool certResult = this.VerifyCertificate(metaFileJson, zipArchive, certificatePath);
+                    return (hashResult & factoryResetHashResult & signatureResult & certResult) ? PackageState.Verified : PackageState.Nonvalid;
+                }
             }
             catch
             {

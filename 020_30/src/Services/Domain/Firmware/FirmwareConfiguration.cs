@@ -68,7 +68,7 @@ namespace Jaltelio.DST.Services.Domain.Firmware
                 {
                     this.LogWarning($"Duplicate element in \"{valueContract.Element}\" in reset configuration for firmware package: \"{firmwarePackage.Name}\".");
                 }
-                Values.Add(valueContract.Element, valueContract.Value);
+                Values[valueContract.Element] = valueContract.Value;
             }
         }
 

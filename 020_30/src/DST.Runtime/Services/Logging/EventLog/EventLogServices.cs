@@ -176,11 +176,12 @@ namespace Jaltelio.DST.Framework
 					int precedingCellCount = builder.CellCountOnCurrentLine - 1;
 
 					// Write a row of headers.
-					builder.AddLine(content.Keys.Cast<object>().ToArray());
+					builder.Add(content.Keys.Cast<object>().ToArray());
 
-					// Add rows until queues are exhausted.
+					// Add rows until queues are exhausted, each on a line of its own.
 					while (content.Any(p => p.Value.Any()))
 					{
+						builder.NewLine();
 						builder.Add(itemId);
 
 						// Append blanks for the preceding cells.
@@ -197,6 +198,10 @@ namespace Jaltelio.DST.Framework
 								object value = queue.Dequeue();
 
 								builder.Add(value);
+							}
+							else
+							{
+								builder.Add("");
 							}
 						}
 					}
@@ -260,7 +265,7 @@ namespace Jaltelio.DST.Framework
 					// Get the device.
 					IDevice device = await _deviceServices.GetDeviceAsync(item.SiteId, item.DeviceId);
 
-					writer.WriteLine("Device: " + device.GetLogString() + $" ({item.DeviceId})\"");
+					writer.WriteLine("Device: " + (device?.GetLogString() ?? "\"unknown name\"") + $" ({item.DeviceId})\"");
 				}
 
 				if (item.Comment != null)

@@ -92,7 +92,15 @@ namespace Jaltelio.DST.Services.Domain.Services
 			var folder = _storageServices.GetContentRootFolder().GetDirectory("Documents").Ensure();
 			var fileName = Path.Combine(folder.FullName, queryString["fileName"].Replace("+", " "));
 
-			zipClient.DownloadFileCompleted += (object s, AsyncCompletedEventArgs e) => new Process { StartInfo = new ProcessStartInfo(fileName) { UseShellExecute = true } }.Start();
+			zipClient.DownloadFileCompleted += (object s, AsyncCompletedEventArgs e) =>
+			{
+				if (e.Error != null || e.Cancelled)
+				{
+					this.LogError($"Failed to download the release note: \"{fileName}\". Reason: {e.Error?.Message ?? "cancelled"}");
+					return;
+				}
+				new Process { StartInfo = new ProcessStartInfo(fileName) { UseShellExecute = true } }.Start();
+			};
 
 			try
 			{
@@ -128,12 +136,25 @@ namespace Jaltelio.DST.Services.Domain.Services
 		public async Task DownloadLatestIomAsync()
 		{
 			var folder = _storageServices.GetDynamicContentRootFolder().GetDirectory(_iomDownloadFolder).Ensure();
-			var tasks = _iomFileRecords.Select(f => Task.Run(() => DownloadTpiFilesAsync(f, folder)));
+			// The downloads run side by side: the folder is emptied once, here, not by each of them.
+			new DirectoryInfo(folder.FullName).GetFiles().ForEach(f =>
+			{
+				try
+				{
+					f.Delete();
+				}
+				catch
+				{
+					/// The file is opened. Does not matter since its overwritten when downloaded.
+				}
+			});
+			// The record is dynamic, and so would be the call's result: typed as the download's task, it is awaited below.
+			var tasks = _iomFileRecords.Select(f => Task.Run(() => (Task<string>)DownloadTpiFilesAsync(f, folder, emptyFolder: false)));
 			await Task.WhenAll(tasks);
 		}
 		
 
-		private async Task<string> DownloadTpiFilesAsync(dynamic fileRecord, DirectoryInfo folder, IProgress<int> progress = null, CancellationToken ct = default)
+		private async Task<string> DownloadTpiFilesAsync(dynamic fileRecord, DirectoryInfo folder, IProgress<int> progress = null, CancellationToken ct = default, bool emptyFolder = true)
 		{
 			long bytesRecived = 0;
 			long totalByteToRecive = 0;
@@ -151,35 +172,39 @@ namespace Jaltelio.DST.Services.Domain.Services
 			var webClient = new WebClient();
 			try
 			{
-				if (progress != null)
+				webClient.DownloadProgressChanged += (object s, DownloadProgressChangedEventArgs e) =>
 				{
-					webClient.DownloadProgressChanged += (object s, DownloadProgressChangedEventArgs e) =>
-					{
-						bytesRecived = e.BytesReceived;
-						totalByteToRecive = e.TotalBytesToReceive;
-						progress.Report(e.ProgressPercentage);
-					};
-				}
+					bytesRecived = e.BytesReceived;
+					totalByteToRecive = e.TotalBytesToReceive;
+					progress?.Report(e.ProgressPercentage);
+				};
 
 				var fileName = Path.Combine(folder.FullName, queryString["fileName"].Replace("+", " "));
-				new DirectoryInfo(folder.FullName).GetFiles().ForEach(f =>
+				if (emptyFolder)
 				{
-					try
+					new DirectoryInfo(folder.FullName).GetFiles().ForEach(f =>
 					{
-						f.Delete();
-					}
-					catch
-					{
-						/// The file is opened. Does not matter since its overwritten when downloaded.
-					}
-				});
+						try
+						{
+							f.Delete();
+						}
+						catch
+						{
+							/// The file is opened. Does not matter since its overwritten when downloaded.
+						}
+					});
+				}
 
 				bool isDownloading = true;
-				Action<object, AsyncCompletedEventArgs> onDownlaodCompleted = (object s, AsyncCompletedEventArgs e) => isDownloading = false;
+				Exception downloadError = null;
+				Action<object, AsyncCompletedEventArgs> onDownlaodCompleted = (object s, AsyncCompletedEventArgs e) =>
+				{
+					downloadError = e.Error;
+					isDownloading = false;
+				};
 				webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(onDownlaodCompleted);
 
 				webClient.DownloadFileAsync(uriBuilder.Uri, fileName);
-				isDownloading = true;
 
 				int bytesRecivedPauseCount = 0;
 				while(isDownloading)
@@ -193,6 +218,11 @@ namespace Jaltelio.DST.Services.Domain.Services
 						webClient.Dispose();
 						throw ct.IsCancellationRequested ? new OperationCanceledException() : new Exception();
 					}
+				}
+
+				if (downloadError != null)
+				{
+					throw downloadError;
 				}
 
 				return fileName;

@@ -94,6 +94,7 @@ namespace Jaltelio.DST.Services.Domain.Services
             var packageCache = new Stack<String>(allPackages);
             var increment = 50D / packageCache.Count;
             var progressVal = 50D;
+            var isAnyRejected = false;
             while (packageCache.Count > 0)
             {
                 var path = packageCache.Pop();
@@ -106,6 +107,11 @@ namespace Jaltelio.DST.Services.Domain.Services
                         await ImportFirmwarePackageAsyncFunc(path);
                         break;
                     }
+                    catch (FirmwareImportFailedException e) when (e.Failure == FirmwareImportFailure.Duplicate)
+                    {
+                        // Imported before: nothing to retry.
+                        break;
+                    }
                     catch (Exception)
                     {
                         this.LogError("Imported firmware package " + path + " was rejected.");
@@ -114,10 +120,15 @@ namespace Jaltelio.DST.Services.Domain.Services
                     }
                     retries++;
                 }
+                isAnyRejected |= retries == 3;
                 progressVal += progressVal < 100 ? increment : 0;
                 progress.Report((int)progressVal);
             }
             progress.Report(100);
+            if (isAnyRejected)
+            {
+                throw new InvalidOperationException("A firmware package was rejected on every attempt.");
+            }
         }
 
         private List<string> GetAllDfpFiles(string downloadFolder)
@@ -176,7 +187,7 @@ namespace Jaltelio.DST.Services.Domain.Services
                             ct.ThrowIfCancellationRequested();
                             if (entry.FullName.Contains(".dfp"))
                             {
-                                entry.ExtractToFile(Path.Combine(downloadFolder, entry.Name));
+                                entry.ExtractToFile(Path.Combine(downloadFolder, entry.Name), true);
                                 this.LogDebug("Extracting: " + entry.FullName);
                             }
                         });
