@@ -314,8 +314,8 @@ namespace Jaltelio.DST.Services.Domain.Services
         public async Task ConvertBlackBoxFileAsync(string encodedFilePath, string decodedFilePath)
         {
             var file = decodedFilePath;
-            var header = AlarmLog.Header;
-            var response = await PostRequestAsync(encodedFilePath, _baseUrl + "/io_unit/convert_alarm_log");
+            var header = BlackboxLog.Header;
+            var response = await PostRequestAsync(encodedFilePath, _baseUrl + "/io_unit/convert_blackbox_log");
             File.WriteAllText(file, header + "\n" + response);
         }
 
