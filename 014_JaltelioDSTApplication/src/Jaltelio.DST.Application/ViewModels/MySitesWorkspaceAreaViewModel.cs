@@ -107,7 +107,8 @@ namespace Jaltelio.DST.Application.ViewModels
 
 		internal async Task<SiteWorkspaceAreaViewModel> OpenSiteAsync(string siteId)
 		{
-			var site = _siteServices.GetSites(includeDefault: true).FirstOrDefault(s => s.Id == siteId);
+			var site = _siteServices.GetSites(includeDefault: true).FirstOrDefault(s => s.Id == siteId)
+				?? throw new ArgumentException($"Unknown site: {siteId}.");
 			return await OpenSiteAsync(site);
 		}
 

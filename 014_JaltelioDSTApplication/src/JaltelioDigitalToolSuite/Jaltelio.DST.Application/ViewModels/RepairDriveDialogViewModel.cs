@@ -95,20 +95,20 @@ namespace Jaltelio.DST.Application.ViewModels
                     if (SerialPortHelper.NewPortsDetected())
                     {
                         this.LogInfo("Detecting new serial ports");
-                        _availablePortsOptions = SerialPortHelper.GetSelectableSerialPorts();
-                        Refresh();
-
-                        //If the serial ports has changed and the selected index is invalid the combo will give an nullref error.
-                        bool selectedSerialPortRemoved = _availablePortsOptions == null || _availablePortsOptions.IsEmpty() || !_availablePortsOptions.Contains(SelectedPortOption);
-                        if (selectedSerialPortRemoved)
+                        var availablePortsOptions = SerialPortHelper.GetSelectableSerialPorts();
+                        InvokeOnUIThread(() =>
                         {
-                            SelectedPortOption = _availablePortsOptions.FirstOrDefault();
-                            InvokeOnUIThread(() =>
-                            {
-                                NotifyFormPropertyViewModelsChanged();
-                            });
-                        }
+                            _availablePortsOptions = availablePortsOptions;
+                            Refresh();
 
+                            //If the serial ports has changed and the selected index is invalid the combo will give an nullref error.
+                            bool selectedSerialPortRemoved = _availablePortsOptions == null || _availablePortsOptions.IsEmpty() || !_availablePortsOptions.Contains(SelectedPortOption);
+                            if (selectedSerialPortRemoved)
+                            {
+                                SelectedPortOption = _availablePortsOptions.FirstOrDefault();
+                                NotifyFormPropertyViewModelsChanged();
+                            }
+                        });
                     }
 
                     Task.Delay( 1000 ).Wait();
