@@ -11,7 +11,7 @@ using Jaltelio.DST.Activities.Alarms.ViewModels;
 using Jaltelio.DST.Activities.Commands.ViewModels;
 using Jaltelio.DST.Activities.Configuration.ViewModels;
 using Jaltelio.DST.Activities.Display.ViewModels;
-using Jaltelio.DST.Activities.Graph.ViewModels;
+using Jaltelio.DST.Activities.Graphs.ViewModels;
 using Jaltelio.DST.Activities.Messages.ViewModels;
 using Jaltelio.DST.Activities.ViewLogs.ViewModels;
 using Jaltelio.DST.Framework;

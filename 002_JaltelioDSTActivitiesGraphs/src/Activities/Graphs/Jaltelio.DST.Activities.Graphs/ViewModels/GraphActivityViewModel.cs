@@ -16,7 +16,7 @@ using Jaltelio.DST.Framework.Activities.ViewModels;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Scheduling;
 
-namespace Jaltelio.DST.Activities.Graph.ViewModels
+namespace Jaltelio.DST.Activities.Graphs.ViewModels
 {
     [Export]
     public class GraphActivityViewModel : ActivityViewModel<GraphActivityViewModel.Parameters>

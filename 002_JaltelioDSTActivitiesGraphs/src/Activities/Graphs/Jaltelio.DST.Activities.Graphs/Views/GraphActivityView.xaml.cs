@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-namespace Jaltelio.DST.Activities.Graph.Views
+namespace Jaltelio.DST.Activities.Graphs.Views
 {
     /// <summary>
     /// Interaction logic for GraphActivityView.xaml
