@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Resources;
 
-namespace Jaltelio.DST.Application.Resources
+namespace Jaltelio.DST.Activities.Commands.Resources
 {
 	[Export(typeof(IResourceDictionaryProvider))]
 	public class ResourceDictionaryProvider : ResourceDictionaryProviderBase
