@@ -1,4 +1,4 @@
-namespace Jaltelio.DST.Application.Resources
+namespace Jaltelio.DST.Activities.Configuration.Resources
 {
     using System.Collections.Generic;
 
