@@ -1,4 +1,4 @@
-namespace Jaltelio.DST.Application.Resources;
+namespace Jaltelio.DST.Activities.Display.Resources;
 
 using System.Collections.Generic;
 using Ioc;
