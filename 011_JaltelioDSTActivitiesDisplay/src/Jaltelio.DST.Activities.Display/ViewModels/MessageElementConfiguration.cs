@@ -1,7 +1,7 @@
 using System;
 using Jaltelio.DST.Framework.Contracts;
 
-namespace Jaltelio.DST.Activities.Display.ViewModels
+namespace Jaltelio.DST.Activities.Messages.ViewModels
 {
     public class MessageElementConfiguration
     {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using Jaltelio.DST.Activities.Messages.ViewModels;
 using Jaltelio.DST.Framework;
 using Jaltelio.DST.Framework.Activities.ViewModels;
 using Jaltelio.DST.Framework.Contracts;
@@ -13,7 +12,7 @@ using Jaltelio.DST.Presentation.ViewModels;
 using Jaltelio.DST.Scheduling;
 using Timer = System.Timers.Timer;
 
-namespace Jaltelio.DST.Activities.Display.ViewModels
+namespace Jaltelio.DST.Activities.Messages.ViewModels
 {
     [Export]
     public class MessageElementViewModel : ViewModelBase<IDevice>

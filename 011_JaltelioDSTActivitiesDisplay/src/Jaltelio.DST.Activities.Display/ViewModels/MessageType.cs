@@ -1,4 +1,4 @@
-namespace Jaltelio.DST.Activities.Display.ViewModels
+namespace Jaltelio.DST.Activities.Messages.ViewModels
 {
     public enum MessageType
     {

@@ -2,7 +2,7 @@ using Jaltelio.DST.Ioc;
 using System.Collections.Generic;
 using Jaltelio.DST.Resources;
 
-namespace Jaltelio.DST.Application.Resources
+namespace Jaltelio.DST.Activities.Messages.Resources
 {
     [Export(typeof(IResourceDictionaryProvider), LifeStyle = ComponentLifeStyle.Singleton)]
     public class ResourceDictionaryProvider : ResourceDictionaryProviderBase
