@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Resources;
 
-namespace Jaltelio.DST.Application.Resources;
+namespace Jaltelio.DST.Activities.ViewLogs.Resources;
 
 [Export(typeof(IResourceDictionaryProvider), LifeStyle = ComponentLifeStyle.Singleton)]
 public class ResourceDictionaryProvider : ResourceDictionaryProviderBase
