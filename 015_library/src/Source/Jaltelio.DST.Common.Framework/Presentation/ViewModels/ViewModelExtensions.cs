@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Jaltelio.DST.Presentation.ViewModels;
-using Jaltelio.DST.Studio.Framework.Presentation.ViewModels.TreeModel;
+using Jaltelio.DST.Presentation.ViewModels.TreeModel;
 
 public static class IViewModelExtensions
 {

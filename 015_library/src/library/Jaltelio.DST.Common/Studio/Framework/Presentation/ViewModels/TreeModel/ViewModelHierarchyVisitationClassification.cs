@@ -1,4 +1,4 @@
-namespace Jaltelio.DST.Studio.Framework.Presentation.ViewModels.TreeModel
+namespace Jaltelio.DST.Presentation.ViewModels.TreeModel
 {
 	public enum ViewModelHierarchyVisitationClassification
 	{
