@@ -42,7 +42,7 @@ namespace Jaltelio.DST.Activities.Graphs.ViewModels
         public SeriesCollection SeriesCollection { get; } = new SeriesCollection();
         public AxesCollection Axes => _axes;
 
-        public Func<double, string> XFormatter { get => value => !(value < 0) ? new DateTime((long)(value * TimeSpan.FromHours(1).Ticks)).ToString("HH:mm:ss") : ""; }
+        public Func<double, string> XFormatter { get => value => !(value < 0) ? new DateTime((long)(value * _xValueDivisor)).ToString("HH:mm:ss") : ""; }
 
         #endregion
 
