@@ -197,12 +197,12 @@ namespace Jaltelio.DST.Activities.Graphs.ViewModels
             }
 
             var valueMinTime = maxTime - _maxValueInterval;
-            var outOfArrayTicks = valueMinTime.Ticks / _xValueDivisor;
+            var valueMinX = valueMinTime.Ticks / _xValueDivisor;
 
             // Remove outdated items
             while (pointCollection.Points.Count > 0)
             {
-                if (pointCollection.Points[0].X >= outOfArrayTicks) { break; }
+                if (pointCollection.Points[0].X >= valueMinX) { break; }
 
                 pointCollection.Points.RemoveAt(0);
             }
@@ -210,7 +210,7 @@ namespace Jaltelio.DST.Activities.Graphs.ViewModels
             // Prepend a NaN value to create a break in the graph
             pointCollection.Points.Insert(0, new Point
             {
-                X = outOfArrayTicks,
+                X = valueMinX,
                 Y = double.NaN
             });
 
