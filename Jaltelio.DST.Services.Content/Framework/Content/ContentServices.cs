@@ -69,7 +69,7 @@ namespace Jaltelio.DST.Framework.Content
                     if (keyFile.Exists)
                     {
                         // read and validate the file contents before considering it to be a valid content folder.
-                        if (!(keyFile.ReadAllTextUsingCorrectEncoding() != ContentKey))
+                        if (keyFile.ReadAllTextUsingCorrectEncoding() == ContentKey)
                         {
                             // key matches, this must be the content folder.
                             return contentDir;
