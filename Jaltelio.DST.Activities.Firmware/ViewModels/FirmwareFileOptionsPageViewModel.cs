@@ -156,10 +156,10 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
             protected override async Task<string> GetAutomationContextPathAsync()
             {
                 var fileName = FileName;
-                var ancestorViewModelAsync = await this.FindAncestorViewModelOfType<FirmwareFileOptionsPageViewModel>()
+                var pageAutomationContextPath = await this.FindAncestorViewModelOfType<FirmwareFileOptionsPageViewModel>()
                         .GetAutomationContextPathAsync();
                     
-                return "file-option." + fileName + "." + ancestorViewModelAsync;
+                return "file-option." + fileName + "." + pageAutomationContextPath;
             }
 
             private void OnSelectedApplicationMethodChanged()

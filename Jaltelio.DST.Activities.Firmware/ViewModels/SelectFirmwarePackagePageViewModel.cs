@@ -73,12 +73,12 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
                             })
                             .ToArray();
 
-                        var referencedDeviceElements = compatibleFirmwarePackages
+                        var referencedDeviceElementNames = compatibleFirmwarePackages
                             .SelectMany(p => p.GetReferencedDeviceElementNames())
                             .ToArray();
 
                         await this.WizardViewModel.Device.UpdateElementsAsync(
-                            referencedDeviceElements,
+                            referencedDeviceElementNames,
                             TimeSpan.Zero,
                             false);
 
@@ -229,8 +229,8 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
                 device = device.AdapterDevice;
             }
 
-            var deviceElements = device.Elements.Select(deviceElement => deviceElement.Name).Where(deviceElementName => deviceElementName == "USBCable").ToList();
-            await device.UpdateElementsAsync(deviceElements, TimeSpan.Zero, false);
+            var deviceElementNames = device.Elements.Select(deviceElement => deviceElement.Name).Where(deviceElementName => deviceElementName == "USBCable").ToList();
+            await device.UpdateElementsAsync(deviceElementNames, TimeSpan.Zero, false);
             return true;
         }
 
