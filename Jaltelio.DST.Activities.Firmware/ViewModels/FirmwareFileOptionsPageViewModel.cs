@@ -155,11 +155,10 @@ namespace Jaltelio.DST.Activities.Firmware.ViewModels
 
             protected override async Task<string> GetAutomationContextPathAsync()
             {
-                var fileName = FileName;
                 var pageAutomationContextPath = await this.FindAncestorViewModelOfType<FirmwareFileOptionsPageViewModel>()
                         .GetAutomationContextPathAsync();
                     
-                return "file-option." + fileName + "." + pageAutomationContextPath;
+                return "file-option." + FileName + "." + pageAutomationContextPath;
             }
 
             private void OnSelectedApplicationMethodChanged()
