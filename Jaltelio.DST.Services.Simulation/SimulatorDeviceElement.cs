@@ -91,14 +91,14 @@ namespace Jaltelio.DST.Services.Simulation
             {
                 var defaultValue = Definition.Simulation?.DefaultValue ?? DefaultValue;
 
-                if (defaultValue is string s)
+                if (defaultValue is string defaultValueText)
                 {
-                    if (s.Contains("RANDOM_INT"))
+                    if (defaultValueText.Contains("RANDOM_INT"))
                     {
                         int low = 0;
                         int high = 65535;
-                        s = s.Remove("%");
-                        var parts = s.Split(':');
+                        defaultValueText = defaultValueText.Remove("%");
+                        var parts = defaultValueText.Split(':');
                         if (parts.Length > 1)
                         {
                             parts = parts[1].Split(',');

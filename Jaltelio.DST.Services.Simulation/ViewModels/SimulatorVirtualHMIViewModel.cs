@@ -242,7 +242,7 @@ namespace Jaltelio.DST.Services.Simulation.ViewModels
 
                 var deviceElementFormProperty = (SimulatorDeviceElementFormProperty)formPropertyViewModel.Model;
 
-                var text = JsonHelper.ToJson(new 
+                var json = JsonHelper.ToJson(new 
                 {
                     Name = deviceElementFormProperty.Name,
                     Value = deviceElementFormProperty.Value,
@@ -251,7 +251,7 @@ namespace Jaltelio.DST.Services.Simulation.ViewModels
                     Increment = deviceElementFormProperty.DeviceElement.Scaling
                 }, true);
 
-                this.LogDebug(text);
+                this.LogDebug(json);
             }
         }
 
