@@ -14,9 +14,9 @@ public class PCM001
     {
         if (Directory.GetCurrentDirectory().Contains("Stage"))
         {
-            var pinDir = Directory.GetCurrentDirectory().Get()?.Parent?.Parent?.GetDirectory("CCI").GetDirectory("Release");
-            if (pinDir != null && pinDir.Exists)
-                Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + ";" + pinDir.FullName);
+            var cciDirectory = Directory.GetCurrentDirectory().Get()?.Parent?.Parent?.GetDirectory("CCI").GetDirectory("Release");
+            if (cciDirectory != null && cciDirectory.Exists)
+                Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + ";" + cciDirectory.FullName);
         }
     }
 
