@@ -81,7 +81,7 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
             }
 
             _value = value;
-            this.DeviceElement.EditedValue = _value is SelectableOption<int> option ? (object)option.Value : value;
+            this.DeviceElement.EditedValue = _value is SelectableOption<int> option ? option.Value : value;
         }
 
         public override IEnumerable<object> Options => _options;
