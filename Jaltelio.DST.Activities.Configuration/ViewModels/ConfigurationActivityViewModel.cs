@@ -236,9 +236,9 @@ namespace Jaltelio.DST.Activities.Configuration.ViewModels
 
 		private async Task OnPrintModifiedToConsole()
 		{
-			foreach (var value in ModifiedElements)
+			foreach (var element in ModifiedElements)
 			{
-				this.LogDebug($"{value.Name}: {value.CurrentValue} -> {value.EditedValue}");
+				this.LogDebug($"{element.Name}: {element.CurrentValue} -> {element.EditedValue}");
 			}
 			await Task.CompletedTask;
 		}
