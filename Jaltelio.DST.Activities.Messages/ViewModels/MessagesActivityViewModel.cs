@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Jaltelio.DST.Activities.Messages.ViewModels;
 using Jaltelio.DST.Automation;
 using Jaltelio.DST.Framework.Activities;
 using Jaltelio.DST.Framework.Activities.ViewModels;
