@@ -122,8 +122,8 @@ namespace Jaltelio.DST.Activities.OnOff.ViewModels
 					break;
 
 				case DeviceElementValueType.Real:
-					autoValue = parameters.AutoValue ?? (double)0;
-					offValue = parameters.OffValue ?? (double)1;
+					autoValue = parameters.AutoValue ?? 0d;
+					offValue = parameters.OffValue ?? 1d;
 					break;
 
 				case DeviceElementValueType.Boolean:

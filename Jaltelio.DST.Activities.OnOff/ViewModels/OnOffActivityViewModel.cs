@@ -122,8 +122,8 @@ namespace Jaltelio.DST.Activities.OnOff.ViewModels
 					break;
 
 				case DeviceElementValueType.Real:
-					onValue = parameters.OnValue ?? (double)1;
-					offValue = parameters.OffValue ?? (double)0;
+					onValue = parameters.OnValue ?? 1d;
+					offValue = parameters.OffValue ?? 0d;
 					break;
 
 				case DeviceElementValueType.Boolean:
