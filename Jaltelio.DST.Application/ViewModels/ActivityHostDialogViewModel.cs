@@ -44,8 +44,8 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             await base.OnReadyAsync();
 
-            var activityHostViewModel = this.FindAncestorViewModelOfType<DeviceWorkspaceAreaViewModel>();
-            var device = activityHostViewModel.Model;
+            var deviceViewModel = this.FindAncestorViewModelOfType<DeviceWorkspaceAreaViewModel>();
+            var device = deviceViewModel.Model;
 
             var activityViewModel = (ActivityViewModel)this.GetViewModelFactory(this.Model.ActivityDefinition.ViewModelType).CreateViewModel(this.Model);
             await activityViewModel.SetupAsync(device);

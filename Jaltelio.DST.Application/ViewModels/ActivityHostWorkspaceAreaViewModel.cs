@@ -63,8 +63,8 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             await base.OnInitializeAsync();
 
-            var activityHostViewModel = this.FindAncestorViewModelOfType<DeviceWorkspaceAreaViewModel>();
-            var device = activityHostViewModel.Model;
+            var deviceViewModel = this.FindAncestorViewModelOfType<DeviceWorkspaceAreaViewModel>();
+            var device = deviceViewModel.Model;
 
             var activityViewModel = (ActivityViewModel)this.GetViewModelFactory(this.Model.ActivityDefinition.ViewModelType).CreateViewModel(this.Model);
             await activityViewModel.SetupAsync(device);

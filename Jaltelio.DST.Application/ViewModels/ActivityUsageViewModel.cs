@@ -155,8 +155,8 @@ namespace Jaltelio.DST.Application.ViewModels
 
         private async Task OnOpenAsync()
         {
-            var activityViewModel = this.FindAncestorViewModelOfType<DeviceWorkspaceAreaViewModel>();
-            await activityViewModel.OpenActivityAsync(this.Model);
+            var deviceViewModel = this.FindAncestorViewModelOfType<DeviceWorkspaceAreaViewModel>();
+            await deviceViewModel.OpenActivityAsync(this.Model);
         }
 
         private bool CanOpen()

@@ -461,8 +461,8 @@ namespace Jaltelio.DST.Application.ViewModels
 
             _availablePortsOptions = SerialPortHelper.GetSelectableSerialPorts();
             var previousSelectedPort = _appDataServices.User.GetValue("selected-port", "");
-            var previousSelectedProfile = _availablePortsOptions.FirstOrDefault(p => p.Value == previousSelectedPort);
-            SelectedPortOption = previousSelectedProfile ?? _availablePortsOptions.FirstOrDefault(); ;
+            var previousSelectedPortOption = _availablePortsOptions.FirstOrDefault(p => p.Value == previousSelectedPort);
+            SelectedPortOption = previousSelectedPortOption ?? _availablePortsOptions.FirstOrDefault(); ;
             Task.Run(() =>
             {
                 while (!IsDisposed)

@@ -135,7 +135,7 @@ namespace Jaltelio.DST.Application.ViewModels
 			if (usage != null)
 			{
 				var activityDefinition = _activityServices.GetActivityDefinition("auto-off");
-				var activityOperationContract = new ActivityUsageContract
+				var activityUsageContract = new ActivityUsageContract
 				{
 					ActivityId = "auto-off",
 					Mode = ActivityMode.InPlace,
@@ -143,7 +143,7 @@ namespace Jaltelio.DST.Application.ViewModels
 				};
 
 				var activityUsage = _activityUsageFactory.Create();
-				activityUsage.Load(activityOperationContract, activityDefinition);
+				activityUsage.Load(activityUsageContract, activityDefinition);
 
 				var viewModel = GetViewModelFactory<AutoOffActivityViewModel>().CreateViewModel(activityUsage);
 				viewModel.IsButtonsAvailable = false;
@@ -160,7 +160,7 @@ namespace Jaltelio.DST.Application.ViewModels
 			if (usage != null)
 			{
 				var activityDefinition = _activityServices.GetActivityDefinition("on-off");
-				var activityOperationContract = new ActivityUsageContract
+				var activityUsageContract = new ActivityUsageContract
 				{
 					ActivityId = "on-off",
 					Mode = ActivityMode.InPlace,
@@ -168,7 +168,7 @@ namespace Jaltelio.DST.Application.ViewModels
 				};
 
 				var activityUsage = _activityUsageFactory.Create();				
-				activityUsage.Load(activityOperationContract, activityDefinition);
+				activityUsage.Load(activityUsageContract, activityDefinition);
 
 				var viewModel = GetViewModelFactory<OnOffActivityViewModel>().CreateViewModel(activityUsage);
 				viewModel.IsButtonsAvailable = false;
@@ -185,7 +185,7 @@ namespace Jaltelio.DST.Application.ViewModels
 			if (usage != null)
 			{
 				var activityDefinition = _activityServices.GetActivityDefinition("adaptive-level");
-				var activityOperationContract = new ActivityUsageContract
+				var activityUsageContract = new ActivityUsageContract
 				{
 					ActivityId = "adaptive-level",
 					Mode = ActivityMode.InPlace,
@@ -193,7 +193,7 @@ namespace Jaltelio.DST.Application.ViewModels
 				};
 
 				var activityUsage = _activityUsageFactory.Create();
-				activityUsage.Load(activityOperationContract, activityDefinition);
+				activityUsage.Load(activityUsageContract, activityDefinition);
 
 				var viewModel = GetViewModelFactory<AdaptiveLevelActivityViewModel>().CreateViewModel(activityUsage);
 				viewModel.IsButtonsAvailable = false;

@@ -444,13 +444,13 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 dialogViewModel.Name = Name;
 
-                var evilNames = (await _deviceServices
+                var otherDeviceNames = (await _deviceServices
                     .GetDevicesAsync(Model.SiteId))
                     .Where(d => d != Model)
                     .Select(i => i.Name)
                     .ToArray();
 
-                dialogViewModel.Setup("RenameDevice", "ThisNameAlreadyExist", evilNames);
+                dialogViewModel.Setup("RenameDevice", "ThisNameAlreadyExist", otherDeviceNames);
 
                 if (!await DialogServices.ShowDialogAsync(dialogViewModel))
                     return;

@@ -236,9 +236,9 @@ namespace Jaltelio.DST.Application.ViewModels
 		{
 			var looseStrings = _languageServices.GetLooseStrings();
 
-			foreach (var loosString in looseStrings)
+			foreach (var looseString in looseStrings)
 			{
-				Console.WriteLine(loosString);
+				Console.WriteLine(looseString);
 			}
 		}
 

@@ -13,7 +13,7 @@ namespace Jaltelio.DST.Application.Views
     {
         public ProductLayoutContainerView()
         {
-            this.DataContextChanged += (b, c) =>
+            this.DataContextChanged += (sender, e) =>
             {
                 if (ViewModel != null)
                 {
