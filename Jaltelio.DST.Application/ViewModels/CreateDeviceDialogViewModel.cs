@@ -25,7 +25,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         public string[] ExistingDeviceNames { get; set; } = new string[0];
 
-        [FormProperty("Name", "", ShowIsRequiredText = true, Validator = typeof(SiteNameValidator))]
+        [FormProperty("Name", "", ShowIsRequiredText = true, Validator = typeof(DeviceNameValidator))]
         public string DeviceName { get { return deviceName; } set { SetPropertyBackingField(ref deviceName, value); } }
 
         [FormProperty("Product", "", ShowIsRequiredText = true, Options = typeof(ProductOptions))]
@@ -42,7 +42,7 @@ namespace Jaltelio.DST.Application.ViewModels
             return "create-device-dialog";
         }
 
-        class SiteNameValidator : FormPropertyValidatorBase<CreateDeviceDialogViewModel>
+        class DeviceNameValidator : FormPropertyValidatorBase<CreateDeviceDialogViewModel>
         {
             public override IEnumerable<FormPropertyValidation> Validate()
             {

@@ -270,7 +270,7 @@ namespace Jaltelio.DST.Application.ViewModels
                 menuBuilder
                     .AddCaption("Raw dumps")
                     .AddSelectable("read-raw-dump", ResourceUris.AnalyzeImage, "Read raw dump from the device", OnReadRawDumpFromDevice, () => Model.CheckConnectionState(false, false, false))
-                    .AddSelectable("write-raw-dump", ResourceUris.AnalyzeImage, "Write raw dump to the device", OnWriteRawDumpFromDevice, () => Model.CheckConnectionState(false, false, false))
+                    .AddSelectable("write-raw-dump", ResourceUris.AnalyzeImage, "Write raw dump to the device", OnWriteRawDumpToDevice, () => Model.CheckConnectionState(false, false, false))
                     .AddSelectable("save-raw-dump", ResourceUris.AnalyzeImage, "Save raw dump to logs", OnSaveRawDumpToLogs, () => Model.CheckConnectionState(false, false, false))
                     .AddSeparator();
             }
@@ -543,7 +543,7 @@ namespace Jaltelio.DST.Application.ViewModels
             }
         }
 
-        private async Task OnWriteRawDumpFromDevice()
+        private async Task OnWriteRawDumpToDevice()
         {
             try
             {

@@ -17,7 +17,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
         public override string Title => Strings.Get( "SelectSession" );
 
-        public DeviceSessionInfo SelectDeviceSessionInfo => SelectedDeviceSessionInfoOption.Value;
+        public DeviceSessionInfo SelectedDeviceSessionInfo => SelectedDeviceSessionInfoOption.Value;
 
         [FormProperty( "Session", ShowIsRequiredText = true, Options = typeof( SessionOptions ) )]
         private SelectableOption<DeviceSessionInfo> SelectedDeviceSessionInfoOption

@@ -71,13 +71,13 @@ namespace Jaltelio.DST.Application.ViewModels
             await base.OnActivatedAsync();
 
             // Update products.
-            await this.RefreshSiteInfoViewModelsAsync();
+            await this.RefreshProductInfoViewModelsAsync();
         }
 
         /// <summary>
         /// Refreshes the product info view models.
         /// </summary>
-        async Task RefreshSiteInfoViewModelsAsync()
+        async Task RefreshProductInfoViewModelsAsync()
         {
             // Update.
             await this.productInfoViewModels.SynchronizeAsync();

@@ -16,18 +16,18 @@ namespace Jaltelio.DST.Application.ViewModels
     [Export]
     public class SelectDeviceRawDumpDefinitionDialogViewModel : DialogViewModelBase<Device>
     {
-        private SelectableOption<IDeviceRawDumpDefinition> selectedRawDumpDefinition;
+        private SelectableOption<IDeviceRawDumpDefinition> selectedRawDumpDefinitionOption;
         private SelectableOption<IDeviceRawDumpDefinition>[] availableRawDumpDefinitionOptions;
 
         public override string Title => "Select raw dump";
 
-        public IDeviceRawDumpDefinition SelectedRawDumpDefinition => selectedRawDumpDefinition?.Value;
+        public IDeviceRawDumpDefinition SelectedRawDumpDefinition => selectedRawDumpDefinitionOption?.Value;
 
-        [FormProperty("Raw Dump", ShowIsRequiredText = true, Options = typeof(ProductOptions))]
+        [FormProperty("Raw Dump", ShowIsRequiredText = true, Options = typeof(RawDumpDefinitionOptions))]
         SelectableOption<IDeviceRawDumpDefinition> SelectedProductOption
         {
-            get => selectedRawDumpDefinition;
-            set => SetPropertyBackingField( ref selectedRawDumpDefinition, value );
+            get => selectedRawDumpDefinitionOption;
+            set => SetPropertyBackingField( ref selectedRawDumpDefinitionOption, value );
         }
 
         protected override void OnCreated()
@@ -36,7 +36,7 @@ namespace Jaltelio.DST.Application.ViewModels
             base.OnCreated();
         }
 
-        private class ProductOptions : FormPropertyOptionsProviderBase<SelectDeviceRawDumpDefinitionDialogViewModel>
+        private class RawDumpDefinitionOptions : FormPropertyOptionsProviderBase<SelectDeviceRawDumpDefinitionDialogViewModel>
         {
             protected override System.Collections.Generic.IEnumerable<object> GetOptions() => Context.availableRawDumpDefinitionOptions;
         }
