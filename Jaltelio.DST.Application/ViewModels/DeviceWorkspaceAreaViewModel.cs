@@ -426,8 +426,7 @@ namespace Jaltelio.DST.Application.ViewModels
                 }
 
                 // 'sale_code' in app.config.json is not the correct one. The correct one is in machine.
-                var modelToSale = Model.GetDeviceElementValue("MachSerSales");
-                var validSalesCode = modelToSale?.ToString() ?? Model.Product.SalesCode;
+                var validSalesCode = Model.GetDeviceElementValue("MachSerSales")?.ToString() ?? Model.Product.SalesCode;
 
                 await Model.ChangeSerialNumberAsync(validSalesCode, deviceType, serialNumber);
                 NotifyAllPropertiesChanged();

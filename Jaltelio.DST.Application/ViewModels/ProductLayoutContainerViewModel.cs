@@ -105,9 +105,7 @@ namespace Jaltelio.DST.Application.ViewModels
         {
             base.OnCreated();
 
-            var device = this.Device;
-
-            this.AlertsViewModel = this.GetViewModelFactory<AlertsViewModel>().CreateViewModel(device);
+            this.AlertsViewModel = this.GetViewModelFactory<AlertsViewModel>().CreateViewModel(this.Device);
             this.AlertsViewModel.EnabledAlerts = this.Model.EnabledAlerts;
         }
 
@@ -215,7 +213,7 @@ namespace Jaltelio.DST.Application.ViewModels
             try
             {
                 var converter = new ThicknessConverter();
-                return (Thickness)converter.ConvertFrom(str)!;
+                return converter.ConvertFrom(str);
             }
             catch
             {
