@@ -462,7 +462,7 @@ namespace Jaltelio.DST.Application.ViewModels
             _availablePortsOptions = SerialPortHelper.GetSelectableSerialPorts();
             var previousSelectedPort = _appDataServices.User.GetValue("selected-port", "");
             var previousSelectedPortOption = _availablePortsOptions.FirstOrDefault(p => p.Value == previousSelectedPort);
-            SelectedPortOption = previousSelectedPortOption ?? _availablePortsOptions.FirstOrDefault(); ;
+            SelectedPortOption = previousSelectedPortOption ?? _availablePortsOptions.FirstOrDefault();
             Task.Run(() =>
             {
                 while (!IsDisposed)

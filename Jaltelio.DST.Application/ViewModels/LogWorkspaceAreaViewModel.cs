@@ -11,25 +11,15 @@ using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Presentation.ViewModels;
 using System.Diagnostics;
 using Jaltelio.DST.Globalization;
-using System;
-using System.IO;
-using System.Threading.Tasks;
-using System.Collections.Generic;
 using Jaltelio.DST.Presentation.ViewServices;
-using Jaltelio.DST.Presentation.ViewModels;
-using Jaltelio.DST.Forms;
 using Jaltelio.DST.Framework.Content;
 using Jaltelio.DST.Framework.Services;
-using System.Linq;
 using Jaltelio.DST.Services.Storage;
-using Jaltelio.DST.Globalization;
 using Jaltelio.DST.Framework.Storage;
 using Ionic.Zip;
 using Jaltelio.DST.Automation;
 using Jaltelio.DST.Build;
 using Jaltelio.DST.Settings;
-using Jaltelio.DST.Framework;
-using Jaltelio.DST.Framework.Services;
 namespace Jaltelio.DST.Application.ViewModels
 {
     [Export]

@@ -4,7 +4,6 @@ using Jaltelio.DST.Ioc;
 using Jaltelio.DST.Presentation.ViewModels;
 using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Framework;
-using Jaltelio.DST.Framework;
 
 namespace Jaltelio.DST.Application.ViewModels
 {

@@ -119,7 +119,7 @@ namespace Jaltelio.DST.Application.ViewModels
         
         protected override async Task<string> GetAutomationContextPathAsync()
         {
-            return "repair-drive-dialog"; ;
+            return "repair-drive-dialog";
         }
 
         private class PortOptions : FormPropertyOptionsProviderBase<RepairDriveDialogViewModel>

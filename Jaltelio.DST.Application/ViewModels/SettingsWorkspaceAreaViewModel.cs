@@ -11,7 +11,6 @@ using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Build;
 using Jaltelio.DST.Settings;
 using Jaltelio.DST.Automation;
-using Jaltelio.DST.Framework;
 
 namespace Jaltelio.DST.Application.ViewModels
 {

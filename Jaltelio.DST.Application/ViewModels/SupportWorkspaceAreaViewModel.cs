@@ -17,7 +17,6 @@ using Jaltelio.DST.Automation;
 using Jaltelio.DST.Build;
 using Jaltelio.DST.Settings;
 using Jaltelio.DST.Framework;
-using Jaltelio.DST.Framework.Services;
 using Jaltelio.DST.Resources;
 using Jaltelio.DST.Logging;
 
