@@ -227,8 +227,8 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _canCancel = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
-                mainwindow.CanCancel = _canCancel;
+                var mainWindowViewModel = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
+                mainWindowViewModel.CanCancel = _canCancel;
                 OnPropertyChanged( nameof( CanCancel ) );
             }
         }
@@ -240,8 +240,8 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _cancel = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
-                mainwindow.TokenSource = _cancel;
+                var mainWindowViewModel = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
+                mainWindowViewModel.TokenSource = _cancel;
                 OnPropertyChanged( nameof( Cancel ) );
             }
         }
@@ -253,8 +253,8 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _progressText = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
-                mainwindow.ProgressText = _progressText;
+                var mainWindowViewModel = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
+                mainWindowViewModel.ProgressText = _progressText;
                 OnPropertyChanged( nameof( ProgressText ) );
             }
         }
@@ -266,8 +266,8 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _statusText = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
-                mainwindow.StatusText = _statusText;
+                var mainWindowViewModel = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
+                mainWindowViewModel.StatusText = _statusText;
                 OnPropertyChanged( nameof( StatusText ) );
             }
         }
@@ -279,8 +279,8 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _statusProgress = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
-                mainwindow.StatusProgress = _statusProgress;
+                var mainWindowViewModel = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
+                mainWindowViewModel.StatusProgress = _statusProgress;
                 OnPropertyChanged( nameof( StatusProgress ) );
             }
         }
@@ -292,8 +292,8 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _isLoading = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
-                mainwindow.ShowProgressBar = _isLoading;
+                var mainWindowViewModel = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
+                mainWindowViewModel.ShowProgressBar = _isLoading;
                 OnPropertyChanged( nameof( IsLoading ) );
             }
         }
@@ -305,8 +305,8 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _isLoadingIndicator = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
-                mainwindow.ShowLoadingIndicator = _isLoadingIndicator;
+                var mainWindowViewModel = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
+                mainWindowViewModel.ShowLoadingIndicator = _isLoadingIndicator;
                 OnPropertyChanged( nameof( IsLoadingIndicator ) );
             }
         }
@@ -318,8 +318,8 @@ namespace Jaltelio.DST.Application.ViewModels
             {
                 _progress = value;
 
-                var mainwindow = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
-                mainwindow.ProgressValue = _progress;
+                var mainWindowViewModel = this.FindAncestorViewModelOfType<MainWindowViewModel>( includeCurrent: false );
+                mainWindowViewModel.ProgressValue = _progress;
                 OnPropertyChanged( nameof( Progress ) );
             }
         }
