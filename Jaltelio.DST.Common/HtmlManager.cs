@@ -40,7 +40,7 @@ namespace Jaltelio.DST
 
 		public async Task< HtmlInfo > CreateHtmlAsync( string contentHtml )
 		{
-			var HtmlInfo = new HtmlInfo();
+			var htmlInfo = new HtmlInfo();
 
 			var lines = contentHtml.Split( '\n' ).ToList();
 			var headerEndIndex = 0;
@@ -59,7 +59,7 @@ namespace Jaltelio.DST
 				if ( values.Length != 2 )
 					continue;
 
-				HtmlInfo.Variables[ values[ 0 ].Trim() ] = values[ 1 ].Trim();
+				htmlInfo.Variables[ values[ 0 ].Trim() ] = values[ 1 ].Trim();
 			}
 
 			contentHtml = lines
@@ -76,9 +76,9 @@ namespace Jaltelio.DST
 				formattedMasterHtml = formattedMasterHtml.Replace( "$" + pair.Key, value?.ToString() );
 			}
 
-			HtmlInfo.Html = formattedMasterHtml;
+			htmlInfo.Html = formattedMasterHtml;
 
-			return HtmlInfo;
+			return htmlInfo;
 		}
 
 		public async Task< HtmlInfo > LoadHtmlAsync( string relativePath )
