@@ -100,10 +100,10 @@ namespace Jaltelio.DST.Presentation.Utilities
             {
                 onValueChanged?.Invoke((TOwner)obj, (TValue)args.NewValue, (TValue)args.OldValue);
 
-                if (obj is INotifyPropertyChangedControl settableAsyncNotifyPropertyChanged)
+                if (obj is INotifyPropertyChangedControl control)
                 {
                     foreach (var otherPropertyName in dependingPropertyNames)
-                        settableAsyncNotifyPropertyChanged.NotifyPropertyChanged(otherPropertyName);
+                        control.NotifyPropertyChanged(otherPropertyName);
                 }
             }));
         }

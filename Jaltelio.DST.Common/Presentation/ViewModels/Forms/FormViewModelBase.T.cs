@@ -197,9 +197,9 @@ namespace Jaltelio.DST.Presentation.ViewModels.Forms
                 var newFormProperties = FormPropertyScanner.GetFormProperties(formPropertySource);
                 formProperties.AddRange(newFormProperties);
 
-                if (formPropertySource is IFormPropertySourceProvider formPropertyPropertyProvider)
+                if (formPropertySource is IFormPropertySourceProvider formPropertySourceProvider)
                 {
-                    foreach (var formPropertySubSource in formPropertyPropertyProvider.GetFormPropertySources())
+                    foreach (var formPropertySubSource in formPropertySourceProvider.GetFormPropertySources())
                     {
                         if (formPropertySubSource == null)
                             continue;
@@ -314,7 +314,7 @@ namespace Jaltelio.DST.Presentation.ViewModels.Forms
             var formPropertyViewModels = (await GetFormPropertiesAsync()).Select(CreateFormPropertyViewModel).ToArray();
 
             foreach (var formPropertyViewModel in formPropertyViewModels)
-                formPropertyViewModel.ValueChanged += (a, b) => OnFormPropertyChanged(formPropertyViewModel);
+                formPropertyViewModel.ValueChanged += (sender, e) => OnFormPropertyChanged(formPropertyViewModel);
 
             _formPropertyViewModelsByCategory = formPropertyViewModels.GroupBy(p => p.Model.Category ?? "").ToDictionary(g => g.Key, g => g.ToArray());
 
