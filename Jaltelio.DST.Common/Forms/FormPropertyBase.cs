@@ -141,7 +141,7 @@ namespace Jaltelio.DST.Forms
             {
                 try
                 {
-                    if ((object)value == null)
+                    if (value == null)
                     {
                         Value = null;
                         return;

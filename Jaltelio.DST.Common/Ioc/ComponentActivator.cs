@@ -72,7 +72,7 @@ namespace Jaltelio.DST.Ioc
             FieldInfo field,
             ImportAttribute import)
         {
-            var source = import.IsGlobal ? (getRootScope() ?? (IComponentContext)context) : context;
+            var source = import.IsGlobal ? (getRootScope() ?? context) : context;
 
             try
             {

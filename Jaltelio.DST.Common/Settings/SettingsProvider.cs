@@ -120,7 +120,7 @@ namespace Jaltelio.DST.Settings
                     return jArray;
                 }
                 case JTokenType.String:
-                    return (JToken) this.ExpandString(jToken.ToObject<string>());
+                    return this.ExpandString(jToken.ToObject<string>());
                 default:
                     return jToken;
             }
