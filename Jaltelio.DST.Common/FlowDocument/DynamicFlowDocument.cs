@@ -31,8 +31,8 @@ namespace Jaltelio.DST.FlowDocument
 			if (xaml.IsNullOrEmpty()) { return; }
 			try
 			{
-				using var s = new StringReader(xaml);
-				using var xmlReader = XmlReader.Create(s);
+				using var stringReader = new StringReader(xaml);
+				using var xmlReader = XmlReader.Create(stringReader);
 				(d as RichTextBox).Document = XamlReader.Load(xmlReader) as System.Windows.Documents.FlowDocument;
 			}
 			catch

@@ -11,6 +11,6 @@ namespace Jaltelio.DST.Forms
 			.Select(e => new SelectableOption<TEnum>(GetCaption(e), e))
 			.ToArray();
 
-		protected virtual string GetCaption(TEnum connectionType) => connectionType!.ToString()!;
+		protected virtual string GetCaption(TEnum value) => value!.ToString()!;
 	}
 }

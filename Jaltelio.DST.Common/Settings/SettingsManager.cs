@@ -101,8 +101,8 @@ namespace Jaltelio.DST.Settings {
             try {
                 // ファイルを読むかどうかを判定する
                 if (
-                    this.fileTimestamps.TryGetValue(fileInfo.FullName, out var ft) &&
-                    ft >= fileInfo.LastWriteTimeUtc
+                    this.fileTimestamps.TryGetValue(fileInfo.FullName, out var loadedTimestamp) &&
+                    loadedTimestamp >= fileInfo.LastWriteTimeUtc
                 ) {
                     return;
                 }
@@ -140,12 +140,12 @@ namespace Jaltelio.DST.Settings {
             var settingsTypes = AssemblyHelper.GetTypes().Where(t => t.Is<SettingsRoot>() && !t.IsAbstract).ToArray();
 
             // 初期化メソッドを取得
-            var mInitialize = this.GetType().GetMethod(nameof(this.GetProvider));
+            var getProviderMethod = this.GetType().GetMethod(nameof(this.GetProvider));
 
             foreach (var t in settingsTypes) {
                 // 初期化する(ここで初めてプロパティがロードされ、リスナーが実行される)
                 // メソッドに具体的な設定クラスを型変数として設定して呼び出す
-                mInitialize.MakeGenericMethod(t).Invoke(this, null);
+                getProviderMethod.MakeGenericMethod(t).Invoke(this, null);
             }
         }
     }

@@ -27,13 +27,13 @@ namespace Jaltelio.DST.Web
 
 		private static void OnSourceChanged( DependencyObject d, DependencyPropertyChangedEventArgs e )
 		{
-			var text = (string) e.NewValue;
-			if ( text.IsNullOrEmpty() )
+			var html = (string) e.NewValue;
+			if ( html.IsNullOrEmpty() )
 				return;
 
 			try
 			{
-				( d as WebBrowser )?.NavigateToString( text );
+				( d as WebBrowser )?.NavigateToString( html );
 			}
 			catch
 			{
