@@ -211,7 +211,7 @@ namespace Jaltelio.DST.Automation
             EnqueueEvent(new AutomationEvent(name, data));
 		}
 
-		public bool TryDequeEvent(out AutomationEvent @event, string pattern)
+		public bool TryDequeueEvent(out AutomationEvent @event, string pattern)
 		{
 			var regex = new Regex(pattern ?? ".*");
 

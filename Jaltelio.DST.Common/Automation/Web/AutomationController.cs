@@ -72,7 +72,7 @@ namespace Jaltelio.DST.Automation.Web
 
 			var events = new List<AutomationEvent>();
 
-			while (context.TryDequeEvent(out var @event, name))
+			while (context.TryDequeueEvent(out var @event, name))
 				events.Add(@event);
 
 			return Ok(events);
