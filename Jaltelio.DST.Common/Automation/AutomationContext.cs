@@ -199,7 +199,7 @@ namespace Jaltelio.DST.Automation
 
 		public void EnqueueEvent(AutomationEvent @event)
 		{
-			if (!AutomationSettings.@_.IsEnabled)
+			if (!AutomationSettings._.IsEnabled)
 				return;
 
 			lock (events)

@@ -59,7 +59,7 @@ namespace Jaltelio.DST.Automation
 
 		private async Task InitializeHostingAsync()
 		{
-			if (!AutomationSettings.@_.IsEnabled)
+			if (!AutomationSettings._.IsEnabled)
 				return;
 
 			try
