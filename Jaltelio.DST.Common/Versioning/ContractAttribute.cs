@@ -18,12 +18,12 @@ namespace Jaltelio.DST.Versioning
 		public ContractVersion Version { get; }
 
 		/// <summary>
-		/// Gets or sets a value which indicates whether the default contract content dessceializer should be used if a dedicated contrac defesceializer was not found.
+		/// Gets or sets a value which indicates whether the default contract content deserializer should be used if a dedicated contract deserializer was not found.
 		/// </summary>
 		public Boolean AllowDefaultReader { get; set; } = true;
 
 		/// <summary>
-		/// Gets or sets a value which indicates whether the defaule contract version converter should be used if a dedicted contract vesion converter was not found.
+		/// Gets or sets a value which indicates whether the default contract version converter should be used if a dedicated contract version converter was not found.
 		/// </summary>
 		public Boolean AllowDefaultConverter { get; set; } = true;
 
