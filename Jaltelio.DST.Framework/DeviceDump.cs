@@ -1,18 +1,31 @@
-using Newtonsoft.Json;
+namespace Jaltelio.DST.Framework
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics.CodeAnalysis;
+    using System.Linq;
+    using Jaltelio.DST.Utilities;
 
-using System;
+    public class DeviceDump
+    {
+        private readonly Dictionary<object, object> content;
 
-using Jaltelio.DST.Framework.Contracts;
-using System.Security.Cryptography;
+        public DeviceDump(DeviceDumpKeyType keyType, DeviceDumpValueType valueType, IDictionary<object, object> content)
+        {
+            this.KeyType = keyType;
+            this.ValueType = valueType;
+            this.content = content.ToDictionary();
+        }
 
-namespace Jaltelio.DST.Framework {
-    public enum DeviceDumpKeyType {
-        String,
-        Address16
-    }
+        public DeviceDumpKeyType KeyType { get; }
+        public DeviceDumpValueType ValueType { get; }
+        public IEnumerable<object> Keys => this.content.Keys.OrderBy(k => k);
+        public IEnumerable<object> Values => this.content.Values;
 
-    public enum DeviceDumpValueType {
-        Any,
-        Bits16
+        [SuppressMessage("ReSharper", "CA1031")]
+        public object GetValue(object key)
+        {
+            return this.content.GetValueOrDefault(key);
+        }
     }
 }
