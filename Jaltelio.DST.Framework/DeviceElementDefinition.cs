@@ -76,16 +76,16 @@ namespace Jaltelio.DST.Framework
             if (contract.PopUpMessage != null)
             {
                 PopUpMessage = contract.PopUpMessage;
-                PopUpMessage.Caption = (string)_languageServices.CreateProxy(PopUpMessage.Caption);
-                PopUpMessage.Text = (string)_languageServices.CreateProxy(PopUpMessage.Text);
+                PopUpMessage.Caption = _languageServices.CreateProxy(PopUpMessage.Caption);
+                PopUpMessage.Text = _languageServices.CreateProxy(PopUpMessage.Text);
             }
         }
 
         public string Name { get; private set; }
-        public string Title => (string)_titleProxy;
-        public string Information => (string)_informationProxy;
-        public string Unit => (string)_unitProxy;
-        public string Category => (string)_categoryProxy;
+        public string Title => _titleProxy;
+        public string Information => _informationProxy;
+        public string Unit => _unitProxy;
+        public string Category => _categoryProxy;
         public object DefaultValue { get; private set; }
         public string TrueLabel { get; private set; }
         public string FalseLabel { get; private set; }

@@ -13,7 +13,7 @@ namespace Jaltelio.DST.Framework
 
             if (contract.Settings != null && Type == DeviceElementSimulationBehaviorType.Wave)
             {
-                var s = ((JToken)contract.Settings).ToObject<DeviceElementSimulationWaveBehaviorSettingsContract>();
+                var s = contract.Settings.ToObject<DeviceElementSimulationWaveBehaviorSettingsContract>();
                 this.settings = new DeviceElementSimulationWaveBehaviorSettings(s);
             }
         }

@@ -19,7 +19,7 @@ namespace Jaltelio.DST.Framework
         public IEventLogItemType Type { get; private set; }
 
         private StringProxy captionProxy;
-        public string Caption => (string)captionProxy;
+        public string Caption => captionProxy;
 
         public DateTime Timestamp { get; private set; }
         public string Comment { get; private set; }

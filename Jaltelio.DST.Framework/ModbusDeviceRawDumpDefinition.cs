@@ -9,7 +9,7 @@ namespace Jaltelio.DST.Framework
         public ModbusDeviceRawDumpDefinition(DeviceRawDumpDefinitionContract contract)
             : base(contract)
         {
-            var content = ((JToken)contract.Content).ToObject<ModbusDeviceRawDumpContentDefinitionContract>();
+            var content = contract.Content.ToObject<ModbusDeviceRawDumpContentDefinitionContract>();
 
             this.Holding = content.Holding
                 .OrEmpty()

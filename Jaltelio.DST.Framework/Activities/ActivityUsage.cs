@@ -12,10 +12,10 @@ namespace Jaltelio.DST.Framework.Activities
         public ActivityMode Mode { get; private set; }
 
         private StringProxy captionProxy;
-        public string Caption => (string)captionProxy;
+        public string Caption => captionProxy;
 
         private StringProxy descriptionProxy;
-        public string Description => (string)descriptionProxy;
+        public string Description => descriptionProxy;
 
         public JObject Parameters { get; private set; }
 
