@@ -156,9 +156,9 @@ namespace Jaltelio.DST.Framework
                         var isMatch = true;
                         foreach (var element in mapping.Elements)
                         {
-                            var v = GetOtherDeviceElementValue(element.Name);
-                            var x = ResolveDeviceElementProperty(element.Value, element.Name);
-                            if (!ComparisonHelper.AreEqual(v, x, false))
+                            var elementValue = GetOtherDeviceElementValue(element.Name);
+                            var mappedValue = ResolveDeviceElementProperty(element.Value, element.Name);
+                            if (!ComparisonHelper.AreEqual(elementValue, mappedValue, false))
                             {
                                 isMatch = false;
                                 break;
@@ -214,8 +214,8 @@ namespace Jaltelio.DST.Framework
                     // For a mapping with matching value, set all related device elements accordingly.
                     foreach (var element in mapping.Elements)
                     {
-                        var v = ResolveDeviceElementProperty(element.Value, element.Name);
-                        SetOtherDeviceElementValue(element.Name, v);
+                        var mappedValue = ResolveDeviceElementProperty(element.Value, element.Name);
+                        SetOtherDeviceElementValue(element.Name, mappedValue);
                     }
                     break;
                 default:

@@ -100,18 +100,18 @@ namespace Jaltelio.DST.Framework
 
         public IEnumerable<object> GetReferencedDeviceElementValues()
         {
-            var elementNames = new HashSet<object>();
+            var referencedValues = new HashSet<object>();
             switch (Type)
             {
                 case DeviceElementPropertyType.Constant:
-                    elementNames.Add(Value);
+                    referencedValues.Add(Value);
                     break;
 
                 case DeviceElementPropertyType.Calculation:
 
                     foreach (var o in Expression.Operands)
                     {
-                        elementNames.AddRange(o.GetReferencedDeviceElementValues());
+                        referencedValues.AddRange(o.GetReferencedDeviceElementValues());
                     }
 
                     break;
@@ -120,36 +120,36 @@ namespace Jaltelio.DST.Framework
 
                     if (Input != null)
                     {
-                        elementNames.AddRange(Input.GetReferencedDeviceElementValues());
+                        referencedValues.AddRange(Input.GetReferencedDeviceElementValues());
                     }
 
                     foreach (var c in LookupCases)
                     {
                         if (c.Min != null)
                         {
-                            elementNames.AddRange(c.Min.GetReferencedDeviceElementValues());
+                            referencedValues.AddRange(c.Min.GetReferencedDeviceElementValues());
                         }
 
                         if (c.Max != null)
                         {
-                            elementNames.AddRange(c.Max.GetReferencedDeviceElementValues());
+                            referencedValues.AddRange(c.Max.GetReferencedDeviceElementValues());
                         }
 
                         if (c.Output != null)
                         {
-                            elementNames.AddRange(c.Output.GetReferencedDeviceElementValues());
+                            referencedValues.AddRange(c.Output.GetReferencedDeviceElementValues());
                         }
                     }
 
                     if (Default != null)
                     {
-                        elementNames.AddRange(Default.GetReferencedDeviceElementValues());
+                        referencedValues.AddRange(Default.GetReferencedDeviceElementValues());
                     }
 
                     break;
             }
 
-            return elementNames.WhereNotNull().ToArray();
+            return referencedValues.WhereNotNull().ToArray();
         }
 
         public override string ToString()

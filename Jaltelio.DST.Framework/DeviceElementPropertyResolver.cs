@@ -94,25 +94,25 @@ namespace Jaltelio.DST.Framework
                     throw new DeviceElementPropertyResolveException(string.Format("Undefined expression operator '{0}'.", expression.Operator));
             }
 
-            double ResolveOperand(int r)
+            double ResolveOperand(int index)
             {
-                var operand = expression.Operands[r];
+                var operand = expression.Operands[index];
 
                 if (operand == null)
                 {
-                    throw new DeviceElementPropertyResolveException(string.Format("Operand: {0} ({1}) is not properly defined.", r, operand));
+                    throw new DeviceElementPropertyResolveException(string.Format("Operand: {0} ({1}) is not properly defined.", index, operand));
                 }
 
                 var value = this.ResolveChildProperty(operand);
 
                 if (value == null)
                 {
-                    throw new DeviceElementPropertyResolveException(string.Format("Operand: {0} ({1}) is null.", r, operand));
+                    throw new DeviceElementPropertyResolveException(string.Format("Operand: {0} ({1}) is null.", index, operand));
                 }
 
                 if (!ConversionHelper.TryConvert(out double result, value))
                 {
-                    throw new DeviceElementPropertyResolveException(string.Format("Operand: {0} ({1}) has invalid type: {2}.", r, operand, value.GetType()));
+                    throw new DeviceElementPropertyResolveException(string.Format("Operand: {0} ({1}) has invalid type: {2}.", index, operand, value.GetType()));
                 }
 
                 return result;

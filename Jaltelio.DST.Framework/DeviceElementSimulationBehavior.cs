@@ -13,8 +13,8 @@ namespace Jaltelio.DST.Framework
 
             if (contract.Settings != null && Type == DeviceElementSimulationBehaviorType.Wave)
             {
-                var s = contract.Settings.ToObject<DeviceElementSimulationWaveBehaviorSettingsContract>();
-                this.settings = new DeviceElementSimulationWaveBehaviorSettings(s);
+                var settingsContract = contract.Settings.ToObject<DeviceElementSimulationWaveBehaviorSettingsContract>();
+                this.settings = new DeviceElementSimulationWaveBehaviorSettings(settingsContract);
             }
         }
 

@@ -179,11 +179,11 @@ namespace Jaltelio.DST.Framework
             if (contentType == null)
                 return null;
 
-            var obj = contract.Deserialize(contentType);
-            if (obj == null)
+            var deserialized = contract.Deserialize(contentType);
+            if (deserialized == null)
                 return null;
 
-            var content = obj as EventLogItem.IContent;
+            var content = deserialized as EventLogItem.IContent;
             if (content == null)
             {
                 this.LogError($"Event log item content type: {contentType}, must impmenent interface IContent.");
