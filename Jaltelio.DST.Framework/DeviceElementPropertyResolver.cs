@@ -209,9 +209,7 @@ namespace Jaltelio.DST.Framework
         private object ResolveChildProperty(DeviceElementProperty childPropertyDefinition)
         {
             var resolver = new DeviceElementPropertyResolver(childPropertyDefinition, this.referenceResolver);
-            var value = resolver.GetValue();
-            
-            return value;
+            return resolver.GetValue();
         }
 
         [SuppressMessage("ReSharper", "CA1031")]
