@@ -21,7 +21,7 @@ namespace Jaltelio.DST.Framework.Domain.Device
         }
         public override string ToString()
         {
-            return string.Format(_format, ConvertedTime, Id, Prio, Name); ;
+            return string.Format(_format, ConvertedTime, Id, Prio, Name);
         }
     }
 
