@@ -921,7 +921,7 @@ namespace Jaltelio.DST.Services.Domain
 
         public async Task InvokeOperationAsync(string opertionName, JObject jParameters, bool overrideExclusiveMode)
         {
-            var operation = _deviceServices.CreateOperationAsync(opertionName);
+            var operation = _deviceServices.CreateOperation(opertionName);
             if (operation == null)
             {
                 throw new Exception($"Unknown device operation: \"{opertionName}\".");

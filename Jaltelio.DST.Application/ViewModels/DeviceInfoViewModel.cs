@@ -238,14 +238,14 @@ namespace Jaltelio.DST.Application.ViewModels
 
 		private void UpdateDeviceStates()
 		{
-			_deviceServices.TryGetExistingDeviceAsync(out var device, Model.Id);
+			_deviceServices.TryGetExistingDevice(out var device, Model.Id);
 			IsConnected = device?.IsConnected ?? false;
 			IsRunning = device?.IsRunning ?? false;
 		}
 
 		private async Task UpdatePackageAvailabilityAsync()
 		{
-			_deviceServices.TryGetExistingDeviceAsync(out var device, Model.Id);
+			_deviceServices.TryGetExistingDevice(out var device, Model.Id);
 			if (device != null)
 			{
 				await device.PerformFirmwareUpgradeAvailabilityAsync();

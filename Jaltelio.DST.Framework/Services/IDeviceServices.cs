@@ -21,7 +21,7 @@ namespace Jaltelio.DST.Framework.Services
         IEnumerable<IDevice> GetConnectedDevices();
         Task<IEnumerable<IDevice>> GetDevicesAsync(string siteId);
         Task<IDevice> GetDeviceAsync(string siteId, string deviceId);
-        bool TryGetExistingDeviceAsync(out IDevice device, string deviceId);
+        bool TryGetExistingDevice(out IDevice device, string deviceId);
         Task<IDevice> FindDeviceWithSerialNumberAsync(string serialNumber);
         Task<IDevice> CreateDeviceAsync(string name, string serialNumber, object connection, bool isAnonymous, IProduct product, bool isPermanent);
         Task<IDevice> CreateDeviceAsync(string siteId, string name, string serialNumber, object connection, bool isAnonymous, IProduct product, bool isPermanent);
@@ -35,7 +35,7 @@ namespace Jaltelio.DST.Framework.Services
         Task DeleteAllDevicesAsync();
         void OpenDeviceFolderInFileExplorer(IDevice device);
         Task<IProduct> FindMostCompatibleVersion(IProductMeta productMeta, object connectionMethod);
-        IDeviceOperation CreateOperationAsync(string operationName);
+        IDeviceOperation CreateOperation(string operationName);
         bool IsPcmConnectedWithDualCables(IDevice device);
         bool ProductSupportVersionCheckPcmDualWarning(string productSupportVersion);
         Task RestartPcm(string selectedProduct, object connection, ProtocolType protocol, BusType bus, CancellationToken cancellationToken = default);

@@ -362,7 +362,7 @@ namespace Jaltelio.DST.Services.Domain.Services
             return _devicesById.TryGetValue(deviceId, out Device result) ? result : null!;
         }
 
-        public bool TryGetExistingDeviceAsync(out IDevice device, string deviceId)
+        public bool TryGetExistingDevice(out IDevice device, string deviceId)
         {
             if (_devicesById.TryGetValue(deviceId, out Device result))
             {
@@ -465,7 +465,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 
         #region Operations
 
-        public IDeviceOperation CreateOperationAsync(string operationName)
+        public IDeviceOperation CreateOperation(string operationName)
         {
             IDeviceOperationFactory operationFactory = _operationFactoriesByName.GetValueOrDefault(operationName);
             if (operationFactory == null!)

@@ -165,7 +165,7 @@ namespace Jaltelio.DST.Tests
 
                 await s.Devices.DeleteDeviceAsync(device.SiteId, device.Id);
                 Assert.Equal("deleted", serviceEvents.Last());
-                Assert.False(s.Devices.TryGetExistingDeviceAsync(out _, device.Id));
+                Assert.False(s.Devices.TryGetExistingDevice(out _, device.Id));
 
                 // A connection cancelled once its device is made leaves neither the device nor its connection behind.
                 var cancellation = new System.Threading.CancellationTokenSource();
@@ -173,7 +173,7 @@ namespace Jaltelio.DST.Tests
                 s.Devices.DeviceCreated += (sender, e) => { cancelled = cancelled ?? e.Device; cancellation.Cancel(); };
                 var method = new SerialConnectionMethod { IsSimulated = true, SerialNumber = s.Simulator.SerialNumber, BusType = BusType.Serial, Protocol = ProtocolType.Modbus };
                 await Assert.ThrowsAnyAsync<OperationCanceledException>(() => s.Devices.GenerateDeviceAsync(s.Container.Resolve<IProductServices>().GetProductMeta(ProductId), BusType.Serial, ProtocolType.Modbus, method, cancellation.Token));
-                Assert.False(s.Devices.TryGetExistingDeviceAsync(out _, cancelled.Id));
+                Assert.False(s.Devices.TryGetExistingDevice(out _, cancelled.Id));
                 Assert.False(((Services.Domain.Device)cancelled).Connection.IsConnected);
             }
         }
@@ -290,7 +290,7 @@ namespace Jaltelio.DST.Tests
                     Assert.Equal(DeviceConnectionFailure.NoLongerCompatible, exception.Failure);
                     Assert.Equal("P1234", deleted.Single().SerialNumber);  // the device connected to evaluate the conditions
                     Assert.False(deleted.Single().IsConnected);
-                    Assert.False(devices.TryGetExistingDeviceAsync(out _, deleted.Single().Id));
+                    Assert.False(devices.TryGetExistingDevice(out _, deleted.Single().Id));
                 }
             }
             finally
