@@ -8,7 +8,7 @@ namespace Jaltelio.DST.Framework {
         public const string BeginInstallFirmwarePackage = "begin-install-firmware-package";
         public const string EndInstallFirmwarePackage = "end-install-firmware-package";
         public const string BeginInstallFirmwareFiles = "begin-install-firmware-files";
-        public const string EndInstallFirmwarFiles = "end-install-firmware-files";
+        public const string EndInstallFirmwareFiles = "end-install-firmware-files";
         public const string ResetAlarms = "reset-alarms";
     }
 }

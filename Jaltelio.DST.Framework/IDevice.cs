@@ -87,7 +87,7 @@ namespace Jaltelio.DST.Framework {
         Task WriteRawDumpAsync(DeviceRawDumpContract rawDumpContract);
 
         Task RequestExclusiveModeAsync(bool exclusiveMode);
-        Task InvokeOperationAsync(string opertionName, JObject jParameters, bool overrideExclusiveMode);
+        Task InvokeOperationAsync(string operationName, JObject jParameters, bool overrideExclusiveMode);
         Task PerformFirmwareUpgradeAvailabilityAsync();
         Task ReconnectProductAsync();
 

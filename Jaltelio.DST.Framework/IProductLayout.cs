@@ -26,7 +26,7 @@ namespace Jaltelio.DST.Framework
         string Padding { get; }
         double? Spacing { get; }
 
-        ActivityUsage FindActivityUasge(string activityId);
+        ActivityUsage FindActivityUsage(string activityId);
     }
 
     public enum ProductLayoutOrientation

@@ -919,15 +919,15 @@ namespace Jaltelio.DST.Services.Domain
             }
         }
 
-        public async Task InvokeOperationAsync(string opertionName, JObject jParameters, bool overrideExclusiveMode)
+        public async Task InvokeOperationAsync(string operationName, JObject jParameters, bool overrideExclusiveMode)
         {
-            var operation = _deviceServices.CreateOperation(opertionName);
+            var operation = _deviceServices.CreateOperation(operationName);
             if (operation == null)
             {
-                throw new Exception($"Unknown device operation: \"{opertionName}\".");
+                throw new Exception($"Unknown device operation: \"{operationName}\".");
             }
 
-            await operation.InitializeAsync(opertionName, this, overrideExclusiveMode);
+            await operation.InitializeAsync(operationName, this, overrideExclusiveMode);
             try
             {
                 await operation.InvokeAsync(jParameters);
@@ -1020,7 +1020,7 @@ namespace Jaltelio.DST.Services.Domain
                 await RaisePackageEventsAsync(FirmwarePackageEventOccasion.AfterEachFile);
             }
 
-            await RaiseEventAsync(DeviceEvents.EndInstallFirmwarFiles, DeviceEventTarget.Self, providers);
+            await RaiseEventAsync(DeviceEvents.EndInstallFirmwareFiles, DeviceEventTarget.Self, providers);
             await RaisePackageEventsAsync(FirmwarePackageEventOccasion.AfterFiles);
             await RaisePackageEventsAsync(FirmwarePackageEventOccasion.End);
             await RaiseEventAsync(DeviceEvents.EndInstallFirmwarePackage, DeviceEventTarget.Self, providers);

@@ -43,7 +43,7 @@ namespace Jaltelio.DST.Services.Domain
 		public Product Product => Layout.Product;
 		public Alert[] EnabledAlerts { get; private set; }
 
-		public ActivityUsage FindActivityUasge(string activityId)
+		public ActivityUsage FindActivityUsage(string activityId)
 		{
 			if (ActivityUsage?.ActivityDefinition?.Id == activityId)
 			{
@@ -51,7 +51,7 @@ namespace Jaltelio.DST.Services.Domain
 			}
 			foreach (var item in Containers.OrEmpty())
 			{
-				var usage = item.FindActivityUasge(activityId);
+				var usage = item.FindActivityUsage(activityId);
 				if (usage != null)
 				{
 					return usage;

@@ -106,17 +106,17 @@ namespace Jaltelio.DST.Application.ViewModels
 
 			if (IsAdapter == false)
 			{
-				if (Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUasge("on-off")).WhereNotNull().FirstOrDefault() != null)
+				if (Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUsage("on-off")).WhereNotNull().FirstOrDefault() != null)
 				{
 					await SetupOnOffActivityAsync();
 				}
 
-				if (Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUasge("auto-off")).WhereNotNull().FirstOrDefault() != null)
+				if (Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUsage("auto-off")).WhereNotNull().FirstOrDefault() != null)
 				{
 					await SetupAutoOffActivityAsync();
 				}
 
-				if (Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUasge("adaptive-level")).WhereNotNull().FirstOrDefault() != null)
+				if (Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUsage("adaptive-level")).WhereNotNull().FirstOrDefault() != null)
 				{
 					await SetupAdaptiveLevelActivityAsync();
 				}
@@ -130,7 +130,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
 		private async Task SetupAutoOffActivityAsync()
 		{
-			var usage = Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUasge("auto-off")).WhereNotNull().FirstOrDefault();
+			var usage = Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUsage("auto-off")).WhereNotNull().FirstOrDefault();
 
 			if (usage != null)
 			{
@@ -155,7 +155,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
 		private async Task SetupOnOffActivityAsync()
 		{
-			var usage = Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUasge("on-off")).WhereNotNull().FirstOrDefault();
+			var usage = Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUsage("on-off")).WhereNotNull().FirstOrDefault();
 
 			if (usage != null)
 			{
@@ -180,7 +180,7 @@ namespace Jaltelio.DST.Application.ViewModels
 
 		private async Task SetupAdaptiveLevelActivityAsync()
 		{
-			var usage = Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUasge("adaptive-level")).WhereNotNull().FirstOrDefault();
+			var usage = Model.Product.Layouts.Select(l => l.RootContainer?.FindActivityUsage("adaptive-level")).WhereNotNull().FirstOrDefault();
 
 			if (usage != null)
 			{

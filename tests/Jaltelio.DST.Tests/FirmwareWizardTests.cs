@@ -24,7 +24,7 @@ namespace Jaltelio.DST.Tests
         // Opens an activity of the device's product layout as the application's activity hosts do.
         internal static async Task<TViewModel> OpenAsync<TViewModel>(IContainer container, IDevice device, string activityId) where TViewModel : ActivityViewModel
         {
-            var usage = device.Product.Layouts.Select(l => l.RootContainer?.FindActivityUasge(activityId)).First(u => u != null);
+            var usage = device.Product.Layouts.Select(l => l.RootContainer?.FindActivityUsage(activityId)).First(u => u != null);
             var activity = container.Resolve<FrameworkTests.HostViewModel>().Create<TViewModel>(usage);
             await activity.SetupAsync(device);
             await activity.ActivateAsync();
