@@ -14,7 +14,7 @@ namespace Jaltelio.DST.Framework.Activities
     public class ActivityServices : IActivityServices, ILoggable
     {
         [Import(true)]
-        private readonly IActivityDefinition[] activitiyDefinitions;
+        private readonly IActivityDefinition[] activityDefinitions;
 
         /// <summary>
         /// Initializes this
@@ -31,7 +31,7 @@ namespace Jaltelio.DST.Framework.Activities
         /// <returns></returns>
         public IActivityDefinition GetActivityDefinition(string activityDefinitionId)
         {
-            return activitiyDefinitions.FirstOrDefault(d => d.Id == activityDefinitionId);
+            return activityDefinitions.FirstOrDefault(d => d.Id == activityDefinitionId);
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Jaltelio.DST.Framework.Activities
         /// <returns></returns>
         public IEnumerable<IActivityDefinition> GetActivityDefinitions()
         {
-            return activitiyDefinitions;
+            return activityDefinitions;
         }
     }
 }
