@@ -96,14 +96,14 @@ namespace Jaltelio.DST.Services.Connectivity
             return this.deviceElements.ContainsKey(elementName);
         }
 
-        internal void AddDeviceElement(ProfileDeviceElement obj)
+        internal void AddDeviceElement(ProfileDeviceElement element)
         {
-            if (this.deviceElements.ContainsKey(obj.Name))
+            if (this.deviceElements.ContainsKey(element.Name))
             {
-                throw new ConnectivityException("The profile " + this.Name + " already contain an object with name \"" + obj.Name + "\"");
+                throw new ConnectivityException("The profile " + this.Name + " already contain an object with name \"" + element.Name + "\"");
             }
 
-            deviceElements.Add(obj.Name, obj);
+            deviceElements.Add(element.Name, element);
         }
 
         private static object CreateContent(ProfileContract contract)

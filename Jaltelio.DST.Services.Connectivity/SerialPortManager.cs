@@ -9,7 +9,7 @@ namespace Jaltelio.DST.Services.Connectivity
     using Jaltelio.DST.Ioc;
     using FwParity = Jaltelio.DST.Framework.SerialParity;
     using FwStopBits = Jaltelio.DST.Framework.SerialStopBits;
-    using FwSerialParms = Jaltelio.DST.Framework.SerialBaudRate;
+    using FwBaudRate = Jaltelio.DST.Framework.SerialBaudRate;
 
     [Export(LifeStyle = ComponentLifeStyle.Singleton)]
     public class SerialPortManager
@@ -161,28 +161,28 @@ namespace Jaltelio.DST.Services.Connectivity
                 return serialParity;
             }
 
-            private int ToBaudRate(FwSerialParms baud)
+            private int ToBaudRate(FwBaudRate baud)
             {
                 var serialBaudRate = 9600;
 
                 switch (baud)
                 {
-                    case FwSerialParms.Baud9600:
+                    case FwBaudRate.Baud9600:
                         serialBaudRate = 9600;
                         break;
-                    case FwSerialParms.Baud19200:
+                    case FwBaudRate.Baud19200:
                         serialBaudRate = 19200;
                         break;
-                    case FwSerialParms.Baud28800:
+                    case FwBaudRate.Baud28800:
                         serialBaudRate = 28800;
                         break;
-                    case FwSerialParms.Baud38400:
+                    case FwBaudRate.Baud38400:
                         serialBaudRate = 38400;
                         break;
-                    case FwSerialParms.Baud57600:
+                    case FwBaudRate.Baud57600:
                         serialBaudRate = 57600;
                         break;
-                    case FwSerialParms.Baud115200:
+                    case FwBaudRate.Baud115200:
                         serialBaudRate = 115200;
                         break;
                     default:
