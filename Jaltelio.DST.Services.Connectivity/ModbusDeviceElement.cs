@@ -49,12 +49,12 @@ namespace Jaltelio.DST.Services.Connectivity
                 switch (content.Bits.Type)
                 {
                     case ModbusBitsAndAddressType.Single:
-                        this.BitsMin = (int)content.Bits.SingleValue;
-                        this.BitsMax = (int)content.Bits.SingleValue;
+                        this.BitsMin = content.Bits.SingleValue;
+                        this.BitsMax = content.Bits.SingleValue;
                         break;
                     case ModbusBitsAndAddressType.Range:
-                        this.BitsMin = (int)content.Bits.RangeValue.Min;
-                        this.BitsMax = (int)content.Bits.RangeValue.Max;
+                        this.BitsMin = content.Bits.RangeValue.Min;
+                        this.BitsMax = content.Bits.RangeValue.Max;
                         break;
                 }
             }
@@ -126,7 +126,7 @@ namespace Jaltelio.DST.Services.Connectivity
             set
             {
                 var min = this.addressRange?.Min ?? 0;
-                var max = (int)value;
+                var max = value;
                 this.addressRange = new ValueRange(min, max);
             }
         }
@@ -284,7 +284,7 @@ namespace Jaltelio.DST.Services.Connectivity
             if (this.BitsMin > 0)
             {
                 int adjVal = val; // promote to a larger type to avoid overflow
-                val = (ushort)(adjVal >> (int)this.BitsMin);
+                val = (ushort)(adjVal >> this.BitsMin);
             }
 
             return Convert.ToUInt16(val);

@@ -404,7 +404,7 @@ namespace Jaltelio.DST.Services.Connectivity.Modbus
                     case ModbusRegisterType.Holding:
                         for (var i = 0; i < rawValues.Length; i++)
                         {
-                            modbusDevice.WriteSingleRegister(modbusId, (ushort)(address + i), (ushort)(rawValues[i]));
+                            modbusDevice.WriteSingleRegister(modbusId, (ushort)(address + i), rawValues[i]);
                         }
                         break;
 

@@ -39,7 +39,7 @@ namespace Jaltelio.DST.Services.Connectivity.Simulation
         {
             var elementNames = Profile.Elements.Select(e => e.Name).ToArray();
             var values = await ReadAsync(elementNames);
-            var mappedValues = values.ToDictionary(e => (object) e.Name, e => (object) e.Value);
+            var mappedValues = values.ToDictionary(e => (object) e.Name, e => e.Value);
 
             return new DeviceDump(DeviceDumpKeyType.String, DeviceDumpValueType.Any, mappedValues);
         }
