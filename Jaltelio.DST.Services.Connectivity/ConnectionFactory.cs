@@ -19,7 +19,7 @@ namespace Jaltelio.DST.Services.Connectivity
         [Import(true)] private readonly ModbusRTUConnectionFactory modbusRtuConnectionFactory;
         [Import(true)] private readonly ModbusAdapterConnectionFactory modbusAdapterConnectionFactory;
         [Import(true)] private readonly SimulatedConnectionFactory simulatedConnectionFactory;
-        [Import(true)] private readonly PimConnectionFactory pimConnectionsFactory;
+        [Import(true)] private readonly PimConnectionFactory pimConnectionFactory;
 
         [Export]
         public class ModbusRTUConnectionFactory : CompositionFactory<ModbusRTUConnection>
@@ -115,7 +115,7 @@ namespace Jaltelio.DST.Services.Connectivity
         {
             try
             {
-                return pimConnectionsFactory.Create();
+                return pimConnectionFactory.Create();
             }
             catch (Exception)
             {

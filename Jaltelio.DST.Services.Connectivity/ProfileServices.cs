@@ -65,7 +65,7 @@ namespace Jaltelio.DST.Services.Connectivity
                             }
 
                             // check the list level to see if the list contains the dictionary with versions
-                            if (!this.profilesByProductId[productId].Any(version_list => version_list.ContainsKey(version)))
+                            if (!this.profilesByProductId[productId].Any(versions => versions.ContainsKey(version)))
                             {
                                 this.profilesByProductId[productId].Add(miniMap);
                                 this.AddToLookups(version, profile);
