@@ -7,7 +7,7 @@ namespace Jaltelio.DST.Services.Domain
 
 	public static class VersionComparisonHelper
 	{
-		public static bool Compare(object leftValue, object rightValue, DeviceElementConditionOperator deco)
+		public static bool Compare(object leftValue, object rightValue, DeviceElementConditionOperator conditionOperator)
 		{
 			if (leftValue == null || rightValue == null ||
 				!ConversionHelper.TryConvert(out string left, leftValue) ||
@@ -16,7 +16,7 @@ namespace Jaltelio.DST.Services.Domain
 			{
 				return false;
 			}
-			switch (deco)
+			switch (conditionOperator)
 			{
 				case DeviceElementConditionOperator.Equal:
 					return (Compare(left, right) == 0);
@@ -32,23 +32,23 @@ namespace Jaltelio.DST.Services.Domain
 					return (Compare(left, right) <= 0);
 				default:
 				{
-					throw new NotImplementedException($"{nameof(DeviceElementConditionOperator)} {deco} is not implemented for {nameof(VersionComparisonHelper)}");
+					throw new NotImplementedException($"{nameof(DeviceElementConditionOperator)} {conditionOperator} is not implemented for {nameof(VersionComparisonHelper)}");
 				}
 			}
 		}
 		private static int Compare(string leftValue, string rightValue)
 		{
-			int[] pl = ParseVersion(leftValue);
-			int[] pr = ParseVersion(rightValue);
-			for (int i = 0; i < Math.Max(pl.Length, pr.Length); ++i)
+			int[] leftParts = ParseVersion(leftValue);
+			int[] rightParts = ParseVersion(rightValue);
+			for (int i = 0; i < Math.Max(leftParts.Length, rightParts.Length); ++i)
 			{
-				int nl = ((pl.Length <= i) ? 0 : pl[i]);
-				int nr = ((pr.Length <= i) ? 0 : pr[i]);
-				if (nl > nr)
+				int leftPart = ((leftParts.Length <= i) ? 0 : leftParts[i]);
+				int rightPart = ((rightParts.Length <= i) ? 0 : rightParts[i]);
+				if (leftPart > rightPart)
 				{
 					return 1;
 				}
-				if (nl < nr)
+				if (leftPart < rightPart)
 				{
 					return -1;
 				}
@@ -57,16 +57,16 @@ namespace Jaltelio.DST.Services.Domain
 		}
 		private static int[] ParseVersion(string version)
 		{
-			string[] co = version.Split('.');
-			int[] vv = new int[co.Length];
-			for (int i = 0; i < co.Length; ++i)
+			string[] texts = version.Split('.');
+			int[] parts = new int[texts.Length];
+			for (int i = 0; i < texts.Length; ++i)
 			{
-				if (!int.TryParse(co[i], out vv[i]))
+				if (!int.TryParse(texts[i], out parts[i]))
 				{
 					return null;
 				}
 			}
-			return vv;
+			return parts;
 		}
 	}
 }
