@@ -73,10 +73,10 @@ namespace Jaltelio.DST.Services.Domain.Services
             }
         }
 
-        async Task<IDevice> IDeviceServices.ConnectToDeviceAsync(IProduct product, string profileName, object m,
+        async Task<IDevice> IDeviceServices.ConnectToDeviceAsync(IProduct product, string profileName, object connectionMethod,
             string siteId, bool isPermanent)
         {
-            return await ConnectToDeviceAsync(product, profileName, m, siteId, isPermanent);
+            return await ConnectToDeviceAsync(product, profileName, connectionMethod, siteId, isPermanent);
         }
 
         async Task<IDevice> IDeviceServices.ConnectToDeviceAsync(IProduct product, string profileName,
@@ -85,16 +85,16 @@ namespace Jaltelio.DST.Services.Domain.Services
             return await ConnectToDeviceAsync(product, profileName, connectionMethod, isPermanent);
         }
 
-        public async Task<Device> ConnectToDeviceAsync(IProduct product, string profileName, object m, bool isPermanent,
+        public async Task<Device> ConnectToDeviceAsync(IProduct product, string profileName, object connectionMethod, bool isPermanent,
             CancellationToken ct = default)
         {
-            return await ConnectToDeviceAsync(product, profileName, m, null!, isPermanent, ct);
+            return await ConnectToDeviceAsync(product, profileName, connectionMethod, null!, isPermanent, ct);
         }
 
-        public async Task<Device> ConnectToDeviceAsync(IProduct product, string profileName, object m, string siteId,
+        public async Task<Device> ConnectToDeviceAsync(IProduct product, string profileName, object method, string siteId,
             bool isPermanent, CancellationToken ct = default)
         {
-            ConnectionMethod connectionMethod = (ConnectionMethod)m;
+            ConnectionMethod connectionMethod = (ConnectionMethod)method;
             DeviceConnectionEventLogItemType.Content eventLogItemContent =
                 CreateConnectionEventLogItemContent<DeviceConnectionEventLogItemType.Content>(profileName,
                     connectionMethod);
@@ -207,13 +207,13 @@ namespace Jaltelio.DST.Services.Domain.Services
 
         public async Task<IEnumerable<Device>> GetDevicesAsync()
         {
-            List<Device> d = new List<Device>();
-            foreach (IDevice iD in GetConnectedDevices())
+            List<Device> devices = new List<Device>();
+            foreach (IDevice device in GetConnectedDevices())
             {
-                d.Add((Device)iD);
+                devices.Add((Device)device);
             }
 
-            return d;
+            return devices;
         }
 
         #region Initial connect of device to determine product support version
@@ -617,8 +617,8 @@ namespace Jaltelio.DST.Services.Domain.Services
             string version = "Default";
 
             IProductMeta allPcm001 = _productServices.GetProductMeta(productKey);
-            IProduct p = await _productServices.CreateProduct(allPcm001, bus, protocol, version);
-            Device device = await ConnectToDeviceAsync(p, profileName, connection, false, cancellationToken);
+            IProduct product = await _productServices.CreateProduct(allPcm001, bus, protocol, version);
+            Device device = await ConnectToDeviceAsync(product, profileName, connection, false, cancellationToken);
 
             this.LogInfo("Connecting temporarily to PCM to restart PCM");
             await device.RaiseEventAsync("RestartPcm");
@@ -670,10 +670,10 @@ namespace Jaltelio.DST.Services.Domain.Services
             cancellationToken.ThrowIfCancellationRequested();
             this.LogDebug("Checking compatibility with product version: " + version + " for product: " +
                           selectedProductMeta.Title);
-            IProduct p = await _productServices.CreateProduct(selectedProductMeta, bus, protocol, version);
+            IProduct product = await _productServices.CreateProduct(selectedProductMeta, bus, protocol, version);
 
             cancellationToken.ThrowIfCancellationRequested();
-            DeviceElementCondition[] adapterDeviceConditions = p.CompatibilityConditions
+            DeviceElementCondition[] adapterDeviceConditions = product.CompatibilityConditions
                 .Where((c) => c.Target == "Adapter").OrEmpty().ToArray();
 
             if (!adapterDeviceConditions.IsEmpty())
@@ -687,13 +687,13 @@ namespace Jaltelio.DST.Services.Domain.Services
             cancellationToken.ThrowIfCancellationRequested();
             Profile profile = await _profileServices.GetProfileByVersionAsync(selectedProductMeta.Id, version);
 
-            this.LogInfo(string.Format("Latest version is \"{0}\"", p));
+            this.LogInfo(string.Format("Latest version is \"{0}\"", product));
             cancellationToken.ThrowIfCancellationRequested();
             Device device =
-                await ConnectToDeviceAsync(p, profile.Name, connection, selectedSite, false, cancellationToken);
+                await ConnectToDeviceAsync(product, profile.Name, connection, selectedSite, false, cancellationToken);
 
             Stack<DeviceElementCondition> deviceConditions = new Stack<DeviceElementCondition>();
-            foreach (DeviceElementCondition current in p.CompatibilityConditions)
+            foreach (DeviceElementCondition current in product.CompatibilityConditions)
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -787,12 +787,12 @@ namespace Jaltelio.DST.Services.Domain.Services
         public async Task<IDevice> GenerateDeviceWithSpecificProductSupportVersion(IProduct productSupportVersion,
             object connectionMethod, string siteId, CancellationToken ct = default)
         {
-            ConnectionMethod c = (ConnectionMethod)connectionMethod;
-            Profile p = await _profileServices.LoadProfileAsync(productSupportVersion.Meta,
-                productSupportVersion.Version, c.BusType, c.Protocol);
+            ConnectionMethod method = (ConnectionMethod)connectionMethod;
+            Profile profile = await _profileServices.LoadProfileAsync(productSupportVersion.Meta,
+                productSupportVersion.Version, method.BusType, method.Protocol);
 
             ct.ThrowIfCancellationRequested();
-            Device device = await ConnectToDeviceAsync(productSupportVersion, p.Name, connectionMethod, siteId, true);
+            Device device = await ConnectToDeviceAsync(productSupportVersion, profile.Name, connectionMethod, siteId, true);
 
             if (ct.IsCancellationRequested)
             {
@@ -805,21 +805,21 @@ namespace Jaltelio.DST.Services.Domain.Services
         public async Task<bool> IsAdapterDeviceAsync(IProduct version, string profileName,
             AdapterConnectionMethod connectionMethod, string siteId, bool isPermanent)
         {
-            Device connection = await ConnectToDeviceAsync(version, profileName, connectionMethod, siteId, isPermanent);
-            if (connection == null!)
+            Device device = await ConnectToDeviceAsync(version, profileName, connectionMethod, siteId, isPermanent);
+            if (device == null!)
             {
                 return false;
             }
 
             if (connectionMethod.IsSimulated)
             {
-                if (await FindDeviceWithSerialNumberAsync(connection.SerialNumber) != null)
+                if (await FindDeviceWithSerialNumberAsync(device.SerialNumber) != null)
                 {
                     return true;
                 }
             }
 
-            await connection.DisconnectAsync(DeviceDisconnectionReason.Unexplained);
+            await device.DisconnectAsync(DeviceDisconnectionReason.Unexplained);
             return true;
 
         }
