@@ -9,16 +9,16 @@ namespace Jaltelio.DST.Services.Domain
 		public static List<IProductVersion> GetVersionNamesByPriorityOrder(IEnumerable<string> versionNames)
 		{
 			return (
-				from a in (
+				from entry in (
 						from version in versionNames
 						select new
 						{
 							version,
-							newProductVersion = new ProductVersion(version)
+							productVersion = new ProductVersion(version)
 						}
 					)
-					orderby a.newProductVersion.Number == 0 ? "" : string.Join(".", a.version.Split('.').Select(p => p.PadLeft(9, '0'))) descending
-					select a.newProductVersion
+					orderby entry.productVersion.Number == 0 ? "" : string.Join(".", entry.version.Split('.').Select(p => p.PadLeft(9, '0'))) descending
+					select entry.productVersion
 			).Cast<IProductVersion>().ToList();
 		}
 	}
