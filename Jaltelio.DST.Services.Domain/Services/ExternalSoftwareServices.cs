@@ -287,8 +287,8 @@ namespace Jaltelio.DST.Services.Domain.Services
 
 		internal static bool IsUsbConverterConnected()
 		{
-			uint dataSettingValue = 0;
-			return new FTD2XX_NET.FTDI().GetNumberOfDevices(ref dataSettingValue) == FTD2XX_NET.FTDI.FT_STATUS.FT_OK && dataSettingValue > 0;
+			uint deviceCount = 0;
+			return new FTD2XX_NET.FTDI().GetNumberOfDevices(ref deviceCount) == FTD2XX_NET.FTDI.FT_STATUS.FT_OK && deviceCount > 0;
 		}
 
 
