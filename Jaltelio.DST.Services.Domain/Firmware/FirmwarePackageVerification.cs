@@ -233,13 +233,13 @@ namespace Jaltelio.DST.Services.Domain.Firmware
         {
             using (StreamReader r = new StreamReader(file))
             {
-                dynamic stuff = JsonConvert.DeserializeObject<dynamic>(r.ReadToEnd());
-                Dictionary<string, string> list = new Dictionary<string, string>();
-                foreach (PropertyDescriptor p in TypeDescriptor.GetProperties(stuff))
+                dynamic whitelist = JsonConvert.DeserializeObject<dynamic>(r.ReadToEnd());
+                Dictionary<string, string> hashesByName = new Dictionary<string, string>();
+                foreach (PropertyDescriptor p in TypeDescriptor.GetProperties(whitelist))
                 {
-                    list[p.Name] = p.GetValue(stuff);
+                    hashesByName[p.Name] = p.GetValue(whitelist);
                 }
-                return list.ContainsValue(hash);
+                return hashesByName.ContainsValue(hash);
             }
         }
 
