@@ -250,22 +250,22 @@ namespace Jaltelio.DST.Services.Domain.Services
                 //load product alarms
 
 
-                var mtsContract = _contentServices.GetContentDirectory("Products").GetFiles("Trips.json").FirstOrDefault();
+                var mtsFile = _contentServices.GetContentDirectory("Products").GetFiles("Trips.json").FirstOrDefault();
 
-                var alarmContract = productDirectory.GetFiles("*.alm.json").FirstOrDefault();
-                if (alarmContract != null)
+                var alarmFile = productDirectory.GetFiles("*.alm.json").FirstOrDefault();
+                if (alarmFile != null)
                 {
-                    contractPackage.ProductAlarmsContract = _versioningServices.LoadContract<ProductAlarmsContract>(alarmContract);
+                    contractPackage.ProductAlarmsContract = _versioningServices.LoadContract<ProductAlarmsContract>(alarmFile);
 
                     if (!contractPackage.ProductAlarmsContract.Tables.Any(x => x.Name.Equals("trips")))
                     {
-                        var mtsTable = _versioningServices.LoadContract<AlarmTableContract>(mtsContract);
+                        var mtsTable = _versioningServices.LoadContract<AlarmTableContract>(mtsFile);
 
-                        var tmpList = contractPackage.ProductAlarmsContract.Tables.ToList();
+                        var tables = contractPackage.ProductAlarmsContract.Tables.ToList();
 
-                        tmpList.Add(mtsTable);
+                        tables.Add(mtsTable);
 
-                        contractPackage.ProductAlarmsContract.Tables = tmpList.ToArray();
+                        contractPackage.ProductAlarmsContract.Tables = tables.ToArray();
 
                     }
                 }
