@@ -162,10 +162,10 @@ namespace Jaltelio.DST.Services.Domain.Services
 
                     var responseData = await response.Content.ReadAsStringAsync();
 
-                    var array = JsonConvert.DeserializeObject<dynamic>(responseData);
+                    var openApi = JsonConvert.DeserializeObject<dynamic>(responseData);
 
-                    this.LogInfo(string.Format("[{0}] IMC API name: {1}", _selfDiagnosticMessage, (object)array.openapi));
-                    this.LogInfo(string.Format("[{0}] IMC API version: {1}", _selfDiagnosticMessage, (object)array.info.version));
+                    this.LogInfo(string.Format("[{0}] IMC API name: {1}", _selfDiagnosticMessage, (object)openApi.openapi));
+                    this.LogInfo(string.Format("[{0}] IMC API version: {1}", _selfDiagnosticMessage, (object)openApi.info.version));
                 }
                 catch (HttpRequestException e)
                 {
