@@ -196,7 +196,7 @@ namespace Jaltelio.DST.Services.Domain.Firmware
         }
 
 
-        public bool ValidateAsync(out string[] messages)
+        public bool Validate(out string[] messages)
         {
             messages = new string[] { };
             return true;

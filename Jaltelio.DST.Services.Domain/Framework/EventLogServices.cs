@@ -30,7 +30,7 @@ namespace Jaltelio.DST.Framework
 		}
 
 		[Initialize]
-		private void InitializeAsync(IEventLogItemType[] itemTypes)
+		private void Initialize(IEventLogItemType[] itemTypes)
 		{
 			_itemTypesById = itemTypes.ToDictionary(t => t.Id);
 		}

@@ -79,7 +79,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 
                 TryTerminateServer();
 
-                StartImcApiAsync();
+                StartImcApi();
 
                 SavePortToPortList(_port);
 
@@ -178,7 +178,7 @@ namespace Jaltelio.DST.Services.Domain.Services
             }
         }
 
-        private void StartImcApiAsync()
+        private void StartImcApi()
         {
             this.LogInfo("Starting IMC API");
 
