@@ -118,41 +118,41 @@ namespace Jaltelio.DST.Framework
 		static private string UnpackFaultData(string format, byte[] data)
 		{
 			FaultData fault = ByteArrayToStructure<FaultData>(data);
-			int year = 2000 + (int)fault.yyyy;
+			int year = 2000 + fault.yyyy;
 
 			return string.Format("{0}, {1}/{2}/{3}, {4:D2}:{5:D2}:{6:D2}, ",
 									fault.index, year, fault.mm, fault.dd, fault.HH, fault.MM, fault.SS) +
-									(_faultIds.GetValueOrDefault((int)fault.faultId) ?? "unknown id") + ", " +
-									(_faultEvents.GetValueOrDefault((int)fault.faultEvent) ?? "unknown event") + ", " +
-									(_faultClasses.GetValueOrDefault((int)fault.faultClass) ?? "unknown class");
+									(_faultIds.GetValueOrDefault(fault.faultId) ?? "unknown id") + ", " +
+									(_faultEvents.GetValueOrDefault(fault.faultEvent) ?? "unknown event") + ", " +
+									(_faultClasses.GetValueOrDefault(fault.faultClass) ?? "unknown class");
 		}
 
 		static private string UnpackEventData(string format, byte[] data)
 		{
 			EventData eventData = ByteArrayToStructure<EventData>(data);
-			var utcDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds((double)eventData.timestamp);
+			var utcDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(eventData.timestamp);
 			string timestamp = utcDateTime.ToString("yyyy/MM/dd, HH:mm:ss");
 			string data0 = "unknown data";
 			string data1 = "unknown data";
-			if ((int)eventData.eventId == 2)
+			if (eventData.eventId == 2)
 			{
 				data0 = string.Format("new hash {0}", eventData.data0);
 				data1 = string.Format("old hash {0}", eventData.data1);
 			}
-			else if ((int)eventData.eventId == 0 || (int)eventData.eventId == 1)
+			else if (eventData.eventId == 0 || eventData.eventId == 1)
 			{
 				data0 = string.Format("{0} starts", eventData.data0);
 				data1 = string.Format("{0} h", eventData.data1);
 			}
 
-			return timestamp + ", " + (_eventIds.GetValueOrDefault((int)eventData.eventId) ?? "unknown id") + ", " +
+			return timestamp + ", " + (_eventIds.GetValueOrDefault(eventData.eventId) ?? "unknown id") + ", " +
 								   data0 + ", " + data1;
 		}
 
 		static private string UnpackTrendData(string format, byte[] data)
 		{
 			TrendData trend = ByteArrayToStructure<TrendData>(data);
-			var utcDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds((double)trend.timestamp);
+			var utcDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(trend.timestamp);
 			string timestamp = utcDateTime.ToString("yyyy/MM/dd, HH:mm:ss");
 
 			int temperature_type_flag = trend.temperature >> 15;
