@@ -313,40 +313,35 @@ namespace Jaltelio.DST.Services.Domain.Services
 
         public async Task ConvertBlackBoxFileAsync(string encodedFilePath, string decodedFilePath)
         {
-            var file = decodedFilePath;
             var header = BlackboxLog.Header;
             var response = await PostRequestAsync(encodedFilePath, _baseUrl + "/io_unit/convert_blackbox_log");
-            File.WriteAllText(file, header + "\n" + response);
+            File.WriteAllText(decodedFilePath, header + "\n" + response);
         }
 
         public async Task ConvertAlarmLogFileAsync(string encodedFilePath, string decodedFilePath)
         {
-            var file = decodedFilePath;
             var header = AlarmLog.Header;
             var response = await PostRequestAsync(encodedFilePath, _baseUrl + "/io_unit/convert_alarm_log");
-            File.WriteAllText(file, header + "\n" + response);
+            File.WriteAllText(decodedFilePath, header + "\n" + response);
         }
 
         public async Task ConvertSflsLogFileAsync(string encodedFilePath, string decodedFilePath)
         {
-            var file = decodedFilePath;
             var header = AlarmLog.Header;
             var response = await PostRequestAsync(encodedFilePath, _baseUrl + "/smart_fls/convert_alarm_log");
-            File.WriteAllText(file, header + "\n" + response);
+            File.WriteAllText(decodedFilePath, header + "\n" + response);
         }
 
         public async Task ConvertMetaFileAsync(string encodedFilePath, string decodedFilePath)
         {
-            var file = decodedFilePath;
             var response = await PostRequestAsync(encodedFilePath, _baseUrl + "/io_unit/convert_meta_info");
-            File.WriteAllText(file, response);
+            File.WriteAllText(decodedFilePath, response);
         }
 
         private async Task SaveLogFileAsync<T>(string serialPort, string decodedFilePath)
         {
-            var file = decodedFilePath;
             var log = await GetLogListAsync<T>(serialPort);
-            File.WriteAllLines(file, log);
+            File.WriteAllLines(decodedFilePath, log);
         }
 
         public async Task<string> GetSmartFlsAlarmLogAsync(string serialPort) =>
