@@ -1,8 +1,8 @@
-using Jaltelio.DST.Services.Domain.Firmware;
+using Jaltelio.DST.Framework.Firmware;
 using Jaltelio.DST.Automation;
 using Newtonsoft.Json.Linq;
 
-namespace Jaltelio.DST.Framework.Firmware
+namespace Jaltelio.DST.Services.Domain.Firmware
 {
 	public class FirmwareApplicationMethodDescriptor : IFirmwareApplicationMethodDescriptor, IAutomationComparisonValueAccessor
 	{

@@ -5,7 +5,7 @@ using Jaltelio.DST.Ioc;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-namespace Jaltelio.DST.Framework
+namespace Jaltelio.DST.Services.Domain.Services
 {
 	[Export(typeof(IAlarmLogServices), LifeStyle = ComponentLifeStyle.PerInstance)]
 	public class AlarmLogServices : IAlarmLogServices

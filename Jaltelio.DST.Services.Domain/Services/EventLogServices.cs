@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 using Jaltelio.DST.Json;
 using Jaltelio.DST.Csv;
 
-namespace Jaltelio.DST.Framework
+namespace Jaltelio.DST.Services.Domain.Services
 {
 	[Export(typeof(IEventLogServices), LifeStyle = ComponentLifeStyle.PerInstance)]
 	public class EventLogServices : IEventLogServices, ILoggable
