@@ -429,7 +429,7 @@ namespace Jaltelio.DST.Services.Domain.Services
         public async Task DeleteDeviceAsync(string siteId, string deviceId)
         {
             Device device = await GetDeviceAsync(siteId, deviceId);
-            if (device == null!)
+            if (device == null)
             {
                 return;
             }
@@ -468,7 +468,7 @@ namespace Jaltelio.DST.Services.Domain.Services
         public IDeviceOperation CreateOperation(string operationName)
         {
             IDeviceOperationFactory operationFactory = _operationFactoriesByName.GetValueOrDefault(operationName);
-            if (operationFactory == null!)
+            if (operationFactory == null)
             {
                 return null!;
             }
@@ -490,7 +490,7 @@ namespace Jaltelio.DST.Services.Domain.Services
                 await (connection?.DisconnectAsync(DeviceDisconnectionReason.Unexplained) ?? Task.CompletedTask);
                 ct.ThrowIfCancellationRequested();
             }
-            if (connection == null! || !connection.IsConnected)
+            if (connection == null || !connection.IsConnected)
             {
                 this.LogError("Unable to establish connection.");
                 throw new DeviceConnectionFailedException(DeviceConnectionFailure.Unknown)
@@ -585,7 +585,7 @@ namespace Jaltelio.DST.Services.Domain.Services
             cancellationToken.ThrowIfCancellationRequested();
             string[] versions = await _productServices.LoadVersionsAsync(selectedProductMeta);
             string? defaultVersion = versions.FirstOrDefault(v => v == "Default");
-            if (defaultVersion == null!)
+            if (defaultVersion == null)
             {
                 throw new DeviceConnectionFailedException(DeviceConnectionFailure.UnableToLoadFullProductSupport);
             }
@@ -598,7 +598,7 @@ namespace Jaltelio.DST.Services.Domain.Services
 
                 Device device = await GetDeviceWithCorrectProductSupportVersion(selectedProductMeta, bus, protocol,
                     connection, selectedSite, version, cancellationToken);
-                if (device != null!)
+                if (device != null)
                 {
                     return device;
                 }
@@ -806,7 +806,7 @@ namespace Jaltelio.DST.Services.Domain.Services
             AdapterConnectionMethod connectionMethod, string siteId, bool isPermanent)
         {
             Device device = await ConnectToDeviceAsync(version, profileName, connectionMethod, siteId, isPermanent);
-            if (device == null!)
+            if (device == null)
             {
                 return false;
             }
